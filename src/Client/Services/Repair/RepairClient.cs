@@ -1,0 +1,61 @@
+using System;
+using MessagePack;
+using UnityEngine;
+using VelteDor.Client.Networking;
+using VelteDor.Shared.Protocol;
+using VelteDor.Shared.Protocol.Messages;
+using VelteDor.Shared.Protocol.Serialization;
+
+namespace VelteDor.Client.Services.Repair
+{
+    /// <summary>
+    /// Client-side handler for RepairResponse messages.
+    /// Registers the response handler and exposes events.
+    /// </summary>
+    public static class RepairClient
+    {
+        /// <summary>
+        /// Raised once per decoded response, on whatever thread NetClient invokes its handlers
+        /// from; every open popup listens to the same event.
+        /// </summary>
+        public static event Action<RepairResponsePacket> OnResponse;
+
+        private static bool _subscribed;
+
+        public static void EnsureSubscribed()
+        {
+            if (_subscribed)
+                return;
+            // Set before registering so a nested call cannot register the handler twice; it is
+            // never reset, so it assumes NetClient.Instance stays the same object.
+            _subscribed = true;
+            NetClient.Instance.RegisterHandler(NetMsgId.RepairResponse, OnRepairResponse);
+        }
+
+        public static void SendRepairRequest(string serviceProviderId)
+        {
+            EnsureSubscribed();
+            var pkt = new RepairRequestPacket
+            {
+                ServiceProviderId = serviceProviderId
+            };
+            NetClient.Instance.Send<RepairRequestPacket>(NetMsgId.RepairRequest, pkt);
+        }
+
+        private static void OnRepairResponse(byte[] data)
+        {
+            try
+            {
+                var response = MessagePackSerializer.Deserialize<RepairResponsePacket>(
+                    data, PacketCodec.Options);
+                OnResponse?.Invoke(response);
+            }
+            catch (Exception e)
+            {
+                // Malformed payloads are logged and dropped, so listeners never hear back and must
+                // not rely on a reply arriving.
+                Debug.LogError($"[RepairClient] Failed to decode RepairResponse: {e.Message}");
+            }
+        }
+    }
+}
