@@ -671,4 +671,172 @@ namespace VelteDor.Client.UI
             sep.sizeDelta = new Vector2(0f, RowSeparatorHeight);
         }
     }
+
+    /// <summary>
+    /// Windows 11-style chrome shared by the windows and HUD panels: palette, the wrapping tab
+    /// strip (<see cref="Win11TabBar"/>), rounded HUD frames and the HUD title bar.
+    /// </summary>
+    public static class Win11WindowChrome
+    {
+        public static Color BorderColor = new Color(1f, 1f, 1f, 0.12f);
+        public static Color PanelBackgroundColor = new Color(0.09f, 0.10f, 0.13f, 0.94f);
+        public static Color ActiveTabColor = new Color(0.22f, 0.25f, 0.31f, 1f);
+        public static Color InactiveTabColor = new Color(0.12f, 0.13f, 0.17f, 0.92f);
+        public static Color TabTextActive = Color.white;
+        public static Color TabTextInactive = new Color(0.70f, 0.73f, 0.78f, 1f);
+
+        /// <summary>Gap between the title bar (or the window top) and the tab strip.</summary>
+        private const float StripGap = 6f;
+        /// <summary>Side and bottom inset of the tab strip and of the content area.</summary>
+        private const float SideInset = 8f;
+
+        /// <summary>
+        /// Adds a wrapping tab strip under the window's title bar and a content area filling the
+        /// rest of the window. Tabs are added with <see cref="Win11TabBar.AddTab"/>; the bar keeps
+        /// the content area below the strip as it wraps into more rows.
+        /// </summary>
+        public static Win11TabBar BuildTabStrip(GameObject window, out RectTransform tabContent)
+        {
+            // The strip starts under ServiceUIHelper's title bar when the window has one.
+            Transform titleBar = window.transform.Find("TitleBar");
+            float stripTop = StripGap;
+            if (titleBar is RectTransform titleRect)
+                stripTop += titleRect.rect.height > 0f ? titleRect.rect.height : titleRect.sizeDelta.y;
+
+            GameObject content = new GameObject("TabContent", typeof(RectTransform));
+            content.transform.SetParent(window.transform, false);
+            tabContent = content.GetComponent<RectTransform>();
+            tabContent.anchorMin = Vector2.zero;
+            tabContent.anchorMax = Vector2.one;
+            tabContent.pivot = new Vector2(0.5f, 0.5f);
+            tabContent.offsetMin = new Vector2(SideInset, SideInset);
+            tabContent.offsetMax = new Vector2(-SideInset, -(stripTop + 35f));
+
+            GameObject separatorObject = new GameObject("TabSeparator", typeof(RectTransform), typeof(Image));
+            separatorObject.transform.SetParent(window.transform, false);
+            RectTransform separator = separatorObject.GetComponent<RectTransform>();
+            separator.anchorMin = new Vector2(0f, 1f);
+            separator.anchorMax = new Vector2(1f, 1f);
+            separator.pivot = new Vector2(0.5f, 1f);
+            separator.sizeDelta = new Vector2(-SideInset * 2f, 1f);
+            Image separatorImage = separatorObject.GetComponent<Image>();
+            separatorImage.color = BorderColor;
+            separatorImage.raycastTarget = false;
+
+            GameObject strip = new GameObject("TabStrip", typeof(RectTransform), typeof(Win11TabFlowLayout), typeof(Win11TabBar));
+            strip.transform.SetParent(window.transform, false);
+            RectTransform stripRect = strip.GetComponent<RectTransform>();
+            stripRect.anchorMin = new Vector2(0f, 1f);
+            stripRect.anchorMax = new Vector2(1f, 1f);
+            stripRect.pivot = new Vector2(0.5f, 1f);
+            stripRect.anchoredPosition = new Vector2(0f, -stripTop);
+            stripRect.sizeDelta = new Vector2(-SideInset * 2f, 34f);
+
+            Win11TabFlowLayout flow = strip.GetComponent<Win11TabFlowLayout>();
+            flow.padding = new RectOffset(0, 0, 6, 0);
+            flow.childAlignment = TextAnchor.UpperLeft;
+
+            Win11TabBar bar = strip.GetComponent<Win11TabBar>();
+            bar.ContentInsetTarget = tabContent;
+            bar.ConfigureLayout(tabContent, separator, stripTop);
+            return bar;
+        }
+
+        /// <summary>The usual HUD frame: panel background with the standard border.</summary>
+        public static void ApplyStandardHudFrame(GameObject target)
+        {
+            ApplyHudFrame(target, PanelBackgroundColor, BorderColor);
+        }
+
+        /// <summary>
+        /// Gives <paramref name="target"/> a rounded frame (8 radius, 1 border). A
+        /// <see cref="Win11RoundedGraphic"/> is used when present (or added when there is no
+        /// graphic); any other graphic only takes the fill colour.
+        /// </summary>
+        public static void ApplyHudFrame(GameObject target, Color fill, Color border)
+        {
+            if (target == null) return;
+
+            Win11RoundedGraphic rounded = target.GetComponent<Win11RoundedGraphic>();
+            if (rounded == null && target.GetComponent<Graphic>() == null)
+                rounded = target.AddComponent<Win11RoundedGraphic>();
+
+            if (rounded != null)
+            {
+                rounded.color = fill;
+                rounded.Radius = 8f;
+                rounded.BorderWidth = 1f;
+                rounded.BorderColor = border;
+                rounded.SetCornerRadii(true, true, true, true);
+                rounded.raycastTarget = true;
+                return;
+            }
+
+            target.GetComponent<Graphic>().color = fill;
+        }
+
+        /// <summary>
+        /// Title bar for a HUD panel laid out by a vertical layout group: a fixed-height row with a
+        /// bold title and an accent line along its bottom. It takes raycasts so a drag handler on it
+        /// can move the panel. With <paramref name="roundTopCorners"/> its top corners follow the
+        /// rounded panel frame.
+        /// </summary>
+        public static GameObject BuildHudTitleBar(Transform parent, string title, Color accent, float height, bool roundTopCorners)
+        {
+            GameObject bar = new GameObject("TitleBar", typeof(RectTransform), typeof(Win11RoundedGraphic), typeof(LayoutElement));
+            bar.transform.SetParent(parent, false);
+            RectTransform barRect = bar.GetComponent<RectTransform>();
+            barRect.sizeDelta = new Vector2(0f, height);
+
+            LayoutElement layout = bar.GetComponent<LayoutElement>();
+            layout.minHeight = height;
+            layout.preferredHeight = height;
+            layout.flexibleHeight = 0f;
+            layout.flexibleWidth = 1f;
+
+            Win11RoundedGraphic background = bar.GetComponent<Win11RoundedGraphic>();
+            background.color = new Color(accent.r * 0.2f, accent.g * 0.2f, accent.b * 0.2f, 0.9f);
+            background.Radius = 8f;
+            background.BorderWidth = 0f;
+            background.SetCornerRadii(roundTopCorners, roundTopCorners, false, false);
+            background.raycastTarget = true;
+
+            GameObject line = new GameObject("AccentLine", typeof(RectTransform), typeof(Image));
+            line.transform.SetParent(bar.transform, false);
+            RectTransform lineRect = line.GetComponent<RectTransform>();
+            lineRect.anchorMin = new Vector2(0f, 0f);
+            lineRect.anchorMax = new Vector2(1f, 0f);
+            lineRect.pivot = new Vector2(0.5f, 0f);
+            lineRect.anchoredPosition = Vector2.zero;
+            lineRect.sizeDelta = new Vector2(0f, 1f);
+            Image lineImage = line.GetComponent<Image>();
+            lineImage.color = accent;
+            lineImage.raycastTarget = false;
+
+            GameObject labelObject = new GameObject("Title", typeof(RectTransform));
+            labelObject.transform.SetParent(bar.transform, false);
+            TextMeshProUGUI text = labelObject.AddComponent<TextMeshProUGUI>();
+            TMP_FontAsset font = Resources.Load<TMP_FontAsset>("Fonts & Materials/LiberationSans SDF");
+            if (font != null)
+            {
+                text.font = font;
+            }
+
+            text.text = title;
+            // The font follows the bar: a 22-high bar gets 12 pt text.
+            text.fontSize = Mathf.Max(10f, Mathf.Round(height * 0.55f));
+            text.fontStyle = FontStyles.Bold;
+            text.color = Color.white;
+            text.alignment = TextAlignmentOptions.MidlineLeft;
+            text.textWrappingMode = TextWrappingModes.NoWrap;
+            text.overflowMode = TextOverflowModes.Ellipsis;
+            text.raycastTarget = false;
+            RectTransform labelRect = labelObject.GetComponent<RectTransform>();
+            labelRect.anchorMin = Vector2.zero;
+            labelRect.anchorMax = Vector2.one;
+            labelRect.offsetMin = new Vector2(8f, 1f);
+            labelRect.offsetMax = new Vector2(-8f, 0f);
+            return bar;
+        }
+    }
 }
