@@ -26,7 +26,7 @@ namespace VelteDor.Client.UI
 
             int min = Mathf.Max(1, minQuantity);
             int max = Mathf.Max(min, maxUnits);
-            int quantity = max;
+            int quantity = min;
 
             // A full-size layer with its own canvas: it dims the window under it, takes its
             // clicks and draws above it.
