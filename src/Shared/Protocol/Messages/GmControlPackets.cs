@@ -2,9 +2,8 @@ using System;
 using System.Collections.Generic;
 using MessagePack;
 using MessagePack.Formatters;
-using VelteDor.Shared.Data;
+using VelteDor.Client.Networking;
 using VelteDor.Shared.Protocol;
-using VelteDor.Shared.Simulation;
 
 namespace VelteDor.Shared.Protocol.Messages
 {

@@ -3,9 +3,7 @@ using MessagePack;
 using VelteDor.Shared.Combat;
 using VelteDor.Shared.Gameplay;
 using VelteDor.Shared.Inventory;
-using VelteDor.Shared.Map;
 using VelteDor.Shared.Protocol;
-using VelteDor.Shared.Purchasing;
 
 namespace VelteDor.Shared.Protocol.Messages
 {

@@ -1,5 +1,6 @@
 using MessagePack;
 using MessagePack.Formatters;
+using VelteDor.Client.Networking;
 
 namespace VelteDor.Shared.Protocol.Messages;
 

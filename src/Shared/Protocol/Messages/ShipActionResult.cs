@@ -1,7 +1,6 @@
 using MessagePack;
 using VelteDor.Shared.Gameplay;
 using VelteDor.Shared.Combat;
-using VelteDor.Shared.Map;
 
 namespace VelteDor.Shared.Protocol.Messages
 {

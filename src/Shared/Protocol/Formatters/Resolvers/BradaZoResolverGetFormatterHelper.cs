@@ -99,10 +99,10 @@ namespace VelteDor.Shared.Protocol.Formatters.Resolvers
                 case 41: return new VelteDor.Shared.Protocol.Formatters.Formatters.VelteDor.Shared.Protocol.Messages.FeedbackMarkReadRequestFormatter();
                 case 42: return new VelteDor.Shared.Protocol.Formatters.Formatters.VelteDor.Shared.Protocol.Messages.FeedbackMarkReadResponseFormatter();
                 case 43: return new VelteDor.Shared.Protocol.Formatters.Formatters.VelteDor.Shared.Protocol.Messages.FeedbackSubmitRequestFormatter();
-                case 44: return new VelteDor.Shared.Protocol.Formatters.Formatters.VelteDor.Shared.Protocol.Messages.FeedbackSubmitResponseFormatter();
-                case 45: return new VelteDor.Shared.Protocol.Formatters.Formatters.VelteDor.Shared.Protocol.Messages.FeedbackSummaryDtoFormatter();
-                case 46: return new VelteDor.Shared.Protocol.Formatters.Formatters.VelteDor.Shared.Protocol.Messages.FeedbackUnreadCountRequestFormatter();
-                case 47: return new VelteDor.Shared.Protocol.Formatters.Formatters.VelteDor.Shared.Protocol.Messages.FeedbackUnreadCountResponseFormatter();
+                case 44: return null; // no generated formatter: the attribute resolvers later in the chain serve it
+                case 45: return null; // no generated formatter: the attribute resolvers later in the chain serve it
+                case 46: return null; // no generated formatter: the attribute resolvers later in the chain serve it
+                case 47: return null; // no generated formatter: the attribute resolvers later in the chain serve it
                 case 48: return new VelteDor.Shared.Protocol.Formatters.Formatters.VelteDor.Shared.Protocol.Messages.BlueprintDnaRequestPacketFormatter();
                 case 49: return new VelteDor.Shared.Protocol.Formatters.Formatters.VelteDor.Shared.Protocol.Messages.BlueprintDnaResponsePacketFormatter();
                 case 50: return new VelteDor.Shared.Protocol.Formatters.Formatters.VelteDor.Shared.Protocol.Messages.BuildShipFromBlueprintRequestPacketFormatter();
@@ -116,16 +116,16 @@ namespace VelteDor.Shared.Protocol.Formatters.Resolvers
                 case 58: return new VelteDor.Shared.Protocol.Formatters.Formatters.VelteDor.Shared.Protocol.Messages.ConsumeItemPacketFormatter();
                 case 59: return new VelteDor.Shared.Protocol.Formatters.Formatters.VelteDor.Shared.Protocol.Messages.DisconnectNotifyFormatter();
                 case 60: return new VelteDor.Shared.Protocol.Formatters.Formatters.VelteDor.Shared.Protocol.Messages.EntityStateFormatter();
-                case 61: return new VelteDor.Shared.Protocol.Formatters.Formatters.VelteDor.Shared.Protocol.Messages.GmCheatsGetRequestFormatter();
-                case 62: return new VelteDor.Shared.Protocol.Formatters.Formatters.VelteDor.Shared.Protocol.Messages.GmCheatsResponseFormatter();
-                case 63: return new VelteDor.Shared.Protocol.Formatters.Formatters.VelteDor.Shared.Protocol.Messages.GmCheatsSetRequestFormatter();
-                case 64: return new VelteDor.Shared.Protocol.Formatters.Formatters.VelteDor.Shared.Protocol.Messages.GmStoreCatalogAddRequestFormatter();
-                case 65: return new VelteDor.Shared.Protocol.Formatters.Formatters.VelteDor.Shared.Protocol.Messages.GmStoreCatalogGetRequestFormatter();
-                case 66: return new VelteDor.Shared.Protocol.Formatters.Formatters.VelteDor.Shared.Protocol.Messages.GmStoreCatalogGetResponseFormatter();
-                case 67: return new VelteDor.Shared.Protocol.Formatters.Formatters.VelteDor.Shared.Protocol.Messages.GmStoreCatalogMutateResponseFormatter();
-                case 68: return new VelteDor.Shared.Protocol.Formatters.Formatters.VelteDor.Shared.Protocol.Messages.GmStoreCatalogRemoveRequestFormatter();
-                case 69: return new VelteDor.Shared.Protocol.Formatters.Formatters.VelteDor.Shared.Protocol.Messages.GmStructureDespawnRequestFormatter();
-                case 70: return new VelteDor.Shared.Protocol.Formatters.Formatters.VelteDor.Shared.Protocol.Messages.GmStructureDespawnResponseFormatter();
+                case 61: return new global::VelteDor.Client.Networking.GmCheatsGetRequestFormatter();
+                case 62: return new global::VelteDor.Client.Networking.GmCheatsResponseFormatter();
+                case 63: return new global::VelteDor.Client.Networking.GmCheatsSetRequestFormatter();
+                case 64: return new global::VelteDor.Client.Networking.GmStoreCatalogAddRequestFormatter();
+                case 65: return new global::VelteDor.Shared.Protocol.Messages.GmStoreCatalogGetRequestFormatter();
+                case 66: return new global::VelteDor.Client.Networking.GmStoreCatalogGetResponseFormatter();
+                case 67: return new global::VelteDor.Client.Networking.GmStoreCatalogMutateResponseFormatter();
+                case 68: return new global::VelteDor.Client.Networking.GmStoreCatalogRemoveRequestFormatter();
+                case 69: return new global::VelteDor.Client.Networking.GmStructureDespawnRequestFormatter();
+                case 70: return new global::VelteDor.Client.Networking.GmStructureDespawnResponseFormatter();
                 case 71: return new VelteDor.Shared.Protocol.Formatters.Formatters.VelteDor.Shared.Protocol.Messages.GmStructureSpawnRequestFormatter();
                 case 72: return new VelteDor.Shared.Protocol.Formatters.Formatters.VelteDor.Shared.Protocol.Messages.GmStructureSpawnResponseFormatter();
                 case 73: return new VelteDor.Shared.Protocol.Formatters.Formatters.VelteDor.Shared.Protocol.Messages.GmUserActionRequestFormatter();

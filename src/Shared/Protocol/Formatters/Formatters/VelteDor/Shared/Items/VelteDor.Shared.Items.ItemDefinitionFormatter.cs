@@ -53,7 +53,7 @@ namespace VelteDor.Shared.Protocol.Formatters.Formatters.VelteDor.Shared.Items
             // The loop trusts this count, not 14. A shorter array leaves the remaining fields at
             // the defaults set by the constructor.
             var length = reader.ReadArrayHeader();
-            var ____result = new VelteDor.Shared.Items.ItemDefinition();
+            var ____result = new global::VelteDor.Shared.Items.ItemDefinition();
 
             for (int i = 0; i < length; i++)
             {

@@ -40,7 +40,7 @@ namespace VelteDor.Shared.Protocol.Formatters.Formatters.VelteDor.Shared.Items
             // A shorter array leaves the trailing fields, such as SlotIndex and MetaTag, at the
             // defaults set by the constructor.
             var length = reader.ReadArrayHeader();
-            var ____result = new VelteDor.Shared.Items.ItemInstance();
+            var ____result = new global::VelteDor.Shared.Items.ItemInstance();
 
             for (int i = 0; i < length; i++)
             {

@@ -79,7 +79,7 @@ namespace VelteDor.Shared.Protocol.Formatters.Formatters.VelteDor.Shared.Items
             // With a shorter array, the fields past it keep their constructor defaults. For
             // example, length 24 stops after AcceptedAmmunition, at index 23.
             var length = reader.ReadArrayHeader();
-            var ____result = new VelteDor.Shared.Items.ModuleStats();
+            var ____result = new global::VelteDor.Shared.Items.ModuleStats();
 
             for (int i = 0; i < length; i++)
             {

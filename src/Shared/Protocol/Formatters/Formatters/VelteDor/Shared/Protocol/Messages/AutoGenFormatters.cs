@@ -39,7 +39,7 @@ namespace VelteDor.Shared.Protocol.Formatters.Formatters.VelteDor.Shared.Protoco
             writer.Write(value.PlayerId);
             writer.Write(value.IntA);
             writer.Write(value.IntB);
-            formatterResolver.GetFormatterWithVerify<global::Vec3f>().Serialize(ref writer, value.VecA, options);
+            formatterResolver.GetFormatterWithVerify<global::VelteDor.Shared.Protocol.Vec3f>().Serialize(ref writer, value.VecA, options);
             formatterResolver.GetFormatterWithVerify<string>().Serialize(ref writer, value.StrA, options);
         }
 
@@ -62,7 +62,7 @@ namespace VelteDor.Shared.Protocol.Formatters.Formatters.VelteDor.Shared.Protoco
             var __PlayerId__ = default(int);
             var __IntA__ = default(int);
             var __IntB__ = default(int);
-            var __VecA__ = default(global::Vec3f);
+            var __VecA__ = default(global::VelteDor.Shared.Protocol.Vec3f);
             var __StrA__ = default(string);
             
             // Fields are matched by array position only, so the order here must stay identical to
@@ -88,7 +88,7 @@ namespace VelteDor.Shared.Protocol.Formatters.Formatters.VelteDor.Shared.Protoco
                         __IntB__ = reader.ReadInt32();
                         break;
                     case 5:
-                        __VecA__ = formatterResolver.GetFormatterWithVerify<global::Vec3f>().Deserialize(ref reader, options);
+                        __VecA__ = formatterResolver.GetFormatterWithVerify<global::VelteDor.Shared.Protocol.Vec3f>().Deserialize(ref reader, options);
                         break;
                     case 6:
                         __StrA__ = formatterResolver.GetFormatterWithVerify<string>().Deserialize(ref reader, options);
@@ -162,7 +162,7 @@ namespace VelteDor.Shared.Protocol.Formatters.Formatters.VelteDor.Shared.Protoco
             formatterResolver.GetFormatterWithVerify<string>().Serialize(ref writer, value.ActionType, options);
             // TargetPosition is nullable, so its formatter writes nil when it has no value and the
             // reader restores it as null rather than a zero vector.
-            formatterResolver.GetFormatterWithVerify<global::Vec3f?>().Serialize(ref writer, value.TargetPosition, options);
+            formatterResolver.GetFormatterWithVerify<global::VelteDor.Shared.Protocol.Vec3f?>().Serialize(ref writer, value.TargetPosition, options);
         }
 
         public global::VelteDor.Shared.Protocol.Messages.RequestAction Deserialize(ref global::MessagePack.MessagePackReader reader, global::MessagePack.MessagePackSerializerOptions options)
@@ -177,7 +177,7 @@ namespace VelteDor.Shared.Protocol.Formatters.Formatters.VelteDor.Shared.Protoco
             var length = reader.ReadArrayHeader();
             var __PlayerId__ = default(int);
             var __ActionType__ = default(string);
-            var __TargetPosition__ = default(global::Vec3f?);
+            var __TargetPosition__ = default(global::VelteDor.Shared.Protocol.Vec3f?);
             
             // An array with fewer than three elements leaves the later fields at their defaults,
             // so an omitted ActionType stays null and TargetPosition stays without a value.
@@ -192,7 +192,7 @@ namespace VelteDor.Shared.Protocol.Formatters.Formatters.VelteDor.Shared.Protoco
                         __ActionType__ = formatterResolver.GetFormatterWithVerify<string>().Deserialize(ref reader, options);
                         break;
                     case 2:
-                        __TargetPosition__ = formatterResolver.GetFormatterWithVerify<global::Vec3f?>().Deserialize(ref reader, options);
+                        __TargetPosition__ = formatterResolver.GetFormatterWithVerify<global::VelteDor.Shared.Protocol.Vec3f?>().Deserialize(ref reader, options);
                         break;
                     default:
                         reader.Skip();
@@ -551,8 +551,8 @@ namespace VelteDor.Shared.Protocol.Formatters.Formatters.VelteDor.Shared.Protoco
             writer.Write(value.NewSectorSeed);
             // Vec3f and Quatf go through resolver formatters, so a resolver registered in options
             // must be able to handle both types or GetFormatterWithVerify throws.
-            formatterResolver.GetFormatterWithVerify<global::Vec3f>().Serialize(ref writer, value.SpawnPosition, options);
-            formatterResolver.GetFormatterWithVerify<global::Quatf>().Serialize(ref writer, value.SpawnRotation, options);
+            formatterResolver.GetFormatterWithVerify<global::VelteDor.Shared.Protocol.Vec3f>().Serialize(ref writer, value.SpawnPosition, options);
+            formatterResolver.GetFormatterWithVerify<global::VelteDor.Shared.Protocol.Quatf>().Serialize(ref writer, value.SpawnRotation, options);
             writer.Write(value.ServerTimeMsUtc);
             writer.Write(value.ServerTick);
         }
@@ -570,8 +570,8 @@ namespace VelteDor.Shared.Protocol.Formatters.Formatters.VelteDor.Shared.Protoco
             var __PlayerId__ = default(int);
             var __NewSectorId__ = default(int);
             var __NewSectorSeed__ = default(int);
-            var __SpawnPosition__ = default(global::Vec3f);
-            var __SpawnRotation__ = default(global::Quatf);
+            var __SpawnPosition__ = default(global::VelteDor.Shared.Protocol.Vec3f);
+            var __SpawnRotation__ = default(global::VelteDor.Shared.Protocol.Quatf);
             var __ServerTimeMsUtc__ = default(long);
             var __ServerTick__ = default(int);
             
@@ -589,10 +589,10 @@ namespace VelteDor.Shared.Protocol.Formatters.Formatters.VelteDor.Shared.Protoco
                         __NewSectorSeed__ = reader.ReadInt32();
                         break;
                     case 3:
-                        __SpawnPosition__ = formatterResolver.GetFormatterWithVerify<global::Vec3f>().Deserialize(ref reader, options);
+                        __SpawnPosition__ = formatterResolver.GetFormatterWithVerify<global::VelteDor.Shared.Protocol.Vec3f>().Deserialize(ref reader, options);
                         break;
                     case 4:
-                        __SpawnRotation__ = formatterResolver.GetFormatterWithVerify<global::Quatf>().Deserialize(ref reader, options);
+                        __SpawnRotation__ = formatterResolver.GetFormatterWithVerify<global::VelteDor.Shared.Protocol.Quatf>().Deserialize(ref reader, options);
                         break;
                     case 5:
                         __ServerTimeMsUtc__ = reader.ReadInt64();

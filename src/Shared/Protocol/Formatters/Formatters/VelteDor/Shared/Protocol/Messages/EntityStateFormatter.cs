@@ -36,7 +36,7 @@ namespace VelteDor.Shared.Protocol.Formatters.Formatters.VelteDor.Shared.Protoco
             // Flags and ThermalState go through resolver formatters rather than a direct Write
             // call, so their encoding depends on the formatter the resolver supplies for those
             // types.
-            formatterResolver.GetFormatterWithVerify<global::VelteDor.Shared.Gameplay.EntityFlags>().Serialize(ref writer, value.Flags, options);
+            formatterResolver.GetFormatterWithVerify<global::VelteDor.Shared.Protocol.EntityFlags>().Serialize(ref writer, value.Flags, options);
             writer.Write(value.EnergyCurrentMj);
             writer.Write(value.EnergyCapacityMj);
             writer.Write(value.StructureCurrent);
@@ -120,7 +120,7 @@ namespace VelteDor.Shared.Protocol.Formatters.Formatters.VelteDor.Shared.Protoco
                     entityState.Shields = reader.ReadUInt16();
                     break;
                 case 7:
-                    entityState.Flags = formatterResolver.GetFormatterWithVerify<global::VelteDor.Shared.Gameplay.EntityFlags>().Deserialize(ref reader, options);
+                    entityState.Flags = formatterResolver.GetFormatterWithVerify<global::VelteDor.Shared.Protocol.EntityFlags>().Deserialize(ref reader, options);
                     break;
                 case 8:
                     entityState.EnergyCurrentMj = reader.ReadSingle();

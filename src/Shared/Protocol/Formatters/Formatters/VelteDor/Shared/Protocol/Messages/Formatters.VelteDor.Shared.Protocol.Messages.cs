@@ -31,7 +31,7 @@ namespace VelteDor.Shared.Protocol.Formatters.Formatters.VelteDor.Shared.Protoco
             // number in Deserialize. Inserting a field in the middle renumbers every later one.
             // New fields therefore go at the end, and the header count grows with them.
             formatterResolver.GetFormatterWithVerify<global::System.String>().Serialize(ref writer, value.PrefabName, options);
-            formatterResolver.GetFormatterWithVerify<global::VelteDor.Shared.Protocol.Messages.Vec3f>().Serialize(ref writer, value.Position, options);
+            formatterResolver.GetFormatterWithVerify<global::VelteDor.Shared.Protocol.Vec3f>().Serialize(ref writer, value.Position, options);
             writer.Write(value.StructureHp);
             writer.Write(value.ShieldHp);
             writer.Write(value.ResistancePem);
@@ -73,7 +73,7 @@ namespace VelteDor.Shared.Protocol.Formatters.Formatters.VelteDor.Shared.Protoco
                         ____result.PrefabName = formatterResolver.GetFormatterWithVerify<global::System.String>().Deserialize(ref reader, options);
                         break;
                     case 1:
-                        ____result.Position = formatterResolver.GetFormatterWithVerify<global::VelteDor.Shared.Protocol.Messages.Vec3f>().Deserialize(ref reader, options);
+                        ____result.Position = formatterResolver.GetFormatterWithVerify<global::VelteDor.Shared.Protocol.Vec3f>().Deserialize(ref reader, options);
                         break;
                     case 2:
                         ____result.StructureHp = reader.ReadSingle();
@@ -546,9 +546,9 @@ namespace VelteDor.Shared.Protocol.Formatters.Formatters.VelteDor.Shared.Protoco
             writer.Write(value.Pitch);
             // InputButtons goes through the resolver, not writer.Write, so its wire form depends
             // on the formatter registered for that type.
-            formatterResolver.GetFormatterWithVerify<global::VelteDor.Shared.Protocol.Messages.InputButtons>().Serialize(ref writer, value.Buttons, options);
-            formatterResolver.GetFormatterWithVerify<global::VelteDor.Shared.Protocol.Messages.Vec3f>().Serialize(ref writer, value.Position, options);
-            formatterResolver.GetFormatterWithVerify<global::VelteDor.Shared.Protocol.Messages.Quatf>().Serialize(ref writer, value.Rotation, options);
+            formatterResolver.GetFormatterWithVerify<global::VelteDor.Shared.Protocol.InputButtons>().Serialize(ref writer, value.Buttons, options);
+            formatterResolver.GetFormatterWithVerify<global::VelteDor.Shared.Protocol.Vec3f>().Serialize(ref writer, value.Position, options);
+            formatterResolver.GetFormatterWithVerify<global::VelteDor.Shared.Protocol.Quatf>().Serialize(ref writer, value.Rotation, options);
         }
 
         public global::VelteDor.Shared.Protocol.Messages.InputCmd Deserialize(ref MessagePackReader reader, global::MessagePack.MessagePackSerializerOptions options)
@@ -591,13 +591,13 @@ namespace VelteDor.Shared.Protocol.Formatters.Formatters.VelteDor.Shared.Protoco
                         ____result.Pitch = reader.ReadSingle();
                         break;
                     case 7:
-                        ____result.Buttons = formatterResolver.GetFormatterWithVerify<global::VelteDor.Shared.Protocol.Messages.InputButtons>().Deserialize(ref reader, options);
+                        ____result.Buttons = formatterResolver.GetFormatterWithVerify<global::VelteDor.Shared.Protocol.InputButtons>().Deserialize(ref reader, options);
                         break;
                     case 8:
-                        ____result.Position = formatterResolver.GetFormatterWithVerify<global::VelteDor.Shared.Protocol.Messages.Vec3f>().Deserialize(ref reader, options);
+                        ____result.Position = formatterResolver.GetFormatterWithVerify<global::VelteDor.Shared.Protocol.Vec3f>().Deserialize(ref reader, options);
                         break;
                     case 9:
-                        ____result.Rotation = formatterResolver.GetFormatterWithVerify<global::VelteDor.Shared.Protocol.Messages.Quatf>().Deserialize(ref reader, options);
+                        ____result.Rotation = formatterResolver.GetFormatterWithVerify<global::VelteDor.Shared.Protocol.Quatf>().Deserialize(ref reader, options);
                         break;
                     default:
                         reader.Skip();

@@ -100,7 +100,7 @@ namespace VelteDor.Shared.Protocol.Formatters.Formatters.VelteDor.Shared.Protoco
             writer.WriteArrayHeader(16);
             writer.Write(value.PlayerId);
             writer.Write(value.RequestId);
-            global::MessagePack.FormatterResolverExtensions.GetFormatterWithVerify<global::ShipActionType>(formatterResolver).Serialize(ref writer, value.Action, options);
+            global::MessagePack.FormatterResolverExtensions.GetFormatterWithVerify<global::VelteDor.Shared.Protocol.ShipActionType>(formatterResolver).Serialize(ref writer, value.Action, options);
             writer.Write(value.SlotIndex);
             global::MessagePack.FormatterResolverExtensions.GetFormatterWithVerify<global::System.String>(formatterResolver).Serialize(ref writer, value.ModuleName, options);
             writer.Write(value.TargetEntityId);
@@ -143,7 +143,7 @@ namespace VelteDor.Shared.Protocol.Formatters.Formatters.VelteDor.Shared.Protoco
                         shipActionRequest.RequestId = reader.ReadUInt32();
                         continue;
                     case 2:
-                        shipActionRequest.Action = global::MessagePack.FormatterResolverExtensions.GetFormatterWithVerify<global::ShipActionType>(resolver).Deserialize(ref reader, options);
+                        shipActionRequest.Action = global::MessagePack.FormatterResolverExtensions.GetFormatterWithVerify<global::VelteDor.Shared.Protocol.ShipActionType>(resolver).Deserialize(ref reader, options);
                         continue;
                     case 3:
                         // SlotIndex is read as a single byte, so only slots 0 to 255 survive the
@@ -223,7 +223,7 @@ namespace VelteDor.Shared.Protocol.Formatters.Formatters.VelteDor.Shared.Protoco
             writer.WriteArrayHeader(27);
             writer.Write(value.RequestId);
             writer.Write(value.Success);
-            global::MessagePack.FormatterResolverExtensions.GetFormatterWithVerify<global::ShipActionError>(formatterResolver).Serialize(ref writer, value.Error, options);
+            global::MessagePack.FormatterResolverExtensions.GetFormatterWithVerify<global::VelteDor.Shared.Protocol.ShipActionError>(formatterResolver).Serialize(ref writer, value.Error, options);
             writer.Write(value.EnergyCurrentMj);
             writer.Write(value.EnergyCapacityMj);
             writer.Write(value.StructureCurrent);
@@ -280,7 +280,7 @@ namespace VelteDor.Shared.Protocol.Formatters.Formatters.VelteDor.Shared.Protoco
                         shipActionResult.Success = reader.ReadBoolean();
                         continue;
                     case 2:
-                        shipActionResult.Error = global::MessagePack.FormatterResolverExtensions.GetFormatterWithVerify<global::ShipActionError>(resolver).Deserialize(ref reader, options);
+                        shipActionResult.Error = global::MessagePack.FormatterResolverExtensions.GetFormatterWithVerify<global::VelteDor.Shared.Protocol.ShipActionError>(resolver).Deserialize(ref reader, options);
                         continue;
                     case 3:
                         shipActionResult.EnergyCurrentMj = reader.ReadSingle();

@@ -30,8 +30,8 @@ namespace VelteDor.Shared.Protocol.Formatters.Formatters.VelteDor.Shared.Protoco
             writer.Write(value.SectorId);
             // Vec3f and Quatf go through the resolver, so a formatter for each must be registered.
             // Without one, GetFormatterWithVerify throws.
-            formatterResolver.GetFormatterWithVerify<global::Vec3f>().Serialize(ref writer, value.SpawnPosition, options);
-            formatterResolver.GetFormatterWithVerify<global::Quatf>().Serialize(ref writer, value.SpawnRotation, options);
+            formatterResolver.GetFormatterWithVerify<global::VelteDor.Shared.Protocol.Vec3f>().Serialize(ref writer, value.SpawnPosition, options);
+            formatterResolver.GetFormatterWithVerify<global::VelteDor.Shared.Protocol.Quatf>().Serialize(ref writer, value.SpawnRotation, options);
             formatterResolver.GetFormatterWithVerify<string>().Serialize(ref writer, value.StationName, options);
             formatterResolver.GetFormatterWithVerify<string>().Serialize(ref writer, value.ServiceProviderId, options);
             writer.Write(value.StructureCurrent);
@@ -70,10 +70,10 @@ namespace VelteDor.Shared.Protocol.Formatters.Formatters.VelteDor.Shared.Protoco
                         ____result.SectorId = reader.ReadInt32();
                         break;
                     case 3:
-                        ____result.SpawnPosition = formatterResolver.GetFormatterWithVerify<global::Vec3f>().Deserialize(ref reader, options);
+                        ____result.SpawnPosition = formatterResolver.GetFormatterWithVerify<global::VelteDor.Shared.Protocol.Vec3f>().Deserialize(ref reader, options);
                         break;
                     case 4:
-                        ____result.SpawnRotation = formatterResolver.GetFormatterWithVerify<global::Quatf>().Deserialize(ref reader, options);
+                        ____result.SpawnRotation = formatterResolver.GetFormatterWithVerify<global::VelteDor.Shared.Protocol.Quatf>().Deserialize(ref reader, options);
                         break;
                     case 5:
                         ____result.StationName = formatterResolver.GetFormatterWithVerify<string>().Deserialize(ref reader, options);

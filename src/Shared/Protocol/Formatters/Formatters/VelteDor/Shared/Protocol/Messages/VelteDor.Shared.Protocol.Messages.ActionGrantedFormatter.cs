@@ -34,7 +34,7 @@ namespace VelteDor.Shared.Protocol.Formatters.Formatters.VelteDor.Shared.Protoco
             options.Security.DepthStep(ref reader);
             var formatterResolver = options.Resolver;
             var length = reader.ReadArrayHeader();
-            var ____result = new VelteDor.Shared.Protocol.Messages.ActionGranted();
+            var ____result = new global::VelteDor.Shared.Protocol.Messages.ActionGranted();
 
             for (int i = 0; i < length; i++)
             {

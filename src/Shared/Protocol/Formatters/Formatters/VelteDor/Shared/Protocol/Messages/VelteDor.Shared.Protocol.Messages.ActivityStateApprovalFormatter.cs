@@ -38,7 +38,7 @@ namespace VelteDor.Shared.Protocol.Formatters.Formatters.VelteDor.Shared.Protoco
             var formatterResolver = options.Resolver;
             // A missing Approved element leaves the constructor default.
             var length = reader.ReadArrayHeader();
-            var ____result = new VelteDor.Shared.Protocol.Messages.ActivityStateApproval();
+            var ____result = new global::VelteDor.Shared.Protocol.Messages.ActivityStateApproval();
 
             for (int i = 0; i < length; i++)
             {

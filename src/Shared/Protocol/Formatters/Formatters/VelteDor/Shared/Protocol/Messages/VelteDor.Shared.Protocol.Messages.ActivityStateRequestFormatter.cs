@@ -31,7 +31,7 @@ namespace VelteDor.Shared.Protocol.Formatters.Formatters.VelteDor.Shared.Protoco
             if (reader.TryReadNil()) return null;
             options.Security.DepthStep(ref reader);
             var length = reader.ReadArrayHeader();
-            var ____result = new VelteDor.Shared.Protocol.Messages.ActivityStateRequest();
+            var ____result = new global::VelteDor.Shared.Protocol.Messages.ActivityStateRequest();
 
             for (int i = 0; i < length; i++)
             {
