@@ -1,0 +1,336 @@
+using System.Collections.Generic;
+using System.Linq;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+using VelteDor.Client.Gameplay;
+using VelteDor.Shared.Items;
+
+namespace VelteDor.Client.UI
+{
+    /// <summary>
+    /// Inventory window: one section per storage the player can reach right now (ship cargo
+    /// first, then the storages of the station the ship is at), each with its used volume and a
+    /// grid of item stacks. Stacks are dragged between sections to move them (asking how many
+    /// when there is more than one unit); a right click opens the item's info window. The
+    /// contents come from <see cref="InventoryManager"/> and redraw when it reports an update.
+    /// Opened from the toolbox, a storage service or the <see cref="GameKeybindAction.OpenInventory"/> key.
+    /// </summary>
+    public class StorageUI : MonoBehaviour
+    {
+        private const float WindowWidth = 560f;
+        private const float WindowHeight = 600f;
+        private const float CellSize = 64f;
+
+        private static StorageUI _instance;
+
+        /// <summary>Reading it creates the window (hidden) on first use.</summary>
+        public static StorageUI Instance
+        {
+            get
+            {
+                if (_instance == null)
+                {
+                    var go = new GameObject("StorageUI");
+                    DontDestroyOnLoad(go);
+                    _instance = go.AddComponent<StorageUI>();
+                    _instance.Build();
+                }
+                return _instance;
+            }
+        }
+
+        public static bool IsCreated => _instance != null;
+
+        public static bool IsOpen => _instance != null && _instance._canvas != null && _instance._canvas.activeSelf;
+
+        /// <summary>The window panel (position and size), e.g. for placing other windows beside it.</summary>
+        public RectTransform WindowRect { get; private set; }
+
+        private GameObject _canvas;
+        private Transform _listContent;
+        private TextMeshProUGUI _creditsText;
+        private InventoryManager _subscribedManager;
+
+        public static void Show()
+        {
+            StorageUI ui = Instance;
+            ui._canvas.SetActive(true);
+            ui.Subscribe();
+            ui.Rebuild();
+            ServiceUIHelper.NotifyWindowOpened(ui._canvas);
+        }
+
+        public static void Hide()
+        {
+            if (!IsOpen) return;
+            _instance._canvas.SetActive(false);
+            ServiceUIHelper.NotifyWindowClosed(_instance._canvas);
+        }
+
+        private void OnDestroy()
+        {
+            if (_subscribedManager != null)
+                _subscribedManager.OnInventoryUpdated -= OnInventoryUpdated;
+            if (_instance == this)
+                _instance = null;
+        }
+
+        private void Update()
+        {
+            if (!GameKeybinds.WasPressedThisFrame(GameKeybindAction.OpenInventory)) return;
+            if (UiInputBlocker.ShouldBlockGameplayShortcuts() || !ShipHudVisibility.IsSessionActive()) return;
+
+            if (IsOpen)
+                Hide();
+            else
+                Show();
+        }
+
+        private void Subscribe()
+        {
+            InventoryManager manager = InventoryManager.Instance;
+            if (manager == _subscribedManager) return;
+            if (_subscribedManager != null)
+                _subscribedManager.OnInventoryUpdated -= OnInventoryUpdated;
+            _subscribedManager = manager;
+            if (manager != null)
+                manager.OnInventoryUpdated += OnInventoryUpdated;
+        }
+
+        private void OnInventoryUpdated()
+        {
+            if (IsOpen)
+                Rebuild();
+        }
+
+        private void Build()
+        {
+            ServiceUIHelper.EnsureEventSystem();
+            _canvas = ServiceUIHelper.CreateCanvas("StorageCanvas");
+            _canvas.transform.SetParent(transform, false);
+
+            GameObject panel = ServiceUIHelper.CreatePanel(_canvas.transform, "StoragePanel",
+                new Vector2(WindowWidth, WindowHeight), ServiceUIHelper.PanelColor);
+            WindowRect = panel.GetComponent<RectTransform>();
+            Outline outline = panel.AddComponent<Outline>();
+            outline.effectColor = ServiceUIHelper.PanelOutline;
+            outline.effectDistance = new Vector2(2f, -2f);
+            ServiceUIHelper.CreateWindowChrome(panel, "INVENTORY", ServiceUIHelper.AccentColor, Hide);
+
+            _creditsText = ServiceUIHelper.CreateText(panel.transform, string.Empty, 14, new Color(1f, 0.85f, 0.4f, 1f));
+            _creditsText.gameObject.name = "Credits";
+            RectTransform creditsRect = _creditsText.rectTransform;
+            creditsRect.anchorMin = new Vector2(0f, 1f);
+            creditsRect.anchorMax = new Vector2(1f, 1f);
+            creditsRect.pivot = new Vector2(0.5f, 1f);
+            creditsRect.anchoredPosition = new Vector2(0f, -(ServiceUIHelper.TitleBarHeight + 6f));
+            creditsRect.sizeDelta = new Vector2(-24f, 24f);
+
+            GameObject list = ServiceUIHelper.CreateScrollView(panel.transform, "StorageList", Vector2.zero);
+            _listContent = list.transform;
+            RectTransform scrollRect = list.transform.parent.parent.GetComponent<RectTransform>();
+            scrollRect.anchorMin = Vector2.zero;
+            scrollRect.anchorMax = Vector2.one;
+            scrollRect.offsetMin = new Vector2(10f, 22f);
+            scrollRect.offsetMax = new Vector2(-10f, -(ServiceUIHelper.TitleBarHeight + 36f));
+            VerticalLayoutGroup layout = list.AddComponent<VerticalLayoutGroup>();
+            layout.spacing = 10f;
+            layout.padding = new RectOffset(6, 6, 6, 6);
+            layout.childControlWidth = true;
+            layout.childControlHeight = true;
+            layout.childForceExpandWidth = true;
+            layout.childForceExpandHeight = false;
+            ContentSizeFitter fitter = list.AddComponent<ContentSizeFitter>();
+            fitter.verticalFit = ContentSizeFitter.FitMode.PreferredSize;
+
+            GameObject resize = ServiceUIHelper.CreateResizeHandle(panel.transform, WindowResizeHandler.ResizeCorner.BottomRight, "Resize");
+            WindowResizeHandler handler = resize.GetComponent<WindowResizeHandler>();
+            if (handler != null)
+                handler.MinSize = new Vector2(360f, 320f);
+
+            _canvas.SetActive(false);
+        }
+
+        private void Rebuild()
+        {
+            if (_listContent == null) return;
+            for (int i = _listContent.childCount - 1; i >= 0; i--)
+                Destroy(_listContent.GetChild(i).gameObject);
+
+            InventoryManager manager = InventoryManager.Instance;
+            if (manager == null) return;
+            _creditsText.text = $"Credits: {manager.GetTotalCredits():N0}";
+
+            List<string> storages = CollectStorageIds(manager);
+            if (storages.Count == 0)
+            {
+                TextMeshProUGUI note = ServiceUIHelper.CreateText(_listContent, "No storage within reach.", 14, new Color(0.7f, 0.75f, 0.8f, 1f));
+                note.alignment = TextAlignmentOptions.Center;
+                note.gameObject.AddComponent<LayoutElement>().preferredHeight = 60f;
+                return;
+            }
+
+            foreach (string storageId in storages)
+                CreateSection(manager, storageId);
+        }
+
+        /// <summary>Reachable storages: ship cargo first, then the default storage, then the rest by name.</summary>
+        private static List<string> CollectStorageIds(InventoryManager manager)
+        {
+            var ids = new HashSet<string>();
+            foreach (string id in manager.StorageContainers.Keys) ids.Add(id);
+            foreach (string id in manager.StorageNames.Keys) ids.Add(id);
+            foreach (ItemInstance item in manager.Items)
+            {
+                if (item != null && !string.IsNullOrEmpty(item.StorageId))
+                    ids.Add(item.StorageId);
+            }
+
+            string defaultId = manager.GetDefaultStorageId();
+            return ids.Where(manager.IsStorageAccessible)
+                .OrderBy(id => manager.IsShipCargo(id) ? 0 : string.Equals(id, defaultId, System.StringComparison.OrdinalIgnoreCase) ? 1 : 2)
+                .ThenBy(id => StorageName(manager, id), System.StringComparer.CurrentCultureIgnoreCase)
+                .ToList();
+        }
+
+        private static string StorageName(InventoryManager manager, string storageId)
+        {
+            if (manager.StorageNames.TryGetValue(storageId, out string name) && !string.IsNullOrEmpty(name))
+                return name;
+            return manager.IsShipCargo(storageId) ? "Ship cargo" : "Storage";
+        }
+
+        private void CreateSection(InventoryManager manager, string storageId)
+        {
+            var section = new GameObject("Storage_" + storageId, typeof(RectTransform), typeof(Image), typeof(VerticalLayoutGroup));
+            section.transform.SetParent(_listContent, false);
+            section.GetComponent<Image>().color = new Color(1f, 1f, 1f, 0.04f);
+            VerticalLayoutGroup layout = section.GetComponent<VerticalLayoutGroup>();
+            layout.spacing = 6f;
+            layout.padding = new RectOffset(8, 8, 6, 8);
+            layout.childControlWidth = true;
+            layout.childControlHeight = true;
+            layout.childForceExpandWidth = true;
+            layout.childForceExpandHeight = false;
+            section.AddComponent<StorageDropTarget>().StorageId = storageId;
+
+            string header = StorageName(manager, storageId);
+            if (manager.StorageContainers.TryGetValue(storageId, out StorageContainerInfo info) && info.Capacity > 0f)
+                header += $"   {info.UsedVolume:0.#} / {info.Capacity:0.#} m³";
+            TextMeshProUGUI title = ServiceUIHelper.CreateText(section.transform, header, 14, Color.white);
+            title.fontStyle = FontStyles.Bold;
+            title.gameObject.AddComponent<LayoutElement>().preferredHeight = 22f;
+
+            var grid = new GameObject("Items", typeof(RectTransform), typeof(GridLayoutGroup), typeof(ContentSizeFitter));
+            grid.transform.SetParent(section.transform, false);
+            GridLayoutGroup gridLayout = grid.GetComponent<GridLayoutGroup>();
+            gridLayout.cellSize = new Vector2(CellSize, CellSize);
+            gridLayout.spacing = new Vector2(6f, 6f);
+            gridLayout.childAlignment = TextAnchor.UpperLeft;
+            gridLayout.constraint = GridLayoutGroup.Constraint.Flexible;
+            grid.GetComponent<ContentSizeFitter>().verticalFit = ContentSizeFitter.FitMode.PreferredSize;
+
+            List<ItemInstance> items = manager.Items
+                .Where(i => i != null && i.Quantity > 0 && string.Equals(i.StorageId, storageId, System.StringComparison.OrdinalIgnoreCase))
+                .OrderBy(i => i.SlotIndex)
+                .ToList();
+            if (items.Count == 0)
+            {
+                TextMeshProUGUI empty = ServiceUIHelper.CreateText(section.transform, "Empty", 12, new Color(0.6f, 0.65f, 0.7f, 1f));
+                empty.gameObject.AddComponent<LayoutElement>().preferredHeight = 20f;
+                return;
+            }
+
+            foreach (ItemInstance item in items)
+                CreateCell(manager, grid.transform, item);
+        }
+
+        private static void CreateCell(InventoryManager manager, Transform parent, ItemInstance item)
+        {
+            ItemDefinition def = ItemDatabase.IsInitialized ? ItemDatabase.GetItem(item.DefinitionId) : null;
+            var cell = new GameObject("Item_" + item.DefinitionId, typeof(RectTransform), typeof(Image), typeof(InventoryDragHandler), typeof(ItemCell));
+            cell.transform.SetParent(parent, false);
+            cell.GetComponent<Image>().color = new Color(0.14f, 0.18f, 0.24f, 0.95f);
+            cell.GetComponent<InventoryDragHandler>().Item = item;
+            cell.GetComponent<ItemCell>().DefinitionId = item.DefinitionId;
+
+            var icon = new GameObject("Icon", typeof(RectTransform), typeof(Image));
+            icon.transform.SetParent(cell.transform, false);
+            RectTransform iconRect = icon.GetComponent<RectTransform>();
+            iconRect.anchorMin = Vector2.zero;
+            iconRect.anchorMax = Vector2.one;
+            iconRect.offsetMin = new Vector2(6f, 6f);
+            iconRect.offsetMax = new Vector2(-6f, -6f);
+            Image iconImage = icon.GetComponent<Image>();
+            iconImage.preserveAspect = true;
+            iconImage.raycastTarget = false;
+            manager.ApplyItemIcon(iconImage, item.DefinitionId);
+
+            TextMeshProUGUI quantity = ServiceUIHelper.CreateText(cell.transform, item.Quantity > 1 ? item.Quantity.ToString("N0") : string.Empty, 12, Color.white);
+            quantity.alignment = TextAlignmentOptions.BottomRight;
+            quantity.rectTransform.offsetMin = new Vector2(2f, 2f);
+            quantity.rectTransform.offsetMax = new Vector2(-4f, -2f);
+
+            // The name shows under the icon only when there is no icon art for it.
+            if (iconImage.sprite == null && def != null)
+            {
+                TextMeshProUGUI name = ServiceUIHelper.CreateText(cell.transform, def.Name, 10, new Color(0.85f, 0.9f, 0.95f, 1f));
+                name.alignment = TextAlignmentOptions.Center;
+                name.textWrappingMode = TextWrappingModes.Normal;
+                name.overflowMode = TextOverflowModes.Ellipsis;
+            }
+        }
+
+        /// <summary>Moves a stack into <paramref name="targetStorageId"/>, asking how many units when there is more than one.</summary>
+        private void MoveItem(ItemInstance item, string targetStorageId)
+        {
+            InventoryManager manager = InventoryManager.Instance;
+            if (manager == null || item == null) return;
+
+            if (item.Quantity <= 1)
+            {
+                manager.SendMoveItemRequest(item.InstanceId, targetStorageId);
+                return;
+            }
+
+            // 0 units means the whole stack.
+            TransferQuantityDialog.Show(_canvas.transform, manager.GetItemIcon(item.DefinitionId), item.Quantity,
+                units => manager.SendMoveItemRequest(item.InstanceId, targetStorageId, units >= item.Quantity ? 0 : units));
+        }
+
+        /// <summary>A storage section: takes stacks dragged from another reachable storage.</summary>
+        private sealed class StorageDropTarget : MonoBehaviour, IItemDropTarget
+        {
+            public string StorageId { get; set; }
+
+            public bool CanAcceptItem(ItemInstance item)
+            {
+                InventoryManager manager = InventoryManager.Instance;
+                return item != null && manager != null
+                    && !string.Equals(item.StorageId, StorageId, System.StringComparison.OrdinalIgnoreCase)
+                    && manager.IsStorageAccessible(StorageId)
+                    && manager.IsStorageAccessible(item.StorageId);
+            }
+
+            public void OnItemDropped(ItemInstance item)
+            {
+                if (!CanAcceptItem(item) || _instance == null) return;
+                _instance.MoveItem(item, StorageId);
+            }
+        }
+
+        /// <summary>Right click on a stack opens the item's info window.</summary>
+        private sealed class ItemCell : MonoBehaviour, IPointerClickHandler
+        {
+            public int DefinitionId;
+
+            public void OnPointerClick(PointerEventData eventData)
+            {
+                if (eventData.button == PointerEventData.InputButton.Right && !eventData.dragging)
+                    ItemInfoUI.Show(DefinitionId);
+            }
+        }
+    }
+}
