@@ -300,7 +300,10 @@ namespace VelteDor.Client.UI
                 units => manager.SendMoveItemRequest(item.InstanceId, targetStorageId, units >= item.Quantity ? 0 : units));
         }
 
-        /// <summary>A storage section: takes stacks dragged from another reachable storage.</summary>
+        /// <summary>
+        /// A storage section: takes stacks dragged from another storage (and, through the drag
+        /// source's own callback, items such as the creative panel's).
+        /// </summary>
         private sealed class StorageDropTarget : MonoBehaviour, IItemDropTarget
         {
             public string StorageId { get; set; }
@@ -310,8 +313,7 @@ namespace VelteDor.Client.UI
                 InventoryManager manager = InventoryManager.Instance;
                 return item != null && manager != null
                     && !string.Equals(item.StorageId, StorageId, System.StringComparison.OrdinalIgnoreCase)
-                    && manager.IsStorageAccessible(StorageId)
-                    && manager.IsStorageAccessible(item.StorageId);
+                    && manager.IsStorageAccessible(StorageId);
             }
 
             public void OnItemDropped(ItemInstance item)
