@@ -167,7 +167,7 @@ namespace VelteDor.Client.UI
 
             Vector3? shipPosition = LocalShipUtility.LocalShipRoot != null ? LocalShipUtility.LocalShipRoot.position : (Vector3?)null;
 
-            IEnumerable<BuildingServices> stations = FindObjectsByType<BuildingServices>()
+            IEnumerable<BuildingServices> stations = FindObjectsByType<BuildingServices>(FindObjectsSortMode.None)
                 .Where(s => s != null && !string.IsNullOrEmpty(s.BuildingName))
                 .OrderBy(s => s.BuildingName, System.StringComparer.CurrentCultureIgnoreCase);
             foreach (BuildingServices station in stations)
@@ -248,7 +248,7 @@ namespace VelteDor.Client.UI
         /// <summary>The practice target entity in the scene, or null.</summary>
         private static Transform FindPracticeTarget()
         {
-            foreach (EntityInfo info in FindObjectsByType<EntityInfo>())
+            foreach (EntityInfo info in FindObjectsByType<EntityInfo>(FindObjectsSortMode.None))
             {
                 if (info != null && TutorialPracticeTarget.IsPracticeTargetEntity(info))
                     return info.transform;
