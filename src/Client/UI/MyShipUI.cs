@@ -116,7 +116,7 @@ namespace VelteDor.Client.UI
 
             ShipAggregateStats s = profile.Stats;
             AddLine("Stats", FontStyles.Bold);
-            AddStat("Mass", $"{s.Mass:0.#} t");
+            AddStat("Mass", $"{s.Mass:0.#}");
             AddStat("Max speed", $"{s.MaxSpeed:0.#} m/s");
             AddStat("Thrust", $"{s.Thrust:0.#}");
             AddStat("Structure", $"{s.CurrentStructure:0} / {s.Structure:0}");
