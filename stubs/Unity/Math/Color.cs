@@ -1,0 +1,141 @@
+// Stand-in for the Unity engine: Color and Color32 (with RGBToHSV/HSVToRGB, ColorUtility).
+using System;
+using System.Globalization;
+
+namespace UnityEngine
+{
+    [Serializable]
+    public struct Color : IEquatable<Color>
+    {
+        public float r, g, b, a;
+        public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
+        public Color(float r, float g, float b) : this(r, g, b, 1f) { }
+        public float this[int i] { get => i == 0 ? r : i == 1 ? g : i == 2 ? b : i == 3 ? a : throw new IndexOutOfRangeException(); set { if (i == 0) r = value; else if (i == 1) g = value; else if (i == 2) b = value; else if (i == 3) a = value; else throw new IndexOutOfRangeException(); } }
+        public static Color red => new Color(1, 0, 0, 1);
+        public static Color green => new Color(0, 1, 0, 1);
+        public static Color blue => new Color(0, 0, 1, 1);
+        public static Color white => new Color(1, 1, 1, 1);
+        public static Color black => new Color(0, 0, 0, 1);
+        public static Color yellow => new Color(1, 0.921568632f, 0.0156862754f, 1);
+        public static Color cyan => new Color(0, 1, 1, 1);
+        public static Color magenta => new Color(1, 0, 1, 1);
+        public static Color gray => new Color(0.5f, 0.5f, 0.5f, 1);
+        public static Color grey => gray;
+        public static Color clear => new Color(0, 0, 0, 0);
+        public float grayscale => 0.299f * r + 0.587f * g + 0.114f * b;
+        public float maxColorComponent => Mathf.Max(Mathf.Max(r, g), b);
+        public Color linear => new Color(ToLinear(r), ToLinear(g), ToLinear(b), a);
+        public Color gamma => new Color(ToGamma(r), ToGamma(g), ToGamma(b), a);
+        private static float ToLinear(float c) => c <= 0.04045f ? c / 12.92f : Mathf.Pow((c + 0.055f) / 1.055f, 2.4f);
+        private static float ToGamma(float c) => c <= 0.0031308f ? c * 12.92f : 1.055f * Mathf.Pow(c, 1f / 2.4f) - 0.055f;
+
+        public static Color Lerp(Color x, Color y, float t) { t = Mathf.Clamp01(t); return LerpUnclamped(x, y, t); }
+        public static Color LerpUnclamped(Color x, Color y, float t) => new Color(x.r + (y.r - x.r) * t, x.g + (y.g - x.g) * t, x.b + (y.b - x.b) * t, x.a + (y.a - x.a) * t);
+
+        public static void RGBToHSV(Color c, out float H, out float S, out float V)
+        {
+            float max = Mathf.Max(c.r, Mathf.Max(c.g, c.b)), min = Mathf.Min(c.r, Mathf.Min(c.g, c.b));
+            V = max;
+            float d = max - min;
+            if (max <= 0f || d <= 0f) { H = 0f; S = 0f; return; }
+            S = d / max;
+            float h;
+            if (c.r >= max) h = (c.g - c.b) / d;
+            else if (c.g >= max) h = 2f + (c.b - c.r) / d;
+            else h = 4f + (c.r - c.g) / d;
+            h /= 6f;
+            if (h < 0f) h += 1f;
+            H = h;
+        }
+        public static Color HSVToRGB(float H, float S, float V) => HSVToRGB(H, S, V, true);
+        public static Color HSVToRGB(float H, float S, float V, bool hdr)
+        {
+            if (S == 0f) return new Color(V, V, V, 1f);
+            float h = (H - Mathf.Floor(H)) * 6f;
+            int i = (int)Mathf.Floor(h);
+            float f = h - i, p = V * (1f - S), q = V * (1f - S * f), t = V * (1f - S * (1f - f));
+            Color c = i switch
+            {
+                0 => new Color(V, t, p), 1 => new Color(q, V, p), 2 => new Color(p, V, t),
+                3 => new Color(p, q, V), 4 => new Color(t, p, V), _ => new Color(V, p, q)
+            };
+            if (!hdr) { c.r = Mathf.Clamp01(c.r); c.g = Mathf.Clamp01(c.g); c.b = Mathf.Clamp01(c.b); }
+            return c;
+        }
+
+        public static Color operator +(Color x, Color y) => new Color(x.r + y.r, x.g + y.g, x.b + y.b, x.a + y.a);
+        public static Color operator -(Color x, Color y) => new Color(x.r - y.r, x.g - y.g, x.b - y.b, x.a - y.a);
+        public static Color operator *(Color x, Color y) => new Color(x.r * y.r, x.g * y.g, x.b * y.b, x.a * y.a);
+        public static Color operator *(Color x, float d) => new Color(x.r * d, x.g * d, x.b * d, x.a * d);
+        public static Color operator *(float d, Color x) => x * d;
+        public static Color operator /(Color x, float d) => new Color(x.r / d, x.g / d, x.b / d, x.a / d);
+        public static bool operator ==(Color x, Color y) => (Vector4)x == (Vector4)y;
+        public static bool operator !=(Color x, Color y) => !(x == y);
+        public static implicit operator Vector4(Color c) => new Vector4(c.r, c.g, c.b, c.a);
+        public static implicit operator Color(Vector4 v) => new Color(v.x, v.y, v.z, v.w);
+        public bool Equals(Color o) => r == o.r && g == o.g && b == o.b && a == o.a;
+        public override bool Equals(object o) => o is Color c && Equals(c);
+        public override int GetHashCode() => HashCode.Combine(r, g, b, a);
+        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
+    }
+
+    [Serializable]
+    public struct Color32 : IEquatable<Color32>
+    {
+        public byte r, g, b, a;
+        public Color32(byte r, byte g, byte b, byte a) { this.r = r; this.g = g; this.b = b; this.a = a; }
+        public static implicit operator Color32(Color c) => new Color32(To(c.r), To(c.g), To(c.b), To(c.a));
+        public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
+        private static byte To(float v) => (byte)Mathf.Round(Mathf.Clamp01(v) * 255f);
+        public static Color32 Lerp(Color32 x, Color32 y, float t)
+        {
+            t = Mathf.Clamp01(t);
+            return new Color32((byte)(x.r + (y.r - x.r) * t), (byte)(x.g + (y.g - x.g) * t), (byte)(x.b + (y.b - x.b) * t), (byte)(x.a + (y.a - x.a) * t));
+        }
+        public bool Equals(Color32 o) => r == o.r && g == o.g && b == o.b && a == o.a;
+        public override bool Equals(object o) => o is Color32 c && Equals(c);
+        public override int GetHashCode() => HashCode.Combine(r, g, b, a);
+        public override string ToString() => $"RGBA({r}, {g}, {b}, {a})";
+    }
+
+    public static class ColorUtility
+    {
+        public static bool TryParseHtmlString(string html, out Color color)
+        {
+            color = Color.black;
+            if (string.IsNullOrEmpty(html)) return false;
+            string s = html.Trim();
+            if (!s.StartsWith("#"))
+            {
+                switch (s.ToLowerInvariant())
+                {
+                    case "red": color = Color.red; return true;
+                    case "green": color = Color.green; return true;
+                    case "blue": color = Color.blue; return true;
+                    case "white": color = Color.white; return true;
+                    case "black": color = Color.black; return true;
+                    case "yellow": color = Color.yellow; return true;
+                    case "cyan": color = Color.cyan; return true;
+                    case "magenta": color = Color.magenta; return true;
+                    case "gray": case "grey": color = Color.gray; return true;
+                    case "clear": color = Color.clear; return true;
+                    default: return false;
+                }
+            }
+            s = s.Substring(1);
+            if (s.Length == 3 || s.Length == 4)
+            {
+                var sb = new System.Text.StringBuilder();
+                foreach (char ch in s) sb.Append(ch).Append(ch);
+                s = sb.ToString();
+            }
+            if (s.Length != 6 && s.Length != 8) return false;
+            if (!uint.TryParse(s, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out uint v)) return false;
+            if (s.Length == 6) v = (v << 8) | 0xFF;
+            color = new Color32((byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v);
+            return true;
+        }
+        public static string ToHtmlStringRGB(Color c) { Color32 k = c; return $"{k.r:X2}{k.g:X2}{k.b:X2}"; }
+        public static string ToHtmlStringRGBA(Color c) { Color32 k = c; return $"{k.r:X2}{k.g:X2}{k.b:X2}{k.a:X2}"; }
+    }
+}

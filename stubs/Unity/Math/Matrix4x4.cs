@@ -1,0 +1,168 @@
+// Stand-in for the Unity engine: Matrix4x4 (column vectors, TRS, inverse, projection helpers).
+using System;
+
+namespace UnityEngine
+{
+    [Serializable]
+    public struct Matrix4x4 : IEquatable<Matrix4x4>
+    {
+        public float m00, m10, m20, m30, m01, m11, m21, m31, m02, m12, m22, m32, m03, m13, m23, m33;
+
+        public float this[int row, int column]
+        {
+            get => this[row + column * 4];
+            set => this[row + column * 4] = value;
+        }
+        public float this[int index]
+        {
+            get => index switch
+            {
+                0 => m00, 1 => m10, 2 => m20, 3 => m30, 4 => m01, 5 => m11, 6 => m21, 7 => m31,
+                8 => m02, 9 => m12, 10 => m22, 11 => m32, 12 => m03, 13 => m13, 14 => m23, 15 => m33,
+                _ => throw new IndexOutOfRangeException()
+            };
+            set
+            {
+                switch (index)
+                {
+                    case 0: m00 = value; break; case 1: m10 = value; break; case 2: m20 = value; break; case 3: m30 = value; break;
+                    case 4: m01 = value; break; case 5: m11 = value; break; case 6: m21 = value; break; case 7: m31 = value; break;
+                    case 8: m02 = value; break; case 9: m12 = value; break; case 10: m22 = value; break; case 11: m32 = value; break;
+                    case 12: m03 = value; break; case 13: m13 = value; break; case 14: m23 = value; break; case 15: m33 = value; break;
+                    default: throw new IndexOutOfRangeException();
+                }
+            }
+        }
+
+        public Matrix4x4(Vector4 c0, Vector4 c1, Vector4 c2, Vector4 c3)
+        {
+            m00 = c0.x; m10 = c0.y; m20 = c0.z; m30 = c0.w;
+            m01 = c1.x; m11 = c1.y; m21 = c1.z; m31 = c1.w;
+            m02 = c2.x; m12 = c2.y; m22 = c2.z; m32 = c2.w;
+            m03 = c3.x; m13 = c3.y; m23 = c3.z; m33 = c3.w;
+        }
+
+        public static Matrix4x4 zero => default;
+        public static Matrix4x4 identity => new Matrix4x4 { m00 = 1, m11 = 1, m22 = 1, m33 = 1 };
+
+        public Vector4 GetColumn(int i) => new Vector4(this[0, i], this[1, i], this[2, i], this[3, i]);
+        public Vector4 GetRow(int i) => new Vector4(this[i, 0], this[i, 1], this[i, 2], this[i, 3]);
+        public void SetColumn(int i, Vector4 c) { this[0, i] = c.x; this[1, i] = c.y; this[2, i] = c.z; this[3, i] = c.w; }
+        public void SetRow(int i, Vector4 r) { this[i, 0] = r.x; this[i, 1] = r.y; this[i, 2] = r.z; this[i, 3] = r.w; }
+
+        public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
+        {
+            var r = new Matrix4x4();
+            for (int i = 0; i < 4; i++)
+                for (int j = 0; j < 4; j++)
+                    r[i, j] = a[i, 0] * b[0, j] + a[i, 1] * b[1, j] + a[i, 2] * b[2, j] + a[i, 3] * b[3, j];
+            return r;
+        }
+        public static Vector4 operator *(Matrix4x4 m, Vector4 v) => new Vector4(
+            m.m00 * v.x + m.m01 * v.y + m.m02 * v.z + m.m03 * v.w,
+            m.m10 * v.x + m.m11 * v.y + m.m12 * v.z + m.m13 * v.w,
+            m.m20 * v.x + m.m21 * v.y + m.m22 * v.z + m.m23 * v.w,
+            m.m30 * v.x + m.m31 * v.y + m.m32 * v.z + m.m33 * v.w);
+
+        public Vector3 MultiplyPoint(Vector3 p)
+        {
+            var v = this * new Vector4(p.x, p.y, p.z, 1f);
+            float w = v.w == 0f ? 1f : v.w;
+            return new Vector3(v.x / w, v.y / w, v.z / w);
+        }
+        public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(
+            m00 * p.x + m01 * p.y + m02 * p.z + m03,
+            m10 * p.x + m11 * p.y + m12 * p.z + m13,
+            m20 * p.x + m21 * p.y + m22 * p.z + m23);
+        public Vector3 MultiplyVector(Vector3 v) => new Vector3(
+            m00 * v.x + m01 * v.y + m02 * v.z,
+            m10 * v.x + m11 * v.y + m12 * v.z,
+            m20 * v.x + m21 * v.y + m22 * v.z);
+
+        public static Matrix4x4 Translate(Vector3 v) { var m = identity; m.m03 = v.x; m.m13 = v.y; m.m23 = v.z; return m; }
+        public static Matrix4x4 Scale(Vector3 v) => new Matrix4x4 { m00 = v.x, m11 = v.y, m22 = v.z, m33 = 1 };
+        public static Matrix4x4 Rotate(Quaternion q)
+        {
+            var m = identity;
+            var r = q * Vector3.right; var u = q * Vector3.up; var f = q * Vector3.forward;
+            m.m00 = r.x; m.m10 = r.y; m.m20 = r.z;
+            m.m01 = u.x; m.m11 = u.y; m.m21 = u.z;
+            m.m02 = f.x; m.m12 = f.y; m.m22 = f.z;
+            return m;
+        }
+        public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s) => Translate(pos) * Rotate(q) * Scale(s);
+        public void SetTRS(Vector3 pos, Quaternion q, Vector3 s) { this = TRS(pos, q, s); }
+
+        public Vector3 lossyScale => new Vector3(((Vector3)GetColumn(0)).magnitude, ((Vector3)GetColumn(1)).magnitude, ((Vector3)GetColumn(2)).magnitude);
+        public Quaternion rotation
+        {
+            get
+            {
+                var f = (Vector3)GetColumn(2); var u = (Vector3)GetColumn(1);
+                return Quaternion.LookRotation(f, u);
+            }
+        }
+        public bool isIdentity => Equals(identity);
+        public Matrix4x4 transpose
+        {
+            get { var r = new Matrix4x4(); for (int i = 0; i < 4; i++) for (int j = 0; j < 4; j++) r[i, j] = this[j, i]; return r; }
+        }
+
+        public Matrix4x4 inverse => Inverse(this);
+        public static Matrix4x4 Inverse(Matrix4x4 m)
+        {
+            var b = new float[16];
+            for (int r = 0; r < 4; r++) for (int c = 0; c < 4; c++) b[r * 4 + c] = m[r, c];
+            var inv = new float[16];
+            for (int i = 0; i < 4; i++) inv[i * 4 + i] = 1f;
+            for (int col = 0; col < 4; col++)
+            {
+                int pivot = col; float best = Math.Abs(b[col * 4 + col]);
+                for (int r = col + 1; r < 4; r++) if (Math.Abs(b[r * 4 + col]) > best) { best = Math.Abs(b[r * 4 + col]); pivot = r; }
+                if (best < 1E-12f) return zero;
+                if (pivot != col)
+                    for (int k = 0; k < 4; k++)
+                    {
+                        (b[col * 4 + k], b[pivot * 4 + k]) = (b[pivot * 4 + k], b[col * 4 + k]);
+                        (inv[col * 4 + k], inv[pivot * 4 + k]) = (inv[pivot * 4 + k], inv[col * 4 + k]);
+                    }
+                float d = b[col * 4 + col];
+                for (int k = 0; k < 4; k++) { b[col * 4 + k] /= d; inv[col * 4 + k] /= d; }
+                for (int r = 0; r < 4; r++)
+                {
+                    if (r == col) continue;
+                    float f = b[r * 4 + col];
+                    if (f == 0f) continue;
+                    for (int k = 0; k < 4; k++) { b[r * 4 + k] -= f * b[col * 4 + k]; inv[r * 4 + k] -= f * inv[col * 4 + k]; }
+                }
+            }
+            var res = new Matrix4x4();
+            for (int r = 0; r < 4; r++) for (int c = 0; c < 4; c++) res[r, c] = inv[r * 4 + c];
+            return res;
+        }
+
+        public static Matrix4x4 Perspective(float fov, float aspect, float zNear, float zFar)
+        {
+            float cot = 1f / Mathf.Tan(fov * Mathf.Deg2Rad * 0.5f);
+            var m = new Matrix4x4();
+            m.m00 = cot / aspect; m.m11 = cot;
+            m.m22 = -(zFar + zNear) / (zFar - zNear); m.m23 = -2f * zFar * zNear / (zFar - zNear);
+            m.m32 = -1f;
+            return m;
+        }
+        public static Matrix4x4 Ortho(float left, float right, float bottom, float top, float zNear, float zFar)
+        {
+            var m = identity;
+            m.m00 = 2f / (right - left); m.m11 = 2f / (top - bottom); m.m22 = -2f / (zFar - zNear);
+            m.m03 = -(right + left) / (right - left); m.m13 = -(top + bottom) / (top - bottom); m.m23 = -(zFar + zNear) / (zFar - zNear);
+            return m;
+        }
+
+        public bool Equals(Matrix4x4 o) { for (int i = 0; i < 16; i++) if (this[i] != o[i]) return false; return true; }
+        public override bool Equals(object o) => o is Matrix4x4 m && Equals(m);
+        public override int GetHashCode() => HashCode.Combine(GetColumn(0), GetColumn(1), GetColumn(2), GetColumn(3));
+        public static bool operator ==(Matrix4x4 a, Matrix4x4 b) => a.Equals(b);
+        public static bool operator !=(Matrix4x4 a, Matrix4x4 b) => !a.Equals(b);
+        public override string ToString() => $"{GetRow(0)}\n{GetRow(1)}\n{GetRow(2)}\n{GetRow(3)}";
+    }
+}
