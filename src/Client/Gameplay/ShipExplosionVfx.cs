@@ -1,6 +1,5 @@
 using UnityEngine;
 using VelteDor.Shared.Gameplay;
-using VelteDor.Shared.Npcs.Combat;
 
 namespace VelteDor.Client.Gameplay
 {

@@ -10,7 +10,6 @@ using VelteDor.Shared.Protocol;
 using VelteDor.Shared.Protocol.Messages;
 using VelteDor.Shared.Protocol.Serialization;
 using VelteDor.Client.UI;
-using VelteDor.Client.Globals;
 using VelteDor.Client.Core;
 using VelteDor.Shared.Items;
 

@@ -3,10 +3,8 @@ using MessagePack;
 using System.Collections.Generic;
 using VelteDor.Client.Gameplay;
 using VelteDor.Client.Services.Core;
-using VelteDor.Client.Services.Server;
 using VelteDor.Shared.Protocol;
 using VelteDor.Shared.Protocol.Messages;
-using VelteDor.Shared.Protocol.MessagePackFormatters;
 
 namespace VelteDor.Client.Networking
 {

@@ -1,20 +1,15 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Shared.Config;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using VelteDor.Client.Network.Protocol;
 using VelteDor.Client.Networking;
-using VelteDor.Client.Services.Cargo;
 using VelteDor.Client.Services.Crafting;
-using VelteDor.Client.Services.State;
 using VelteDor.Client.Services.Hangar;
 using VelteDor.Client.UI;
 using VelteDor.Client.UI.Icons;
 using VelteDor.Shared.Gameplay;
-using VelteDor.Shared.Model;
 using VelteDor.Shared.Protocol.Messages;
 using Unity.VectorGraphics;
 

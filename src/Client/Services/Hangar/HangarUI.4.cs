@@ -8,12 +8,9 @@ using UnityEngine.InputSystem.UI;
 using VelteDor.Shared.Crafting;
 using VelteDor.Shared.Gameplay;
 using VelteDor.Shared.Items;
-using VelteDor.Shared.Models;
-using VelteDor.Shared.Service;
 using VelteDor.Shared.Protocol.Messages;
 using VelteDor.Client.Gameplay;
 using VelteDor.Client.Services.Core;
-using VelteDor.Client.Services.Gizmos;
 using VelteDor.Client.Services.Crafting;
 
 namespace VelteDor.Client.Services.Hangar

@@ -6,7 +6,6 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using VelteDor.Client.Gameplay;
 using VelteDor.Client.UI;
-using VelteDor.Client.Data;
 using VelteDor.Shared.Gameplay;
 using VelteDor.Client.Services.Crafting;
 
