@@ -3,7 +3,6 @@ using TMPro;
 using VelteDor.Client.Networking;
 using VelteDor.Client.UI;
 using VelteDor.Shared.Gameplay;
-using VelteDor.Client.Models; 
 using VelteDor.Client.Core;
 
 namespace VelteDor.Client.Gameplay
