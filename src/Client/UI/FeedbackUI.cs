@@ -115,7 +115,7 @@ namespace VelteDor.Client.UI
 
         private void RefreshLogLabel()
         {
-            _logButton.GetComponentInChildren<TextMeshProUGUI>().text = "Attach client log: " + (_includeLog ? "On" : "Off");
+            _logButton.GetComponentInChildren<TextMeshProUGUI>(true).text = "Attach client log: " + (_includeLog ? "On" : "Off");
         }
 
         private void Send()

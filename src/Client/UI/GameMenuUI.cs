@@ -134,7 +134,7 @@ namespace VelteDor.Client.UI
             rect.anchorMax = new Vector2(0.5f, 1f);
             rect.pivot = new Vector2(0.5f, 1f);
             rect.anchoredPosition = new Vector2(0f, -(ServiceUIHelper.TitleBarHeight + 16f + index * (ButtonHeight + ButtonGap)));
-            button.GetComponentInChildren<TextMeshProUGUI>().fontSize = 16;
+            button.GetComponentInChildren<TextMeshProUGUI>(true).fontSize = 16;
             return button;
         }
 

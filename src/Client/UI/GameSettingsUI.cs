@@ -252,7 +252,7 @@ namespace VelteDor.Client.UI
         {
             GameObject row = CreateRow(_generalContent, label);
             Button button = AddRightButton(row, "Value", 8f, 160f, onClick);
-            TextMeshProUGUI text = button.GetComponentInChildren<TextMeshProUGUI>();
+            TextMeshProUGUI text = button.GetComponentInChildren<TextMeshProUGUI>(true);
             _refreshers.Add(() => text.text = value());
         }
 
@@ -260,7 +260,7 @@ namespace VelteDor.Client.UI
         {
             GameObject row = CreateRow(_generalContent, label);
             Button plus = AddRightButton(row, "Plus", 8f, 32f, () => step(1));
-            plus.GetComponentInChildren<TextMeshProUGUI>().text = "+";
+            plus.GetComponentInChildren<TextMeshProUGUI>(true).text = "+";
             TextMeshProUGUI valueText = ServiceUIHelper.CreateText(row.transform, string.Empty, 14, Color.white);
             valueText.alignment = TextAlignmentOptions.Center;
             RectTransform valueRect = valueText.rectTransform;
@@ -270,7 +270,7 @@ namespace VelteDor.Client.UI
             valueRect.anchoredPosition = new Vector2(-44f, 0f);
             valueRect.sizeDelta = new Vector2(88f, 0f);
             Button minus = AddRightButton(row, "Minus", 136f, 32f, () => step(-1));
-            minus.GetComponentInChildren<TextMeshProUGUI>().text = "−";
+            minus.GetComponentInChildren<TextMeshProUGUI>(true).text = "−";
             _refreshers.Add(() => valueText.text = value());
         }
 
@@ -292,12 +292,12 @@ namespace VelteDor.Client.UI
                 GameObject row = CreateRow(_controlsContent, GameKeybinds.GetActionLabel(action));
 
                 Button pad = AddRightButton(row, "Gamepad", 8f, 110f, () => StartCapture(captured, true));
-                pad.GetComponentInChildren<TextMeshProUGUI>().text = GameKeybinds.GetGamepadBindingLabel(action);
+                pad.GetComponentInChildren<TextMeshProUGUI>(true).text = GameKeybinds.GetGamepadBindingLabel(action);
                 // Stick axes are fixed and cannot be rebound.
                 pad.interactable = !GameKeybinds.IsGamepadAxisAction(action);
 
                 Button key = AddRightButton(row, "Key", 126f, 130f, () => StartCapture(captured, false));
-                key.GetComponentInChildren<TextMeshProUGUI>().text = GameKeybinds.GetBindingLabel(action);
+                key.GetComponentInChildren<TextMeshProUGUI>(true).text = GameKeybinds.GetBindingLabel(action);
             }
         }
     }

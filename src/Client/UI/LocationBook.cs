@@ -221,7 +221,7 @@ namespace VelteDor.Client.UI
             linkRect.anchorMax = new Vector2(0f, 0.5f);
             linkRect.pivot = new Vector2(0f, 0.5f);
             linkRect.anchoredPosition = new Vector2(6f, 0f);
-            TextMeshProUGUI label = link.GetComponentInChildren<TextMeshProUGUI>();
+            TextMeshProUGUI label = link.GetComponentInChildren<TextMeshProUGUI>(true);
             label.alignment = TextAlignmentOptions.MidlineLeft;
             label.color = new Color(0.55f, 0.85f, 1f, 1f);
             return link;

@@ -312,7 +312,7 @@ namespace VelteDor.Client.UI
             if (server.IsFull)
                 row.interactable = false;
 
-            TextMeshProUGUI name = row.GetComponentInChildren<TextMeshProUGUI>();
+            TextMeshProUGUI name = row.GetComponentInChildren<TextMeshProUGUI>(true);
             name.text = title;
             name.fontStyle = FontStyles.Bold;
             name.alignment = TextAlignmentOptions.TopLeft;
