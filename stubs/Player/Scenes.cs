@@ -1,0 +1,49 @@
+// The start: the scene table. Scenes are not written; only the root objects the client's code expects.
+using System.Reflection;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using VelteDor.Client.Auth;
+using VelteDor.Client.Gameplay;
+
+namespace VelteDor.Player
+{
+    public static class Scenes
+    {
+        public static void Register(PlayerOptions options)
+        {
+            SceneManager.RegisterScene("Login", () => BuildLogin(options));
+            SceneManager.RegisterScene("Sector1", BuildSector);
+        }
+
+        /// <summary>"Login": one object with AuthSceneSetup, its serverUrl set as the scene would set it.</summary>
+        private static void BuildLogin(PlayerOptions options)
+        {
+            var go = new GameObject("AuthSceneSetup");
+            go.SetActive(false);
+            var setup = go.AddComponent<AuthSceneSetup>();
+            typeof(AuthSceneSetup).GetField("serverUrl", BindingFlags.Instance | BindingFlags.NonPublic)?.SetValue(setup, options.AuthUrl);
+            go.SetActive(true);
+        }
+
+        /// <summary>"Sector1": the main camera with ShipCamera, the player and asteroid spawners.</summary>
+        private static void BuildSector()
+        {
+            var cameraGo = new GameObject("Main Camera");
+            cameraGo.tag = "MainCamera";
+            cameraGo.AddComponent<Camera>();
+            cameraGo.AddComponent<AudioListener>();
+            cameraGo.AddComponent<ShipCamera>();
+
+            new GameObject("PlayerSpawner").AddComponent<PlayerSpawner>();
+
+            var asteroids = new GameObject("AsteroidSpawner");
+            asteroids.SetActive(false);
+            var spawner = asteroids.AddComponent<AsteroidSpawner>();
+            var prefabs = new GameObject[3];
+            for (int i = 0; i < prefabs.Length; i++)
+                prefabs[i] = Resources.Load<GameObject>("Asteroids/Asteroid" + (i + 1));
+            typeof(AsteroidSpawner).GetField("asteroidPrefabs", BindingFlags.Instance | BindingFlags.NonPublic)?.SetValue(spawner, prefabs);
+            asteroids.SetActive(true);
+        }
+    }
+}
