@@ -77,6 +77,8 @@ namespace UnityEngine
                     if (!c.m_Destroyed && type.IsInstanceOfType(c)) yield return c;
             }
         }
+        public static T[] FindObjectsByType<T>() where T : Object => FindObjectsByType<T>(FindObjectsInactive.Exclude, FindObjectsSortMode.None);
+        public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive) where T : Object => FindObjectsByType<T>(findObjectsInactive, FindObjectsSortMode.None);
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsByType<T>(FindObjectsInactive.Exclude, sortMode);
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
         {
@@ -97,6 +99,13 @@ namespace UnityEngine
         public static T[] FindObjectsOfType<T>() where T : Object => FindAll(typeof(T), false).Cast<T>().ToArray();
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => FindAll(typeof(T), includeInactive).Cast<T>().ToArray();
         public static Object[] FindObjectsOfType(Type type) => FindAll(type, false).ToArray();
+    }
+
+    public class UnityException : Exception
+    {
+        public UnityException() { }
+        public UnityException(string message) : base(message) { }
+        public UnityException(string message, Exception inner) : base(message, inner) { }
     }
 
     /// <summary>Asset-like objects created from script (CreateInstance); Awake/OnEnable run at creation.</summary>

@@ -39,8 +39,7 @@ namespace UnityEngine
         private Vector3[] m_Vertices = Array.Empty<Vector3>();
         private Vector3[] m_Normals = Array.Empty<Vector3>();
         private Vector4[] m_Tangents = Array.Empty<Vector4>();
-        private Vector2[] m_UV = Array.Empty<Vector2>();
-        private Vector2[] m_UV2 = Array.Empty<Vector2>();
+        private readonly Vector2[][] m_UVs = { Array.Empty<Vector2>(), Array.Empty<Vector2>(), Array.Empty<Vector2>(), Array.Empty<Vector2>(), Array.Empty<Vector2>(), Array.Empty<Vector2>(), Array.Empty<Vector2>(), Array.Empty<Vector2>() };
         private Color[] m_Colors = Array.Empty<Color>();
         private BoneWeight[] m_BoneWeights = Array.Empty<BoneWeight>();
         private List<int[]> m_SubMeshes = new List<int[]> { Array.Empty<int>() };
@@ -56,8 +55,12 @@ namespace UnityEngine
         public Vector3[] vertices { get => (Vector3[])m_Vertices.Clone(); set => m_Vertices = (Vector3[])(value ?? Array.Empty<Vector3>()).Clone(); }
         public Vector3[] normals { get => (Vector3[])m_Normals.Clone(); set => m_Normals = (Vector3[])(value ?? Array.Empty<Vector3>()).Clone(); }
         public Vector4[] tangents { get => (Vector4[])m_Tangents.Clone(); set => m_Tangents = (Vector4[])(value ?? Array.Empty<Vector4>()).Clone(); }
-        public Vector2[] uv { get => (Vector2[])m_UV.Clone(); set => m_UV = (Vector2[])(value ?? Array.Empty<Vector2>()).Clone(); }
-        public Vector2[] uv2 { get => (Vector2[])m_UV2.Clone(); set => m_UV2 = (Vector2[])(value ?? Array.Empty<Vector2>()).Clone(); }
+        public Vector2[] uv { get => GetUV(0); set => SetUV(0, value); }
+        public Vector2[] uv2 { get => GetUV(1); set => SetUV(1, value); }
+        public Vector2[] uv3 { get => GetUV(2); set => SetUV(2, value); }
+        public Vector2[] uv4 { get => GetUV(3); set => SetUV(3, value); }
+        private Vector2[] GetUV(int c) => (Vector2[])m_UVs[c].Clone();
+        private void SetUV(int c, Vector2[] v) => m_UVs[c] = (Vector2[])(v ?? Array.Empty<Vector2>()).Clone();
         public Color[] colors { get => (Color[])m_Colors.Clone(); set => m_Colors = (Color[])(value ?? Array.Empty<Color>()).Clone(); }
         public Color32[] colors32 { get => m_Colors.Select(c => (Color32)c).ToArray(); set => m_Colors = (value ?? Array.Empty<Color32>()).Select(c => (Color)c).ToArray(); }
         public BoneWeight[] boneWeights { get => (BoneWeight[])m_BoneWeights.Clone(); set => m_BoneWeights = (BoneWeight[])(value ?? Array.Empty<BoneWeight>()).Clone(); }
@@ -80,7 +83,8 @@ namespace UnityEngine
         public void Clear(bool keepVertexLayout)
         {
             m_Vertices = Array.Empty<Vector3>(); m_Normals = Array.Empty<Vector3>(); m_Tangents = Array.Empty<Vector4>();
-            m_UV = Array.Empty<Vector2>(); m_UV2 = Array.Empty<Vector2>(); m_Colors = Array.Empty<Color>(); m_BoneWeights = Array.Empty<BoneWeight>();
+            for (int i = 0; i < m_UVs.Length; i++) m_UVs[i] = Array.Empty<Vector2>();
+            m_Colors = Array.Empty<Color>(); m_BoneWeights = Array.Empty<BoneWeight>();
             m_SubMeshes = new List<int[]> { Array.Empty<int>() }; m_Topology = new List<MeshTopology> { MeshTopology.Triangles };
             m_Bounds = default;
         }
@@ -95,9 +99,9 @@ namespace UnityEngine
         public void SetColors(List<Color> v) { colors = v.ToArray(); }
         public void SetColors(Color[] v) { colors = v; }
         public void SetColors(List<Color32> v) { colors32 = v.ToArray(); }
-        public void SetUVs(int channel, List<Vector2> v) { if (channel == 0) uv = v.ToArray(); else if (channel == 1) uv2 = v.ToArray(); }
-        public void SetUVs(int channel, Vector2[] v) { if (channel == 0) uv = v; else if (channel == 1) uv2 = v; }
-        public void GetUVs(int channel, List<Vector2> v) { v.Clear(); v.AddRange(channel == 0 ? m_UV : m_UV2); }
+        public void SetUVs(int channel, List<Vector2> v) => SetUV(channel, v?.ToArray());
+        public void SetUVs(int channel, Vector2[] v) => SetUV(channel, v);
+        public void GetUVs(int channel, List<Vector2> v) { v.Clear(); v.AddRange(m_UVs[channel]); }
         public void SetTriangles(int[] t, int submesh) => SetIndices(t, MeshTopology.Triangles, submesh);
         public void SetTriangles(int[] t, int submesh, bool calculateBounds) => SetIndices(t, MeshTopology.Triangles, submesh);
         public void SetTriangles(List<int> t, int submesh) => SetIndices(t.ToArray(), MeshTopology.Triangles, submesh);

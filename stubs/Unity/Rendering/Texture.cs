@@ -89,13 +89,24 @@ namespace UnityEngine
         public bool Reinitialize(int width, int height) { m_Width = width; m_Height = height; m_Pixels = new Color[width * height]; return true; }
         public bool Reinitialize(int width, int height, TextureFormat f, bool mipChain) { format = f; return Reinitialize(width, height); }
         public byte[] EncodeToPNG() => Array.Empty<byte>();
+        /// <summary>Copies pixels from RenderTexture.active (see Graphics.Blit) into this texture at (destX, destY).</summary>
+        public void ReadPixels(Rect source, int destX, int destY) => ReadPixels(source, destX, destY, true);
+        public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps)
+        {
+            var rt = RenderTexture.active;
+            for (int y = 0; y < (int)source.height; y++)
+                for (int x = 0; x < (int)source.width; x++)
+                    SetPixel(destX + x, destY + y, rt != null ? rt.Pixel((int)source.x + x, (int)source.y + y) : Color.clear);
+        }
         public bool LoadImage(byte[] data) => LoadImage(data, false);
         public bool LoadImage(byte[] data, bool markNonReadable) => data != null && data.Length > 0;
     }
 
     public class RenderTexture : Texture
     {
+        internal Color[] m_Pixels;
         public RenderTexture(int width, int height, int depth) { m_Width = width; m_Height = height; this.depth = depth; }
+        internal Color Pixel(int x, int y) => m_Pixels == null || x < 0 || y < 0 || x >= m_Width || y >= m_Height ? Color.clear : m_Pixels[y * m_Width + x];
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(width, height, depth) { this.format = format; }
         public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
@@ -106,7 +117,23 @@ namespace UnityEngine
         public bool Create() => true;
         public void Release() { }
         public static RenderTexture GetTemporary(int width, int height, int depth = 0) => new RenderTexture(width, height, depth);
+        public static RenderTexture GetTemporary(int width, int height, int depth, RenderTextureFormat format) => new RenderTexture(width, height, depth, format);
         public static void ReleaseTemporary(RenderTexture temp) { }
+    }
+
+    /// <summary>Blit copies pixels (nearest sample); nothing else is drawn.</summary>
+    public static class Graphics
+    {
+        public static void Blit(Texture source, RenderTexture dest)
+        {
+            if (dest == null) return;
+            dest.m_Pixels = new Color[dest.width * dest.height];
+            if (!(source is Texture2D src) || src.width == 0 || src.height == 0) return;
+            for (int y = 0; y < dest.height; y++)
+                for (int x = 0; x < dest.width; x++)
+                    dest.m_Pixels[y * dest.width + x] = src.GetPixel(x * src.width / Math.Max(1, dest.width), y * src.height / Math.Max(1, dest.height));
+        }
+        public static void Blit(Texture source, RenderTexture dest, Material mat) => Blit(source, dest);
     }
 
     public class Sprite : Object
