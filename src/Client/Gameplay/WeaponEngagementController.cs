@@ -1246,7 +1246,7 @@ namespace VelteDor.Client.Gameplay
                 return null;
             }
 
-            ShopItem item = ItemDatabase.GetItemByName(moduleName);
+            ItemDefinition item = ItemDatabase.GetItemByName(moduleName);
             // Returns null before the item database is ready, which the Update loop treats as
             // InvalidWeapon.
             return item?.ModuleStats;
