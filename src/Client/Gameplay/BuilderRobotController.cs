@@ -41,13 +41,13 @@ namespace VelteDor.Client.Gameplay
 
             float dt = Time.deltaTime;
             if (turn != 0f)
-                transform.Rotate(0f, turn * turnSpeedDegrees * dt, 0f);
+                transform.Rotate(new Vector3(0f, turn * turnSpeedDegrees * dt, 0f), Space.Self);
 
             Vector3 move = new Vector3(strafe, lift, forward);
             if (move.sqrMagnitude > 1f)
                 move.Normalize();
             if (move.sqrMagnitude > 0f)
-                transform.Translate(move * (moveSpeed * dt), Space.Self);
+                transform.position += transform.rotation * move * (moveSpeed * dt);
         }
 
         private static float Axis(GameKeybindAction positive, GameKeybindAction negative)
