@@ -58,7 +58,6 @@ namespace VelteDor.Client.UI
             priceRect.anchoredPosition = new Vector2(242f, -234f);
             priceRect.sizeDelta = new Vector2(120f, 28f);
             _priceField = priceGo.GetComponent<TMP_InputField>();
-            _priceField.contentType = TMP_InputField.ContentType.IntegerNumber;
 
             _submitButton = FleetFeedFeedTab.PlaceButton(transform, "Submit", "Submit design", new Vector2(10f, -272f), new Vector2(160f, 32f), Submit);
             _status = FleetFeedFeedTab.CreateStatus(transform);
