@@ -36,6 +36,8 @@ namespace VelteDor.Client.UI
         private TMP_InputField _lifeField, _respawnField;
         private GameObject _confirmDelete;
         private bool _isNew = true;
+        /// <summary>The edited template's drop table, re-selected once the picker has its tables.</summary>
+        private string _editingDropTableId;
 
         public GameObject Panel { get; private set; }
 
@@ -53,8 +55,11 @@ namespace VelteDor.Client.UI
             RefreshTemplates();
             GmDropDestructionClient.RequestDropTables(response =>
             {
-                if (!response.Denied && string.IsNullOrEmpty(response.Error))
-                    _dropTablePicker.SetTables(response.Tables);
+                if (response.Denied || !string.IsNullOrEmpty(response.Error))
+                    return;
+                _dropTablePicker.SetTables(response.Tables);
+                if (!string.IsNullOrWhiteSpace(_editingDropTableId))
+                    _dropTablePicker.SelectById(_editingDropTableId);
             });
             _stats.EnsureRendered();
         }
@@ -165,6 +170,7 @@ namespace VelteDor.Client.UI
             _combatStyleField.text = template?.CombatStyle ?? "FullLaser";
             _ammoField.text = template?.AmmoInventory != null ? string.Join(",", template.AmmoInventory) : string.Empty;
             _dnaField.text = template?.DnaTemplateJson ?? string.Empty;
+            _editingDropTableId = template?.DropTableId;
             if (string.IsNullOrWhiteSpace(template?.DropTableId))
                 _dropTablePicker.ClearSelection();
             else
