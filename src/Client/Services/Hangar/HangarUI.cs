@@ -136,7 +136,7 @@ namespace VelteDor.Client.Services.Hangar
         private GridLayoutGroup _inventoryGrid;
         private HangarModuleTab _activeModuleTab = HangarModuleTab.Installed;
         private ShipModuleData _cameraFocusedModule;
-        private ShipScaleClass _currentShipScale = ShipScaleClass.Medium;
+        private ShipScaleClass _currentShipScale = ShipScaleClass.M;
         private GameObject _shipNameDisplayRoot;
         private TMP_InputField _shipNameInput;
         private TextMeshProUGUI _shipNameDisplayLabel;
