@@ -360,6 +360,8 @@ namespace VelteDor.Client.Services.Hangar
                 _entryByModule.Clear();
                 _clonedModules.Clear();
                 _pendingRefunds.Clear();
+                // The store source lists the station's catalog, which is only fetched on request.
+                Client.Services.Store.StoreUI.RequestCatalog();
                 // A ship without a cockpit first needs one, so the first source offering a cockpit opens.
                 _editModeFilter = ShipHasCockpit() ? FindFirstFilterWithModules() : FindFirstFilterWithCockpits();
                 SetFinishStatus(string.Empty);
