@@ -296,6 +296,8 @@ namespace VelteDor.Client.Services.Hangar
         /// <summary>Drops every uncommitted change and shows the committed (server) ship again.</summary>
         private void RevertHangarModulesToServer()
         {
+            if (_editModeActive)
+                SetEditMode(false);
             _currentModules = CloneModuleList(_committedModules);
             NormalizeInternalModuleTransforms(_currentModules);
             ResetHangarSlotsSequential();
@@ -436,6 +438,8 @@ namespace VelteDor.Client.Services.Hangar
             var module = new ShipModuleData { PrefabName = def.Name };
             _currentModules.Add(module);
             EnsureHangarSlot(module);
+            // The entry exists as long as the module does, so Finish always sends a sourced layout.
+            AddSessionEntry(module, def.Id, storageId);
             SetFinishStatus(string.Empty);
             OpenEditor(module, true, storageId);
             UpdateVisuals();
@@ -646,16 +650,11 @@ namespace VelteDor.Client.Services.Hangar
             HangarModuleMoveGizmo.SetKind(_editorPositionMode ? HangarModuleMoveGizmo.GizmoKind.Move : HangarModuleMoveGizmo.GizmoKind.Rotate);
         }
 
-        /// <summary>Keeps the edited module; a newly placed one becomes a session entry.</summary>
+        /// <summary>Keeps the edited module where it was placed.</summary>
         private void CommitEditor()
         {
             if (_editingModule == null)
                 return;
-            if (_isEditingNewModule)
-            {
-                ItemDefinition def = ItemDatabase.GetItemByName(_editingModule.PrefabName);
-                AddSessionEntry(_editingModule, def != null ? def.Id : 0, _pendingInstallStorageId);
-            }
             DropEditorState();
             RefreshLists();
         }
@@ -669,6 +668,11 @@ namespace VelteDor.Client.Services.Hangar
                 {
                     _currentModules.Remove(_editingModule);
                     RemoveHangarSlot(_editingModule);
+                    if (_entryByModule.TryGetValue(_editingModule, out var entry))
+                    {
+                        _editSessionEntries.Remove(entry);
+                        _entryByModule.Remove(_editingModule);
+                    }
                 }
                 else if (_editorSnapshot != null)
                 {
