@@ -103,6 +103,7 @@ namespace VelteDor.Client.Services.Hangar
 
         private void RefreshLists()
         {
+            EnsureModuleEditCountdown();
             RenderInstalledList();
             RenderSourceList();
             UpdateFinishButton();
@@ -353,10 +354,30 @@ namespace VelteDor.Client.Services.Hangar
         // Edit mode
         // ---------------------------------------------------------------
 
+        /// <summary>Starts the once-per-second redraw while any ship is locked for module edits.</summary>
+        private void EnsureModuleEditCountdown()
+        {
+            if (_moduleEditCountdownCoroutine != null || !isActiveAndEnabled)
+                return;
+            long now = DateTime.UtcNow.Ticks;
+            if (_accountShips.Any(s => s.ModuleEditReadyAtUtcTicks > now))
+                _moduleEditCountdownCoroutine = StartCoroutine(ModuleEditCountdownCoroutine());
+        }
+
         private void SetEditMode(bool active)
         {
             if (active && !_editModeActive)
             {
+                // The active ship may still be in its module-edit cooldown from the last applied edit.
+                var activeSummary = _accountShips.FirstOrDefault(s => s.ShipSlotId == _activeShipSlotId);
+                long remainingTicks = activeSummary != null ? activeSummary.ModuleEditReadyAtUtcTicks - DateTime.UtcNow.Ticks : 0;
+                if (remainingTicks > 0)
+                {
+                    var left = TimeSpan.FromTicks(remainingTicks);
+                    SetFinishStatus($"Module edits unlock in {(int)left.TotalMinutes}:{left.Seconds:00}.");
+                    return;
+                }
+
                 _preEditCommittedModules = CloneModuleList(_committedModules);
                 _editSessionEntries.Clear();
                 _entryByModule.Clear();
