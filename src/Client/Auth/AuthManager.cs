@@ -203,7 +203,7 @@ namespace VelteDor.Client.Auth
         public void Logout()
         {
             // Also drops the refresh token, so TryRefresh afterwards reports "No saved session".
-            TokenStorage.Clear(clearRefreshToken: true);
+            TokenStorage.Clear();
             CurrentState = AuthState.Idle;
             Debug.Log("[AuthManager] Logged out");
             CloseConnection();
@@ -434,7 +434,7 @@ namespace VelteDor.Client.Auth
                 
                 // Clear refresh token first so HasRefreshToken→false,
                 // then remove the saved session so the session dropdown clears.
-                TokenStorage.Clear(clearRefreshToken: true);
+                TokenStorage.Clear();
                 if (!string.IsNullOrEmpty(storedUsername))
                 {
                     TokenStorage.RemoveSavedSession(storedUsername);

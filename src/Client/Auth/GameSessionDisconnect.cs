@@ -17,7 +17,7 @@ namespace VelteDor.Client.Auth
             // Set before cleanup so the login screen knows it was reached from a live session.
             AuthUIController.WasConnectedBefore = true;
             // Clears the guest token as well, unlike quitting, which keeps it for the next launch.
-            TokenStorage.Clear(clearGuest: true);
+            TokenStorage.Clear(notifyAccountChanged: true);
             GameSessionCleanup.ClearForLogout(disconnectNetwork: true, loadLoginScene: true);
             DesktopFileLogger.Flush();
         }
@@ -38,7 +38,7 @@ namespace VelteDor.Client.Auth
 
             Debug.Log("[GameSessionDisconnect] Quitting desktop application.");
             GameSessionCleanup.ClearForLogout(disconnectNetwork: true, loadLoginScene: false);
-            TokenStorage.Clear(clearGuest: false);
+            TokenStorage.Clear(notifyAccountChanged: false);
             DesktopAppUtility.ExitProcess();
         }
     }

@@ -481,7 +481,7 @@ namespace VelteDor.Client.Gameplay
             {
                 bootstrap = instance.AddComponent<HarvestTargetBootstrap>();
             }
-            bootstrap.ConfigureHarvestEntity(networkEntityId, isAsteroid: true);
+            bootstrap.ConfigureHarvestEntity(networkEntityId, harvestable: true);
 
             if (instance.TryGetComponent<EntityInfo>(out var info))
             {

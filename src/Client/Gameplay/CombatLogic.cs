@@ -68,7 +68,7 @@ namespace VelteDor.Client.Gameplay
             get
             {
                 return CurrentEnergy <= 0f &&
-                    (_installedPowerOffEffects & PowerOffEffect.Thrust) != 0;
+                    (_installedPowerOffEffects & PowerOffEffect.NoThrust) != 0;
             }
         }
 
@@ -503,12 +503,12 @@ namespace VelteDor.Client.Gameplay
 
                 // Only energy consumers count — not every module with power-off effects.
                 bool isEnergyConsumer = stats.EnergyConsumptionPassive > 0f || stats.EnergyConsumptionActive > 0f;
-                if (!isEnergyConsumer || stats.PowerOffEffects == PowerOffEffect.None)
+                if (!isEnergyConsumer || (PowerOffEffect)stats.PowerOffEffects == PowerOffEffect.None)
                 {
                     continue;
                 }
 
-                _installedPowerOffEffects |= stats.PowerOffEffects;
+                _installedPowerOffEffects |= (PowerOffEffect)stats.PowerOffEffects;
             }
         }
 

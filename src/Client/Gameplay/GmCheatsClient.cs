@@ -54,7 +54,7 @@ namespace VelteDor.Client.Gameplay
             BeginPending(onTimeout);
             // A null get request is sent as an empty request, but a null set request is passed
             // through as is.
-            NetClient.Instance.Send(NetMsgId.GmCheatsGet, request ?? new GmCheatsGetRequest());
+            NetClient.Instance.Send(NetMsgId.GmCheatsGetRequest, request ?? new GmCheatsGetRequest());
             return true;
         }
 
@@ -74,7 +74,7 @@ namespace VelteDor.Client.Gameplay
             }
 
             BeginPending(onTimeout);
-            NetClient.Instance.Send(NetMsgId.GmCheatsSet, request);
+            NetClient.Instance.Send(NetMsgId.GmCheatsSetRequest, request);
             return true;
         }
 

@@ -864,7 +864,7 @@ namespace VelteDor.Client.Gameplay
                 RequestId = Guid.NewGuid(),
                 Units = units
             };
-            NetClient.Instance.Send(NetMsgId.InventoryMoveRequest, packet);
+            NetClient.Instance.Send(NetMsgId.InventoryMove, packet);
             Debug.Log($"[InventoryManager] Sent Move Request: Item {itemInstanceId} -> {targetStorageId} x{(units > 0 ? units.ToString() : "all")} (RequestId: {packet.RequestId})");
 
             ItemInstance item = Items.FirstOrDefault(i => i != null && i.InstanceId == itemInstanceId);
@@ -906,7 +906,7 @@ namespace VelteDor.Client.Gameplay
 
             Debug.Log($"[InventoryManager] Packet created - ServiceProviderId in packet: '{packet.ServiceProviderId}', BoxName: '{packet.BoxName}', RequestId: {packet.RequestId}");
             
-            NetClient.Instance.Send(NetMsgId.PurchaseStorageRequest, packet);
+            NetClient.Instance.Send(NetMsgId.PurchaseStorage, packet);
             
             Debug.Log($"[InventoryManager] Sent Purchase Request: '{boxName}' at provider '{CurrentServiceProviderId}' (RequestId: {packet.RequestId})");
             
@@ -925,7 +925,7 @@ namespace VelteDor.Client.Gameplay
                 NewName = newName
             };
 
-            NetClient.Instance.Send(NetMsgId.RenameStorageRequest, packet);
+            NetClient.Instance.Send(NetMsgId.StorageRenameRequest, packet);
             Debug.Log($"[InventoryManager] Sent Rename Request: {storageId} -> '{newName}'");
         }
 
@@ -1014,7 +1014,7 @@ namespace VelteDor.Client.Gameplay
 
             try
             {
-                NetClient.Instance.Send(NetMsgId.SellStoreItemsBatchRequest, packet);
+                NetClient.Instance.Send(NetMsgId.SellStoreItemsBatch, packet);
                 Debug.Log($"[InventoryManager] Batch sell request: {lines.Count} stack(s), {expectedCredits} Cr at {CurrentServiceProviderId}");
                 return resolvedRequestId;
             }
@@ -1031,7 +1031,7 @@ namespace VelteDor.Client.Gameplay
                 return;
 
             var packet = new RequestInventoryPacket { RequestId = Guid.NewGuid() };
-            NetClient.Instance.Send(NetMsgId.InventoryRequest, packet);
+            NetClient.Instance.Send(NetMsgId.RequestInventory, packet);
             Debug.Log($"[InventoryManager] Sent RequestInventory (RequestId: {packet.RequestId})");
         }
 
@@ -1090,7 +1090,7 @@ namespace VelteDor.Client.Gameplay
             // When disconnected, the request is dropped without any error.
             if (NetClient.Instance != null && NetClient.Instance.IsConnected)
             {
-                NetClient.Instance.Send(NetMsgId.ConsumeItemRequest, packet);
+                NetClient.Instance.Send(NetMsgId.ConsumeItem, packet);
                 Debug.Log($"[InventoryManager] Sent ConsumeItem Request for DefId {definitionId} x{quantity}");
             }
         }
@@ -1108,7 +1108,7 @@ namespace VelteDor.Client.Gameplay
 
             if (NetClient.Instance != null && NetClient.Instance.IsConnected)
             {
-                NetClient.Instance.Send(NetMsgId.UninstallModuleRequest, packet);
+                NetClient.Instance.Send(NetMsgId.UninstallModule, packet);
                 Debug.Log($"[InventoryManager] Sent Uninstall Request for {prefabName}");
                 
                 // Refresh inventory after a short delay (give server time to process)

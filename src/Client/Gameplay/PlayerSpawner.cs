@@ -167,7 +167,7 @@ namespace VelteDor.Client.Gameplay
             {
                 // EntityId must equal PlayerId so that server targeting of this player resolves to
                 // this ship.
-                shipObj.AddComponent<EntityInfo>().ConfigureCombatEntity(netClient.PlayerId, isPlayer: true);
+                shipObj.AddComponent<EntityInfo>().ConfigureCombatEntity(netClient.PlayerId, hasCombatHp: true);
             }
 
             // C3: Apply DNA & Stats
@@ -207,7 +207,7 @@ namespace VelteDor.Client.Gameplay
 
             // Radar Marker Setup
             var info = shipObj.AddComponent<EntityInfo>();
-            info.ConfigureCombatEntity(netClient.PlayerId, isPlayer: true);
+            info.ConfigureCombatEntity(netClient.PlayerId, hasCombatHp: true);
             shipObj.name = netClient.PlayerName; // Set object name to player name
             
             info.RadarIconKey = "ui.radar.ship";

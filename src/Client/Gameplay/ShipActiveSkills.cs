@@ -6,19 +6,6 @@ namespace VelteDor.Client.Gameplay
 {
     public static class ShipActiveSkills
     {
-        /// <summary>Equipped module with <see cref="ModuleStats.Role"/> <c>Active_Skill</c> (slot index matches NetworkedShip.ModuleStates).</summary>
-        public readonly struct ActiveSkillEntry
-        {
-            public readonly int SlotIndex;
-            public readonly ItemDefinition Definition;
-
-            public ActiveSkillEntry(int slotIndex, ItemDefinition definition)
-            {
-                SlotIndex = slotIndex;
-                Definition = definition;
-            }
-        }
-
         private static string _cachedDna = string.Empty;
         private static List<ActiveSkillEntry> _cachedEntries = new List<ActiveSkillEntry>();
 

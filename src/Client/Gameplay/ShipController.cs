@@ -759,7 +759,7 @@ namespace VelteDor.Client.Gameplay
 
             if (thrusterController != null)
             {
-                thrusterController.UpdateThrusters(_currentInput, _rotationInput);
+                thrusterController.UpdateThrusters(_currentInput, _rotationInput, false);
             }
         }
 
@@ -939,7 +939,7 @@ namespace VelteDor.Client.Gameplay
             var netClient = Networking.NetClient.Instance;
             if (netClient != null && netClient.PlayerId > 0)
             {
-                EntityInfo.SyncHierarchyNetworkIds(gameObject, netClient.PlayerId, onlyIfHasEntityInfo: true);
+                EntityInfo.SyncHierarchyNetworkIds(gameObject, netClient.PlayerId, hasCombatHp: true);
             }
 
             // The renderer cache is refreshed after the rebuild. Update only fills it when it is

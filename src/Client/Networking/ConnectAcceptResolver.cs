@@ -17,7 +17,7 @@ namespace VelteDor.Client.Networking
 
         public IMessagePackFormatter<T> GetFormatter<T>()
         {
-            if (typeof(T) == typeof(ConnectAccept)) return (IMessagePackFormatter<T>)(object)ConnectAcceptFormatter.Instance;
+            if (typeof(T) == typeof(ConnectAccept)) return (IMessagePackFormatter<T>)(object)new global::VelteDor.Shared.Protocol.Formatters.Formatters.VelteDor.Shared.Protocol.Messages.ConnectAcceptFormatter();
             return null;
         }
 

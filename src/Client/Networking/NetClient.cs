@@ -65,7 +65,7 @@ namespace VelteDor.Client.Networking
 			try
 			{
 				var req = new RequestItemDefinitions { ClientHash = "v1" };
-				Send(NetMsgId.RequestItemDefinitions, req);
+				Send(NetMsgId.RequestItemDefinitions, (object)req);
 				UnityEngine.Debug.Log("[NetClient] Item Definitions request sent.");
 			}
 			catch(System.Exception ex) { UnityEngine.Debug.LogError($"[NetClient] Failed to request Item Definitions: {ex.Message}"); }
@@ -108,7 +108,7 @@ namespace VelteDor.Client.Networking
 		{
 			try
 			{
-				Send(NetMsgId.RequestItemDefinitions, new RequestItemDefinitions { ClientHash = "v1" });
+				Send(NetMsgId.RequestItemDefinitions, (object)new RequestItemDefinitions { ClientHash = "v1" });
 				UnityEngine.Debug.Log("[NetClient] Item definitions retry sent.");
 			}
 			catch (System.Exception ex)
@@ -805,7 +805,7 @@ namespace VelteDor.Client.Networking
 			if (data == null || data.Length <= 3)
 				return false;
 			ushort msgIdRaw = (ushort)(data[1] | (data[2] << 8));
-			if (msgIdRaw != (ushort)Shared.Protocol.NetMsgId.GmCheatsSetResponse)
+			if (msgIdRaw != (ushort)Shared.Protocol.NetMsgId.GmCheatsResponse)
 				return false;
 			Client.Gameplay.GmCheatsClient.EnsureHandler();
 			byte[] payload = new byte[data.Length - 3];
@@ -1450,7 +1450,7 @@ namespace VelteDor.Client.Networking
 			_reconstructRequestPending = false;
 
 			var request = new PlayerReconstructRequest { PlayerId = PlayerId, RequestId = _nextReconstructRequestId++ };
-			Send(NetMsgId.PlayerReconstructRequest, request);
+			Send(NetMsgId.PlayerReconstructRequest, (object)request);
 			Debug.Log($"[NetClient] Reconstruct requested (id={request.RequestId})");
 		}
 
@@ -1509,7 +1509,7 @@ namespace VelteDor.Client.Networking
 				return;
 			payload.PlayerId = PlayerId;
 			_lastBarrelExitUploadTime = Time.time;
-			Send(NetMsgId.BarrelExitSync, payload);
+			Send(NetMsgId.BarrelExitSyncRequest, payload);
 		}
 
 		private void HandlePlayerDestructionEvent(PlayerDestructionEvent evt)

@@ -41,7 +41,7 @@ namespace VelteDor.Client.Networking
             // If we have no token at all, don't attempt — user isn't logged in yet
             if (!TokenStorage.HasAccessToken) return;
 
-            if (_netClient.State == ConnectionState.Disconnected)
+            if (_netClient.State == NetClient.ConnectionState.Disconnected)
             {
                 // If kicked, don't attempt to reconnect
                 if (WasKicked) return;

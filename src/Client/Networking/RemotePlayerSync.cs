@@ -293,7 +293,7 @@ namespace VelteDor.Client.Networking
             {
                 entityInfo = remoteShip.AddComponent<EntityInfo>();
             }
-            entityInfo.ConfigureCombatEntity(entityId, isPlayer: true);
+            entityInfo.ConfigureCombatEntity(entityId, hasCombatHp: true);
             
             try 
             { 

@@ -117,7 +117,7 @@ namespace VelteDor.Client.UI
                         // Sends the request, then closes; the window does not wait for a reply.
                         CityBuilderClient.SendDeployRequest();
                         Close();
-                    });
+                    }).gameObject;
                 RectTransform deployRect = deployBtn.GetComponent<RectTransform>();
                 deployRect.anchorMin = new Vector2(0f, 1f);
                 deployRect.anchorMax = new Vector2(0f, 1f);

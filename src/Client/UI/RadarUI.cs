@@ -10,6 +10,7 @@ using VelteDor.Client.UI.Icons;
 using VelteDor.Client.UI.Localization;
 using VelteDor.Client.UI.Tutorial;
 using VelteDor.Shared.Combat;
+using VelteDor.Shared.Protocol;
 using VelteDor.Shared.Protocol.Messages;
 
 namespace VelteDor.Client.UI
@@ -1015,7 +1016,7 @@ namespace VelteDor.Client.UI
             return entityState.GmEntityTemplateId;
         }
 
-        if (entityState.EntityType == EntityTypes.Structure &&
+        if (entityState.EntityType == EntityTypes.GmStructure &&
             !string.IsNullOrEmpty(entityState.StructurePrefabName))
           return entityState.StructurePrefabName;
 

@@ -984,7 +984,7 @@ namespace VelteDor.Client.UI
                 img.color = new Color(0.2f, 0.85f, 0.4f, 0.35f);
 
             ToolboxSkillIcon icon = go.GetComponent<ToolboxSkillIcon>();
-            icon.Init(this, entry, isFloating: true, slotIndices: slotIndices);
+            icon.Init(this, entry, floating: true, slotIndices: slotIndices);
             _floatingSkillIcons.Add(icon);
             SetNormalizedPosition(rt, normalizedPos);
         }
@@ -1787,7 +1787,7 @@ namespace VelteDor.Client.UI
                 }
 
                 ToolboxSkillIcon skillIcon = slotGo.GetComponent<ToolboxSkillIcon>();
-                skillIcon.Init(this, entry, isFloating: false);
+                skillIcon.Init(this, entry, floating: false);
                 return;
             }
 

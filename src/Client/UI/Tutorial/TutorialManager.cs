@@ -3288,7 +3288,7 @@ namespace VelteDor.Client.UI.Tutorial
 			// alone also completes the step.
 			if (!TutorialAsteroid.IsTutorialTransform(target))
 			{
-				string entityId = CombatTargeting.ResolveEntityId(target);
+				int entityId = CombatTargeting.ResolveEntityId(target);
 				if (!VelteDor.Shared.Combat.AsteroidEntityIds.TryParseEntityId(entityId, out int asteroidClientId)
 					|| asteroidClientId != 501)
 				{
