@@ -113,6 +113,7 @@ namespace VelteDor.Client.Gameplay
             _pendingTimeoutCallback = null;
             var response = DecodeResponse(payload);
             Debug.Log($"[GmCheatsClient] Response flags={response.EnabledFlags} denied={response.Denied} error={response.Error}");
+            if (!response.Denied) GmCheatsState.Apply(response.EnabledFlags);
             ResponseReceived?.Invoke(response);
         }
 
