@@ -172,13 +172,13 @@ namespace VelteDor.Client.Networking
                         string reason = string.IsNullOrEmpty(socket.CloseStatusDescription)
                             ? "Connection closed by server (" + socket.CloseStatus + ")"
                             : socket.CloseStatusDescription;
+                        Fail(cts, reason);
                         try
                         {
                             using (var timeout = new CancellationTokenSource(CloseTimeoutMs))
                                 await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, string.Empty, timeout.Token);
                         }
                         catch { }
-                        Fail(cts, reason);
                         return;
                     }
 
