@@ -337,6 +337,7 @@ namespace VelteDor.Client.Auth
             // Added after the children exist so the viewport, text and placeholder are assigned at
             // once.
             var field = rect.gameObject.AddComponent<TMP_InputField>();
+            field.targetGraphic = rect.GetComponent<Image>();
             field.textViewport = viewport;
             field.textComponent = text;
             field.placeholder = hint;
