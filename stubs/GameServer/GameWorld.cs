@@ -751,6 +751,8 @@ namespace VelteDor.Stubs.GameServer
             }
 
             if (s_researchCheck++ % TickRateHz == 0) CompleteResearch(now);
+            UpdateRockets(now);
+            CompleteManufactures(now);
 
             foreach (var e in _entities.Values.ToList())
             {

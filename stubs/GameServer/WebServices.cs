@@ -29,9 +29,6 @@ namespace VelteDor.Stubs.GameServer
     public sealed class WebServices
     {
         private readonly GameServerHost _host;
-        private readonly object _gate = new object();
-        private readonly List<BugReport> _reports = new List<BugReport>();
-
         public WebServices(GameServerHost host)
         {
             _host = host;
@@ -39,27 +36,6 @@ namespace VelteDor.Stubs.GameServer
 
         /// <summary>"host:port" of a UDP game endpoint a join code can be introduced to (none in this stand-in unless set).</summary>
         public string UdpHostEndpoint { get; set; }
-
-        public List<BugReport> Reports { get { lock (_gate) return _reports.ToList(); } }
-
-        public BugReport AddReport(Account acc, string topic, string message, string log, string serverUrl, string clientVersion, string platform)
-        {
-            lock (_gate)
-            {
-                var r = new BugReport { Id = _reports.Count + 1, AccountId = acc?.Id ?? Guid.Empty, Username = acc?.Username ?? "", Topic = topic ?? "", Message = message ?? "", Log = log ?? "", ServerUrl = serverUrl ?? "", ClientVersion = clientVersion ?? "", Platform = platform ?? "", CreatedMs = Wire.NowMs() };
-                _reports.Add(r);
-                return r;
-            }
-        }
-
-        public void MarkRead(int id, bool read)
-        {
-            lock (_gate)
-            {
-                var r = _reports.FirstOrDefault(x => x.Id == id);
-                if (r != null) r.IsRead = read;
-            }
-        }
 
         /// <summary>The join code and address a published server answers to, or null when not published.</summary>
         internal (string code, string name, string[] tags, int players, int max, string url)? Published()
@@ -105,7 +81,7 @@ namespace VelteDor.Stubs.GameServer
                     var acc = Bearer(ctx);
                     if (acc == null) { await Json(ctx, 401, new JsonObject { ["error"] = "Sign in to send a report." }); return; }
                     var body = await ReadJson(ctx);
-                    var r = AddReport(acc, Str(body, "topic"), Str(body, "message"), Str(body, "log"), Str(body, "serverUrl"), Str(body, "clientVersion"), Str(body, "platform"));
+                    var r = _host.World.AddReport(acc, Str(body, "topic"), Str(body, "message"), Str(body, "log"), Str(body, "serverUrl"), Str(body, "clientVersion"), Str(body, "platform"));
                     Log.Info("BugReport", $"#{r.Id} from {acc.Username}: [{r.Topic}] {r.Message} (log {r.Log.Length} chars)");
                     await Json(ctx, 200, new JsonObject { ["success"] = true, ["feedbackId"] = r.Id });
                     return;
@@ -161,7 +137,7 @@ namespace VelteDor.Stubs.GameServer
                 await Json(ctx, 200, new JsonObject { ["designs"] = arr });
                 return;
             }
-            if (parts.Length >= 1 && long.TryParse(parts[0], out long designId))
+            if (parts.Length >= 1 && int.TryParse(parts[0], out int designId))
             {
                 string error;
                 if (parts.Length == 1 && verb == "POST")

@@ -57,7 +57,7 @@ namespace VelteDor.Stubs.GameServer
         public GmCheatFlags Cheats;
         public string ManufactureSessionJson = string.Empty;
         public readonly Dictionary<string, string> Blueprints = new Dictionary<string, string>();
-        public readonly List<DesignRecord> SavedDesigns = new List<DesignRecord>();
+        public readonly List<int> SavedDesignIds = new List<int>();
         public CityRecord City;
 
         public ShipRecord ActiveShip => Ships.Find(s => s.SlotId == ActiveShipSlot);
@@ -65,7 +65,7 @@ namespace VelteDor.Stubs.GameServer
 
     public sealed class DesignRecord
     {
-        public long Id;
+        public int Id;
         public Guid OwnerId;
         public string OwnerName;
         public string Name;
