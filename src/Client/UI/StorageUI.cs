@@ -13,7 +13,8 @@ namespace VelteDor.Client.UI
     /// Inventory window: one section per storage the player can reach right now (ship cargo
     /// first, then the storages of the station the ship is at), each with its used volume and a
     /// grid of item stacks. Stacks are dragged between sections to move them (asking how many
-    /// when there is more than one unit); a right click opens the item's info window. The
+    /// when there is more than one unit); a right click opens the item's info window. Station
+    /// storages can be renamed, and at a station a new storage box can be bought. The
     /// contents come from <see cref="InventoryManager"/> and redraw when it reports an update.
     /// Opened from the toolbox, a storage service or the <see cref="GameKeybindAction.OpenInventory"/> key.
     /// </summary>
@@ -52,6 +53,9 @@ namespace VelteDor.Client.UI
         private Transform _listContent;
         private TextMeshProUGUI _creditsText;
         private InventoryManager _subscribedManager;
+        private GameObject _purchaseRow;
+        private TMP_InputField _boxNameInput;
+        private RectTransform _scrollRect;
 
         public static void Show()
         {
@@ -145,6 +149,32 @@ namespace VelteDor.Client.UI
             ContentSizeFitter fitter = list.AddComponent<ContentSizeFitter>();
             fitter.verticalFit = ContentSizeFitter.FitMode.PreferredSize;
 
+            // Buying a storage box is offered while the ship is at a station.
+            _purchaseRow = new GameObject("PurchaseRow", typeof(RectTransform));
+            _purchaseRow.transform.SetParent(panel.transform, false);
+            RectTransform purchaseRect = _purchaseRow.GetComponent<RectTransform>();
+            purchaseRect.anchorMin = new Vector2(0f, 0f);
+            purchaseRect.anchorMax = new Vector2(1f, 0f);
+            purchaseRect.pivot = new Vector2(0.5f, 0f);
+            purchaseRect.anchoredPosition = new Vector2(0f, 20f);
+            purchaseRect.sizeDelta = new Vector2(-20f, 32f);
+            GameObject boxNameGo = ServiceUIHelper.CreateInputField(_purchaseRow.transform, "BoxNameInput", "New storage box name");
+            RectTransform boxNameRect = boxNameGo.GetComponent<RectTransform>();
+            boxNameRect.anchorMin = Vector2.zero;
+            boxNameRect.anchorMax = Vector2.one;
+            boxNameRect.offsetMin = Vector2.zero;
+            boxNameRect.offsetMax = new Vector2(-190f, 0f);
+            _boxNameInput = boxNameGo.GetComponent<TMP_InputField>();
+            _boxNameInput.characterLimit = 32;
+            Button buy = ServiceUIHelper.CreateButton(_purchaseRow.transform, "BuyStorageButton", "Buy storage box", new Vector2(180f, 32f), PurchaseStorage);
+            RectTransform buyRect = buy.GetComponent<RectTransform>();
+            buyRect.anchorMin = new Vector2(1f, 0f);
+            buyRect.anchorMax = new Vector2(1f, 1f);
+            buyRect.pivot = new Vector2(1f, 0.5f);
+            buyRect.anchoredPosition = Vector2.zero;
+            buyRect.sizeDelta = new Vector2(180f, 0f);
+            _scrollRect = scrollRect;
+
             GameObject resize = ServiceUIHelper.CreateResizeHandle(panel.transform, WindowResizeHandler.ResizeCorner.BottomRight, "Resize");
             WindowResizeHandler handler = resize.GetComponent<WindowResizeHandler>();
             if (handler != null)
@@ -162,6 +192,9 @@ namespace VelteDor.Client.UI
             InventoryManager manager = InventoryManager.Instance;
             if (manager == null) return;
             _creditsText.text = $"Credits: {manager.GetTotalCredits():N0}";
+            bool atStation = !string.IsNullOrEmpty(manager.CurrentServiceProviderId);
+            _purchaseRow.SetActive(atStation);
+            _scrollRect.offsetMin = new Vector2(10f, atStation ? 60f : 22f);
 
             List<string> storages = CollectStorageIds(manager);
             if (storages.Count == 0)
@@ -216,12 +249,7 @@ namespace VelteDor.Client.UI
             layout.childForceExpandHeight = false;
             section.AddComponent<StorageDropTarget>().StorageId = storageId;
 
-            string header = StorageName(manager, storageId);
-            if (manager.StorageContainers.TryGetValue(storageId, out StorageContainerInfo info) && info.Capacity > 0f)
-                header += $"   {info.UsedVolume:0.#} / {info.Capacity:0.#} m³";
-            TextMeshProUGUI title = ServiceUIHelper.CreateText(section.transform, header, 14, Color.white);
-            title.fontStyle = FontStyles.Bold;
-            title.gameObject.AddComponent<LayoutElement>().preferredHeight = 22f;
+            CreateSectionHeader(manager, section.transform, storageId);
 
             var grid = new GameObject("Items", typeof(RectTransform), typeof(GridLayoutGroup), typeof(ContentSizeFitter));
             grid.transform.SetParent(section.transform, false);
@@ -245,6 +273,54 @@ namespace VelteDor.Client.UI
 
             foreach (ItemInstance item in items)
                 CreateCell(manager, grid.transform, item);
+        }
+
+        /// <summary>
+        /// Name and used volume of a storage. Station storages show their name in a field: editing
+        /// it asks the server to rename the storage; ship cargo keeps its name.
+        /// </summary>
+        private static void CreateSectionHeader(InventoryManager manager, Transform section, string storageId)
+        {
+            var header = new GameObject("Header", typeof(RectTransform), typeof(LayoutElement));
+            header.transform.SetParent(section, false);
+            header.GetComponent<LayoutElement>().preferredHeight = 26f;
+
+            string name = StorageName(manager, storageId);
+            if (manager.IsShipCargo(storageId))
+            {
+                TextMeshProUGUI title = ServiceUIHelper.CreateText(header.transform, name, 14, Color.white);
+                title.fontStyle = FontStyles.Bold;
+                title.rectTransform.offsetMax = new Vector2(-150f, 0f);
+            }
+            else
+            {
+                GameObject nameGo = ServiceUIHelper.CreateInputField(header.transform, "NameInput", "Storage name");
+                RectTransform nameRect = nameGo.GetComponent<RectTransform>();
+                nameRect.anchorMin = Vector2.zero;
+                nameRect.anchorMax = Vector2.one;
+                nameRect.offsetMin = Vector2.zero;
+                nameRect.offsetMax = new Vector2(-150f, 0f);
+                TMP_InputField nameInput = nameGo.GetComponent<TMP_InputField>();
+                nameInput.characterLimit = 32;
+                nameInput.text = name;
+                nameInput.onEndEdit.AddListener(typed =>
+                {
+                    string newName = typed != null ? typed.Trim() : string.Empty;
+                    if (newName.Length == 0 || newName == StorageName(manager, storageId))
+                    {
+                        nameInput.text = StorageName(manager, storageId);
+                        return;
+                    }
+                    manager.SendStorageRenameRequest(storageId, newName);
+                });
+            }
+
+            if (manager.StorageContainers.TryGetValue(storageId, out StorageContainerInfo info) && info.Capacity > 0f)
+            {
+                TextMeshProUGUI volume = ServiceUIHelper.CreateText(header.transform, $"{info.UsedVolume:0.#} / {info.Capacity:0.#} m³", 13,
+                    new Color(0.7f, 0.78f, 0.86f, 1f));
+                volume.alignment = TextAlignmentOptions.MidlineRight;
+            }
         }
 
         private static void CreateCell(InventoryManager manager, Transform parent, ItemInstance item)
@@ -281,6 +357,15 @@ namespace VelteDor.Client.UI
                 name.textWrappingMode = TextWrappingModes.Normal;
                 name.overflowMode = TextOverflowModes.Ellipsis;
             }
+        }
+
+        private void PurchaseStorage()
+        {
+            InventoryManager manager = InventoryManager.Instance;
+            if (manager == null) return;
+            string boxName = _boxNameInput.text != null ? _boxNameInput.text.Trim() : string.Empty;
+            manager.SendPurchaseStorageRequest(boxName);
+            _boxNameInput.text = string.Empty;
         }
 
         /// <summary>Moves a stack into <paramref name="targetStorageId"/>, asking how many units when there is more than one.</summary>
