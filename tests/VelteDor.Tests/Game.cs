@@ -1,0 +1,85 @@
+using System;
+using System.IO;
+using System.Linq;
+using TMPro;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using VelteDor.Player;
+using VelteDor.Stubs.GameServer;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace VelteDor.Tests
+{
+    /// <summary>
+    /// One engine and one server stand-in for the test run: the engine stand-in is process-wide, as
+    /// the engine is. The start's scene table and commands drive it; the server runs on free loopback ports.
+    /// </summary>
+    public static class Game
+    {
+        private static readonly object Gate = new object();
+        private static PlayerHost _player;
+        private static GameServerHost _server;
+        private static readonly StringWriter Output = new StringWriter();
+
+        public static GameServerHost Server { get { Boot(); return _server; } }
+
+        public static PlayerHost Player { get { Boot(); return _player; } }
+
+        private static void Boot()
+        {
+            lock (Gate)
+            {
+                if (_player != null) return;
+                _server = new GameServerHost();
+                _server.Start(new GameServerOptions { WebPort = 0, GamePort = 0, Quiet = true });
+                string data = Path.Combine(Path.GetTempPath(), "velte-tests-" + Guid.NewGuid().ToString("N"));
+                _player = new PlayerHost(new PlayerOptions
+                {
+                    DataPath = data,
+                    AuthUrl = _server.WebBaseUrl,
+                    ServicesUrl = _server.WebBaseUrl,
+                    FramesPerSecond = 120f
+                }, Output);
+                _player.Boot();
+            }
+        }
+
+        /// <summary>Reloads the login scene with no stored session, as a new start would show it.</summary>
+        public static void FreshLogin()
+        {
+            Boot();
+            VelteDor.Client.Auth.TokenStorage.Clear();
+            PlayerPrefs.DeleteAll();
+            SceneManager.LoadScene("Login");
+            Assert.True(_player.RunUntil(() => Active("UsernameInput") != null, 10f), "the login screen did not show");
+        }
+
+        /// <summary>Runs commands as a user types them at the start; returns what the start answered.</summary>
+        public static string Do(params string[] commands)
+        {
+            Boot();
+            var sb = Output.GetStringBuilder();
+            int from = sb.Length;
+            foreach (string command in commands) _player.Execute(command);
+            string answered = sb.ToString(from, sb.Length - from);
+            Assert.DoesNotContain("! ", answered);
+            return answered;
+        }
+
+        public static bool WaitFor(Func<bool> condition, float seconds = 10f) => Player.RunUntil(condition, seconds);
+
+        /// <summary>An active object by name or path, or null.</summary>
+        public static GameObject Active(string name)
+        {
+            try { return PlayerHost.Find(name, true); }
+            catch (ArgumentException) { return null; }
+        }
+
+        public static string Text(string name) => Active(name)?.GetComponent<TMP_Text>()?.text;
+
+        public static bool Shows(string text) =>
+            UnityEngine.Object.FindObjectsByType<TMP_Text>(FindObjectsSortMode.None).Any(t => t.isActiveAndEnabled && t.text != null && t.text.Contains(text));
+    }
+}
