@@ -16,10 +16,10 @@ namespace UnityEngine
 
         public static event Action<RectTransform> reapplyDrivenProperties;
 
-        public Vector2 anchorMin { get => m_AnchorMin; set { m_AnchorMin = value; Changed(); } }
-        public Vector2 anchorMax { get => m_AnchorMax; set { m_AnchorMax = value; Changed(); } }
-        public Vector2 pivot { get => m_Pivot; set { m_Pivot = value; Changed(); } }
-        public Vector2 sizeDelta { get => m_SizeDelta; set { m_SizeDelta = value; Changed(); } }
+        public Vector2 anchorMin { get => m_AnchorMin; set { if (m_AnchorMin == value) return; m_AnchorMin = value; Changed(); } }
+        public Vector2 anchorMax { get => m_AnchorMax; set { if (m_AnchorMax == value) return; m_AnchorMax = value; Changed(); } }
+        public Vector2 pivot { get => m_Pivot; set { if (m_Pivot == value) return; m_Pivot = value; Changed(); } }
+        public Vector2 sizeDelta { get => m_SizeDelta; set { if (m_SizeDelta == value) return; m_SizeDelta = value; Changed(); } }
         public Vector2 anchoredPosition { get => m_AnchoredPosition; set { m_AnchoredPosition = value; hasChanged = true; } }
         public Vector3 anchoredPosition3D
         {
@@ -33,6 +33,7 @@ namespace UnityEngine
             set
             {
                 var offset = value - offsetMin;
+                if (offset == Vector2.zero) return;
                 m_SizeDelta -= offset;
                 m_AnchoredPosition += Vector2.Scale(offset, Vector2.one - m_Pivot);
                 Changed();
@@ -44,6 +45,7 @@ namespace UnityEngine
             set
             {
                 var offset = value - offsetMax;
+                if (offset == Vector2.zero) return;
                 m_SizeDelta += offset;
                 m_AnchoredPosition += Vector2.Scale(offset, m_Pivot);
                 Changed();
