@@ -69,7 +69,7 @@ namespace UnityEngine
                 if (file != null) return new TextAsset(File.ReadAllBytes(file), LastSegment(path));
                 return null;
             }
-            if (typeof(ScriptableObject).IsAssignableFrom(type))
+            if (typeof(ScriptableObject).IsAssignableFrom(type) && type.Assembly != typeof(Object).Assembly)
             {
                 string file = FindTextFile(path);
                 if (file == null || type.IsAbstract) return null;
