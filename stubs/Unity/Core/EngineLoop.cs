@@ -38,6 +38,7 @@ namespace UnityEngine
             Time.BeginFrame(deltaTime);
             SceneManagement.SceneManager.ProcessPending();
             InputSystem.InputState.BeginFrame();
+            Canvas.DriveAll();
             RunStarts();
 
             s_FixedAccumulator += Time.deltaTime;

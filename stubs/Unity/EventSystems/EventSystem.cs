@@ -55,21 +55,21 @@ namespace UnityEngine.EventSystems
         private bool m_SelectionGuard;
         internal readonly PointerInput.PointerState m_Mouse = new PointerInput.PointerState();
 
-        /// <summary>The active EventSystem; one is made (DontDestroyOnLoad) if the scene has none.</summary>
+        /// <summary>The most recently enabled EventSystem (null if there is none).</summary>
         public static EventSystem current
         {
-            get
-            {
-                var es = s_Systems.LastOrDefault(s => s != null && s.isActiveAndEnabled);
-                if (es == null && !s_Systems.Any(s => s != null))
-                {
-                    var go = new GameObject("EventSystem");
-                    DontDestroyOnLoad(go);
-                    es = go.AddComponent<EventSystem>();
-                }
-                return es;
-            }
+            get => s_Systems.LastOrDefault(s => s != null && s.isActiveAndEnabled);
             set { if (value != null) { s_Systems.Remove(value); s_Systems.Add(value); } }
+        }
+
+        /// <summary>The current EventSystem, or a new one (DontDestroyOnLoad) when the scene has none; used by PointerInput.</summary>
+        internal static EventSystem CurrentOrCreate()
+        {
+            var es = current;
+            if (es != null) return es;
+            var go = new GameObject("EventSystem");
+            DontDestroyOnLoad(go);
+            return go.AddComponent<EventSystem>();
         }
 
         public GameObject firstSelectedGameObject { get; set; }
@@ -170,18 +170,18 @@ namespace UnityEngine.EventSystems
         /// <summary>Topmost UI object under a screen point (null if none).</summary>
         public static GameObject Pick(Vector2 screenPosition)
         {
-            var es = EventSystem.current;
+            var es = EventSystem.CurrentOrCreate();
             var results = new List<RaycastResult>();
             es.RaycastAll(new PointerEventData(es) { position = screenPosition }, results);
             return results.Count > 0 ? results[0].gameObject : null;
         }
 
-        public static void Hover(Vector2 screenPosition) => s_State.Move(EventSystem.current, screenPosition);
+        public static void Hover(Vector2 screenPosition) => s_State.Move(EventSystem.CurrentOrCreate(), screenPosition);
 
         /// <summary>Press and release at a screen point. Returns the object that received the click (or null).</summary>
         public static GameObject Click(Vector2 screenPosition)
         {
-            var es = EventSystem.current;
+            var es = EventSystem.CurrentOrCreate();
             s_State.Press(es, screenPosition);
             var pressed = s_State.Data?.pointerPress;
             s_State.Release(es, screenPosition);
@@ -194,14 +194,14 @@ namespace UnityEngine.EventSystems
         /// <summary>Press at <paramref name="from"/>, move to <paramref name="to"/> in <paramref name="steps"/> steps, release.</summary>
         public static void Drag(Vector2 from, Vector2 to, int steps = 5)
         {
-            var es = EventSystem.current;
+            var es = EventSystem.CurrentOrCreate();
             s_State.Press(es, from);
             steps = Math.Max(1, steps);
             for (int i = 1; i <= steps; i++) s_State.Move(es, Vector2.Lerp(from, to, (float)i / steps));
             s_State.Release(es, to);
         }
 
-        public static void Scroll(Vector2 screenPosition, Vector2 delta) => s_State.Scroll(EventSystem.current, screenPosition, delta);
+        public static void Scroll(Vector2 screenPosition, Vector2 delta) => s_State.Scroll(EventSystem.CurrentOrCreate(), screenPosition, delta);
 
         /// <summary>Centre of a RectTransform in screen space (overlay canvases: world = screen).</summary>
         public static Vector2 ScreenCenter(GameObject target)
