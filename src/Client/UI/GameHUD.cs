@@ -189,6 +189,9 @@ namespace VelteDor.Client.UI
 
         private void Update()
         {
+            if (GameKeybinds.WasPressedThisFrame(GameKeybindAction.ToggleHideGui) && ShipHudVisibility.IsSessionActive())
+                ShipHudVisibility.ToggleUserHidden();
+
             // Blink the alert with a sine wave (visible only while active).
             if (_isAlertActive && _alertText != null)
             {
