@@ -239,7 +239,7 @@ namespace VelteDor.Client.UI
             rect.pivot = new Vector2(0f, 1f);
             rect.anchoredPosition = pos;
             rect.sizeDelta = size;
-            var txt = btn.GetComponentInChildren<TextMeshProUGUI>();
+            var txt = btn.GetComponentInChildren<TextMeshProUGUI>(true);
             if (txt != null) txt.fontSize = 12;
             return btn;
         }
@@ -319,7 +319,7 @@ namespace VelteDor.Client.UI
             le.minWidth = 84;
             le.preferredWidth = 84;
             le.preferredHeight = 28;
-            var txt = btn.GetComponentInChildren<TextMeshProUGUI>();
+            var txt = btn.GetComponentInChildren<TextMeshProUGUI>(true);
             if (txt != null) txt.fontSize = 12;
             return btn;
         }

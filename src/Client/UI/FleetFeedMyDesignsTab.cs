@@ -89,7 +89,7 @@ namespace VelteDor.Client.UI
                 visibility = FleetFeedFeedTab.AddCardButton(card, isPublic ? "Public" : "Private", () =>
                 {
                     isPublic = !isPublic;
-                    visibility.GetComponentInChildren<TextMeshProUGUI>().text = isPublic ? "Public" : "Private";
+                    visibility.GetComponentInChildren<TextMeshProUGUI>(true).text = isPublic ? "Public" : "Private";
                 });
                 FleetFeedFeedTab.AddCardButton(card, "Save", () => Save(captured, nameField.text, commentField.text, isPublic));
                 FleetFeedFeedTab.AddCardButton(card, "Copy DNA", () => FleetFeedFeedTab.CopyDna(captured.DnaString, _status));

@@ -96,8 +96,8 @@ namespace VelteDor.Client.UI
 
         private void RefreshToggles()
         {
-            _privacyButton.GetComponentInChildren<TextMeshProUGUI>().text = _isPublic ? "Public" : "Private";
-            _saleButton.GetComponentInChildren<TextMeshProUGUI>().text = _forSale ? "For sale" : "Not for sale";
+            _privacyButton.GetComponentInChildren<TextMeshProUGUI>(true).text = _isPublic ? "Public" : "Private";
+            _saleButton.GetComponentInChildren<TextMeshProUGUI>(true).text = _forSale ? "For sale" : "Not for sale";
             _priceField.gameObject.SetActive(_forSale);
         }
 

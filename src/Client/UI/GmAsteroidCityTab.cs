@@ -95,7 +95,7 @@ namespace VelteDor.Client.UI
             _yawField = LabeledInput(p, "City yaw °", "0", 5);
 
             var auto = GmDropTablesTab.PlaceButton(p, "AutoPick", string.Empty, new Vector2(8f, -4f - 6 * 32f), new Vector2(150f, 26f), ToggleAutoPick);
-            _autoPickLabel = auto.GetComponentInChildren<TextMeshProUGUI>();
+            _autoPickLabel = auto.GetComponentInChildren<TextMeshProUGUI>(true);
             GmDropTablesTab.PlaceButton(p, "RandomSeed", "Random seed", new Vector2(164f, -4f - 6 * 32f), new Vector2(110f, 26f),
                 () => _seedField.text = UnityEngine.Random.Range(1, int.MaxValue).ToString(CultureInfo.InvariantCulture));
 
@@ -103,7 +103,7 @@ namespace VelteDor.Client.UI
             GmDropTablesTab.PlaceButton(p, "BuildRock", "Build", new Vector2(8f, buttonsY), new Vector2(90f, 28f), BuildRock);
             GmDropTablesTab.PlaceButton(p, "ClearRock", "Clear", new Vector2(104f, buttonsY), new Vector2(90f, 28f), Clear);
             var debug = GmDropTablesTab.PlaceButton(p, "PlatformDebug", string.Empty, new Vector2(200f, buttonsY), new Vector2(150f, 28f), TogglePlatformDebug);
-            _debugLabel = debug.GetComponentInChildren<TextMeshProUGUI>();
+            _debugLabel = debug.GetComponentInChildren<TextMeshProUGUI>(true);
 
             GmDropTablesTab.PlaceLabel(p, "What looks wrong (goes into the review file)", new Vector2(380f, -4f), new Vector2(440f, 20f));
             _noteField = GmDropTablesTab.PlaceInput(p, "ReviewNote", "Note", new Vector2(380f, -28f), new Vector2(440f, 26f));

@@ -269,7 +269,7 @@ namespace VelteDor.Client.UI
         {
             var btn = ServiceUIHelper.CreateButton(parent, name, label, size, onClick);
             PinTopLeft(btn.GetComponent<RectTransform>(), pos, size);
-            var txt = btn.GetComponentInChildren<TextMeshProUGUI>();
+            var txt = btn.GetComponentInChildren<TextMeshProUGUI>(true);
             if (txt != null) txt.fontSize = 12;
             return btn;
         }
@@ -336,7 +336,7 @@ namespace VelteDor.Client.UI
             var le = btn.gameObject.AddComponent<LayoutElement>();
             le.minHeight = 26f;
             le.preferredHeight = 26f;
-            var txt = btn.GetComponentInChildren<TextMeshProUGUI>();
+            var txt = btn.GetComponentInChildren<TextMeshProUGUI>(true);
             if (txt != null)
             {
                 txt.fontSize = 12;
