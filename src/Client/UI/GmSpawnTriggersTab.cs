@@ -240,7 +240,7 @@ namespace VelteDor.Client.UI
             rect.pivot = new Vector2(0, 1);
             rect.anchoredPosition = pos;
             rect.sizeDelta = size;
-            var txt = btn.GetComponentInChildren<TextMeshProUGUI>(true);
+            var txt = btn.GetComponentInChildren<TextMeshProUGUI>();
             if (txt != null) txt.fontSize = 12;
             return btn;
         }
