@@ -16,10 +16,10 @@ namespace UnityEngine
 
         public static event Action<RectTransform> reapplyDrivenProperties;
 
-        public Vector2 anchorMin { get => m_AnchorMin; set { m_AnchorMin = value; Changed(); } }
-        public Vector2 anchorMax { get => m_AnchorMax; set { m_AnchorMax = value; Changed(); } }
-        public Vector2 pivot { get => m_Pivot; set { m_Pivot = value; Changed(); } }
-        public Vector2 sizeDelta { get => m_SizeDelta; set { m_SizeDelta = value; Changed(); } }
+        public Vector2 anchorMin { get => m_AnchorMin; set { var r = rect; m_AnchorMin = value; Changed(r); } }
+        public Vector2 anchorMax { get => m_AnchorMax; set { var r = rect; m_AnchorMax = value; Changed(r); } }
+        public Vector2 pivot { get => m_Pivot; set { var r = rect; m_Pivot = value; Changed(r); } }
+        public Vector2 sizeDelta { get => m_SizeDelta; set { var r = rect; m_SizeDelta = value; Changed(r); } }
         public Vector2 anchoredPosition { get => m_AnchoredPosition; set { m_AnchoredPosition = value; hasChanged = true; } }
         public Vector3 anchoredPosition3D
         {
@@ -32,10 +32,11 @@ namespace UnityEngine
             get => m_AnchoredPosition - Vector2.Scale(m_SizeDelta, m_Pivot);
             set
             {
+                var r = rect;
                 var offset = value - offsetMin;
                 m_SizeDelta -= offset;
                 m_AnchoredPosition += Vector2.Scale(offset, Vector2.one - m_Pivot);
-                Changed();
+                Changed(r);
             }
         }
         public Vector2 offsetMax
@@ -43,10 +44,11 @@ namespace UnityEngine
             get => m_AnchoredPosition + Vector2.Scale(m_SizeDelta, Vector2.one - m_Pivot);
             set
             {
+                var r = rect;
                 var offset = value - offsetMax;
                 m_SizeDelta += offset;
                 m_AnchoredPosition += Vector2.Scale(offset, m_Pivot);
-                Changed();
+                Changed(r);
             }
         }
 
@@ -103,6 +105,7 @@ namespace UnityEngine
         }
         public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size)
         {
+            var before = rect;
             int axis = edge == Edge.Top || edge == Edge.Bottom ? 1 : 0;
             bool end = edge == Edge.Top || edge == Edge.Right;
             float a = end ? 1f : 0f;
@@ -112,16 +115,32 @@ namespace UnityEngine
             var ap = m_AnchoredPosition;
             ap[axis] = end ? -inset - size * (1f - m_Pivot[axis]) : inset + size * m_Pivot[axis];
             m_AnchoredPosition = ap;
-            Changed();
+            Changed(before);
         }
         public void ForceUpdateRectTransforms() { }
 
-        private void Changed()
+        [NonSerialized] private bool m_Notifying;
+
+        /// <summary>Sends OnRectTransformDimensionsChange when the rect really changed (to this object and to children whose
+        /// rect follows it), never re-entering the same object.</summary>
+        private void Changed(Rect before)
         {
             hasChanged = true;
-            if (m_GameObject == null) return;
-            foreach (var c in m_GameObject.m_Components.ToArray())
-                if (c is MonoBehaviour mb && mb.m_Awoken && !mb.m_Destroyed) Messages.Call(mb, "OnRectTransformDimensionsChange");
+            if (rect != before) NotifyDimensions();
+        }
+
+        internal void NotifyDimensions()
+        {
+            if (m_GameObject == null || m_Notifying || m_GameObject.m_IsAsset) return;
+            m_Notifying = true;
+            try
+            {
+                foreach (var c in m_GameObject.m_Components.ToArray())
+                    if (c is MonoBehaviour mb && mb.m_Awoken && !mb.m_Destroyed && mb.m_Enabled && m_GameObject.activeInHierarchy) Messages.Call(mb, "OnRectTransformDimensionsChange");
+                foreach (var ch in m_Children.ToArray())
+                    if (ch is RectTransform crt && crt.m_AnchorMin != crt.m_AnchorMax) crt.NotifyDimensions();
+            }
+            finally { m_Notifying = false; }
         }
     }
 }
