@@ -115,9 +115,17 @@ namespace UnityEngine
                     .Distinct().OrderBy(f => f, StringComparer.Ordinal);
                 return names.Select(n => Load(n, type)).Where(o => o != null).ToArray();
             }
-            var single = Load(path, type);
-            return single != null ? new[] { single } : Array.Empty<Object>();
+            // No folder of that name: the path names a single asset (e.g. a sprite sheet); art gives its placeholder.
+            if (File.Exists(Path.Combine(RootFolder, path)) || FindTextFile(path) != null || !IsFolderLike(path, type))
+            {
+                var single = Load(path, type);
+                return single != null ? new[] { single } : Array.Empty<Object>();
+            }
+            return Array.Empty<Object>();
         }
+
+        /// <summary>LoadAll of GameObjects or of any type at a path with no folder and no file lists nothing, as for an empty folder.</summary>
+        private static bool IsFolderLike(string path, Type type) => type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type);
 
         public static T GetBuiltinResource<T>(string path) where T : Object => (T)GetBuiltinResource(typeof(T), path);
         public static Object GetBuiltinResource(Type type, string path) => Load(path, type);
