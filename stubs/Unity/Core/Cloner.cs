@@ -48,7 +48,6 @@ namespace UnityEngine
                 {
                     t.position = srcT.position;
                     t.rotation = srcT.rotation;
-                    t.localScale = srcT.lossyScale;
                 }
             }
             finally { Lifecycle.s_Suppress--; }

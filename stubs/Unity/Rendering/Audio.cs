@@ -46,7 +46,7 @@ namespace UnityEngine
         public bool ignoreListenerVolume { get; set; }
         public bool bypassEffects { get; set; }
         /// <summary>True from Play until Stop, or until a non-looping clip's length has passed.</summary>
-        public bool isPlaying => m_StartedAt >= 0f && !m_Paused && (loop || clip == null || Time.time - m_StartedAt < clip.length / Mathf.Max(0.01f, Mathf.Abs(pitch)));
+        public bool isPlaying => m_StartedAt >= 0f && !m_Paused && clip != null && Time.time >= m_StartedAt && (loop || Time.time - m_StartedAt < clip.length / Mathf.Max(0.01f, Mathf.Abs(pitch)));
         public float time { get => m_StartedAt >= 0f ? Time.time - m_StartedAt : 0f; set => m_StartedAt = Time.time - value; }
         public void Play() { m_StartedAt = Time.time; m_Paused = false; }
         public void Play(ulong delay) => Play();
