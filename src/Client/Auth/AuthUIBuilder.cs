@@ -1,8 +1,10 @@
+using System.Collections.Generic;
 using System.Reflection;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using VelteDor.Client.UI;
+using VelteDor.Client.UI.Localization;
 
 namespace VelteDor.Client.Auth
 {
@@ -10,7 +12,8 @@ namespace VelteDor.Client.Auth
     /// Builds the Login scene's UI in code: the AuthCanvas with its panels, the AuthManager and the
     /// AuthUIController, whose serialized fields it fills with what it built. AuthSceneSetup adds it
     /// and writes serverUrl by reflection right after AddComponent, so the build runs in Start,
-    /// when that value is in place.
+    /// when that value is in place. Its own texts come from the localization files by key and are
+    /// set again each time a language loads.
     /// </summary>
     public class AuthUIBuilder : MonoBehaviour
     {
@@ -30,9 +33,13 @@ namespace VelteDor.Client.Auth
         private static readonly Vector2 PanelSize = new Vector2(520f, 560f);
         private static readonly Vector2 FieldSize = new Vector2(440f, 48f);
 
+        /// <summary>Each built text with its localization key, set again whenever a language loads.</summary>
+        private readonly List<KeyValuePair<TMP_Text, string>> _localizedTexts = new List<KeyValuePair<TMP_Text, string>>();
+
         private void Start()
         {
             ServiceUIHelper.EnsureEventSystem();
+            LocalizationManager.LanguageLoaded += OnLanguageLoaded;
 
             var authManager = new GameObject("AuthManager").AddComponent<AuthManager>();
             if (!string.IsNullOrEmpty(serverUrl))
@@ -60,11 +67,11 @@ namespace VelteDor.Client.Auth
 
             // Username panel with the saved-session cards.
             var usernamePanel = Panel("UsernamePanel", root, PanelSize);
-            Label("Title", usernamePanel, 0f, 24f, new Vector2(440f, 40f), "Pilot Login", 30f, Color.white);
-            var usernameInput = Input("UsernameInput", usernamePanel, 84f, "Username", TMP_InputField.ContentType.Standard);
+            Label("Title", usernamePanel, 0f, 24f, new Vector2(440f, 40f), "auth.title", 30f, Color.white);
+            var usernameInput = Input("UsernameInput", usernamePanel, 84f, "auth.username_placeholder", TMP_InputField.ContentType.Standard);
             var usernameError = Label("UsernameError", usernamePanel, 0f, 136f, new Vector2(440f, 28f), string.Empty, 18f, ErrorColor);
-            var continueButton = MakeButton("ContinueButton", usernamePanel, 0f, 168f, FieldSize, "Continue", AccentColor);
-            Label("SavedPilotsLabel", usernamePanel, 0f, 236f, new Vector2(440f, 28f), "Saved pilots", 18f, DimTextColor);
+            var continueButton = MakeButton("ContinueButton", usernamePanel, 0f, 168f, FieldSize, "auth.continue", AccentColor);
+            Label("SavedPilotsLabel", usernamePanel, 0f, 236f, new Vector2(440f, 28f), "auth.saved_pilots", 18f, DimTextColor);
             var quickLoginButtons = new Button[3];
             var removeSessionButtons = new Button[3];
             var avatar = Resources.Load<Sprite>("UI/default_profile_avatar");
@@ -72,44 +79,44 @@ namespace VelteDor.Client.Auth
             {
                 float y = 270f + i * 70f;
                 quickLoginButtons[i] = QuickLoginCard("QuickLoginCard" + i, usernamePanel, y, avatar);
-                removeSessionButtons[i] = MakeButton("RemoveSession" + i, usernamePanel, 200f, y + 6f, new Vector2(48f, 48f), "X", SecondaryColor);
+                removeSessionButtons[i] = MakeButton("RemoveSession" + i, usernamePanel, 200f, y + 6f, new Vector2(48f, 48f), "auth.remove_session", SecondaryColor);
             }
 
             // Login panel.
             var loginPanel = Panel("LoginPanel", root, PanelSize);
             var loginUsernameLabel = Label("LoginUsernameLabel", loginPanel, 0f, 24f, new Vector2(440f, 40f), string.Empty, 26f, Color.white);
-            var passwordInput = Input("PasswordInput", loginPanel, 84f, "Password", TMP_InputField.ContentType.Password);
-            var rememberMeToggle = MakeToggle("RememberMeToggle", loginPanel, 144f, "Remember me");
+            var passwordInput = Input("PasswordInput", loginPanel, 84f, "auth.password_placeholder", TMP_InputField.ContentType.Password);
+            var rememberMeToggle = MakeToggle("RememberMeToggle", loginPanel, 144f, "auth.remember_me");
             var loginError = Label("LoginError", loginPanel, 0f, 190f, new Vector2(440f, 28f), string.Empty, 18f, ErrorColor);
-            var loginButton = MakeButton("LoginButton", loginPanel, 0f, 226f, FieldSize, "Sign in", AccentColor);
-            var backToUsernameButton = MakeButton("BackToUsernameButton", loginPanel, 0f, 286f, FieldSize, "Back", SecondaryColor);
+            var loginButton = MakeButton("LoginButton", loginPanel, 0f, 226f, FieldSize, "auth.sign_in", AccentColor);
+            var backToUsernameButton = MakeButton("BackToUsernameButton", loginPanel, 0f, 286f, FieldSize, "auth.back", SecondaryColor);
 
             // Register panel.
             var registerPanel = Panel("RegisterPanel", root, PanelSize);
             var registerUsernameLabel = Label("RegisterUsernameLabel", registerPanel, 0f, 24f, new Vector2(440f, 40f), string.Empty, 26f, Color.white);
-            var emailInput = Input("EmailInput", registerPanel, 84f, "Email", TMP_InputField.ContentType.EmailAddress);
-            var newPasswordInput = Input("NewPasswordInput", registerPanel, 144f, "Password (8+ characters)", TMP_InputField.ContentType.Password);
-            var confirmPasswordInput = Input("ConfirmPasswordInput", registerPanel, 204f, "Confirm password", TMP_InputField.ContentType.Password);
-            var registerRememberMeToggle = MakeToggle("RegisterRememberMeToggle", registerPanel, 264f, "Remember me");
+            var emailInput = Input("EmailInput", registerPanel, 84f, "auth.email_placeholder", TMP_InputField.ContentType.EmailAddress);
+            var newPasswordInput = Input("NewPasswordInput", registerPanel, 144f, "auth.new_password_placeholder", TMP_InputField.ContentType.Password);
+            var confirmPasswordInput = Input("ConfirmPasswordInput", registerPanel, 204f, "auth.confirm_password_placeholder", TMP_InputField.ContentType.Password);
+            var registerRememberMeToggle = MakeToggle("RegisterRememberMeToggle", registerPanel, 264f, "auth.remember_me");
             var registerError = Label("RegisterError", registerPanel, 0f, 310f, new Vector2(440f, 28f), string.Empty, 18f, ErrorColor);
-            var registerButton = MakeButton("RegisterButton", registerPanel, 0f, 346f, FieldSize, "Create account", AccentColor);
-            var backFromRegisterButton = MakeButton("BackFromRegisterButton", registerPanel, 0f, 406f, FieldSize, "Back", SecondaryColor);
+            var registerButton = MakeButton("RegisterButton", registerPanel, 0f, 346f, FieldSize, "auth.create_account", AccentColor);
+            var backFromRegisterButton = MakeButton("BackFromRegisterButton", registerPanel, 0f, 406f, FieldSize, "auth.back", SecondaryColor);
 
             // Mode select, shown after sign-in.
             var modeSelectPanel = Panel("ModeSelectPanel", root, PanelSize);
-            Label("Title", modeSelectPanel, 0f, 24f, new Vector2(440f, 40f), "Choose where to fly", 30f, Color.white);
+            Label("Title", modeSelectPanel, 0f, 24f, new Vector2(440f, 40f), "auth.mode_title", 30f, Color.white);
             var modeSize = new Vector2(440f, 64f);
-            var localServerButton = MakeButton("LocalServerButton", modeSelectPanel, 0f, 96f, modeSize, "Local server", AccentColor);
-            var multiplayerButton = MakeButton("MultiplayerButton", modeSelectPanel, 0f, 180f, modeSize, "Multiplayer", AccentColor);
-            var tutorialButton = MakeButton("TutorialButton", modeSelectPanel, 0f, 264f, modeSize, "Tutorial", AccentColor);
+            var localServerButton = MakeButton("LocalServerButton", modeSelectPanel, 0f, 96f, modeSize, "mode_select.local_server", AccentColor);
+            var multiplayerButton = MakeButton("MultiplayerButton", modeSelectPanel, 0f, 180f, modeSize, "auth.multiplayer", AccentColor);
+            var tutorialButton = MakeButton("TutorialButton", modeSelectPanel, 0f, 264f, modeSize, "auth.tutorial", AccentColor);
 
             // Language bar, top right.
             var langBar = NewRect("LanguageBar", root);
             langBar.anchorMin = langBar.anchorMax = langBar.pivot = new Vector2(1f, 1f);
             langBar.anchoredPosition = new Vector2(-24f, -24f);
             langBar.sizeDelta = new Vector2(140f, 40f);
-            var enButton = MakeButton("LangEN", langBar, -34f, 0f, new Vector2(64f, 40f), "EN", SecondaryColor);
-            var esButton = MakeButton("LangES", langBar, 34f, 0f, new Vector2(64f, 40f), "ES", SecondaryColor);
+            var enButton = MakeButton("LangEN", langBar, -34f, 0f, new Vector2(64f, 40f), "auth.lang_en", SecondaryColor);
+            var esButton = MakeButton("LangES", langBar, 34f, 0f, new Vector2(64f, 40f), "auth.lang_es", SecondaryColor);
             langBar.gameObject.AddComponent<AuthLangBar>().Init(enButton, esButton);
 
             // Build version, bottom right.
@@ -130,11 +137,11 @@ namespace VelteDor.Client.Auth
             verificationWindow.gameObject.SetActive(true);
             var verificationMessage = Label("VerificationMessage", verificationWindow, 0f, 24f, new Vector2(440f, 84f), string.Empty, 20f, Color.white);
             verificationMessage.textWrappingMode = TextWrappingModes.Normal;
-            var verificationCodeInput = Input("VerificationCodeInput", verificationWindow, 120f, "6-digit code", TMP_InputField.ContentType.Standard);
+            var verificationCodeInput = Input("VerificationCodeInput", verificationWindow, 120f, "auth.verification_code_placeholder", TMP_InputField.ContentType.Standard);
             var verificationTimer = Label("VerificationTimer", verificationWindow, 0f, 176f, new Vector2(440f, 28f), string.Empty, 18f, DimTextColor);
             var verificationError = Label("VerificationError", verificationWindow, 0f, 208f, new Vector2(440f, 28f), string.Empty, 18f, ErrorColor);
-            var verificationConfirmButton = MakeButton("VerificationConfirmButton", verificationWindow, 0f, 248f, FieldSize, "Confirm", AccentColor);
-            var verificationCancelButton = MakeButton("VerificationCancelButton", verificationWindow, 0f, 308f, FieldSize, "Cancel", SecondaryColor);
+            var verificationConfirmButton = MakeButton("VerificationConfirmButton", verificationWindow, 0f, 248f, FieldSize, "auth.confirm", AccentColor);
+            var verificationCancelButton = MakeButton("VerificationCancelButton", verificationWindow, 0f, 308f, FieldSize, "common.cancel", SecondaryColor);
             verificationModal.SetActive(false);
 
             // Loading panel, last so it covers everything; AuthSceneSetup also reuses it while the
@@ -142,7 +149,7 @@ namespace VelteDor.Client.Auth
             var loadingPanel = Stretch(NewRect("LoadingPanel", root)).gameObject;
             loadingPanel.AddComponent<Image>().color = BackgroundColor;
             var loadingText = Stretch(NewRect("LoadingText", loadingPanel.transform)).gameObject.AddComponent<TextMeshProUGUI>();
-            loadingText.text = "Connecting...";
+            loadingText.text = Loc.Get("connection_status.connecting");
             loadingText.fontSize = 32f;
             loadingText.color = Color.white;
             loadingText.alignment = TextAlignmentOptions.Center;
@@ -194,6 +201,28 @@ namespace VelteDor.Client.Auth
             Assign(controller, "verificationCancelButton", verificationCancelButton);
 
             Debug.Log($"[AuthUIBuilder] Auth UI built (auth server: {serverUrl})");
+        }
+
+        private void OnDestroy()
+        {
+            LocalizationManager.LanguageLoaded -= OnLanguageLoaded;
+        }
+
+        private void OnLanguageLoaded()
+        {
+            foreach (var entry in _localizedTexts)
+                if (entry.Key != null) entry.Key.text = Loc.Get(entry.Value);
+        }
+
+        /// <summary>
+        /// Shows the text for a localization key and keeps the pair for OnLanguageLoaded; an empty
+        /// key leaves the text to the controller.
+        /// </summary>
+        private void Localize(TMP_Text text, string key)
+        {
+            if (string.IsNullOrEmpty(key)) return;
+            _localizedTexts.Add(new KeyValuePair<TMP_Text, string>(text, key));
+            text.text = Loc.Get(key);
         }
 
         /// <summary>
@@ -254,10 +283,10 @@ namespace VelteDor.Client.Auth
             return rect;
         }
 
-        private static TextMeshProUGUI Label(string name, Transform parent, float x, float y, Vector2 size, string text, float fontSize, Color color)
+        private TextMeshProUGUI Label(string name, Transform parent, float x, float y, Vector2 size, string textKey, float fontSize, Color color)
         {
             var tmp = Row(name, parent, x, y, size).gameObject.AddComponent<TextMeshProUGUI>();
-            tmp.text = text;
+            Localize(tmp, textKey);
             tmp.fontSize = fontSize;
             tmp.color = color;
             tmp.alignment = TextAlignmentOptions.Center;
@@ -265,7 +294,7 @@ namespace VelteDor.Client.Auth
             return tmp;
         }
 
-        private static Button MakeButton(string name, Transform parent, float x, float y, Vector2 size, string label, Color fill)
+        private Button MakeButton(string name, Transform parent, float x, float y, Vector2 size, string labelKey, Color fill)
         {
             var rect = Row(name, parent, x, y, size);
             var image = rect.gameObject.AddComponent<Image>();
@@ -273,7 +302,7 @@ namespace VelteDor.Client.Auth
             var button = rect.gameObject.AddComponent<Button>();
             button.targetGraphic = image;
             var text = Stretch(NewRect("Text", rect)).gameObject.AddComponent<TextMeshProUGUI>();
-            text.text = label;
+            Localize(text, labelKey);
             text.fontSize = 22f;
             text.color = Color.white;
             text.alignment = TextAlignmentOptions.Center;
@@ -311,7 +340,7 @@ namespace VelteDor.Client.Auth
             return button;
         }
 
-        private static TMP_InputField Input(string name, Transform parent, float y, string placeholder, TMP_InputField.ContentType contentType)
+        private TMP_InputField Input(string name, Transform parent, float y, string placeholderKey, TMP_InputField.ContentType contentType)
         {
             var rect = Row(name, parent, 0f, y, FieldSize);
             rect.gameObject.AddComponent<Image>().color = FieldColor;
@@ -322,7 +351,7 @@ namespace VelteDor.Client.Auth
             viewport.gameObject.AddComponent<RectMask2D>();
 
             var hint = Stretch(NewRect("Placeholder", viewport)).gameObject.AddComponent<TextMeshProUGUI>();
-            hint.text = placeholder;
+            Localize(hint, placeholderKey);
             hint.fontSize = 22f;
             hint.color = new Color(0.45f, 0.5f, 0.55f);
             hint.alignment = TextAlignmentOptions.MidlineLeft;
@@ -346,7 +375,7 @@ namespace VelteDor.Client.Auth
             return field;
         }
 
-        private static Toggle MakeToggle(string name, Transform parent, float y, string label)
+        private Toggle MakeToggle(string name, Transform parent, float y, string labelKey)
         {
             var rect = Row(name, parent, 0f, y, new Vector2(440f, 36f));
             var boxRect = NewRect("Box", rect);
@@ -364,7 +393,7 @@ namespace VelteDor.Client.Auth
             var textRect = Stretch(NewRect("Label", rect));
             textRect.offsetMin = new Vector2(40f, 0f);
             var text = textRect.gameObject.AddComponent<TextMeshProUGUI>();
-            text.text = label;
+            Localize(text, labelKey);
             text.fontSize = 20f;
             text.color = Color.white;
             text.alignment = TextAlignmentOptions.MidlineLeft;
