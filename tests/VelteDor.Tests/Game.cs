@@ -52,8 +52,19 @@ namespace VelteDor.Tests
             Boot();
             VelteDor.Client.Auth.TokenStorage.Clear();
             PlayerPrefs.DeleteAll();
+            NextStart();
+        }
+
+        /// <summary>Reloads the login scene keeping the stored data, as the next start with the same --data shows it.</summary>
+        public static void NextStart()
+        {
+            Boot();
+            // A new process starts with no earlier game connection, so no reconnect cooldown.
+            VelteDor.Client.Auth.AuthUIController.WasConnectedBefore = false;
+            // The scene changes on the next frame, so wait for the new screen's field, not the old one.
+            GameObject old = Active("UsernameInput");
             SceneManager.LoadScene("Login");
-            Assert.True(_player.RunUntil(() => Active("UsernameInput") != null, 10f), "the login screen did not show");
+            Assert.True(_player.RunUntil(() => Active("UsernameInput") != null && Active("UsernameInput") != old, 10f), "the login screen did not show");
         }
 
         /// <summary>Runs commands as a user types them at the start; returns what the start answered.</summary>
