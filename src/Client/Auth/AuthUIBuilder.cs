@@ -397,7 +397,6 @@ namespace VelteDor.Client.Auth
             text.fontSize = 20f;
             text.color = Color.white;
             text.alignment = TextAlignmentOptions.MidlineLeft;
-            text.raycastTarget = false;
 
             var toggle = rect.gameObject.AddComponent<Toggle>();
             toggle.targetGraphic = box;
