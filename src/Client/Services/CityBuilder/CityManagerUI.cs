@@ -98,7 +98,8 @@ namespace VelteDor.Client.Services.CityBuilder
             _workingSectors = null;
             SetStatus(string.Empty);
             Refresh();
-            CityBuilderClient.RequestCityState();
+            if (VelteDor.Client.Networking.NetClient.Instance != null)
+                CityBuilderClient.RequestCityState();
         }
 
         private void CloseWindow()
