@@ -828,6 +828,7 @@ namespace VelteDor.Client.Services.Hangar
             ServiceUIHelper.CreateButton(buttons.transform, "EditorRemoveBtn", "Remove", new Vector2(70f, 30f), OnEditorRemoveClicked);
             ServiceUIHelper.CreateButton(buttons.transform, "EditorCancelBtn", "Cancel", new Vector2(64f, 30f), CancelEditor);
             ServiceUIHelper.CreateButton(buttons.transform, "EditorDoneBtn", "Done", new Vector2(60f, 30f), CommitEditor);
+            LayoutRow(buttons.transform, 6f);
 
             _editorPanel.SetActive(false);
         }
@@ -851,6 +852,13 @@ namespace VelteDor.Client.Services.Hangar
             x = CreateAxisRow(group.transform, "X", AxisLabelColorX);
             y = CreateAxisRow(group.transform, "Y", AxisLabelColorY);
             z = CreateAxisRow(group.transform, "Z", AxisLabelColorZ);
+            // Stacked top-down as the vertical layout group does, also where no layout pass runs.
+            float top = 0f;
+            foreach (Transform child in group.transform)
+            {
+                PlaceTop((RectTransform)child, top, EditorRowHeight, 0f);
+                top += EditorRowHeight + vlg.spacing;
+            }
             return group;
         }
 
@@ -891,6 +899,24 @@ namespace VelteDor.Client.Services.Hangar
             rt.sizeDelta = new Vector2(-2f * inset, height);
         }
 
+        /// <summary>
+        /// Places the children left to right with the bar's spacing, as its layout group does, so
+        /// the row reads the same where no layout pass runs.
+        /// </summary>
+        private static void LayoutRow(Transform row, float spacing)
+        {
+            float x = 0f;
+            foreach (Transform child in row)
+            {
+                var rt = child as RectTransform;
+                if (rt == null) continue;
+                rt.anchorMin = rt.anchorMax = new Vector2(0f, 0.5f);
+                rt.pivot = new Vector2(0f, 0.5f);
+                rt.anchoredPosition = new Vector2(x, 0f);
+                x += rt.sizeDelta.x + spacing;
+            }
+        }
+
         private static GameObject CreateBar(Transform parent, string name)
         {
             var bar = new GameObject(name, typeof(RectTransform), typeof(HorizontalLayoutGroup));
@@ -917,6 +943,7 @@ namespace VelteDor.Client.Services.Hangar
                 new Vector2(MyShipsListHeaderHeight, MyShipsListActionButtonSize), () => SetEditMode(true));
             ApplyFilterButtonStyle(_structuralSubTabBtn, true);
             ApplyFilterButtonStyle(_internalSubTabBtn, false);
+            LayoutRow(bar.transform, 4f);
             return bar;
         }
 
@@ -934,6 +961,7 @@ namespace VelteDor.Client.Services.Hangar
                 () => ApplyEditFilter(ModuleBrowserFilter.Store));
             ServiceUIHelper.CreateButton(bar.transform, "CancelEditBtn", "X",
                 new Vector2(MyShipsListActionButtonSize, MyShipsListActionButtonSize), OnCancelEditClicked);
+            LayoutRow(bar.transform, 4f);
             bar.SetActive(false);
             return bar;
         }
