@@ -188,8 +188,30 @@ namespace UnityEngine.EventSystems
             return pressed;
         }
 
-        /// <summary>Clicks the centre of a UI object's world rect.</summary>
-        public static GameObject Click(GameObject target) => Click(ScreenCenter(target));
+        /// <summary>
+        /// Clicks a UI object: the events go to it (and up its hierarchy) at the centre of its rect, even when other
+        /// objects overlap it (there is no layout pass, so laid-out siblings may share a place).
+        /// </summary>
+        public static GameObject Click(GameObject target)
+        {
+            var es = EventSystem.CurrentOrCreate();
+            var at = ScreenCenter(target);
+            s_State.Press(es, at, target);
+            var pressed = s_State.Data?.pointerPress;
+            s_State.Release(es, at, target);
+            return pressed;
+        }
+
+        /// <summary>Drags from one UI object onto another (events go to those objects, as Click(GameObject)).</summary>
+        public static void Drag(GameObject from, GameObject to, int steps = 5)
+        {
+            var es = EventSystem.CurrentOrCreate();
+            Vector2 a = ScreenCenter(from), b = ScreenCenter(to);
+            s_State.Press(es, a, from);
+            steps = Math.Max(1, steps);
+            for (int i = 1; i <= steps; i++) s_State.Move(es, Vector2.Lerp(a, b, (float)i / steps), i == steps ? to : from);
+            s_State.Release(es, b, to);
+        }
 
         /// <summary>Press at <paramref name="from"/>, move to <paramref name="to"/> in <paramref name="steps"/> steps, release.</summary>
         public static void Drag(Vector2 from, Vector2 to, int steps = 5)
@@ -223,14 +245,23 @@ namespace UnityEngine.EventSystems
 
             private PointerEventData Ensure(EventSystem es) => Data ??= new PointerEventData(es) { pointerId = -1 };
 
-            private GameObject Raycast(EventSystem es, PointerEventData d, Vector2 pos)
+            private GameObject Raycast(EventSystem es, PointerEventData d, Vector2 pos, GameObject forced = null)
             {
                 d.delta = pos - m_Last;
                 m_Last = pos;
                 d.position = pos;
-                var results = new List<RaycastResult>();
-                es.RaycastAll(d, results);
-                var first = results.Count > 0 ? results[0] : default;
+                RaycastResult first;
+                if (forced != null)
+                {
+                    var canvas = forced.GetComponentInParent<Canvas>();
+                    first = new RaycastResult { gameObject = forced, module = canvas != null ? canvas.rootCanvas.GetComponent<UI.GraphicRaycaster>() : null, screenPosition = pos, worldPosition = forced.transform.position };
+                }
+                else
+                {
+                    var results = new List<RaycastResult>();
+                    es.RaycastAll(d, results);
+                    first = results.Count > 0 ? results[0] : default;
+                }
                 d.pointerCurrentRaycast = first;
                 return first.gameObject;
             }
@@ -247,12 +278,12 @@ namespace UnityEngine.EventSystems
                 d.pointerEnter = newEnter;
             }
 
-            internal void Move(EventSystem es, Vector2 pos)
+            internal void Move(EventSystem es, Vector2 pos, GameObject forced = null)
             {
                 if (es == null) return;
                 var d = Ensure(es);
-                if (pos == d.position && d.pointerDrag == null) return;
-                var target = Raycast(es, d, pos);
+                if (pos == d.position && d.pointerDrag == null && forced == null) return;
+                var target = Raycast(es, d, pos, forced);
                 HandleEnterExit(d, target);
                 if (d.pointerDrag == null || d.pointerPress == null && !d.dragging) return;
                 if (!d.dragging && (!d.useDragThreshold || (pos - d.pressPosition).sqrMagnitude >= es.pixelDragThreshold * es.pixelDragThreshold))
@@ -273,11 +304,11 @@ namespace UnityEngine.EventSystems
                 }
             }
 
-            internal void Press(EventSystem es, Vector2 pos)
+            internal void Press(EventSystem es, Vector2 pos, GameObject forced = null)
             {
                 if (es == null) return;
                 var d = Ensure(es);
-                var target = Raycast(es, d, pos);
+                var target = Raycast(es, d, pos, forced);
                 HandleEnterExit(d, target);
                 d.eligibleForClick = true;
                 d.delta = Vector2.zero;
@@ -303,11 +334,11 @@ namespace UnityEngine.EventSystems
                 if (d.pointerDrag != null) ExecuteEvents.Execute(d.pointerDrag, d, ExecuteEvents.initializePotentialDrag);
             }
 
-            internal void Release(EventSystem es, Vector2 pos)
+            internal void Release(EventSystem es, Vector2 pos, GameObject forced = null)
             {
                 if (es == null || Data == null) return;
                 var d = Data;
-                var target = Raycast(es, d, pos);
+                var target = Raycast(es, d, pos, forced);
                 ExecuteEvents.Execute(d.pointerPress, d, ExecuteEvents.pointerUpHandler);
                 var clickHandler = ExecuteEvents.GetEventHandler<IPointerClickHandler>(target);
                 if (d.pointerClick != null && d.pointerClick == clickHandler && d.eligibleForClick)
