@@ -605,12 +605,7 @@ namespace VelteDor.Stubs.GameServer
             st.ThermalState = ThermalOf(s.Heat, st.Thermal_Capacity);
         }
 
-        private static ThermalState ThermalOf(float heat, float cap)
-        {
-            if (cap <= 0) return ThermalState.Nominal;
-            float r = heat / cap;
-            return r >= 1.2f ? ThermalState.Supercritical : r >= 1f ? ThermalState.Overheat : r >= 0.85f ? ThermalState.Critical : r >= 0.6f ? ThermalState.Warning : ThermalState.Nominal;
-        }
+        private static ThermalState ThermalOf(float heat, float cap) => ThermalSimulation.GetState(heat, cap);
 
         private void SendStats(Session s)
         {

@@ -81,6 +81,35 @@ namespace VelteDor.Tests
 
         public static bool WaitFor(Func<bool> condition, float seconds = 10f) => Player.RunUntil(condition, seconds);
 
+        /// <summary>
+        /// Flies into the server's sector as a user does: a new account signs in, then Multiplayer → the server
+        /// browser's address entry with the game port. Keeps the session when already flying there. Returns the local ship.
+        /// </summary>
+        public static VelteDor.Client.Gameplay.ShipController EnterSector()
+        {
+            Boot();
+            var net = VelteDor.Client.Networking.NetClient.Instance;
+            var ship = VelteDor.Client.Networking.PlayerTracker.Instance?.LocalPlayer;
+            if (SceneManager.GetActiveScene().name == "Sector1" && net != null && ship != null
+                && net.State == VelteDor.Client.Networking.NetClient.ConnectionState.Connected)
+                return ship.GetComponent<VelteDor.Client.Gameplay.ShipController>();
+
+            FreshLogin();
+            string name = "s" + Guid.NewGuid().ToString("N").Substring(0, 12);
+            Assert.Null(Server.Accounts.BeginRegistration(name, name + "@example.com", "secret12", out string code));
+            Assert.NotNull(Server.Accounts.ConfirmRegistration(name + "@example.com", code, out _));
+            Do("type UsernameInput " + name, "click ContinueButton");
+            Assert.True(WaitFor(() => Active("PasswordInput") != null), "the login panel did not show");
+            Do("type PasswordInput secret12", "click LoginButton");
+            Assert.True(WaitFor(() => Active("MultiplayerButton") != null), "the mode choice did not show");
+            Do("click MultiplayerButton");
+            Assert.True(WaitFor(() => Active("CodeInput") != null), "the server browser did not show");
+            Do("type CodeInput localhost:" + Server.GamePort, "click JoinButton");
+            Assert.True(WaitFor(() => VelteDor.Client.Networking.PlayerTracker.Instance?.LocalPlayer != null
+                && SceneManager.GetActiveScene().name == "Sector1", 30f), "the ship did not spawn in the sector");
+            return VelteDor.Client.Networking.PlayerTracker.Instance.LocalPlayer.GetComponent<VelteDor.Client.Gameplay.ShipController>();
+        }
+
         /// <summary>An active object by name or path, or null.</summary>
         public static GameObject Active(string name)
         {

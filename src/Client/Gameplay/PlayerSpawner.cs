@@ -242,6 +242,7 @@ namespace VelteDor.Client.Gameplay
 
             TouchThrustHud.EnsureExists();
             TouchThrustHud.Instance?.SyncFromSettings();
+            EnergyHudBootstrap.EnsureExists();
 
             GuiLayoutReset.ApplyDefaultsIfFirstRun();
         }
