@@ -52,21 +52,23 @@ namespace VelteDor.Tests
             Assert.Equal(combat.TotalThrust / combat.TotalMass, ship.Acceleration, 3);
 
             Vector3 start = ship.transform.position;
-            Game.Do("hold W 3", "wait 1");
+            Game.Do("hold W 3", "wait 2");
             Assert.Equal(100f, GameSettings.ThrustPercent);
             Assert.InRange(GameSettings.CruiseSpeedPercent, 30f, 70f);
             float cap = GameSettings.GetCruiseCapMps(ship.MaxSpeed);
             Assert.InRange(ship.CurrentSpeed, cap * 0.9f, cap + 0.01f);
             Assert.True(Vector3.Distance(start, ship.transform.position) > 20f);
             Assert.Equal(1f, NetClient.Instance.CurrentInput.MoveY);
-            Assert.True(Game.WaitFor(() => Vector3.Distance(ServerPosition(), ship.transform.position) < cap * 0.5f, 2f),
-                "the server's snapshot does not follow the ship");
 
             Game.Do("hold S 4");
             Assert.Equal(0f, GameSettings.ThrustPercent);
             Assert.Equal(0f, GameSettings.CruiseSpeedPercent);
             Assert.Equal(0f, NetClient.Instance.CurrentInput.MoveY);
             Assert.True(Game.WaitFor(() => ship.CurrentSpeed == 0f, 3f), "the ship did not brake");
+            // Alone in the sector the input goes out at the low reporting rate (every 5 s).
+            Assert.True(Game.WaitFor(() => Vector3.Distance(ServerPosition(), ship.transform.position) < 0.5f, 6f),
+                "the server's snapshot does not follow the ship");
+            Assert.True(Vector3.Distance(start, ServerPosition()) > 20f);
 
             Vector3 forward = ship.transform.forward, up = ship.transform.up;
             Game.Do("hold A 0.5");
@@ -293,13 +295,12 @@ namespace VelteDor.Tests
             TMP_Text alert = Game.Active("GameHUDCanvas/AlertText").GetComponent<TMP_Text>();
             Assert.Equal("Out of ammo", alert.text);
             float low = 1f, high = 0f;
-            for (int i = 0; i < 100; i++)
+            Assert.True(Game.WaitFor(() =>
             {
-                Game.Player.RunFrame();
                 low = Mathf.Min(low, alert.color.a);
                 high = Mathf.Max(high, alert.color.a);
-            }
-            Assert.True(low < 0.2f && high > 0.8f, $"alpha {low}..{high}");
+                return low < 0.2f && high > 0.8f;
+            }, 3f), $"alpha {low}..{high}");
             GameHUD.Instance.HideAlert();
 
             ConnectionNotice.Show("Reconnected.");
