@@ -71,15 +71,11 @@ namespace UnityEngine
             foreach (var c in src.m_Components)
             {
                 if (c is Transform || c.m_Destroyed) continue;
-                var existing = go.GetComponents(c.GetType()).FirstOrDefault(x => !map.Values.Contains(x));
-                var nc = existing ?? (Component)Activator.CreateInstance(c.GetType(), true);
-                if (existing == null)
-                {
-                    nc.m_GameObject = go;
-                    go.m_Components.Add(nc);
-                    nc.EngineAttached();
-                    if (nc is MonoBehaviour mb) EngineLoop.RegisterBehaviour(mb);
-                }
+                var nc = (Component)Activator.CreateInstance(c.GetType(), true);
+                nc.m_GameObject = go;
+                go.m_Components.Add(nc);
+                nc.EngineAttached();
+                if (nc is MonoBehaviour mb) EngineLoop.RegisterBehaviour(mb);
                 if (c is Behaviour b) ((Behaviour)nc).m_Enabled = b.m_Enabled;
                 map[c] = nc;
             }

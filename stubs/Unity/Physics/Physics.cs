@@ -31,6 +31,9 @@ namespace UnityEngine
 
     public class Rigidbody : Component
     {
+        internal static readonly List<Rigidbody> s_Bodies = new List<Rigidbody>();
+        internal override void EngineAttached() { if (!m_GameObject.m_IsAsset) s_Bodies.Add(this); }
+        internal override void EngineDetached() { s_Bodies.Remove(this); }
         private Vector3 m_Force, m_Torque;
         public Vector3 linearVelocity { get; set; }
         public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
@@ -183,6 +186,9 @@ namespace UnityEngine
 
     public class Collider : Component
     {
+        internal static readonly List<Collider> s_Colliders = new List<Collider>();
+        internal override void EngineAttached() { if (!m_GameObject.m_IsAsset) s_Colliders.Add(this); }
+        internal override void EngineDetached() { s_Colliders.Remove(this); }
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
         public float contactOffset { get; set; } = 0.01f;
@@ -247,7 +253,7 @@ namespace UnityEngine
         /// <summary>Advances every active Rigidbody by one fixed step (called by the engine loop).</summary>
         public static void Simulate(float step)
         {
-            foreach (var rb in Object.FindAll(typeof(Rigidbody), false).Cast<Rigidbody>().ToArray()) rb.Integrate(step);
+            foreach (var rb in Rigidbody.s_Bodies.ToArray()) if (!rb.m_Destroyed && rb.gameObject.activeInHierarchy) rb.Integrate(step);
         }
         public static void SyncTransforms() { }
 
@@ -257,8 +263,8 @@ namespace UnityEngine
         public static void IgnoreLayerCollision(int a, int b, bool ignore = true) { }
 
         private static IEnumerable<Collider> Colliders(int mask, QueryTriggerInteraction q)
-            => Object.FindAll(typeof(Collider), false).Cast<Collider>()
-                .Where(c => c.enabled && ((1 << c.gameObject.layer) & mask) != 0 && !(c.isTrigger && (q == QueryTriggerInteraction.Ignore || (q == QueryTriggerInteraction.UseGlobal && !queriesHitTriggers))));
+            => Collider.s_Colliders.ToArray()
+                .Where(c => !c.m_Destroyed && c.enabled && c.gameObject.activeInHierarchy && ((1 << c.gameObject.layer) & mask) != 0 && !(c.isTrigger && (q == QueryTriggerInteraction.Ignore || (q == QueryTriggerInteraction.UseGlobal && !queriesHitTriggers))));
 
         internal static bool RayTest(Collider c, Ray ray, float maxDistance, out RaycastHit hit)
         {

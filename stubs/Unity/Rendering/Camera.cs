@@ -96,8 +96,20 @@ namespace UnityEngine
             transform.SetPositionAndRotation(other.transform.position, other.transform.rotation);
         }
 
-        private static Camera[] Enabled() => FindAll(typeof(Camera), false).Cast<Camera>().Where(c => c.enabled).OrderBy(c => c.depth).ToArray();
-        public static Camera main => FindAll(typeof(Camera), false).Cast<Camera>().FirstOrDefault(c => c.enabled && c.CompareTag("MainCamera"));
+        private static readonly System.Collections.Generic.List<Camera> s_Cameras = new System.Collections.Generic.List<Camera>();
+        internal override void EngineAttached() { if (!m_GameObject.m_IsAsset) s_Cameras.Add(this); }
+        internal override void EngineDetached() { s_Cameras.Remove(this); }
+        private static Camera[] Enabled() => s_Cameras.Where(c => !c.m_Destroyed && c.enabled && c.gameObject.activeInHierarchy).OrderBy(c => c.depth).ToArray();
+        /// <summary>The first enabled camera tagged MainCamera on an active object.</summary>
+        public static Camera main
+        {
+            get
+            {
+                foreach (var c in s_Cameras)
+                    if (!c.m_Destroyed && c.enabled && c.m_GameObject.CompareTag("MainCamera") && c.m_GameObject.activeInHierarchy) return c;
+                return null;
+            }
+        }
         public static Camera current => null;
         public static Camera[] allCameras => Enabled();
         public static int allCamerasCount => Enabled().Length;
