@@ -365,7 +365,10 @@ namespace UnityEngine.InputSystem
             s_Delta = Vector2.zero; s_Scroll = Vector2.zero;
             var pending = s_Pending.ToArray();
             s_Pending.Clear();
-            foreach (var a in pending) a();
+            foreach (var a in pending)
+            {
+                try { a(); } catch (Exception e) { Debug.LogException(e); }
+            }
             Mouse.current.delta.Set(s_Delta);
             Mouse.current.scroll.Set(s_Scroll);
             bool any = false;
