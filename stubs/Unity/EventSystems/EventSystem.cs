@@ -137,6 +137,12 @@ namespace UnityEngine.EventSystems
         {
             if (current != this) return;
             var mouse = Mouse.current;
+            if (InputFeed.s_PointerHandledFrame == Time.frameCount)
+            {
+                m_Mouse.Sync(mouse.position.ReadValue());
+                if (m_Selected != null) ExecuteEvents.Execute(m_Selected, new BaseEventData(this), ExecuteEvents.updateSelectedHandler);
+                return;
+            }
             var pos = mouse.position.ReadValue();
             var scroll = mouse.scroll.ReadValue();
             if (mouse.leftButton.wasPressedThisFrame) m_Mouse.Press(this, pos);
@@ -182,6 +188,7 @@ namespace UnityEngine.EventSystems
         public static GameObject Click(Vector2 screenPosition)
         {
             var es = EventSystem.CurrentOrCreate();
+            FeedMouse(screenPosition, screenPosition);
             s_State.Press(es, screenPosition);
             var pressed = s_State.Data?.pointerPress;
             s_State.Release(es, screenPosition);
@@ -196,6 +203,7 @@ namespace UnityEngine.EventSystems
         {
             var es = EventSystem.CurrentOrCreate();
             var at = ScreenCenter(target);
+            FeedMouse(at, at);
             s_State.Press(es, at, target);
             var pressed = s_State.Data?.pointerPress;
             s_State.Release(es, at, target);
@@ -207,6 +215,7 @@ namespace UnityEngine.EventSystems
         {
             var es = EventSystem.CurrentOrCreate();
             Vector2 a = ScreenCenter(from), b = ScreenCenter(to);
+            FeedMouse(a, b);
             s_State.Press(es, a, from);
             steps = Math.Max(1, steps);
             for (int i = 1; i <= steps; i++) s_State.Move(es, Vector2.Lerp(a, b, (float)i / steps), i == steps ? to : from);
@@ -217,6 +226,7 @@ namespace UnityEngine.EventSystems
         public static void Drag(Vector2 from, Vector2 to, int steps = 5)
         {
             var es = EventSystem.CurrentOrCreate();
+            FeedMouse(from, to);
             s_State.Press(es, from);
             steps = Math.Max(1, steps);
             for (int i = 1; i <= steps; i++) s_State.Move(es, Vector2.Lerp(from, to, (float)i / steps));
@@ -224,6 +234,19 @@ namespace UnityEngine.EventSystems
         }
 
         public static void Scroll(Vector2 screenPosition, Vector2 delta) => s_State.Scroll(EventSystem.CurrentOrCreate(), screenPosition, delta);
+
+        /// <summary>
+        /// The same press also reaches the stand-in mouse in the next frame (position, left button pressed and
+        /// released), for scripts that read Mouse.current; the EventSystem does not dispatch it a second time.
+        /// </summary>
+        private static void FeedMouse(Vector2 pressAt, Vector2 releaseAt)
+        {
+            InputFeed.MoveMouse(pressAt);
+            InputFeed.PressMouse(0);
+            if (releaseAt != pressAt) InputFeed.MoveMouse(releaseAt);
+            InputFeed.ReleaseMouse(0);
+            InputFeed.MarkPointerHandled();
+        }
 
         /// <summary>Centre of a RectTransform in screen space (overlay canvases: world = screen).</summary>
         public static Vector2 ScreenCenter(GameObject target)
@@ -244,6 +267,7 @@ namespace UnityEngine.EventSystems
             private Vector2 m_Last;
 
             private PointerEventData Ensure(EventSystem es) => Data ??= new PointerEventData(es) { pointerId = -1 };
+            internal void Sync(Vector2 pos) { if (Data != null) { Data.position = pos; m_Last = pos; } }
 
             private GameObject Raycast(EventSystem es, PointerEventData d, Vector2 pos, GameObject forced = null)
             {

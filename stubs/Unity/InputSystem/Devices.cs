@@ -360,8 +360,13 @@ namespace UnityEngine.InputSystem
             for (int i = 0; i < 5; i++) if (Mouse.current.Button(i).isPressed) Mouse.current.Button(i).Apply(false);
         });
 
+        internal static int s_PointerHandledFrame = -1;
+        private static bool s_PointerHandledPending;
+        internal static void MarkPointerHandled() => s_PointerHandledPending = true;
+
         internal static void Apply()
         {
+            if (s_PointerHandledPending) { s_PointerHandledPending = false; s_PointerHandledFrame = Time.frameCount; }
             s_Delta = Vector2.zero; s_Scroll = Vector2.zero;
             var pending = s_Pending.ToArray();
             s_Pending.Clear();
