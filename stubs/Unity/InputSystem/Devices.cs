@@ -276,7 +276,7 @@ namespace UnityEngine.InputSystem
 
     public class Mouse : Pointer
     {
-        public static Mouse current { get; internal set; } = new Mouse();
+        public static new Mouse current { get; internal set; } = new Mouse();
         public Vector2Control scroll { get; } = new Vector2Control { name = "scroll" };
         public ButtonControl leftButton { get; } = new ButtonControl { name = "leftButton" };
         public ButtonControl rightButton { get; } = new ButtonControl { name = "rightButton" };
@@ -317,7 +317,7 @@ namespace UnityEngine.InputSystem
 
     public class Touchscreen : Pointer
     {
-        public static Touchscreen current => null;
+        public static new Touchscreen current => null;
         public TouchControl primaryTouch { get; } = new TouchControl { name = "primaryTouch" };
         public ReadOnlyArray<TouchControl> touches { get; } = new ReadOnlyArray<TouchControl>(Array.Empty<TouchControl>());
     }
