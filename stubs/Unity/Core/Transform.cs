@@ -120,11 +120,15 @@ namespace UnityEngine
             if (p == m_Parent) return;
             if (p != null && p.IsChildOf(this)) { Debug.LogError("Cannot make a transform a child of itself or its descendants."); return; }
             bool wasActive = m_GameObject.activeInHierarchy;
+            bool wasInDontDestroy = root.m_GameObject.m_DontDestroyOnLoad;
+            int oldScene = root.m_GameObject.m_SceneHandle;
             Vector3 wp = position; Quaternion wr = rotation; Vector3 ws = lossyScale;
             m_Parent?.m_Children.Remove(this);
             m_Parent = p;
             p?.m_Children.Add(this);
-            if (p != null && m_GameObject.m_DontDestroyOnLoad) m_GameObject.m_DontDestroyOnLoad = false;
+            // An object keeps its scene when it leaves its parent; one put under a parent joins the parent's scene.
+            if (p != null) m_GameObject.m_DontDestroyOnLoad = false;
+            else { m_GameObject.m_DontDestroyOnLoad = wasInDontDestroy; m_GameObject.m_SceneHandle = oldScene; }
             if (worldPositionStays)
             {
                 rotation = wr;
