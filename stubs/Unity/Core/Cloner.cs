@@ -112,9 +112,10 @@ namespace UnityEngine
 
         private static bool IsSerialized(FieldInfo f)
         {
-            if (f.IsStatic || f.IsLiteral || f.IsInitOnly || f.IsDefined(typeof(NonSerializedAttribute), false)) return false;
+            if (f.IsStatic || f.IsLiteral || f.IsDefined(typeof(NonSerializedAttribute), false)) return false;
             if (f.FieldType.IsSubclassOf(typeof(Delegate))) return false;
             if (f.DeclaringType.Assembly == s_Engine) return true;
+            if (f.IsInitOnly) return false;
             return f.IsPublic || f.IsDefined(typeof(SerializeField), false) || f.IsDefined(typeof(SerializeReference), false);
         }
 
@@ -153,6 +154,18 @@ namespace UnityEngine
                     na.SetValue(e, i);
                 }
                 result = na;
+                return true;
+            }
+            if (engine && v is IDictionary dict)
+            {
+                var nd = (IDictionary)Activator.CreateInstance(type);
+                foreach (DictionaryEntry e in dict) nd[e.Key] = e.Value;
+                result = nd;
+                return true;
+            }
+            if (engine && type.IsGenericType && type.GetGenericTypeDefinition() == typeof(HashSet<>))
+            {
+                result = Activator.CreateInstance(type, v);
                 return true;
             }
             if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))

@@ -51,8 +51,8 @@ namespace UnityEngine.EventSystems
     public class EventSystem : UIBehaviour
     {
         private static readonly List<EventSystem> s_Systems = new List<EventSystem>();
-        private GameObject m_Selected;
-        private bool m_SelectionGuard;
+        [NonSerialized] private GameObject m_Selected;
+        [NonSerialized] private bool m_SelectionGuard;
         internal readonly PointerInput.PointerState m_Mouse = new PointerInput.PointerState();
 
         /// <summary>The most recently enabled EventSystem (null if there is none).</summary>

@@ -34,7 +34,7 @@ namespace UnityEngine
         internal static readonly List<Rigidbody> s_Bodies = new List<Rigidbody>();
         internal override void EngineAttached() { if (!m_GameObject.m_IsAsset) s_Bodies.Add(this); }
         internal override void EngineDetached() { s_Bodies.Remove(this); }
-        private Vector3 m_Force, m_Torque;
+        [NonSerialized] private Vector3 m_Force, m_Torque;
         public Vector3 linearVelocity { get; set; }
         public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
         public Vector3 angularVelocity { get; set; }

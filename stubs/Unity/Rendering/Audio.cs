@@ -26,8 +26,8 @@ namespace UnityEngine
 
     public sealed class AudioSource : Behaviour
     {
-        private float m_StartedAt = -1f;
-        private bool m_Paused;
+        [NonSerialized] private float m_StartedAt = -1f;
+        [NonSerialized] private bool m_Paused;
         public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;

@@ -71,6 +71,7 @@ namespace UnityEngine
             public void ResetVelocity() { hasVelocity = false; }
         }
 
+        [Serializable]
         internal sealed class MainData
         {
             public bool loop = true, playOnAwake = true, prewarm;
@@ -108,6 +109,7 @@ namespace UnityEngine
             public bool useUnscaledTime { get => d.useUnscaledTime; set => d.useUnscaledTime = value; }
         }
 
+        [Serializable]
         internal sealed class ModuleData
         {
             public bool enabled;

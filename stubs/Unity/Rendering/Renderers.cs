@@ -32,7 +32,7 @@ namespace UnityEngine
     {
         private Material[] m_Materials = Array.Empty<Material>();
         [NonSerialized] private bool m_Instanced;
-        private MaterialPropertyBlock m_Block;
+        [NonSerialized] private MaterialPropertyBlock m_Block;
         public bool enabled { get; set; } = true;
         public bool isVisible => enabled && gameObject.activeInHierarchy;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;

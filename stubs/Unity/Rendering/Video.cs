@@ -32,8 +32,8 @@ namespace UnityEngine.Video
 
         private VideoClip m_Clip;
         private string m_Url = "";
-        private bool m_Preparing, m_Prepared, m_Playing, m_Paused, m_PlayWhenPrepared, m_StartedRaised;
-        private double m_Time;
+        [NonSerialized] private bool m_Preparing, m_Prepared, m_Playing, m_Paused, m_PlayWhenPrepared, m_StartedRaised;
+        [NonSerialized] private double m_Time;
 
         public VideoSource source { get; set; }
         public VideoClip clip { get => m_Clip; set { m_Clip = value; Unprepare(); } }
