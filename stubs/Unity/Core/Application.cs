@@ -26,6 +26,14 @@ namespace UnityEngine
         public static event Func<bool> wantsToQuit;
         public static event Action<bool> focusChanged;
         public static event Action<string, string, LogType> logMessageReceived;
+        public static event Action<string, string, LogType> logMessageReceivedThreaded;
+        private static int s_MainThread = System.Threading.Thread.CurrentThread.ManagedThreadId;
+        internal static void SetMainThread() => s_MainThread = System.Threading.Thread.CurrentThread.ManagedThreadId;
+        internal static void RaiseLog(string condition, string stackTrace, LogType type)
+        {
+            logMessageReceivedThreaded?.Invoke(condition, stackTrace, type);
+            if (System.Threading.Thread.CurrentThread.ManagedThreadId == s_MainThread) logMessageReceived?.Invoke(condition, stackTrace, type);
+        }
 
         public static RuntimePlatform platform => OperatingSystem.IsWindows() ? RuntimePlatform.WindowsPlayer : OperatingSystem.IsMacOS() ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
         public static bool isMobilePlatform => false;

@@ -35,6 +35,7 @@ namespace UnityEngine
         public static bool Step(float deltaTime)
         {
             if (s_Quit) return false;
+            if (Time.frameCount == 0) Application.SetMainThread();
             Time.BeginFrame(deltaTime);
             SceneManagement.SceneManager.ProcessPending();
             InputSystem.InputState.BeginFrame();
