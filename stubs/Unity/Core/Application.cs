@@ -147,22 +147,38 @@ namespace UnityEngine
         public static int graphicsMemorySize => 0;
     }
 
-    /// <summary>Key/value preferences, kept as JSON in persistentDataPath/PlayerPrefs.json (written on Save and at quit).</summary>
+    /// <summary>
+    /// Key/value preferences, kept as JSON in persistentDataPath/PlayerPrefs.json (written on Save and at quit).
+    /// Each value keeps its type: reading a key with another type's getter gives the default, as in the engine.
+    /// </summary>
     public static class PlayerPrefs
     {
-        private static Dictionary<string, JsonElement> s_Values;
+        private sealed class Entry { public string type { get; set; } public JsonElement value { get; set; } }
+        private static Dictionary<string, Entry> s_Values;
         private static string FilePath => Path.Combine(Application.persistentDataPath, "PlayerPrefs.json");
 
-        private static Dictionary<string, JsonElement> Values
+        private static Dictionary<string, Entry> Values
         {
             get
             {
                 if (s_Values != null) return s_Values;
-                s_Values = new Dictionary<string, JsonElement>();
+                s_Values = new Dictionary<string, Entry>();
                 try
                 {
                     if (File.Exists(FilePath))
-                        s_Values = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(File.ReadAllText(FilePath)) ?? s_Values;
+                    {
+                        var raw = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(File.ReadAllText(FilePath));
+                        foreach (var kv in raw ?? new Dictionary<string, JsonElement>())
+                        {
+                            var e = kv.Value;
+                            if (e.ValueKind == JsonValueKind.Object && e.TryGetProperty("type", out var t) && e.TryGetProperty("value", out var v))
+                                s_Values[kv.Key] = new Entry { type = t.GetString(), value = v.Clone() };
+                            else if (e.ValueKind == JsonValueKind.String)
+                                s_Values[kv.Key] = new Entry { type = "string", value = e.Clone() };
+                            else if (e.ValueKind == JsonValueKind.Number)
+                                s_Values[kv.Key] = new Entry { type = e.TryGetInt32(out _) ? "int" : "float", value = e.Clone() };
+                        }
+                    }
                 }
                 catch (Exception e) { Debug.LogWarning("[PlayerPrefs] could not read " + FilePath + ": " + e.Message); }
                 return s_Values;
@@ -171,16 +187,20 @@ namespace UnityEngine
 
         internal static void Reload() { s_Values = null; }
 
-        private static JsonElement Element<T>(T v) => JsonSerializer.SerializeToElement(v);
-        public static void SetInt(string key, int value) => Values[key] = Element(value);
-        public static void SetFloat(string key, float value) => Values[key] = Element(value);
-        public static void SetString(string key, string value) => Values[key] = Element(value ?? "");
-        public static int GetInt(string key, int defaultValue = 0)
-            => Values.TryGetValue(key, out var e) && e.ValueKind == JsonValueKind.Number ? (e.TryGetInt32(out int i) ? i : (int)e.GetDouble()) : defaultValue;
-        public static float GetFloat(string key, float defaultValue = 0f)
-            => Values.TryGetValue(key, out var e) && e.ValueKind == JsonValueKind.Number ? (float)e.GetDouble() : defaultValue;
-        public static string GetString(string key, string defaultValue = "")
-            => Values.TryGetValue(key, out var e) && e.ValueKind == JsonValueKind.String ? e.GetString() : defaultValue;
+        private static void Set<T>(string key, string type, T v) => Values[key] = new Entry { type = type, value = JsonSerializer.SerializeToElement(v) };
+        private static bool TryGet(string key, string type, out JsonElement v)
+        {
+            v = default;
+            if (!Values.TryGetValue(key, out var e) || e.type != type) return false;
+            v = e.value;
+            return true;
+        }
+        public static void SetInt(string key, int value) => Set(key, "int", value);
+        public static void SetFloat(string key, float value) => Set(key, "float", value);
+        public static void SetString(string key, string value) => Set(key, "string", value ?? "");
+        public static int GetInt(string key, int defaultValue = 0) => TryGet(key, "int", out var v) ? v.GetInt32() : defaultValue;
+        public static float GetFloat(string key, float defaultValue = 0f) => TryGet(key, "float", out var v) ? v.GetSingle() : defaultValue;
+        public static string GetString(string key, string defaultValue = "") => TryGet(key, "string", out var v) ? v.GetString() : defaultValue;
         public static bool HasKey(string key) => Values.ContainsKey(key);
         public static void DeleteKey(string key) => Values.Remove(key);
         public static void DeleteAll() => Values.Clear();
