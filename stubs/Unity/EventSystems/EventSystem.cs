@@ -217,8 +217,11 @@ namespace UnityEngine.EventSystems
             Vector2 a = ScreenCenter(from), b = ScreenCenter(to);
             FeedMouse(a, b);
             s_State.Press(es, a, from);
+            // Past the drag threshold first, so a drag between objects that share a place is still a drag.
+            var start = a + new Vector2(es.pixelDragThreshold + 1, 0f);
+            s_State.Move(es, start, from);
             steps = Math.Max(1, steps);
-            for (int i = 1; i <= steps; i++) s_State.Move(es, Vector2.Lerp(a, b, (float)i / steps), i == steps ? to : from);
+            for (int i = 1; i <= steps; i++) s_State.Move(es, Vector2.Lerp(start, b, (float)i / steps), i == steps ? to : from);
             s_State.Release(es, b, to);
         }
 
@@ -306,10 +309,11 @@ namespace UnityEngine.EventSystems
             {
                 if (es == null) return;
                 var d = Ensure(es);
-                if (pos == d.position && d.pointerDrag == null && forced == null) return;
+                bool moved = pos != d.position;
+                if (!moved && forced == null) return;
                 var target = Raycast(es, d, pos, forced);
                 HandleEnterExit(d, target);
-                if (d.pointerDrag == null || d.pointerPress == null && !d.dragging) return;
+                if (d.pointerDrag == null || d.pointerPress == null && !d.dragging || !moved) return;
                 if (!d.dragging && (!d.useDragThreshold || (pos - d.pressPosition).sqrMagnitude >= es.pixelDragThreshold * es.pixelDragThreshold))
                 {
                     ExecuteEvents.Execute(d.pointerDrag, d, ExecuteEvents.beginDragHandler);
