@@ -97,8 +97,8 @@ namespace UnityEngine
             if (t == typeof(string)) { w.WriteStringValue((string)v ?? ""); return; }
             if (t == typeof(bool)) { w.WriteBooleanValue((bool)v); return; }
             if (t.IsEnum) { w.WriteNumberValue(Convert.ToInt64(v)); return; }
-            if (t == typeof(float)) { float f = (float)v; if (float.IsFinite(f)) w.WriteNumberValue(f); else w.WriteNumberValue(0); return; }
-            if (t == typeof(double)) { double d = (double)v; if (double.IsFinite(d)) w.WriteNumberValue(d); else w.WriteNumberValue(0); return; }
+            if (t == typeof(float)) { WriteReal(w, (float)v); return; }
+            if (t == typeof(double)) { WriteReal(w, (double)v); return; }
             if (t == typeof(char)) { w.WriteNumberValue((char)v); return; }
             if (t == typeof(ulong)) { w.WriteNumberValue((ulong)v); return; }
             if (t.IsPrimitive) { w.WriteNumberValue(Convert.ToInt64(v)); return; }
@@ -120,6 +120,15 @@ namespace UnityEngine
             if (depth > 10) { w.WriteStartObject(); w.WriteEndObject(); return; }
             if (v == null) v = Activator.CreateInstance(t, true);
             WriteObject(w, v, depth);
+        }
+
+        /// <summary>Reals as the engine writes them: the value as a double, always with a decimal point (1 is "1.0").</summary>
+        private static void WriteReal(Utf8JsonWriter w, double d)
+        {
+            if (!double.IsFinite(d)) d = 0;
+            string s = d.ToString("R", System.Globalization.CultureInfo.InvariantCulture);
+            if (s.IndexOf('.') < 0 && s.IndexOf('E') < 0) s += ".0";
+            w.WriteRawValue(s, true);
         }
 
         // ---- reading ----
