@@ -435,8 +435,8 @@ namespace VelteDor.Stubs.GameServer
 
         private void HandleTriggerFired(Session s, SpawnTriggerFiredRequest r)
         {
-            // A known trigger spawns the first NPC template near the reported position for two minutes.
-            string error = s.Role < (int)UserRole.Developer ? "Developers only." : Triggers.Any(t => t.id == r.TriggerId) ? null : "Unknown trigger.";
+            // A known trigger spawns the first NPC template near the reported position for one minute.
+            string error = Triggers.Any(t => t.id == r.TriggerId) ? null : "Unknown trigger.";
             int spawned = 0;
             long until = 0;
             if (error == null)
@@ -445,7 +445,7 @@ namespace VelteDor.Stubs.GameServer
                 if (tpl == null) error = "No entity template to spawn.";
                 else
                 {
-                    var e = SpawnFromTemplate(tpl, new Vec3f(r.PlayerPosition.X + 150, r.PlayerPosition.Y, r.PlayerPosition.Z + 150), 2f, 0f);
+                    var e = SpawnFromTemplate(tpl, new Vec3f(r.PlayerPosition.X + 150, r.PlayerPosition.Y, r.PlayerPosition.Z + 150), 1f, 0f);
                     spawned = e.Id;
                     until = e.DespawnAtMs;
                 }
