@@ -8,6 +8,8 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
 namespace VelteDor.Stubs.GameServer
@@ -113,6 +115,9 @@ namespace VelteDor.Stubs.GameServer
 
             var builder = WebApplication.CreateSlimBuilder();
             builder.Logging.ClearProviders();
+            // The host never takes over the process's signals: a test runner keeps its own, and the
+            // console program stops the host itself.
+            builder.Services.AddSingleton<IHostLifetime>(new QuietLifetime());
             builder.WebHost.ConfigureKestrel(k =>
             {
                 foreach (int port in new[] { WebPort, GamePort })
@@ -173,6 +178,12 @@ namespace VelteDor.Stubs.GameServer
             }
             ctx.Response.StatusCode = 426;
             await ctx.Response.WriteAsync("The game server speaks WebSocket at /ws");
+        }
+
+        private sealed class QuietLifetime : IHostLifetime
+        {
+            public Task WaitForStartAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+            public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
         }
 
         private static int FreePort()

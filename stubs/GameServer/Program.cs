@@ -1,5 +1,6 @@
 // Stand-in for the game's servers: the console entry point.
 using System;
+using System.Runtime.InteropServices;
 using System.Threading;
 
 namespace VelteDor.Stubs.GameServer
@@ -21,12 +22,21 @@ namespace VelteDor.Stubs.GameServer
             }
 
             var host = new GameServerHost();
-            host.Start(options);
+            try
+            {
+                host.Start(options);
+            }
+            catch (Exception ex)
+            {
+                Console.Error.WriteLine($"[GameServer] Could not start: {ex.GetBaseException().Message}");
+                host.Stop();
+                return 1;
+            }
             Console.WriteLine($"[GameServer] Running. Sign-in {host.AuthUrl}, game {host.GameUrl}. Ctrl+C to stop.");
 
             var done = new ManualResetEventSlim();
             Console.CancelKeyPress += (s, e) => { e.Cancel = true; done.Set(); };
-            AppDomain.CurrentDomain.ProcessExit += (s, e) => done.Set();
+            using var term = PosixSignalRegistration.Create(PosixSignal.SIGTERM, ctx => { ctx.Cancel = true; done.Set(); });
             done.Wait();
             host.Stop();
             return 0;
