@@ -78,6 +78,7 @@ namespace VelteDor.Stubs.GameServer
         private WebApplication _app;
         private CancellationTokenSource _stopping;
         private UdpPunchService _udp;
+        private UdpGameService _udpGame;
 
         public GameServerOptions Options { get; private set; }
         public GameData Data { get; private set; }
@@ -89,6 +90,8 @@ namespace VelteDor.Stubs.GameServer
         public int GamePort { get; private set; }
         public string AuthUrl => $"ws://localhost:{WebPort}/auth";
         public string GameUrl => $"ws://localhost:{GamePort}/ws";
+        /// <summary>The same game server over UDP (the player-hosted path).</summary>
+        public string GameUdpUrl => $"udp://127.0.0.1:{GamePort}";
         public string WebBaseUrl => $"http://localhost:{WebPort}";
 
         /// <summary>Most recent verification code per e-mail (what the console prints).</summary>
@@ -131,10 +134,12 @@ namespace VelteDor.Stubs.GameServer
             _app.Run(HandleAsync);
             _app.StartAsync().GetAwaiter().GetResult();
 
+            _udpGame = new UdpGameService(GamePort, World);
+            if (_udpGame.Start()) Web.UdpHostEndpoint = "127.0.0.1:" + GamePort;
             _udp = new UdpPunchService(WebPort, Web);
             _udp.Start();
             World.Start();
-            Log.Info("GameServer", $"Sign-in {AuthUrl}, web {WebBaseUrl}/api, game {GameUrl}, UDP punch {WebPort}, data {Options.DataPath ?? GameData.DefaultPath()}");
+            Log.Info("GameServer", $"Sign-in {AuthUrl}, web {WebBaseUrl}/api, game {GameUrl} and {GameUdpUrl}, UDP punch {WebPort}, data {Options.DataPath ?? GameData.DefaultPath()}");
         }
 
         public void Stop()
@@ -143,6 +148,7 @@ namespace VelteDor.Stubs.GameServer
             _stopping.Cancel();
             World?.Stop();
             _udp?.Stop();
+            _udpGame?.Stop();
             try { _app.StopAsync().Wait(TimeSpan.FromSeconds(5)); } catch { }
             try { ((IDisposable)_app).Dispose(); } catch { }
             _app = null;
@@ -156,7 +162,7 @@ namespace VelteDor.Stubs.GameServer
             if (ctx.WebSockets.IsWebSocketRequest)
             {
                 using var socket = await ctx.WebSockets.AcceptWebSocketAsync();
-                var peer = new Peer(socket, ctx.Connection.RemoteIpAddress + ":" + ctx.Connection.RemotePort);
+                var peer = new WebSocketPeer(socket, ctx.Connection.RemoteIpAddress + ":" + ctx.Connection.RemotePort);
                 if (port == GamePort)
                 {
                     World.OnOpen(peer);

@@ -7,34 +7,46 @@ using System.Threading.Tasks;
 
 namespace VelteDor.Stubs.GameServer
 {
-    /// <summary>A WebSocket client; Send may be called from any thread, packets leave in order.</summary>
-    public sealed class Peer
+    /// <summary>One connected client, whatever carries its packets; Send may be called from any thread.</summary>
+    public abstract class Peer
     {
         private static int _nextId;
-        private readonly WebSocket _socket;
-        private readonly Channel<byte[]> _outbox = Channel.CreateUnbounded<byte[]>(new UnboundedChannelOptions { SingleReader = true });
-        private readonly CancellationTokenSource _cts = new CancellationTokenSource();
 
         public int Id { get; } = Interlocked.Increment(ref _nextId);
-        public string Remote { get; }
-        public bool IsOpen => _socket.State == WebSocketState.Open && !_cts.IsCancellationRequested;
+        public string Remote { get; protected set; }
 
         /// <summary>Whatever the owning service attaches (the game session).</summary>
         public object Tag { get; set; }
 
-        public Peer(WebSocket socket, string remote)
+        /// <summary>Queues one packet; packets leave in the order they were queued.</summary>
+        public abstract void Send(byte[] packet);
+
+        /// <summary>Ends the connection once what is queued has left.</summary>
+        public abstract void Close();
+    }
+
+    /// <summary>A WebSocket client: binary messages, one packet each.</summary>
+    public sealed class WebSocketPeer : Peer
+    {
+        private readonly WebSocket _socket;
+        private readonly Channel<byte[]> _outbox = Channel.CreateUnbounded<byte[]>(new UnboundedChannelOptions { SingleReader = true });
+        private readonly CancellationTokenSource _cts = new CancellationTokenSource();
+
+        public bool IsOpen => _socket.State == WebSocketState.Open && !_cts.IsCancellationRequested;
+
+        public WebSocketPeer(WebSocket socket, string remote)
         {
             _socket = socket;
             Remote = remote;
         }
 
-        public void Send(byte[] packet)
+        public override void Send(byte[] packet)
         {
             if (packet != null && !_cts.IsCancellationRequested)
                 _outbox.Writer.TryWrite(packet);
         }
 
-        public void Close()
+        public override void Close()
         {
             _outbox.Writer.TryComplete();
         }
