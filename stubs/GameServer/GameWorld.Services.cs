@@ -350,7 +350,8 @@ namespace VelteDor.Stubs.GameServer
             long now = Wire.NowMs();
             string key = s.PlayerId + "|" + RocketMagazineKey(r);
             float interval = mod.FireRate > 0 ? 1000f / mod.FireRate : 500f;
-            if (_moduleCooldowns.TryGetValue(key, out long ready) && now < ready - 50) return Result(s, r, ShipActionError.Cooldown);
+            // The client paces its own shots; a fifth of the interval absorbs frame and network jitter.
+            if (_moduleCooldowns.TryGetValue(key, out long ready) && now < ready - (long)(interval * 0.2f)) return Result(s, r, ShipActionError.Cooldown);
             int shots = Math.Max(1, r.ClusterCount);
             float energy = mod.EnergyConsumptionActive * shots;
             if (s.Energy < energy) return Result(s, r, ShipActionError.InsufficientEnergy);
@@ -594,10 +595,10 @@ namespace VelteDor.Stubs.GameServer
             }
             if (a.RespawnAtMs != 0) { a.RespawnAtMs = 0; a.Remaining = a.Capacity; }
             float range = mod.WeaponRange > 0 ? mod.WeaponRange : HarvestConstants.DefaultMiningRangeMeters;
-            float reach = range + HarvestConstants.AsteroidCapacityM3 * 0 + 30f * Math.Max(1f, a.Data.Scale);
+            float reach = range + 30f * Math.Max(1f, a.Data.Scale);
             if (Dist(s.Position, a.Data.Position) > reach * RangeSlack) return Result(s, r, ShipActionError.OutOfRange);
             string key = s.PlayerId + "|harvest|" + r.ModuleName;
-            if (_moduleCooldowns.TryGetValue(key, out long ready) && now < ready - 100) return Result(s, r, ShipActionError.Cooldown);
+            if (_moduleCooldowns.TryGetValue(key, out long ready) && now < ready - 1000) return Result(s, r, ShipActionError.Cooldown);
             float energy = mod.EnergyConsumptionActive;
             if (s.Energy < energy) return Result(s, r, ShipActionError.InsufficientEnergy);
 
