@@ -100,8 +100,8 @@ namespace VelteDor.Stubs.GameServer
     public sealed class GameData
     {
         public int SectorId { get; set; } = 1;
+        /// <summary>Seeds the asteroid field (the client generates the same field from it).</summary>
         public int SectorSeed { get; set; }
-        public string SectorName { get; set; } = "Sector";
         public float[] SpawnPosition { get; set; } = new float[3];
         public float[] SpawnRotation { get; set; } = new float[] { 0, 0, 0, 1 };
         public string StarterDna { get; set; }
@@ -120,8 +120,6 @@ namespace VelteDor.Stubs.GameServer
         public List<StructureData> Structures { get; set; } = new List<StructureData>();
         public List<LootBoxData> LootBoxes { get; set; } = new List<LootBoxData>();
         public List<DropTableData> DropTables { get; set; } = new List<DropTableData>();
-        public int AsteroidFieldSeed { get; set; }
-        public int AsteroidStone { get; set; } = 100;
 
         /// <summary>The item definitions as the client's ItemDatabase takes them.</summary>
         public List<ItemDefinition> Definitions { get; private set; } = new List<ItemDefinition>();

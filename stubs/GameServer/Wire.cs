@@ -20,9 +20,7 @@ namespace VelteDor.Stubs.GameServer
             {
                 if (_initialized) return;
                 _initialized = true;
-#if !NO_CLIENT_CHAIN
                 VelteDor.Client.Networking.MessagePackInitializer.Initialize();
-#endif
                 PacketCodec.OnDecodeError = msg => Log.Warn("Wire", msg);
             }
         }
