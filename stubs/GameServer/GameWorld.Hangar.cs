@@ -50,7 +50,7 @@ namespace VelteDor.Stubs.GameServer
 
         // ───────────────────────── account ships ─────────────────────────
 
-        private AccountShipSummary Summary(Profile p, ShipRecord ship) => new AccountShipSummary { ShipSlotId = ship.SlotId, DisplayName = ship.Name, IsActive = ship.SlotId == p.ActiveShipSlot, ModuleEditReadyAtUtcTicks = 0 };
+        private AccountShipSummary Summary(Profile p, ShipRecord ship) => new AccountShipSummary { ShipSlotId = ship.SlotId, DisplayName = ship.Name, IsActive = ship.SlotId == p.ActiveShipSlot, ModuleEditReadyAtUtcTicks = ship.EditReadyAtMs > Wire.NowMs() ? ToTicks(ship.EditReadyAtMs) : 0 };
 
         private void SendShipList(Session s, string requestId)
         {
@@ -143,6 +143,7 @@ namespace VelteDor.Stubs.GameServer
             else if (string.IsNullOrEmpty(r.FinalShipDna) || ShipVisualDNA.DecodeModules(r.FinalShipDna).Count == 0) error = "The new design has no modules.";
             else if (s.Dead) error = "Reconstruct your ship first.";
             else if (!HasService(r.ServiceProviderId, "Hangar")) error = "This station has no hangar.";
+            else if (ship.EditReadyAtMs > Wire.NowMs()) error = $"Module edits unlock in {TimeSpan.FromMilliseconds(ship.EditReadyAtMs - Wire.NowMs()):m\\:ss}.";
 
             var before = ship == null ? null : CountModules(ship.Dna);
             var after = CountModules(r.FinalShipDna);
@@ -221,6 +222,9 @@ namespace VelteDor.Stubs.GameServer
                     if (spare > 0) AddItem(p, p.DefaultStorageId, st.Key, spare);
                     if (added.ContainsKey(st.Key)) added[st.Key] = Math.Max(0, need - st.Sum(x => x.qty));
                 }
+                // Crafted modules take their crafting time, during which the ship stays locked.
+                long craftMs = fromCraft.Sum(id => VelteDor.Shared.Crafting.CraftingConstants.GetCraftDurationMs(_data.Item(id)));
+                ship.EditReadyAtMs = craftMs > 0 ? Wire.NowMs() + craftMs : 0;
                 if (ship == p.ActiveShip) SetShipDna(s, r.FinalShipDna);
                 else
                 {
@@ -228,7 +232,7 @@ namespace VelteDor.Stubs.GameServer
                     if (p.Storages.TryGetValue(ship.CargoStorageId ?? "", out var cargo)) cargo.Capacity = CargoCapacityOf(ship.Dna);
                 }
             }
-            s.Peer.Send(Wire.Encode(NetMsgId.ApplyShipModuleEditResponse, new ApplyShipModuleEditResponsePacket { RequestId = r.RequestId ?? string.Empty, Success = error == null, ErrorMessage = error ?? string.Empty, ReadyAtUtcTicks = DateTime.UtcNow.Ticks, TotalCreditCost = error == null ? creditCost : 0 }));
+            s.Peer.Send(Wire.Encode(NetMsgId.ApplyShipModuleEditResponse, new ApplyShipModuleEditResponsePacket { RequestId = r.RequestId ?? string.Empty, Success = error == null, ErrorMessage = error ?? string.Empty, ReadyAtUtcTicks = error == null && ship.EditReadyAtMs > 0 ? ToTicks(ship.EditReadyAtMs) : 0, TotalCreditCost = error == null ? creditCost : 0 }));
             SendInventory(s);
             if (error != null && ship == p.ActiveShip)
                 s.Peer.Send(Wire.Encode(NetMsgId.UpdateShipVisuals, VisualsOf(s)));

@@ -25,6 +25,8 @@ namespace VelteDor.Stubs.GameServer
         public string Dna;
         public string CargoStorageId;
         public long CreatedMs;
+        /// <summary>Crafted modules lock the ship for edits until this time (0 = unlocked).</summary>
+        public long EditReadyAtMs;
     }
 
     public sealed class Magazine
