@@ -112,7 +112,6 @@ namespace VelteDor.Stubs.GameServer
         public List<ItemData> Items { get; set; } = new List<ItemData>();
         public List<StationData> Stations { get; set; } = new List<StationData>();
         public List<StoreData> Store { get; set; } = new List<StoreData>();
-        public float SellRate { get; set; } = 0.5f;
         public float RepairCostPerPoint { get; set; } = 0.2f;
         public List<RecipeData> Recipes { get; set; } = new List<RecipeData>();
         public List<int> StartUnlocked { get; set; } = new List<int>();

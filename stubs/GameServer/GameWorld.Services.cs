@@ -121,11 +121,12 @@ namespace VelteDor.Stubs.GameServer
             SendInventory(s);
         }
 
+        /// <summary>A stack sells for its base value per unit, rounded half to even as the store screen shows it.</summary>
         private int SellValue(int defId, int units)
         {
             var def = _data.Item(defId);
             if (def == null || defId == 1) return 0;
-            return (int)Math.Floor(def.BaseValue * _data.SellRate * units);
+            return (int)Math.Round(def.BaseValue * Math.Max(1, units), MidpointRounding.ToEven);
         }
 
         /// <summary>Sells part of a stack; returns the credits or an error.</summary>
@@ -159,10 +160,26 @@ namespace VelteDor.Stubs.GameServer
         private void HandleSellBatch(Session s, SellStoreItemsBatchPacket r)
         {
             string error = HasService(r.ServiceProviderId, "Store") ? null : "This station has no store.";
+            var lines = r.Items ?? new List<SellStoreItemLineDto>();
+            if (error == null)
+            {
+                // The whole batch is priced first; it sells only if every stack is there and the
+                // total is what the player was shown.
+                int quoted = 0;
+                foreach (var line in lines)
+                {
+                    var stack = s.Profile.Items.FirstOrDefault(i => i.InstanceId == line.StackInstanceId && (string.IsNullOrEmpty(line.SourceStorageId) || i.StorageId == line.SourceStorageId));
+                    if (stack == null) { error = "A stack in the batch is gone."; break; }
+                    if (stack.DefinitionId == 1) { error = "Credits cannot be sold."; break; }
+                    quoted += SellValue(stack.DefinitionId, line.Units <= 0 ? stack.Quantity : Math.Min(line.Units, stack.Quantity));
+                }
+                if (error == null && lines.Count == 0) error = "Nothing to sell.";
+                if (error == null && r.ExpectedCredits > 0 && quoted != r.ExpectedCredits) error = $"Prices changed: the batch is now worth {quoted} credits.";
+            }
             int total = 0, stacks = 0;
             if (error == null)
             {
-                foreach (var line in r.Items ?? new List<SellStoreItemLineDto>())
+                foreach (var line in lines)
                 {
                     if (SellLine(s, line.SourceStorageId, line.StackInstanceId, line.Units, out int c, out _) == null)
                     {
@@ -170,7 +187,6 @@ namespace VelteDor.Stubs.GameServer
                         stacks++;
                     }
                 }
-                if (stacks == 0) error = "Nothing could be sold.";
             }
             s.Peer.Send(Wire.Encode(NetMsgId.SellStoreItemsBatchResult, new SellStoreItemsBatchResult { Success = error == null, Error = error, RequestId = r.RequestId ?? string.Empty, CreditsGranted = total, StacksSold = stacks }));
             SendInventory(s);
