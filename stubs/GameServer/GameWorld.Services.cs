@@ -265,10 +265,11 @@ namespace VelteDor.Stubs.GameServer
         {
             var p = s.Profile;
             string error = null;
-            int scale = Math.Max(1, r.ScaleIndex);
+            bool sizeOk = VelteDor.Shared.Crafting.ModuleCraftScaleUtility.TryNormalizeScaleIndex(r.ScaleIndex, out int scale);
             var recipe = _data.Recipes.FirstOrDefault(x => x.Id == r.ModuleDefinitionId);
             var def = _data.Item(r.ModuleDefinitionId);
             if (!HasService(r.ServiceProviderId, "Crafting")) error = "This station has no crafting service.";
+            else if (!sizeOk) error = "Unknown module size.";
             else if (def == null || recipe == null) error = "There is no recipe for that module.";
             else if (!p.Unlocked.Contains(def.Id)) error = $"Research {def.Name} first.";
             else
@@ -280,7 +281,8 @@ namespace VelteDor.Stubs.GameServer
             if (error == null)
             {
                 foreach (var g in recipe.Ingredients) TakeItem(p, g.Id, g.Units * scale);
-                AddItem(p, p.DefaultStorageId, def.Id, 1, scale > 1 ? "size:" + scale : null);
+                // A bigger size takes that many times the materials; the module carries its size tag.
+                AddItem(p, p.DefaultStorageId, def.Id, 1, VelteDor.Shared.Crafting.ModuleCraftScaleUtility.BuildMetaTag(scale));
             }
             s.Peer.Send(Wire.Encode(NetMsgId.CraftModuleResponse, new CraftModuleResponse { Success = error == null, RequestId = r.RequestId ?? string.Empty, ErrorMessage = error ?? string.Empty }));
             SendInventory(s);
