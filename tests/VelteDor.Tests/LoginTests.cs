@@ -112,8 +112,8 @@ namespace VelteDor.Tests
             string name = Register("short", "short");
             Assert.Equal("Password must be at least 8 characters", Game.Text("RegisterError"));
 
-            // The typed text adds to what the fields hold: 12 characters against 5.
-            Game.Do("type NewPasswordInput 1234567", "click RegisterButton");
+            // Typing into a filled field replaces its text: 8 characters against 5.
+            Game.Do("type NewPasswordInput secret12", "click RegisterButton");
             Assert.Equal("Passwords do not match", Game.Text("RegisterError"));
             Assert.Null(Game.Active("VerificationModal"));
             lock (Game.Server.VerificationCodes) Assert.False(Game.Server.VerificationCodes.ContainsKey(name + "@example.com"));

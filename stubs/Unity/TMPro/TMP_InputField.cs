@@ -117,6 +117,7 @@ namespace TMPro
 
         protected override void Start() { base.Start(); UpdateLabel(); }
 
+        private bool m_AllSelected;
         public void ActivateInputField()
         {
             if (!IsActive() || !IsInteractable() || m_Focused) return;
@@ -124,6 +125,7 @@ namespace TMPro
             wasCanceled = false;
             m_OriginalText = m_Text;
             m_Caret = m_Text.Length;
+            m_AllSelected = onFocusSelectAll && m_Text.Length > 0;
             var es = EventSystem.current;
             if (es != null && es.currentSelectedGameObject != gameObject && !es.alreadySelecting) es.SetSelectedGameObject(gameObject);
         }
@@ -175,6 +177,14 @@ namespace TMPro
         internal void TypeCharacter(char c)
         {
             if (!m_Focused || readOnly || !IsActive() || !IsInteractable()) return;
+            if (m_AllSelected && c != '\n' && c != '\r')
+            {
+                // Focus selected the whole text: the first key replaces it (a backspace just clears it).
+                m_AllSelected = false;
+                SetText(string.Empty, true);
+                m_Caret = 0;
+                if (c == '\b') return;
+            }
             if (c == '\b') { if (m_Caret > 0) { int at = m_Caret - 1; SetText(m_Text.Remove(at, 1), true); m_Caret = at; } return; }
             if (c == '\n' || c == '\r')
             {
