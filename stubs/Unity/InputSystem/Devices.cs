@@ -276,7 +276,7 @@ namespace UnityEngine.InputSystem
 
     public class Mouse : Pointer
     {
-        public static Mouse current { get; internal set; } = new Mouse();
+        public static new Mouse current { get; internal set; } = new Mouse();
         public Vector2Control scroll { get; } = new Vector2Control { name = "scroll" };
         public ButtonControl leftButton { get; } = new ButtonControl { name = "leftButton" };
         public ButtonControl rightButton { get; } = new ButtonControl { name = "rightButton" };
@@ -317,7 +317,7 @@ namespace UnityEngine.InputSystem
 
     public class Touchscreen : Pointer
     {
-        public static Touchscreen current => null;
+        public static new Touchscreen current => null;
         public TouchControl primaryTouch { get; } = new TouchControl { name = "primaryTouch" };
         public ReadOnlyArray<TouchControl> touches { get; } = new ReadOnlyArray<TouchControl>(Array.Empty<TouchControl>());
     }
@@ -360,12 +360,20 @@ namespace UnityEngine.InputSystem
             for (int i = 0; i < 5; i++) if (Mouse.current.Button(i).isPressed) Mouse.current.Button(i).Apply(false);
         });
 
+        internal static int s_PointerHandledFrame = -1;
+        private static bool s_PointerHandledPending;
+        internal static void MarkPointerHandled() => s_PointerHandledPending = true;
+
         internal static void Apply()
         {
+            if (s_PointerHandledPending) { s_PointerHandledPending = false; s_PointerHandledFrame = Time.frameCount; }
             s_Delta = Vector2.zero; s_Scroll = Vector2.zero;
             var pending = s_Pending.ToArray();
             s_Pending.Clear();
-            foreach (var a in pending) a();
+            foreach (var a in pending)
+            {
+                try { a(); } catch (Exception e) { Debug.LogException(e); }
+            }
             Mouse.current.delta.Set(s_Delta);
             Mouse.current.scroll.Set(s_Scroll);
             bool any = false;
