@@ -194,7 +194,9 @@ namespace VelteDor.Stubs.GameServer
                         if (l == null) { error = $"{_data.Item(kv.Key)?.Name} is not sold here."; break; }
                         creditCost += (int)Math.Ceiling(kv.Value * (double)l.Price / Math.Max(1, l.Units));
                     }
-                    if (error == null && PaysCredits(s) && Credits(p) < creditCost) error = $"The store modules cost {creditCost} credits.";
+                    // Beta rules: every crafted unit also costs one credit.
+                    if (VelteDor.Shared.Crafting.CraftingConstants.BetaCraftMode) creditCost += fromCraft.Count;
+                    if (error == null && PaysCredits(s) && Credits(p) < creditCost) error = $"This edit costs {creditCost} credits.";
                 }
                 if (error == null)
                 {

@@ -247,7 +247,7 @@ namespace VelteDor.Stubs.GameServer
             var def = stack == null ? null : _data.Item(stack.DefinitionId);
             if (!HasService(r.ServiceProviderId, "Crafting")) error = "This station has no crafting service.";
             else if (def == null) error = "That item is gone.";
-            else if (def.Type != ItemType.Module) error = "Only modules can be researched.";
+            else if (!VelteDor.Shared.Crafting.CraftingConstants.IsResearchableModule(def)) error = "That item cannot be researched.";
             else if (p.Unlocked.Contains(def.Id)) error = $"{def.Name} is already researched.";
             else if (p.ResearchDefinitionId != 0) error = "Research is already running.";
             if (error == null)
@@ -276,11 +276,14 @@ namespace VelteDor.Stubs.GameServer
             {
                 var missing = recipe.Ingredients.Where(g => CountItem(p, g.Id) < g.Units * scale).Select(g => $"{g.Units * scale - CountItem(p, g.Id)} {_data.Item(g.Id)?.Name ?? "#" + g.Id}").ToList();
                 if (missing.Count > 0) error = "Missing " + string.Join(", ", missing) + ".";
+                else if (VelteDor.Shared.Crafting.CraftingConstants.BetaCraftMode && PaysCredits(s) && Credits(p) < 1) error = "Crafting costs 1 credit.";
                 else if (!Fits(p, p.DefaultStorageId, def.Id, 1)) error = "Not enough room in your storage.";
             }
             if (error == null)
             {
                 foreach (var g in recipe.Ingredients) TakeItem(p, g.Id, g.Units * scale);
+                // Beta rules: every crafted unit also costs one credit.
+                if (VelteDor.Shared.Crafting.CraftingConstants.BetaCraftMode && PaysCredits(s)) TakeItem(p, 1, 1, p.DefaultStorageId);
                 // A bigger size takes that many times the materials; the module carries its size tag.
                 AddItem(p, p.DefaultStorageId, def.Id, 1, VelteDor.Shared.Crafting.ModuleCraftScaleUtility.BuildMetaTag(scale));
             }
