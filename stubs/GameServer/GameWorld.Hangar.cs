@@ -14,7 +14,6 @@ namespace VelteDor.Stubs.GameServer
     {
         private const int EmptyBlueprintId = 467;
         private const int AnchorItemId = 267;
-        private const int ManufactureSeconds = 10;
         private readonly Dictionary<int, string> _blueprintDna = new Dictionary<int, string>();
         private readonly Dictionary<string, Manufacture> _manufactures = new Dictionary<string, Manufacture>();
         private int _nextBlueprint = 1;
@@ -286,23 +285,62 @@ namespace VelteDor.Stubs.GameServer
             else if (!HasService(r.ServiceProviderId, "Hangar")) error = "This station has no hangar.";
             else if (_manufactures.ContainsKey(p.Key)) error = "A ship is already being built.";
             else if (p.Ships.Any(x => string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase))) error = "You already have a ship with that name.";
-            var need = new Dictionary<int, int>();
+            // Each module comes from stock first, then crafting (when researched and it has a
+            // recipe), then the store; the build takes the crafting time of every module.
+            var fromStock = new Dictionary<int, int>();
+            var toCraft = new Dictionary<int, int>();
+            var toBuy = new Dictionary<int, int>();
+            long craftMs = 0;
+            int credits = 0;
             if (error == null)
             {
+                var listings = Listings(r.ServiceProviderId) ?? new List<StoreData>();
+                var stockLeft = new Dictionary<int, int>();
                 foreach (var kv in CountModules(dna))
                 {
                     var def = _data.ItemByName(kv.Key);
                     if (def == null) { error = "Unknown module " + kv.Key + "."; break; }
-                    need[def.Id] = kv.Value;
+                    craftMs += VelteDor.Shared.Crafting.CraftingConstants.GetCraftDurationMs(def) * kv.Value;
+                    if (!stockLeft.ContainsKey(def.Id)) stockLeft[def.Id] = CountItem(p, def.Id);
+                    int own = Math.Min(kv.Value, stockLeft[def.Id]);
+                    stockLeft[def.Id] -= own;
+                    if (own > 0) fromStock[def.Id] = (fromStock.TryGetValue(def.Id, out int f) ? f : 0) + own;
+                    int rest = kv.Value - own;
+                    if (rest <= 0) continue;
+                    var listing = listings.FirstOrDefault(x => x.Id == def.Id);
+                    if (p.Unlocked.Contains(def.Id) && _data.Recipes.Any(x => x.Id == def.Id))
+                    {
+                        toCraft[def.Id] = (toCraft.TryGetValue(def.Id, out int c) ? c : 0) + rest;
+                        if (VelteDor.Shared.Crafting.CraftingConstants.BetaCraftMode) credits += rest;
+                    }
+                    else if (listing != null)
+                    {
+                        toBuy[def.Id] = (toBuy.TryGetValue(def.Id, out int b) ? b : 0) + rest;
+                        credits += listing.Price * rest;
+                    }
+                    else { error = $"{def.Name} cannot be had here."; break; }
                 }
-                var missing = need.Where(kv => CountItem(p, kv.Key) < kv.Value).Select(kv => $"{kv.Value - CountItem(p, kv.Key)} {_data.Item(kv.Key)?.Name}").ToList();
-                if (error == null && missing.Count > 0) error = "Missing " + string.Join(", ", missing) + ".";
+                if (error == null)
+                {
+                    var materials = new Dictionary<int, int>();
+                    foreach (var kv in toCraft)
+                        foreach (var g in _data.Recipes.First(x => x.Id == kv.Key).Ingredients)
+                            materials[g.Id] = (materials.TryGetValue(g.Id, out int m) ? m : 0) + g.Units * kv.Value;
+                    var missing = materials.Where(kv => CountItem(p, kv.Key) < kv.Value).Select(kv => $"{kv.Value - CountItem(p, kv.Key)} {_data.Item(kv.Key)?.Name}").ToList();
+                    if (missing.Count > 0) error = "Missing " + string.Join(", ", missing) + ".";
+                    else if (PaysCredits(s) && Credits(p) < credits) error = $"The build costs {credits} credits.";
+                    if (error == null)
+                    {
+                        foreach (var kv in fromStock) TakeItem(p, kv.Key, kv.Value);
+                        foreach (var kv in materials) TakeItem(p, kv.Key, kv.Value);
+                        if (PaysCredits(s)) TakeItem(p, 1, credits, p.DefaultStorageId);
+                    }
+                }
             }
             long ready = 0;
             if (error == null)
             {
-                foreach (var kv in need) TakeItem(p, kv.Key, kv.Value);
-                var m = new Manufacture { ShipName = name, Dna = ShipVisualDNA.Encode(ShipVisualDNA.DecodeModules(dna), name, ShipVisualDNA.GetShipScale(dna)), ReadyAtMs = Wire.NowMs() + ManufactureSeconds * 1000 };
+                var m = new Manufacture { ShipName = name, Dna = ShipVisualDNA.Encode(ShipVisualDNA.DecodeModules(dna), name, ShipVisualDNA.GetShipScale(dna)), ReadyAtMs = Wire.NowMs() + Math.Max(1000, craftMs) };
                 _manufactures[p.Key] = m;
                 ready = ToTicks(m.ReadyAtMs);
             }
