@@ -199,7 +199,8 @@ namespace VelteDor.Stubs.GameServer
             var st = s.Stats;
             string error = null;
             float missing = (st.MaxStructure - st.CurrentStructure) + (st.MaxShield - st.CurrentShield);
-            int cost = (int)Math.Ceiling(missing * _data.RepairCostPerPoint);
+            // A repair is a flat price, as the repair screen asks.
+            int cost = _data.RepairPrice;
             if (!HasService(r.ServiceProviderId, "Repair")) error = "This station has no repair service.";
             else if (s.Dead) error = "Reconstruct your ship first.";
             else if (missing <= 0.01f) error = "Your ship needs no repair.";
