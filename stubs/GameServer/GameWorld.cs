@@ -571,7 +571,7 @@ namespace VelteDor.Stubs.GameServer
 
             var old = s.Stats;
             float structure, shield;
-            if (restore && s.Profile.StructureCurrent >= 0)
+            if (restore && s.Profile.StructureCurrent > 0)
             {
                 structure = Math.Min(s.Profile.StructureCurrent, st.MaxStructure);
                 shield = Math.Min(s.Profile.ShieldCurrent, st.MaxShield);
