@@ -58,7 +58,7 @@ namespace VelteDor.Stubs.GameServer
                     Description = "Sector NPC",
                     DropTableId = n.DropTableId ?? string.Empty,
                     DnaTemplateJson = n.Dna ?? string.Empty,
-                    OverriddenStatsJson = $"{{\"StructureValue\":{n.Structure},\"ShieldValue\":{n.Shield}}}",
+                    OverriddenStatsJson = $"{{\"structure\":{n.Structure.ToString(System.Globalization.CultureInfo.InvariantCulture)},\"shield\":{n.Shield.ToString(System.Globalization.CultureInfo.InvariantCulture)}}}",
                     Behavior = "Defensive",
                     AmmoInventory = new List<int>(),
                     CombatStyle = "FullLaser",
@@ -285,15 +285,29 @@ namespace VelteDor.Stubs.GameServer
 
         private WorldEntity SpawnFromTemplate(EntityTemplateDto t, Vec3f pos, float lifeMinutes, float respawnMinutes)
         {
-            float structure = 500, shield = 0;
+            // Overridden stats are the developer tools' table: keys such as "structureMax",
+            // "structure", "shieldMax", "shield" (any case), numbers or numeric text. Without them
+            // the stats come from the template's DNA.
+            float structure = 0, shield = 0, structureMax = 0, shieldMax = 0;
             try
             {
                 using var doc = System.Text.Json.JsonDocument.Parse(string.IsNullOrWhiteSpace(t.OverriddenStatsJson) ? "{}" : t.OverriddenStatsJson);
-                if (doc.RootElement.TryGetProperty("StructureValue", out var sv)) structure = sv.GetSingle();
-                if (doc.RootElement.TryGetProperty("ShieldValue", out var sh)) shield = sh.GetSingle();
+                foreach (var prop in doc.RootElement.EnumerateObject())
+                {
+                    float v = prop.Value.ValueKind == System.Text.Json.JsonValueKind.Number ? prop.Value.GetSingle()
+                        : float.TryParse(prop.Value.ToString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float f) ? f : 0f;
+                    if (string.Equals(prop.Name, "structure", StringComparison.OrdinalIgnoreCase)) structure = v;
+                    else if (string.Equals(prop.Name, "shield", StringComparison.OrdinalIgnoreCase)) shield = v;
+                    else if (string.Equals(prop.Name, "structureMax", StringComparison.OrdinalIgnoreCase)) structureMax = v;
+                    else if (string.Equals(prop.Name, "shieldMax", StringComparison.OrdinalIgnoreCase)) shieldMax = v;
+                }
             }
             catch (Exception) { }
-            if (structure <= 0)
+            if (structureMax <= 0) structureMax = structure;
+            if (shieldMax <= 0) shieldMax = shield;
+            if (structure <= 0) structure = structureMax;
+            if (shield <= 0) shield = shieldMax;
+            if (structureMax <= 0)
             {
                 structure = 0;
                 foreach (var m in ShipVisualDNA.DecodeModules(t.DnaTemplateJson ?? ""))
@@ -303,11 +317,13 @@ namespace VelteDor.Stubs.GameServer
                     shield += ms?.ShieldValue ?? 0;
                 }
                 if (structure <= 0) structure = 100;
+                structureMax = structure;
+                shieldMax = shield;
             }
             var e = new WorldEntity
             {
                 Id = _nextEntityId++, Type = EntityTypes.Npc, Name = string.IsNullOrEmpty(t.Name) ? t.EntityId : t.Name, TemplateId = t.EntityId, Dna = t.DnaTemplateJson ?? string.Empty,
-                DropTableId = t.DropTableId ?? string.Empty, Position = pos, Home = pos, Structure = structure, StructureMax = structure, Shield = shield, ShieldMax = shield,
+                DropTableId = t.DropTableId ?? string.Empty, Position = pos, Home = pos, Structure = Math.Min(structure, structureMax), StructureMax = structureMax, Shield = Math.Min(shield, shieldMax), ShieldMax = shieldMax,
                 DespawnAtMs = lifeMinutes > 0 ? Wire.NowMs() + (long)(lifeMinutes * 60000) : 0, RespawnSeconds = respawnMinutes * 60f,
             };
             _entities[e.Id] = e;
