@@ -228,11 +228,12 @@ namespace VelteDor.Stubs.GameServer
 
         // ───────────────────────── creative and store ─────────────────────────
 
+        /// <summary>The creative panel is offered from moderator up, so the grant is allowed from there.</summary>
         private void HandleCreativeGive(Session s, GmCreativeGiveItemRequest r)
         {
             var p = s.Profile;
             string storage = string.IsNullOrEmpty(r.TargetStorageId) ? p.DefaultStorageId : r.TargetStorageId;
-            string error = s.Role < GameMaster ? Denied
+            string error = s.Role < Moderator ? Denied
                 : _data.Item(r.DefinitionId) == null ? "Unknown item."
                 : r.Units <= 0 ? "Give at least one unit."
                 : !p.Storages.ContainsKey(storage) ? "Unknown storage."
@@ -242,7 +243,7 @@ namespace VelteDor.Stubs.GameServer
                 AddItem(p, storage, r.DefinitionId, r.Units);
                 SendInventory(s);
             }
-            Reply(s, NetMsgId.GmCreativeGiveItemResponse, new GmCreativeGiveItemResponse { Success = error == null, Denied = s.Role < GameMaster, Error = error, DefinitionId = r.DefinitionId, Units = error == null ? r.Units : 0, StorageId = storage });
+            Reply(s, NetMsgId.GmCreativeGiveItemResponse, new GmCreativeGiveItemResponse { Success = error == null, Denied = s.Role < Moderator, Error = error, DefinitionId = r.DefinitionId, Units = error == null ? r.Units : 0, StorageId = storage });
         }
 
         private void HandleStoreMutate(Session s, string stationId, Func<List<StoreData>, string> change)
