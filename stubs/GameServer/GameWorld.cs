@@ -750,7 +750,7 @@ namespace VelteDor.Stubs.GameServer
                     st.CurrentShield = Math.Min(st.MaxShield, st.CurrentShield + st.MaxShield * 0.02f * dt);
             }
 
-            if (s_researchCheck++ % TickRateHz == 0) CompleteResearch(now);
+            if (_slowTick++ % TickRateHz == 0) CompleteResearch(now);
             UpdateRockets(now);
             CompleteManufactures(now);
 
@@ -785,7 +785,7 @@ namespace VelteDor.Stubs.GameServer
             }
         }
 
-        private int s_researchCheck;
+        private int _slowTick;
 
         private void SendSnapshots(long now)
         {
