@@ -188,6 +188,20 @@ namespace VelteDor.Stubs.GameServer
             }
 
             string key = account != null ? "acc:" + account.Id : "guest:" + (string.IsNullOrEmpty(hello.ClientId) ? peer.Id.ToString() : hello.ClientId);
+            // The server settings' player cap and gates apply to newcomers; staff always get in.
+            bool staff = (account?.Role ?? 0) >= (int)UserRole.Moderator;
+            int others = _sessions.Values.Count(o => o.Profile.Key != key);
+            string refusal = staff ? null
+                : Settings.MaxPlayers > 0 && others >= Settings.MaxPlayers ? "SERVER_FULL"
+                : !Settings.GatesOpen ? "The server is closed to new pilots."
+                : null;
+            if (refusal != null)
+            {
+                Log.Info("Game", $"Refused hello from {peer.Remote}: {refusal}");
+                peer.Send(Wire.Encode(NetMsgId.DisconnectNotify, new DisconnectNotify { Reason = refusal }));
+                peer.Close();
+                return;
+            }
             // One session per account: the older socket is told why and dropped.
             foreach (var other in _sessions.Values.Where(o => o.Profile.Key == key).ToList())
             {
