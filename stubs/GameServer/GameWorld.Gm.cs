@@ -368,7 +368,7 @@ namespace VelteDor.Stubs.GameServer
             {
                 string name = (r.Name ?? "").Trim();
                 if (name.Length == 0 || name.Length > 48) error = "Server names are 1 to 48 characters.";
-                else if (r.MaxPlayers < 0 || r.MaxPlayers > 500) error = "Max players is 0 to 500.";
+                else if (r.MaxPlayers > 500) error = "Max players is at most 500.";
                 else
                 {
                     st.Name = name;
@@ -377,7 +377,8 @@ namespace VelteDor.Stubs.GameServer
                     st.Register = r.Register;
                     st.PublicUrl = (r.PublicUrl ?? "").Trim();
                     st.GatesOpen = r.GatesOpen;
-                    st.MaxPlayers = r.MaxPlayers;
+                    // A negative limit leaves the current one (0 means no limit).
+                    if (r.MaxPlayers >= 0) st.MaxPlayers = r.MaxPlayers;
                 }
             }
             // A listed server gets a join code from the rendezvous service (here, this process).

@@ -188,12 +188,11 @@ namespace VelteDor.Stubs.GameServer
             }
 
             string key = account != null ? "acc:" + account.Id : "guest:" + (string.IsNullOrEmpty(hello.ClientId) ? peer.Id.ToString() : hello.ClientId);
-            // The server settings' player cap and gates apply to newcomers; staff always get in.
+            // The server settings' player cap applies to newcomers; staff always get in.
             bool staff = (account?.Role ?? 0) >= (int)UserRole.Moderator;
             int others = _sessions.Values.Count(o => o.Profile.Key != key);
             string refusal = staff ? null
                 : Settings.MaxPlayers > 0 && others >= Settings.MaxPlayers ? "SERVER_FULL"
-                : !Settings.GatesOpen ? "The server is closed to new pilots."
                 : null;
             if (refusal != null)
             {
