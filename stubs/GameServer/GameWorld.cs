@@ -685,10 +685,36 @@ namespace VelteDor.Stubs.GameServer
             s.Peer.Send(Wire.Encode(NetMsgId.SectorJumpAck, new SectorJumpAck { PlayerId = s.PlayerId, NewSectorId = _data.SectorId, NewSectorSeed = _data.SectorSeed, SpawnPosition = s.Position, SpawnRotation = s.Rotation, ServerTimeMsUtc = Wire.NowMs(), ServerTick = _tick }));
         }
 
+        /// <summary>
+        /// A visuals update may rename or recolour the ship, never change its modules (module edits
+        /// go through the hangar). Each repainted module costs a credit; the answer to a paint job
+        /// is a console response, which the hangar's paint button waits for.
+        /// </summary>
         private void HandleShipVisuals(Session s, UpdateShipVisualsPacket r)
         {
-            if (string.IsNullOrEmpty(r.DnaString) || s.Profile.ActiveShip == null) return;
+            var ship = s.Profile.ActiveShip;
+            if (string.IsNullOrEmpty(r.DnaString) || ship == null) return;
+            if (!ShipPaintPricing.TryCountPaintedModules(ShipVisualDNA.DecodeModules(ship.Dna), ShipVisualDNA.DecodeModules(r.DnaString), out int painted))
+            {
+                Log.Info("Game", $"Visuals update from player {s.PlayerId} changes modules; kept the ship as it is");
+                s.Peer.Send(Wire.Encode(NetMsgId.UpdateShipVisuals, VisualsOf(s)));
+                return;
+            }
+            int cost = painted * ShipPaintPricing.CreditsPerPaintedModule;
+            if (cost > 0 && PaysCredits(s) && !TakeItem(s.Profile, ShipPaintPricing.GalacticCreditDefinitionId, cost, s.Profile.DefaultStorageId))
+            {
+                s.Peer.Send(Wire.Encode(NetMsgId.ConsoleResponse, new ConsoleResponsePacket { Success = false, Message = $"Painting {painted} module(s) costs {cost} credits." }));
+                s.Peer.Send(Wire.Encode(NetMsgId.UpdateShipVisuals, VisualsOf(s)));
+                return;
+            }
+            string name = ShipVisualDNA.GetShipName(r.DnaString);
+            if (!string.IsNullOrWhiteSpace(name)) ship.Name = name;
             SetShipDna(s, r.DnaString);
+            if (painted > 0)
+            {
+                s.Peer.Send(Wire.Encode(NetMsgId.ConsoleResponse, new ConsoleResponsePacket { Success = true, Message = $"Paint saved: {painted} module(s) for {cost} credits." }));
+                SendInventory(s);
+            }
         }
 
         private void HandleBarrelSync(Session s, BarrelExitSync r)
