@@ -188,6 +188,19 @@ namespace VelteDor.Stubs.GameServer
             }
 
             string key = account != null ? "acc:" + account.Id : "guest:" + (string.IsNullOrEmpty(hello.ClientId) ? peer.Id.ToString() : hello.ClientId);
+            // The server settings' player cap applies to newcomers; staff always get in.
+            bool staff = (account?.Role ?? 0) >= (int)UserRole.Moderator;
+            int others = _sessions.Values.Count(o => o.Profile.Key != key);
+            string refusal = staff ? null
+                : Settings.MaxPlayers > 0 && others >= Settings.MaxPlayers ? "SERVER_FULL"
+                : null;
+            if (refusal != null)
+            {
+                Log.Info("Game", $"Refused hello from {peer.Remote}: {refusal}");
+                peer.Send(Wire.Encode(NetMsgId.DisconnectNotify, new DisconnectNotify { Reason = refusal }));
+                peer.Close();
+                return;
+            }
             // One session per account: the older socket is told why and dropped.
             foreach (var other in _sessions.Values.Where(o => o.Profile.Key == key).ToList())
             {
@@ -571,7 +584,7 @@ namespace VelteDor.Stubs.GameServer
 
             var old = s.Stats;
             float structure, shield;
-            if (restore && s.Profile.StructureCurrent >= 0)
+            if (restore && s.Profile.StructureCurrent > 0)
             {
                 structure = Math.Min(s.Profile.StructureCurrent, st.MaxStructure);
                 shield = Math.Min(s.Profile.ShieldCurrent, st.MaxShield);
@@ -667,10 +680,36 @@ namespace VelteDor.Stubs.GameServer
             s.Peer.Send(Wire.Encode(NetMsgId.SectorJumpAck, new SectorJumpAck { PlayerId = s.PlayerId, NewSectorId = _data.SectorId, NewSectorSeed = _data.SectorSeed, SpawnPosition = s.Position, SpawnRotation = s.Rotation, ServerTimeMsUtc = Wire.NowMs(), ServerTick = _tick }));
         }
 
+        /// <summary>
+        /// A visuals update may rename or recolour the ship, never change its modules (module edits
+        /// go through the hangar). Each repainted module costs a credit; the answer to a paint job
+        /// is a console response, which the hangar's paint button waits for.
+        /// </summary>
         private void HandleShipVisuals(Session s, UpdateShipVisualsPacket r)
         {
-            if (string.IsNullOrEmpty(r.DnaString) || s.Profile.ActiveShip == null) return;
+            var ship = s.Profile.ActiveShip;
+            if (string.IsNullOrEmpty(r.DnaString) || ship == null) return;
+            if (!ShipPaintPricing.TryCountPaintedModules(ShipVisualDNA.DecodeModules(ship.Dna), ShipVisualDNA.DecodeModules(r.DnaString), out int painted))
+            {
+                Log.Info("Game", $"Visuals update from player {s.PlayerId} changes modules; kept the ship as it is");
+                s.Peer.Send(Wire.Encode(NetMsgId.UpdateShipVisuals, VisualsOf(s)));
+                return;
+            }
+            int cost = painted * ShipPaintPricing.CreditsPerPaintedModule;
+            if (cost > 0 && PaysCredits(s) && !TakeItem(s.Profile, ShipPaintPricing.GalacticCreditDefinitionId, cost, s.Profile.DefaultStorageId))
+            {
+                s.Peer.Send(Wire.Encode(NetMsgId.ConsoleResponse, new ConsoleResponsePacket { Success = false, Message = $"Painting {painted} module(s) costs {cost} credits." }));
+                s.Peer.Send(Wire.Encode(NetMsgId.UpdateShipVisuals, VisualsOf(s)));
+                return;
+            }
+            string name = ShipVisualDNA.GetShipName(r.DnaString);
+            if (!string.IsNullOrWhiteSpace(name)) ship.Name = name;
             SetShipDna(s, r.DnaString);
+            if (painted > 0)
+            {
+                s.Peer.Send(Wire.Encode(NetMsgId.ConsoleResponse, new ConsoleResponsePacket { Success = true, Message = $"Paint saved: {painted} module(s) for {cost} credits." }));
+                SendInventory(s);
+            }
         }
 
         private void HandleBarrelSync(Session s, BarrelExitSync r)
@@ -745,7 +784,7 @@ namespace VelteDor.Stubs.GameServer
                     st.CurrentShield = Math.Min(st.MaxShield, st.CurrentShield + st.MaxShield * 0.02f * dt);
             }
 
-            if (s_researchCheck++ % TickRateHz == 0) CompleteResearch(now);
+            if (_slowTick++ % TickRateHz == 0) CompleteResearch(now);
             UpdateRockets(now);
             CompleteManufactures(now);
 
@@ -780,7 +819,7 @@ namespace VelteDor.Stubs.GameServer
             }
         }
 
-        private int s_researchCheck;
+        private int _slowTick;
 
         private void SendSnapshots(long now)
         {
