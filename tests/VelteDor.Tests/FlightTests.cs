@@ -58,6 +58,7 @@ namespace VelteDor.Tests
             float cap = GameSettings.GetCruiseCapMps(ship.MaxSpeed);
             Assert.InRange(ship.CurrentSpeed, cap * 0.9f, cap + 0.01f);
             Assert.True(Vector3.Distance(start, ship.transform.position) > 20f);
+            Assert.True(Vector3.Distance(ShipCamera.Active.transform.position, ship.transform.position) < 30f, "the camera did not follow");
             Assert.Equal(1f, NetClient.Instance.CurrentInput.MoveY);
 
             Game.Do("hold S 4");
