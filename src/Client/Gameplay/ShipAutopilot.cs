@@ -281,11 +281,12 @@ namespace VelteDor.Client.Gameplay
                 Mathf.Sqrt(2f * decel * stopBraking));
 
             // Latching at 1.75 times the stop distance starts braking early and keeps it braking
-            // if the ship drifts back out past that line.
+            // if the ship drifts back out past that line, while it is faster than the envelope;
+            // a ship braked to rest short of the stop distance closes in along the envelope.
             if (dist <= _activeStopDistance * 1.75f)
                 _approachInStopZone = true;
 
-            if (dist <= _activeStopDistance || _approachInStopZone)
+            if (dist <= _activeStopDistance || (_approachInStopZone && _controller.CurrentSpeed > speedEnvelope))
             {
                 Vector3 targetDir  = dist > 0.01f ? toTargetWorld / dist : ShipRootTransform.forward;
                 float   radialSpeed = Vector3.Dot(_controller.Velocity, targetDir);
@@ -293,7 +294,11 @@ namespace VelteDor.Client.Gameplay
                 // if it is closing on the target at more than half of that speed.
                 bool    stillMoving = _controller.CurrentSpeed > approachStopSpeed ||
                                       radialSpeed > approachStopSpeed * 0.5f;
-                float angleToTarget = Vector3.Angle(ShipRootTransform.forward, toTargetWorld);
+                // Measured per axis, as the steering's dead zone is: inside it on both axes the
+                // ship turns no further.
+                Vector3 localAim    = ShipRootTransform.InverseTransformDirection(toTargetWorld);
+                float angleToTarget = Mathf.Max(Mathf.Abs(Mathf.Atan2(localAim.x, localAim.z)),
+                                                Mathf.Abs(Mathf.Atan2(localAim.y, localAim.z))) * Mathf.Rad2Deg;
 
                 // Arrival needs all three conditions: inside the stop distance, nearly stopped,
                 // and pointing within the dead zone of the target. If any one fails, the ship

@@ -1261,6 +1261,9 @@ namespace VelteDor.Client.UI
 
     private void Update()
     {
+      if (GameKeybinds.WasPressedThisFrame(GameKeybindAction.ToggleRadar) && !UiInputBlocker.ShouldBlockGameplayShortcuts() && ShipHudVisibility.IsSessionActive())
+        ToggleFromToolbox();
+
       // The Unity null override makes a destroyed target compare equal to null. This catches a
       // locked object destroyed without a NotifyCombatTargetDestroyed call.
       if (_lockedTarget != null && _lockedTarget.gameObject == null)
