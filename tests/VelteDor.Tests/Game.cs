@@ -77,7 +77,6 @@ namespace VelteDor.Tests
             Boot();
             if (VelteDor.Client.Networking.NetClient.Instance != null && VelteDor.Client.Networking.NetClient.Instance.IsConnected)
                 VelteDor.Client.Auth.GameSessionDisconnect.DisconnectToLogin();
-            VelteDor.Client.Auth.AuthUIController.WasConnectedBefore = false;
             FreshLogin();
             string name = "s" + Guid.NewGuid().ToString("N").Substring(0, 12), email = name + "@example.com";
             Do("type UsernameInput " + name, "click ContinueButton");
