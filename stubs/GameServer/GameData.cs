@@ -63,6 +63,7 @@ namespace VelteDor.Stubs.GameServer
         public float Structure { get; set; }
         public float Shield { get; set; }
         public string DropTableId { get; set; }
+        public string Faction { get; set; }
     }
 
     public sealed class StructureData

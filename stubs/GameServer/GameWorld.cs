@@ -811,6 +811,7 @@ namespace VelteDor.Stubs.GameServer
                     GmEntityShipDna = e.Dna,
                     GmEntityDisplayName = e.Type == EntityTypes.Npc ? e.Name : string.Empty,
                     StructureOwnerName = e.OwnerName,
+                    FactionDisplayName = e.Faction,
                     LootBoxOwnerPlayerId = e.LootOwnerPlayerId,
                     LootBoxAccessState = (byte)(e.LootOwnerPlayerId == 0 ? 0 : 1),
                 });
@@ -868,7 +869,7 @@ namespace VelteDor.Stubs.GameServer
         {
             foreach (var n in _data.Npcs)
             {
-                var e = new WorldEntity { Id = _nextEntityId++, Type = EntityTypes.Npc, Name = n.Name, TemplateId = n.TemplateId ?? string.Empty, Dna = n.Dna ?? string.Empty, DropTableId = n.DropTableId ?? string.Empty, Position = V(n.Position), Home = V(n.Position), Structure = n.Structure, StructureMax = n.Structure, Shield = n.Shield, ShieldMax = n.Shield, RespawnSeconds = 60 };
+                var e = new WorldEntity { Id = _nextEntityId++, Type = EntityTypes.Npc, Name = n.Name, TemplateId = n.TemplateId ?? string.Empty, Dna = n.Dna ?? string.Empty, DropTableId = n.DropTableId ?? string.Empty, Faction = n.Faction ?? string.Empty, Position = V(n.Position), Home = V(n.Position), Structure = n.Structure, StructureMax = n.Structure, Shield = n.Shield, ShieldMax = n.Shield, RespawnSeconds = 60 };
                 _entities[e.Id] = e;
             }
             foreach (var st in _data.Structures)

@@ -109,6 +109,7 @@ namespace VelteDor.Stubs.GameServer
         public int LootOwnerPlayerId;
         public readonly List<ItemUnits> Loot = new List<ItemUnits>();
         public string OwnerName = string.Empty;
+        public string Faction = string.Empty;
         public float OrbitPhase;
         public bool IsLootBox => Prefab == "LootBox";
     }

@@ -93,7 +93,8 @@ namespace VelteDor.Tests
             EntityState state = NetClient.Instance.LatestSnapshot.Entities.Single(e => e.EntityId == npcId);
             Assert.Equal(EntityTypes.Npc, state.EntityType);
             Assert.True(Game.WaitFor(() => Game.Text("RadarContactPanel/TitleBar/Title") == "NPC #" + npcId));
-            Assert.True(Game.Shows("Lars Piracy Org"));
+            Assert.False(string.IsNullOrEmpty(state.FactionDisplayName));
+            Assert.True(Game.Shows(state.FactionDisplayName));
             Assert.True(Game.Shows($"HP: {state.StructureCurrent:F0}/{state.StructureMax:F0}"));
             Assert.True(Game.Shows(" m · "));
             Assert.Equal(npcId, PlayerTracker.Instance.CurrentTargetId);
@@ -131,6 +132,12 @@ namespace VelteDor.Tests
 
             Game.Do("click ABtn");
             Assert.True(Autopilot.IsApproaching);
+            // The target line runs from the ship to the target while it flies.
+            LineRenderer line = Ship.Find("TargetLine").GetComponent<LineRenderer>();
+            Game.Do("wait 1");
+            Assert.True(line.enabled);
+            Assert.Equal(loot.position, line.GetPosition(1));
+            Assert.True(Vector3.Distance(Ship.position, line.GetPosition(0)) < 1f);
             Assert.True(Game.WaitFor(() => !Autopilot.IsApproaching, 30f), "the approach did not end");
             Assert.InRange(Meters(Ship, loot), 6f, AutopilotApproachDistance.LootBoxMeters + 0.1f);
         }
@@ -215,6 +222,7 @@ namespace VelteDor.Tests
             Assert.Equal(AutopilotApproachDistance.OtherPlayerMeters, AutopilotApproachDistance.ResolveStopDistance(raider));
             Lock(raider);
             Assert.True(Game.WaitFor(() => Game.Text("RadarContactPanel/TitleBar/Title") == "Raider"));
+            Assert.True(Game.Shows("No faction"));
 
             attacker.Fire(NetClient.Instance.PlayerId, 1);
             Assert.True(Game.WaitFor(() => { Color c = Tint(CellOf(raider)); return c.r > 0.8f && c.g < 0.2f && c.a > 0f; }),
