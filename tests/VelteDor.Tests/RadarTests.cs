@@ -213,6 +213,23 @@ namespace VelteDor.Tests
         }
 
         [Fact]
+        public void LocationBook_KeepsItsPlace()
+        {
+            Game.EnterSector();
+            Game.Do("key B");
+            // Where its title bar's drag would leave it (the engine stand-in starts no drag on a press nothing takes).
+            var moved = new Vector2(-300f, 120f);
+            Game.Active("LocationBookPanel").GetComponent<RectTransform>().anchoredPosition = moved;
+
+            // The book is saved where it is when it goes (OnDestroy, as at the session's end); the next one opens there.
+            UnityEngine.Object.DestroyImmediate(LocationBook.Instance.gameObject);
+            new GameObject("LocationBook_AutoCreated").AddComponent<LocationBook>();
+            Game.Do("key B");
+            Assert.True(LocationBook.IsVisible);
+            Assert.Equal(moved, Game.Active("LocationBookPanel").GetComponent<RectTransform>().anchoredPosition);
+        }
+
+        [Fact]
         public void ServerNotices_AttackerCellTurnsRed_DestroyedTargetDropsTheLock()
         {
             Game.EnterSector();
