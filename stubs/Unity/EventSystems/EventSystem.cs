@@ -313,7 +313,7 @@ namespace UnityEngine.EventSystems
                 if (!moved && forced == null) return;
                 var target = Raycast(es, d, pos, forced);
                 HandleEnterExit(d, target);
-                if (d.pointerDrag == null || d.pointerPress == null && !d.dragging || !moved) return;
+                if (d.pointerDrag == null || !moved) return;
                 if (!d.dragging && (!d.useDragThreshold || (pos - d.pressPosition).sqrMagnitude >= es.pixelDragThreshold * es.pixelDragThreshold))
                 {
                     ExecuteEvents.Execute(d.pointerDrag, d, ExecuteEvents.beginDragHandler);
