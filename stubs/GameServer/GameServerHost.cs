@@ -76,6 +76,7 @@ namespace VelteDor.Stubs.GameServer
         private WebApplication _app;
         private CancellationTokenSource _stopping;
         private UdpPunchService _udp;
+        private UdpGameService _udpGame;
 
         public GameServerOptions Options { get; private set; }
         public GameData Data { get; private set; }
@@ -129,7 +130,11 @@ namespace VelteDor.Stubs.GameServer
             _udp = new UdpPunchService(WebPort, Web);
             _udp.Start();
             World.Start();
-            Log.Info("GameServer", $"Sign-in {AuthUrl}, web {WebBaseUrl}/api, game {GameUrl}, UDP punch {WebPort}, data {Options.DataPath ?? GameData.DefaultPath()}");
+            _udpGame = new UdpGameService(GamePort, World);
+            _udpGame.Start();
+            Web.UdpHostEndpoint = _udpGame.Endpoint;
+            World.ListAtStart();
+            Log.Info("GameServer", $"Sign-in {AuthUrl}, web {WebBaseUrl}/api, game {GameUrl} and udp://{_udpGame.Endpoint}, UDP punch {WebPort}, join codes {World.Settings.JoinCode} (WebSocket) and {World.Settings.UdpJoinCode} (UDP), data {Options.DataPath ?? GameData.DefaultPath()}");
         }
 
         public void Stop()
@@ -138,6 +143,7 @@ namespace VelteDor.Stubs.GameServer
             _stopping.Cancel();
             World?.Stop();
             _udp?.Stop();
+            _udpGame?.Stop();
             try { _app.StopAsync().Wait(TimeSpan.FromSeconds(5)); } catch { }
             try { ((IDisposable)_app).Dispose(); } catch { }
             _app = null;

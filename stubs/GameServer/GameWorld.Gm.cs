@@ -18,6 +18,8 @@ namespace VelteDor.Stubs.GameServer
         public bool Registered;
         public string PublicUrl = string.Empty;
         public string JoinCode = string.Empty;
+        /// <summary>The code of the UDP way in: it resolves to an introduction (punch code) only.</summary>
+        public string UdpJoinCode = string.Empty;
         public int MaxPlayers = 32;
         public bool GatesOpen = true;
         public string[] TagList() => (Tags ?? string.Empty).Split(new[] { ' ', ',', '#' }, StringSplitOptions.RemoveEmptyEntries);
@@ -394,12 +396,28 @@ namespace VelteDor.Stubs.GameServer
             });
         }
 
-        private string NewJoinCode()
+        private string NewJoinCode(Random rng = null)
         {
             const string alphabet = "ABCDEFGHJKLMNPQRSTUVWXYZ23456789";
             var c = new char[6];
-            for (int i = 0; i < c.Length; i++) c[i] = alphabet[_rng.Next(alphabet.Length)];
+            for (int i = 0; i < c.Length; i++) c[i] = alphabet[(rng ?? _rng).Next(alphabet.Length)];
             return new string(c);
+        }
+
+        /// <summary>
+        /// The servers this stand-in runs are listed at its rendezvous from the start: one code for the
+        /// WebSocket address and one for the UDP way in (introduced by a punch). A GM can unlist them.
+        /// </summary>
+        public void ListAtStart()
+        {
+            lock (_gate)
+            {
+                var st = Settings;
+                st.Published = st.Register = st.Registered = true;
+                var rng = new Random();
+                if (string.IsNullOrEmpty(st.JoinCode)) st.JoinCode = NewJoinCode(rng);
+                if (string.IsNullOrEmpty(st.UdpJoinCode)) st.UdpJoinCode = NewJoinCode(rng);
+            }
         }
     }
 }

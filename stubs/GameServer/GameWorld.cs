@@ -188,6 +188,14 @@ namespace VelteDor.Stubs.GameServer
             }
 
             string key = account != null ? "acc:" + account.Id : "guest:" + (string.IsNullOrEmpty(hello.ClientId) ? peer.Id.ToString() : hello.ClientId);
+            // At its player cap the server refuses newcomers (a returning account replaces its own seat).
+            if (Settings.MaxPlayers > 0 && _sessions.Values.Count(o => o.Profile.Key != key) >= Settings.MaxPlayers)
+            {
+                Log.Info("Game", $"Refused hello from {peer.Remote}: the server is full ({Settings.MaxPlayers})");
+                peer.Send(Wire.Encode(NetMsgId.DisconnectNotify, new DisconnectNotify { Reason = "SERVER_FULL" }));
+                peer.Close();
+                return;
+            }
             // One session per account: the older socket is told why and dropped.
             foreach (var other in _sessions.Values.Where(o => o.Profile.Key == key).ToList())
             {

@@ -12,12 +12,14 @@ namespace VelteDor.Stubs.GameServer
     {
         private static int _nextId;
         private readonly WebSocket _socket;
+        private readonly Action<byte[]> _sendDatagram;
+        private readonly Action _closeDatagram;
         private readonly Channel<byte[]> _outbox = Channel.CreateUnbounded<byte[]>(new UnboundedChannelOptions { SingleReader = true });
         private readonly CancellationTokenSource _cts = new CancellationTokenSource();
 
         public int Id { get; } = Interlocked.Increment(ref _nextId);
         public string Remote { get; }
-        public bool IsOpen => _socket.State == WebSocketState.Open && !_cts.IsCancellationRequested;
+        public bool IsOpen => (_socket == null || _socket.State == WebSocketState.Open) && !_cts.IsCancellationRequested;
 
         /// <summary>Whatever the owning service attaches (the game session).</summary>
         public object Tag { get; set; }
@@ -28,15 +30,29 @@ namespace VelteDor.Stubs.GameServer
             Remote = remote;
         }
 
+        /// <summary>A client reached over UDP: packets go straight to the datagram link, which frames them.</summary>
+        public Peer(string remote, Action<byte[]> sendDatagram, Action closeDatagram)
+        {
+            Remote = remote;
+            _sendDatagram = sendDatagram;
+            _closeDatagram = closeDatagram;
+        }
+
         public void Send(byte[] packet)
         {
-            if (packet != null && !_cts.IsCancellationRequested)
-                _outbox.Writer.TryWrite(packet);
+            if (packet == null || _cts.IsCancellationRequested) return;
+            if (_sendDatagram != null) _sendDatagram(packet);
+            else _outbox.Writer.TryWrite(packet);
         }
 
         public void Close()
         {
             _outbox.Writer.TryComplete();
+            if (_sendDatagram != null && !_cts.IsCancellationRequested)
+            {
+                _cts.Cancel();
+                _closeDatagram?.Invoke();
+            }
         }
 
         /// <summary>Runs the receive and send loops until the socket closes; onPacket gets each binary message.</summary>

@@ -56,7 +56,7 @@ namespace VelteDor.Stubs.GameServer
                 if (!text.StartsWith("JOIN ", StringComparison.Ordinal)) continue;
                 string code = text.Substring(5).Trim();
                 string reply;
-                var pub = _web.Published();
+                var pub = _web.PublishedUdp();
                 string host = _web.UdpHostEndpoint;
                 if (pub == null || !string.Equals(Clean(pub.Value.code), Clean(code), StringComparison.OrdinalIgnoreCase))
                     reply = "ERR unknown code";

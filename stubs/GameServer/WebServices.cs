@@ -45,6 +45,18 @@ namespace VelteDor.Stubs.GameServer
             return (st.JoinCode, st.Name, st.TagList(), _host.World.SessionCount, st.MaxPlayers, string.IsNullOrEmpty(st.PublicUrl) ? _host.GameUrl : st.PublicUrl);
         }
 
+        /// <summary>
+        /// The UDP way into the same world, listed under its own code with no address: joining it takes
+        /// an introduction. Null when not published or when the game has no UDP endpoint.
+        /// </summary>
+        internal (string code, string name, string[] tags, int players, int max)? PublishedUdp()
+        {
+            var pub = Published();
+            string code = _host.World.Settings.UdpJoinCode;
+            if (pub == null || string.IsNullOrEmpty(code) || string.IsNullOrEmpty(UdpHostEndpoint)) return null;
+            return (code, pub.Value.name + " (UDP)", pub.Value.tags, pub.Value.players, pub.Value.max);
+        }
+
         public async Task HandleAsync(HttpContext ctx)
         {
             string path = ctx.Request.Path.Value ?? "/";
@@ -60,6 +72,12 @@ namespace VelteDor.Stubs.GameServer
                         var p = pub.Value;
                         list.Add(new JsonObject { ["code"] = p.code, ["name"] = p.name, ["tags"] = new JsonArray(p.tags.Select(t => (JsonNode)t).ToArray()), ["method"] = "direct", ["players"] = p.players, ["maxPlayers"] = p.max, ["url"] = p.url });
                     }
+                    var udp = PublishedUdp();
+                    if (udp != null)
+                    {
+                        var u = udp.Value;
+                        list.Add(new JsonObject { ["code"] = u.code, ["name"] = u.name, ["tags"] = new JsonArray(u.tags.Select(t => (JsonNode)t).ToArray()), ["method"] = "punch", ["players"] = u.players, ["maxPlayers"] = u.max, ["url"] = "" });
+                    }
                     await Json(ctx, 200, new JsonObject { ["count"] = list.Count, ["servers"] = list });
                     return;
                 }
@@ -67,6 +85,13 @@ namespace VelteDor.Stubs.GameServer
                 {
                     string code = Normalize(ctx.Request.Query["code"]);
                     var pub = Published();
+                    var udp = PublishedUdp();
+                    if (udp != null && code.Length > 0 && Normalize(udp.Value.code) == code)
+                    {
+                        // No address: the joiner asks the rendezvous to introduce it (JOIN code on UDP).
+                        await Json(ctx, 200, new JsonObject { ["name"] = udp.Value.name, ["method"] = "punch", ["url"] = "", ["punchCode"] = udp.Value.code, ["gameSocketBound"] = true });
+                        return;
+                    }
                     if (pub == null || code.Length == 0 || Normalize(pub.Value.code) != code)
                     {
                         await Json(ctx, 404, new JsonObject { ["error"] = "unknown-code" });

@@ -200,10 +200,20 @@ namespace VelteDor.Client.Auth
                 float connectTimeout = 30f;
                 // Connected alone is not enough; a PlayerId of 0 is treated as the handshake not
                 // being finished. After 30 s of frame time the routine moves on anyway.
-                while ((NetClient.Instance.State != NetClient.ConnectionState.Connected || NetClient.Instance.PlayerId == 0) && connectTimeout > 0)
+                while (NetClient.Instance != null && (NetClient.Instance.State != NetClient.ConnectionState.Connected || NetClient.Instance.PlayerId == 0) && connectTimeout > 0)
                 {
                     connectTimeout -= Time.deltaTime;
                     yield return null;
+                }
+
+                // A failed connect destroys NetClient while the Login scene is still active; reload
+                // Login so the player can choose again instead of waiting on a loading panel.
+                if (NetClient.Instance == null)
+                {
+                    Debug.LogWarning("[AuthSceneSetup] The game connection failed. Back to login.");
+                    _isConnecting = false;
+                    SceneManager.LoadScene("Login");
+                    yield break;
                 }
 
                 if (NetClient.Instance.State != NetClient.ConnectionState.Connected || NetClient.Instance.PlayerId == 0)

@@ -50,6 +50,8 @@ namespace VelteDor.Client.UI
         private Tab _tab = Tab.Search;
         private bool _busy;
         private bool _refreshing;
+        /// <summary>True while a server answers on this machine's game port; its row is planted at the top.</summary>
+        private bool _localServerListening;
 
         /// <summary>Creates the browser for the current scene (once) and returns it.</summary>
         public static ServerBrowserUI EnsureExists()
@@ -116,6 +118,9 @@ namespace VelteDor.Client.UI
         private System.Collections.IEnumerator RefreshPublishedRoutine()
         {
             _refreshing = true;
+            bool listening = false;
+            yield return LocalServerProbe.IsListening(result => listening = result);
+            _localServerListening = listening;
             yield return GameServerCatalog.RefreshPublished(null);
             _refreshing = false;
             if (IsOpen)
@@ -273,6 +278,17 @@ namespace VelteDor.Client.UI
 
             if (_tab == Tab.Search)
             {
+                // "Localhost" is no catalog row of its own: it is offered only while a server listens here.
+                if (_localServerListening)
+                {
+                    live.Insert(0, new RememberedServer
+                    {
+                        Name = Localization.Loc.Get("mode_select.local_server"),
+                        Url = GameServerCatalog.LocalServerUrl,
+                        AddressIsLive = true,
+                        IsCatalogRow = true
+                    });
+                }
                 string filter = _codeInput != null && _codeInput.text != null ? _codeInput.text.Trim() : string.Empty;
                 if (filter.Length == 0) return live;
                 return live.Where(s => Contains(s.Name, filter) || Contains(s.Code, filter)
