@@ -126,6 +126,7 @@ namespace VelteDor.Stubs.GameServer
             _app.UseWebSockets(new WebSocketOptions { KeepAliveInterval = TimeSpan.FromSeconds(20) });
             _app.Run(HandleAsync);
             _app.StartAsync().GetAwaiter().GetResult();
+            _app.Lifetime.ApplicationStopping.Register(() => StopRequested?.Invoke());
 
             _udp = new UdpPunchService(WebPort, Web);
             _udp.Start();
@@ -135,6 +136,35 @@ namespace VelteDor.Stubs.GameServer
             Web.UdpHostEndpoint = _udpGame.Endpoint;
             World.ListAtStart();
             Log.Info("GameServer", $"Sign-in {AuthUrl}, web {WebBaseUrl}/api, game {GameUrl} and udp://{_udpGame.Endpoint}, UDP punch {WebPort}, join codes {World.Settings.JoinCode} (WebSocket) and {World.Settings.UdpJoinCode} (UDP), data {Options.DataPath ?? GameData.DefaultPath()}");
+        }
+
+        /// <summary>Raised when the process is asked to stop (Ctrl+C or SIGTERM reach the web host first).</summary>
+        public event Action StopRequested;
+
+        /// <summary>True while the game server alone is down (its port refuses; sign-in and web services stay up).</summary>
+        public bool GameStopped { get; private set; }
+
+        /// <summary>Takes the game server down as a restart would: every session ends, the game port refuses.</summary>
+        public void StopGame()
+        {
+            if (GameStopped) return;
+            GameStopped = true;
+            World.Stop();
+            _udpGame?.Stop();
+            Web.UdpHostEndpoint = null;
+            Log.Info("GameServer", "Game server stopped");
+        }
+
+        /// <summary>Brings the game server back on the same ports, with the world as it was.</summary>
+        public void StartGame()
+        {
+            if (!GameStopped) return;
+            World.Start();
+            _udpGame = new UdpGameService(GamePort, World);
+            _udpGame.Start();
+            Web.UdpHostEndpoint = _udpGame.Endpoint;
+            GameStopped = false;
+            Log.Info("GameServer", "Game server started again");
         }
 
         public void Stop()
@@ -154,6 +184,11 @@ namespace VelteDor.Stubs.GameServer
         private async Task HandleAsync(HttpContext ctx)
         {
             int port = ctx.Connection.LocalPort;
+            if (port == GamePort && GameStopped)
+            {
+                ctx.Response.StatusCode = 503;
+                return;
+            }
             if (ctx.WebSockets.IsWebSocketRequest)
             {
                 using var socket = await ctx.WebSockets.AcceptWebSocketAsync();

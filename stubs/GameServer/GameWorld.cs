@@ -94,9 +94,12 @@ namespace VelteDor.Stubs.GameServer
             Log.Info("Game", $"Player {s.PlayerId} ({s.Name}) left: {why}");
         }
 
+        /// <summary>While set, the server neither answers nor sends (a hung server: its sockets stay open).</summary>
+        public bool Silent { get; set; }
+
         public void OnPacket(Peer peer, byte[] data)
         {
-            if (!Wire.TryHeader(data, out var id)) return;
+            if (Silent || !Wire.TryHeader(data, out var id)) return;
             lock (_gate)
             {
                 _byPeer.TryGetValue(peer, out var s);
@@ -726,6 +729,7 @@ namespace VelteDor.Stubs.GameServer
 
         private void Tick()
         {
+            if (Silent) return;
             lock (_gate)
             {
                 try

@@ -27,6 +27,7 @@ namespace VelteDor.Stubs.GameServer
             var done = new ManualResetEventSlim();
             Console.CancelKeyPress += (s, e) => { e.Cancel = true; done.Set(); };
             AppDomain.CurrentDomain.ProcessExit += (s, e) => done.Set();
+            host.StopRequested += () => done.Set();
             done.Wait();
             host.Stop();
             return 0;
