@@ -205,6 +205,37 @@ namespace VelteDor.Tests
         }
 
         [Fact]
+        public void Reconnect_RestartedGameServerIsRejoined_AndGivingUpReturnsToLogin()
+        {
+            string name = SignIn();
+            OpenBrowser();
+            Join("localhost:" + Game.Server.GamePort);
+            InSector(name);
+            int firstId = NetClient.Instance.PlayerId;
+            try
+            {
+                Game.Server.StopGame();
+                Assert.True(Game.WaitFor(() => NetClient.Instance.State == NetClient.ConnectionState.Disconnected, 5f), "the dropped link was not noticed");
+                Game.Do("wait 3.5");
+                Assert.Equal(NetClient.ConnectionState.Disconnected, NetClient.Instance.State);
+                Game.Server.StartGame();
+                Assert.True(Game.WaitFor(() => NetClient.Instance.State == NetClient.ConnectionState.Connected
+                    && NetClient.Instance.PlayerId != firstId && PlayerTracker.Instance.LocalPlayer != null, 10f), "the restarted server was not rejoined");
+
+                // With the server gone for good, ReConnect stops at its limit (set low here, as a scene would) and goes back to Login.
+                typeof(ReConnect).GetField("maxAttempts", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                    .SetValue(NetClient.Instance.GetComponent<ReConnect>(), 1);
+                Game.Server.StopGame();
+                Assert.True(Game.WaitFor(() => SceneManager.GetActiveScene().name == "Login" && NetClient.Instance == null
+                    && Game.Active("UsernameInput") != null, 12f), "ReConnect did not give up");
+            }
+            finally
+            {
+                Game.Server.StartGame();
+            }
+        }
+
+        [Fact]
         public void ServerFull_DisconnectNotifyReturnsToLoginWithItsMessage()
         {
             SignIn();
