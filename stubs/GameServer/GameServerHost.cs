@@ -8,6 +8,8 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
 namespace VelteDor.Stubs.GameServer
@@ -88,6 +90,8 @@ namespace VelteDor.Stubs.GameServer
         public int GamePort { get; private set; }
         public string AuthUrl => $"ws://localhost:{WebPort}/auth";
         public string GameUrl => $"ws://localhost:{GamePort}/ws";
+        /// <summary>The same game server over UDP (the player-hosted path).</summary>
+        public string GameUdpUrl => $"udp://127.0.0.1:{GamePort}";
         public string WebBaseUrl => $"http://localhost:{WebPort}";
 
         /// <summary>Most recent verification code per e-mail (what the console prints).</summary>
@@ -114,6 +118,9 @@ namespace VelteDor.Stubs.GameServer
 
             var builder = WebApplication.CreateSlimBuilder();
             builder.Logging.ClearProviders();
+            // The host never takes over the process's signals: a test runner keeps its own, and the
+            // console program stops the host itself.
+            builder.Services.AddSingleton<IHostLifetime>(new QuietLifetime());
             builder.WebHost.ConfigureKestrel(k =>
             {
                 foreach (int port in new[] { WebPort, GamePort })
@@ -126,20 +133,15 @@ namespace VelteDor.Stubs.GameServer
             _app.UseWebSockets(new WebSocketOptions { KeepAliveInterval = TimeSpan.FromSeconds(20) });
             _app.Run(HandleAsync);
             _app.StartAsync().GetAwaiter().GetResult();
-            _app.Lifetime.ApplicationStopping.Register(() => StopRequested?.Invoke());
 
+            _udpGame = new UdpGameService(GamePort, World);
+            if (_udpGame.Start()) Web.UdpHostEndpoint = "127.0.0.1:" + GamePort;
             _udp = new UdpPunchService(WebPort, Web);
             _udp.Start();
             World.Start();
-            _udpGame = new UdpGameService(GamePort, World);
-            _udpGame.Start();
-            Web.UdpHostEndpoint = _udpGame.Endpoint;
             World.ListAtStart();
-            Log.Info("GameServer", $"Sign-in {AuthUrl}, web {WebBaseUrl}/api, game {GameUrl} and udp://{_udpGame.Endpoint}, UDP punch {WebPort}, join codes {World.Settings.JoinCode} (WebSocket) and {World.Settings.UdpJoinCode} (UDP), data {Options.DataPath ?? GameData.DefaultPath()}");
+            Log.Info("GameServer", $"Sign-in {AuthUrl}, web {WebBaseUrl}/api, game {GameUrl} and {GameUdpUrl}, UDP punch {WebPort}, join codes {World.Settings.JoinCode} (WebSocket) and {World.Settings.UdpJoinCode} (UDP), data {Options.DataPath ?? GameData.DefaultPath()}");
         }
-
-        /// <summary>Raised when the process is asked to stop (Ctrl+C or SIGTERM reach the web host first).</summary>
-        public event Action StopRequested;
 
         /// <summary>True while the game server alone is down (its port refuses; sign-in and web services stay up).</summary>
         public bool GameStopped { get; private set; }
@@ -161,8 +163,7 @@ namespace VelteDor.Stubs.GameServer
             if (!GameStopped) return;
             World.Start();
             _udpGame = new UdpGameService(GamePort, World);
-            _udpGame.Start();
-            Web.UdpHostEndpoint = _udpGame.Endpoint;
+            if (_udpGame.Start()) Web.UdpHostEndpoint = "127.0.0.1:" + GamePort;
             GameStopped = false;
             Log.Info("GameServer", "Game server started again");
         }
@@ -192,7 +193,7 @@ namespace VelteDor.Stubs.GameServer
             if (ctx.WebSockets.IsWebSocketRequest)
             {
                 using var socket = await ctx.WebSockets.AcceptWebSocketAsync();
-                var peer = new Peer(socket, ctx.Connection.RemoteIpAddress + ":" + ctx.Connection.RemotePort);
+                var peer = new WebSocketPeer(socket, ctx.Connection.RemoteIpAddress + ":" + ctx.Connection.RemotePort);
                 if (port == GamePort)
                 {
                     World.OnOpen(peer);
@@ -214,6 +215,12 @@ namespace VelteDor.Stubs.GameServer
             }
             ctx.Response.StatusCode = 426;
             await ctx.Response.WriteAsync("The game server speaks WebSocket at /ws");
+        }
+
+        private sealed class QuietLifetime : IHostLifetime
+        {
+            public Task WaitForStartAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+            public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
         }
 
         private static int FreePort()

@@ -7,52 +7,48 @@ using System.Threading.Tasks;
 
 namespace VelteDor.Stubs.GameServer
 {
-    /// <summary>A WebSocket client; Send may be called from any thread, packets leave in order.</summary>
-    public sealed class Peer
+    /// <summary>One connected client, whatever carries its packets; Send may be called from any thread.</summary>
+    public abstract class Peer
     {
         private static int _nextId;
-        private readonly WebSocket _socket;
-        private readonly Action<byte[]> _sendDatagram;
-        private readonly Action _closeDatagram;
-        private readonly Channel<byte[]> _outbox = Channel.CreateUnbounded<byte[]>(new UnboundedChannelOptions { SingleReader = true });
-        private readonly CancellationTokenSource _cts = new CancellationTokenSource();
 
         public int Id { get; } = Interlocked.Increment(ref _nextId);
-        public string Remote { get; }
-        public bool IsOpen => (_socket == null || _socket.State == WebSocketState.Open) && !_cts.IsCancellationRequested;
+        public string Remote { get; protected set; }
 
         /// <summary>Whatever the owning service attaches (the game session).</summary>
         public object Tag { get; set; }
 
-        public Peer(WebSocket socket, string remote)
+        /// <summary>Queues one packet; packets leave in the order they were queued.</summary>
+        public abstract void Send(byte[] packet);
+
+        /// <summary>Ends the connection once what is queued has left.</summary>
+        public abstract void Close();
+    }
+
+    /// <summary>A WebSocket client: binary messages, one packet each.</summary>
+    public sealed class WebSocketPeer : Peer
+    {
+        private readonly WebSocket _socket;
+        private readonly Channel<byte[]> _outbox = Channel.CreateUnbounded<byte[]>(new UnboundedChannelOptions { SingleReader = true });
+        private readonly CancellationTokenSource _cts = new CancellationTokenSource();
+
+        public bool IsOpen => _socket.State == WebSocketState.Open && !_cts.IsCancellationRequested;
+
+        public WebSocketPeer(WebSocket socket, string remote)
         {
             _socket = socket;
             Remote = remote;
         }
 
-        /// <summary>A client reached over UDP: packets go straight to the datagram link, which frames them.</summary>
-        public Peer(string remote, Action<byte[]> sendDatagram, Action closeDatagram)
+        public override void Send(byte[] packet)
         {
-            Remote = remote;
-            _sendDatagram = sendDatagram;
-            _closeDatagram = closeDatagram;
+            if (packet != null && !_cts.IsCancellationRequested)
+                _outbox.Writer.TryWrite(packet);
         }
 
-        public void Send(byte[] packet)
-        {
-            if (packet == null || _cts.IsCancellationRequested) return;
-            if (_sendDatagram != null) _sendDatagram(packet);
-            else _outbox.Writer.TryWrite(packet);
-        }
-
-        public void Close()
+        public override void Close()
         {
             _outbox.Writer.TryComplete();
-            if (_sendDatagram != null && !_cts.IsCancellationRequested)
-            {
-                _cts.Cancel();
-                _closeDatagram?.Invoke();
-            }
         }
 
         /// <summary>Runs the receive and send loops until the socket closes; onPacket gets each binary message.</summary>

@@ -1,5 +1,5 @@
-// Stand-in for the game's servers: the game over UDP (a player-hosted server's way in), framed by the
-// project's own ReliableUdpPeer, and the knocks of a UDP introduction answered.
+// Stand-in for the game's servers: the game server over UDP (the player-hosted path), using the
+// project's own ReliableUdpPeer framing on the game port's UDP twin.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -12,32 +12,17 @@ using VelteDor.Shared.Protocol.Transport;
 
 namespace VelteDor.Stubs.GameServer
 {
-    /// <summary>
-    /// One UDP socket on the game port's number. Each client endpoint gets a link with its own
-    /// reliability state and a <see cref="Peer"/> the game world talks to as it does to a WebSocket.
-    /// </summary>
+    /// <summary>Carries game packets to and from UDP clients; each remote endpoint is one peer.</summary>
     public sealed class UdpGameService
     {
-        private const string PunchKnock = "ZGPUNCH";
-        /// <summary>A client that has sent nothing for this long (it pings every second) is dropped.</summary>
-        private const int SilenceTimeoutMs = 15000;
-
-        private sealed class Link
-        {
-            public readonly object Gate = new object();
-            public readonly ReliableUdpPeer Reliability = new ReliableUdpPeer();
-            public IPEndPoint Remote;
-            public Peer Peer;
-            public long LastHeardMs;
-            public volatile bool Closed;
-        }
-
+        private const string Knock = "ZGPUNCH";
+        private const double IdleSeconds = 30;
         private readonly int _port;
         private readonly GameWorld _world;
-        private readonly Dictionary<IPEndPoint, Link> _links = new Dictionary<IPEndPoint, Link>();
+        private readonly object _gate = new object();
+        private readonly Dictionary<IPEndPoint, UdpPeer> _peers = new Dictionary<IPEndPoint, UdpPeer>();
         private UdpClient _socket;
-        private Thread _receiver;
-        private Thread _pump;
+        private Thread _receive, _pump;
         private volatile bool _running;
 
         public UdpGameService(int port, GameWorld world)
@@ -46,10 +31,7 @@ namespace VelteDor.Stubs.GameServer
             _world = world;
         }
 
-        /// <summary>"127.0.0.1:port" once listening, else null.</summary>
-        public string Endpoint { get; private set; }
-
-        public void Start()
+        public bool Start()
         {
             try
             {
@@ -58,23 +40,28 @@ namespace VelteDor.Stubs.GameServer
             catch (SocketException ex)
             {
                 Log.Warn("UdpGame", $"UDP port {_port} unavailable: {ex.Message}");
-                return;
+                return false;
             }
             _running = true;
-            Endpoint = "127.0.0.1:" + _port;
-            _receiver = new Thread(ReceiveLoop) { IsBackground = true, Name = "UdpGame" };
-            _receiver.Start();
+            _receive = new Thread(ReceiveLoop) { IsBackground = true, Name = "UdpGame" };
             _pump = new Thread(PumpLoop) { IsBackground = true, Name = "UdpGamePump" };
+            _receive.Start();
             _pump.Start();
+            return true;
         }
 
         public void Stop()
         {
             _running = false;
+            List<UdpPeer> all;
+            lock (_gate) all = _peers.Values.ToList();
+            foreach (var p in all) Drop(p);
             try { _socket?.Close(); } catch { }
-            List<Link> links;
-            lock (_links) { links = _links.Values.ToList(); _links.Clear(); }
-            foreach (var link in links) _world.OnClose(link.Peer);
+        }
+
+        internal void SendRaw(byte[] datagram, IPEndPoint to)
+        {
+            try { _socket?.Send(datagram, datagram.Length, to); } catch { }
         }
 
         private void ReceiveLoop()
@@ -82,94 +69,109 @@ namespace VelteDor.Stubs.GameServer
             while (_running)
             {
                 var from = new IPEndPoint(IPAddress.Any, 0);
-                byte[] datagram;
-                try { datagram = _socket.Receive(ref from); }
-                catch (SocketException ex) when (ex.SocketErrorCode == SocketError.ConnectionReset) { continue; }
-                catch { if (!_running) return; continue; }
-                if (datagram == null || datagram.Length == 0) continue;
+                byte[] data;
+                try { data = _socket.Receive(ref from); }
+                catch (SocketException) { if (!_running) return; continue; }
+                catch (ObjectDisposedException) { return; }
+                if (data.Length == 0) continue;
 
-                if (datagram.Length <= 64 && Encoding.ASCII.GetString(datagram).Trim() == PunchKnock)
+                if (!ReliableUdpPeer.IsFramed(data, data.Length))
                 {
-                    // A joiner introduced by the rendezvous knocks; the answer opens its path.
-                    byte[] knock = Encoding.ASCII.GetBytes(PunchKnock);
-                    try { _socket.Send(knock, knock.Length, from); } catch { }
+                    // A client knocks before it sends; knocking back tells it the path is open.
+                    if (data.Length <= 64 && Encoding.ASCII.GetString(data).Trim() == Knock)
+                        SendRaw(Encoding.ASCII.GetBytes(Knock), from);
                     continue;
                 }
-                if (!ReliableUdpPeer.IsFramed(datagram, datagram.Length)) continue;
 
-                Link link = LinkFor(from);
+                UdpPeer peer;
+                bool isNew = false;
+                lock (_gate)
+                {
+                    if (!_peers.TryGetValue(from, out peer))
+                    {
+                        peer = new UdpPeer(this, new IPEndPoint(from.Address, from.Port));
+                        _peers[peer.EndPoint] = peer;
+                        isNew = true;
+                    }
+                }
+                if (isNew) _world.OnOpen(peer);
+
                 List<byte[]> delivered, acks;
-                lock (link.Gate)
+                lock (peer.Gate)
                 {
-                    if (!link.Reliability.TryUnframe(datagram, datagram.Length, out delivered, out acks)) continue;
-                    link.LastHeardMs = Wire.NowMs();
+                    peer.LastHeardUtc = DateTime.UtcNow;
+                    if (!peer.Reliability.TryUnframe(data, data.Length, out delivered, out acks)) continue;
                 }
-                foreach (var ack in acks)
-                {
-                    try { _socket.Send(ack, ack.Length, link.Remote); } catch { }
-                }
-                foreach (var message in delivered)
-                    _world.OnPacket(link.Peer, message);
+                foreach (var ack in acks) SendRaw(ack, peer.EndPoint);
+                foreach (var message in delivered) _world.OnPacket(peer, message);
             }
         }
 
-        private Link LinkFor(IPEndPoint from)
-        {
-            lock (_links)
-            {
-                if (_links.TryGetValue(from, out var link) && !link.Closed) return link;
-                link = new Link { Remote = new IPEndPoint(from.Address, from.Port), LastHeardMs = Wire.NowMs() };
-                var made = link;
-                link.Peer = new Peer("udp:" + from, packet => SendFramed(made, packet), () => made.Closed = true);
-                _links[link.Remote] = link;
-                _world.OnOpen(link.Peer);
-                return link;
-            }
-        }
-
-        private void SendFramed(Link link, byte[] packet)
-        {
-            if (link.Closed || !_running) return;
-            byte[] framed;
-            UdpChannel channel = packet.Length < 3
-                ? UdpChannel.ReliableOrdered
-                : ReliableUdpPeer.ChannelFor((NetMsgId)(ushort)(packet[1] | (packet[2] << 8)));
-            lock (link.Gate) framed = link.Reliability.Frame(packet, channel);
-            try { _socket.Send(framed, framed.Length, link.Remote); } catch { }
-        }
-
-        /// <summary>Resends unacknowledged segments and drops links that closed, went silent or stopped acknowledging.</summary>
         private void PumpLoop()
         {
             while (_running)
             {
                 Thread.Sleep(100);
-                List<Link> links;
-                lock (_links) links = _links.Values.ToList();
-                long now = Wire.NowMs();
-                foreach (var link in links)
+                List<UdpPeer> all;
+                lock (_gate) all = _peers.Values.ToList();
+                foreach (var p in all)
                 {
-                    List<byte[]> due;
+                    List<byte[]> again;
                     bool gone;
-                    lock (link.Gate)
+                    lock (p.Gate)
                     {
-                        due = link.Closed ? new List<byte[]>() : link.Reliability.CollectRetransmissions();
-                        gone = link.Closed || link.Reliability.PeerIsGone || now - link.LastHeardMs > SilenceTimeoutMs;
+                        again = p.Reliability.CollectRetransmissions();
+                        gone = p.Reliability.PeerIsGone || (DateTime.UtcNow - p.LastHeardUtc).TotalSeconds > IdleSeconds;
                     }
-                    foreach (var segment in due)
-                    {
-                        try { _socket.Send(segment, segment.Length, link.Remote); } catch { }
-                    }
-                    if (!gone) continue;
-                    lock (_links)
-                    {
-                        if (_links.TryGetValue(link.Remote, out var current) && current == link) _links.Remove(link.Remote);
-                    }
-                    link.Closed = true;
-                    _world.OnClose(link.Peer);
-                    Log.Info("UdpGame", $"Link {link.Remote} closed");
+                    foreach (var seg in again) SendRaw(seg, p.EndPoint);
+                    if (gone || p.Closed) Drop(p);
                 }
             }
+        }
+
+        internal void Drop(UdpPeer p)
+        {
+            bool removed;
+            lock (_gate) removed = _peers.Remove(p.EndPoint);
+            if (removed)
+            {
+                p.Closed = true;
+                _world.OnClose(p);
+                Log.Info("UdpGame", $"{p.Remote} dropped");
+            }
+        }
+    }
+
+    /// <summary>One UDP client: its reliability state and endpoint.</summary>
+    public sealed class UdpPeer : Peer
+    {
+        private readonly UdpGameService _service;
+        internal readonly object Gate = new object();
+        internal readonly ReliableUdpPeer Reliability = new ReliableUdpPeer();
+        internal readonly IPEndPoint EndPoint;
+        internal DateTime LastHeardUtc = DateTime.UtcNow;
+        internal volatile bool Closed;
+
+        public UdpPeer(UdpGameService service, IPEndPoint endPoint)
+        {
+            _service = service;
+            EndPoint = endPoint;
+            Remote = "udp:" + endPoint;
+        }
+
+        public override void Send(byte[] packet)
+        {
+            if (Closed || packet == null || packet.Length == 0) return;
+            var channel = packet.Length < 3 ? UdpChannel.ReliableOrdered : ReliableUdpPeer.ChannelFor((NetMsgId)(ushort)(packet[1] | (packet[2] << 8)));
+            byte[] framed;
+            lock (Gate) framed = Reliability.Frame(packet, channel);
+            _service.SendRaw(framed, EndPoint);
+        }
+
+        public override void Close()
+        {
+            // What is queued has already left (each Send goes straight out); the pump drops the peer.
+            Closed = true;
         }
     }
 }

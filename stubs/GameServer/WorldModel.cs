@@ -25,6 +25,8 @@ namespace VelteDor.Stubs.GameServer
         public string Dna;
         public string CargoStorageId;
         public long CreatedMs;
+        /// <summary>Crafted modules lock the ship for edits until this time (0 = unlocked).</summary>
+        public long EditReadyAtMs;
     }
 
     public sealed class Magazine
@@ -109,6 +111,7 @@ namespace VelteDor.Stubs.GameServer
         public int LootOwnerPlayerId;
         public readonly List<ItemUnits> Loot = new List<ItemUnits>();
         public string OwnerName = string.Empty;
+        public string Faction = string.Empty;
         public float OrbitPhase;
         public bool IsLootBox => Prefab == "LootBox";
     }
