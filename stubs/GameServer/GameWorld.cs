@@ -94,9 +94,12 @@ namespace VelteDor.Stubs.GameServer
             Log.Info("Game", $"Player {s.PlayerId} ({s.Name}) left: {why}");
         }
 
+        /// <summary>While set, the server neither answers nor sends (a hung server: its sockets stay open).</summary>
+        public bool Silent { get; set; }
+
         public void OnPacket(Peer peer, byte[] data)
         {
-            if (!Wire.TryHeader(data, out var id)) return;
+            if (Silent || !Wire.TryHeader(data, out var id)) return;
             lock (_gate)
             {
                 _byPeer.TryGetValue(peer, out var s);
@@ -752,6 +755,7 @@ namespace VelteDor.Stubs.GameServer
 
         private void Tick()
         {
+            if (Silent) return;
             lock (_gate)
             {
                 try
@@ -845,6 +849,7 @@ namespace VelteDor.Stubs.GameServer
                     GmEntityShipDna = e.Dna,
                     GmEntityDisplayName = e.Type == EntityTypes.Npc ? e.Name : string.Empty,
                     StructureOwnerName = e.OwnerName,
+                    FactionDisplayName = e.Faction,
                     LootBoxOwnerPlayerId = e.LootOwnerPlayerId,
                     LootBoxAccessState = (byte)(e.LootOwnerPlayerId == 0 ? 0 : 1),
                 });
@@ -902,7 +907,7 @@ namespace VelteDor.Stubs.GameServer
         {
             foreach (var n in _data.Npcs)
             {
-                var e = new WorldEntity { Id = _nextEntityId++, Type = EntityTypes.Npc, Name = n.Name, TemplateId = n.TemplateId ?? string.Empty, Dna = n.Dna ?? string.Empty, DropTableId = n.DropTableId ?? string.Empty, Position = V(n.Position), Home = V(n.Position), Structure = n.Structure, StructureMax = n.Structure, Shield = n.Shield, ShieldMax = n.Shield, RespawnSeconds = 60 };
+                var e = new WorldEntity { Id = _nextEntityId++, Type = EntityTypes.Npc, Name = n.Name, TemplateId = n.TemplateId ?? string.Empty, Dna = n.Dna ?? string.Empty, DropTableId = n.DropTableId ?? string.Empty, Faction = n.Faction ?? string.Empty, Position = V(n.Position), Home = V(n.Position), Structure = n.Structure, StructureMax = n.Structure, Shield = n.Shield, ShieldMax = n.Shield, RespawnSeconds = 60 };
                 _entities[e.Id] = e;
             }
             foreach (var st in _data.Structures)

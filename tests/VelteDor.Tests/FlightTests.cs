@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using TMPro;
 using UnityEngine;
@@ -19,7 +20,7 @@ namespace VelteDor.Tests
         /// <summary>In the sector, flying mode, no window open, GUI shown, throttle and cruise at zero and the ship at rest.</summary>
         private static ShipController Ready()
         {
-            ShipController ship = Game.EnterSector();
+            ShipController ship = Game.InSector();
             Assert.True(Game.WaitFor(() => EnergyHudBootstrap.Instance != null && ShipSpeedHud.Instance != null
                 && TouchThrustHud.Instance != null && ActionBarUI.Instance != null), "the flight HUD did not show");
             if (ShipCamera.Active.IsInspectionMode) Game.Do("key I");
@@ -190,7 +191,7 @@ namespace VelteDor.Tests
         [Fact]
         public void HudLayout_BottomRowOnFirstRun_DraggedCardKeepsItsPlace()
         {
-            Game.FreshLogin();
+            Game.EnterSector();
             Ready();
             var hud = EnergyHudBootstrap.Instance;
             RectTransform[] row =
@@ -208,9 +209,10 @@ namespace VelteDor.Tests
             // The drag handles show while the toolbox is open (it opens by itself in a station's area).
             if (!Game.WaitFor(() => ToolboxMenuUI.IsOpen, 1f)) Game.Do("click ToolboxMenu/Closed");
             Vector2 before = hud.StructureRect.anchoredPosition;
-            Game.Do("drag StructureCard/DragHandle Slot5");
+            Vector2 grip = UnityEngine.EventSystems.PointerInput.ScreenCenter(hud.StructureRect.Find("DragHandle").gameObject);
+            Game.Do(FormattableString.Invariant($"mousedrag {grip.x},{grip.y} {grip.x - 300f},{grip.y + 200f}"));
             Vector2 dragged = hud.StructureRect.anchoredPosition;
-            Assert.True(Vector2.Distance(before, dragged) > 100f, $"{before} -> {dragged}");
+            Assert.True(dragged.x < before.x - 150f && dragged.y > before.y + 100f, $"{before} -> {dragged}");
 
             // The next build of the card (a new start) puts it where it was dragged.
             hud.StructureRect.anchoredPosition = before;

@@ -67,6 +67,34 @@ namespace VelteDor.Tests
             Assert.True(_player.RunUntil(() => Active("UsernameInput") != null && Active("UsernameInput") != old, 10f), "the login screen did not show");
         }
 
+        /// <summary>
+        /// Signs a new pilot up (the code the server prints), then Multiplayer → the server browser's typed address of
+        /// this run's game server; returns once the pilot's ship is in Sector1. <paramref name="signedIn"/> runs after
+        /// sign-in, before the sector loads. A live game session is left first, as the menu's disconnect does.
+        /// </summary>
+        public static void EnterSector(Action signedIn = null)
+        {
+            Boot();
+            if (VelteDor.Client.Networking.NetClient.Instance != null && VelteDor.Client.Networking.NetClient.Instance.IsConnected)
+                VelteDor.Client.Auth.GameSessionDisconnect.DisconnectToLogin();
+            FreshLogin();
+            string name = "s" + Guid.NewGuid().ToString("N").Substring(0, 12), email = name + "@example.com";
+            Do("type UsernameInput " + name, "click ContinueButton");
+            Assert.True(WaitFor(() => Active("EmailInput") != null), "the register panel did not show");
+            Do("type EmailInput " + email, "type NewPasswordInput Passw0rd!x", "type ConfirmPasswordInput Passw0rd!x", "click RegisterButton");
+            string code = null;
+            Assert.True(WaitFor(() => { lock (Server.VerificationCodes) return Server.VerificationCodes.TryGetValue(email, out code); }), "no verification code");
+            Assert.True(WaitFor(() => Active("VerificationCodeInput") != null), "the verification modal did not show");
+            Do("type VerificationCodeInput " + code);
+            Assert.True(WaitFor(() => Active("MultiplayerButton") != null), "the mode choice did not show");
+            signedIn?.Invoke();
+            Do("click MultiplayerButton");
+            Assert.True(WaitFor(() => Active("CodeInput") != null), "the server browser did not show");
+            Do("type CodeInput localhost:" + Server.GamePort, "click JoinButton");
+            Assert.True(WaitFor(() => SceneManager.GetActiveScene().name == "Sector1" && VelteDor.Client.Networking.PlayerTracker.Instance?.LocalPlayer != null, 20f),
+                "the ship did not reach the sector");
+        }
+
         /// <summary>Runs commands as a user types them at the start; returns what the start answered.</summary>
         public static string Do(params string[] commands)
         {
@@ -81,32 +109,14 @@ namespace VelteDor.Tests
 
         public static bool WaitFor(Func<bool> condition, float seconds = 10f) => Player.RunUntil(condition, seconds);
 
-        /// <summary>
-        /// Flies into the server's sector as a user does: a new account signs in, then Multiplayer → the server
-        /// browser's address entry with the game port. Keeps the session when already flying there. Returns the local ship.
-        /// </summary>
-        public static VelteDor.Client.Gameplay.ShipController EnterSector()
+        /// <summary>The local ship in Sector1: the live session when already flying there, else a new pilot's through EnterSector.</summary>
+        public static VelteDor.Client.Gameplay.ShipController InSector()
         {
             Boot();
             var net = VelteDor.Client.Networking.NetClient.Instance;
-            var ship = VelteDor.Client.Networking.PlayerTracker.Instance?.LocalPlayer;
-            if (SceneManager.GetActiveScene().name == "Sector1" && net != null && ship != null
-                && net.State == VelteDor.Client.Networking.NetClient.ConnectionState.Connected)
-                return ship.GetComponent<VelteDor.Client.Gameplay.ShipController>();
-
-            FreshLogin();
-            string name = "s" + Guid.NewGuid().ToString("N").Substring(0, 12);
-            Assert.Null(Server.Accounts.BeginRegistration(name, name + "@example.com", "secret12", out string code));
-            Assert.NotNull(Server.Accounts.ConfirmRegistration(name + "@example.com", code, out _));
-            Do("type UsernameInput " + name, "click ContinueButton");
-            Assert.True(WaitFor(() => Active("PasswordInput") != null), "the login panel did not show");
-            Do("type PasswordInput secret12", "click LoginButton");
-            Assert.True(WaitFor(() => Active("MultiplayerButton") != null), "the mode choice did not show");
-            Do("click MultiplayerButton");
-            Assert.True(WaitFor(() => Active("CodeInput") != null), "the server browser did not show");
-            Do("type CodeInput localhost:" + Server.GamePort, "click JoinButton");
-            Assert.True(WaitFor(() => VelteDor.Client.Networking.PlayerTracker.Instance?.LocalPlayer != null
-                && SceneManager.GetActiveScene().name == "Sector1", 30f), "the ship did not spawn in the sector");
+            if (SceneManager.GetActiveScene().name != "Sector1" || net == null || !net.IsConnected
+                || VelteDor.Client.Networking.PlayerTracker.Instance?.LocalPlayer == null)
+                EnterSector();
             return VelteDor.Client.Networking.PlayerTracker.Instance.LocalPlayer.GetComponent<VelteDor.Client.Gameplay.ShipController>();
         }
 
