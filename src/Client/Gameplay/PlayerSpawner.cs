@@ -159,6 +159,7 @@ namespace VelteDor.Client.Gameplay
             shipObj.AddComponent<WeaponEngagementController>();
             shipObj.AddComponent<WeaponTargetingBridge>();
             shipObj.AddComponent<BarrelExitSyncReporter>();
+            shipObj.AddComponent<ShipInventoryManager>();
             
             // Setup EntityInfo for targeting (Critical for PvP!)
             // For our own player, EntityId must match PlayerId.

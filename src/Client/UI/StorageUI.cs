@@ -205,8 +205,10 @@ namespace VelteDor.Client.UI
                 return;
             }
 
+            // Stacked top-down as the vertical layout group does, also where no layout pass runs.
+            float top = 6f;
             foreach (string storageId in storages)
-                CreateSection(manager, storageId);
+                top += CreateSection(manager, storageId, top) + 10f;
         }
 
         /// <summary>Reachable storages: ship cargo first, then the default storage, then the rest by name.</summary>
@@ -235,7 +237,8 @@ namespace VelteDor.Client.UI
             return manager.IsShipCargo(storageId) ? "Ship cargo" : "Storage";
         }
 
-        private void CreateSection(InventoryManager manager, string storageId)
+        /// <summary>Builds a storage's section <paramref name="top"/> units below the list's top; returns its height.</summary>
+        private float CreateSection(InventoryManager manager, string storageId, float top)
         {
             var section = new GameObject("Storage_" + storageId, typeof(RectTransform), typeof(Image), typeof(VerticalLayoutGroup));
             section.transform.SetParent(_listContent, false);
@@ -268,11 +271,37 @@ namespace VelteDor.Client.UI
             {
                 TextMeshProUGUI empty = ServiceUIHelper.CreateText(section.transform, "Empty", 12, new Color(0.6f, 0.65f, 0.7f, 1f));
                 empty.gameObject.AddComponent<LayoutElement>().preferredHeight = 20f;
-                return;
+                PlaceTop(empty.rectTransform, 38f, 20f);
             }
 
             foreach (ItemInstance item in items)
                 CreateCell(manager, grid.transform, item);
+
+            // Header, cells and the section itself placed as the layout groups would place them.
+            PlaceTop((RectTransform)section.transform.Find("Header"), 6f, 26f);
+            int perRow = Mathf.Max(1, Mathf.FloorToInt((((RectTransform)_listContent).rect.width - 28f + 6f) / (CellSize + 6f)));
+            int rows = (items.Count + perRow - 1) / perRow;
+            float gridHeight = rows * CellSize + Mathf.Max(0, rows - 1) * 6f;
+            PlaceTop(grid.GetComponent<RectTransform>(), 38f, gridHeight);
+            for (int i = 0; i < grid.transform.childCount; i++)
+            {
+                var cell = (RectTransform)grid.transform.GetChild(i);
+                cell.anchorMin = cell.anchorMax = cell.pivot = new Vector2(0f, 1f);
+                cell.anchoredPosition = new Vector2(8f + i % perRow * (CellSize + 6f), -(i / perRow) * (CellSize + 6f));
+                cell.sizeDelta = new Vector2(CellSize, CellSize);
+            }
+            float height = 38f + (items.Count == 0 ? 20f : gridHeight) + 8f;
+            PlaceTop(section.GetComponent<RectTransform>(), top, height);
+            return height;
+        }
+
+        private static void PlaceTop(RectTransform rect, float top, float height)
+        {
+            rect.anchorMin = new Vector2(0f, 1f);
+            rect.anchorMax = new Vector2(1f, 1f);
+            rect.pivot = new Vector2(0.5f, 1f);
+            rect.anchoredPosition = new Vector2(0f, -top);
+            rect.sizeDelta = new Vector2(-12f, height);
         }
 
         /// <summary>
@@ -349,8 +378,8 @@ namespace VelteDor.Client.UI
             quantity.rectTransform.offsetMin = new Vector2(2f, 2f);
             quantity.rectTransform.offsetMax = new Vector2(-4f, -2f);
 
-            // The name shows under the icon only when there is no icon art for it.
-            if (iconImage.sprite == null && def != null)
+            // The name shows over the icon, so stacks read alike with and without icon art.
+            if (def != null)
             {
                 TextMeshProUGUI name = ServiceUIHelper.CreateText(cell.transform, def.Name, 10, new Color(0.85f, 0.9f, 0.95f, 1f));
                 name.alignment = TextAlignmentOptions.Center;
@@ -408,7 +437,7 @@ namespace VelteDor.Client.UI
             }
         }
 
-        /// <summary>Right click on a stack opens the item's info window.</summary>
+        /// <summary>Right click on a stack opens the item's info window; a double click uses one unit of a consumable.</summary>
         private sealed class ItemCell : MonoBehaviour, IPointerClickHandler
         {
             public int DefinitionId;
@@ -417,6 +446,8 @@ namespace VelteDor.Client.UI
             {
                 if (eventData.button == PointerEventData.InputButton.Right && !eventData.dragging)
                     ItemInfoUI.Show(DefinitionId);
+                else if (eventData.clickCount == 2 && ItemDatabase.GetItem(DefinitionId)?.Type == ItemType.Consumable)
+                    InventoryManager.Instance?.SendConsumeItemRequest(DefinitionId, 1, storageId: GetComponent<InventoryDragHandler>().Item.StorageId);
             }
         }
     }
