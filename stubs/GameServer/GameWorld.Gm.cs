@@ -18,6 +18,8 @@ namespace VelteDor.Stubs.GameServer
         public bool Registered;
         public string PublicUrl = string.Empty;
         public string JoinCode = string.Empty;
+        /// <summary>The code of the UDP way in: it resolves to an introduction (punch code) only.</summary>
+        public string UdpJoinCode = string.Empty;
         public int MaxPlayers = 32;
         public bool GatesOpen = true;
         public string[] TagList() => (Tags ?? string.Empty).Split(new[] { ' ', ',', '#' }, StringSplitOptions.RemoveEmptyEntries);
@@ -58,7 +60,7 @@ namespace VelteDor.Stubs.GameServer
                     Description = "Sector NPC",
                     DropTableId = n.DropTableId ?? string.Empty,
                     DnaTemplateJson = n.Dna ?? string.Empty,
-                    OverriddenStatsJson = $"{{\"StructureValue\":{n.Structure},\"ShieldValue\":{n.Shield}}}",
+                    OverriddenStatsJson = $"{{\"structure\":{n.Structure.ToString(System.Globalization.CultureInfo.InvariantCulture)},\"shield\":{n.Shield.ToString(System.Globalization.CultureInfo.InvariantCulture)}}}",
                     Behavior = "Defensive",
                     AmmoInventory = new List<int>(),
                     CombatStyle = "FullLaser",
@@ -228,11 +230,12 @@ namespace VelteDor.Stubs.GameServer
 
         // ───────────────────────── creative and store ─────────────────────────
 
+        /// <summary>The creative panel is offered from moderator up, so the grant is allowed from there.</summary>
         private void HandleCreativeGive(Session s, GmCreativeGiveItemRequest r)
         {
             var p = s.Profile;
             string storage = string.IsNullOrEmpty(r.TargetStorageId) ? p.DefaultStorageId : r.TargetStorageId;
-            string error = s.Role < GameMaster ? Denied
+            string error = s.Role < Moderator ? Denied
                 : _data.Item(r.DefinitionId) == null ? "Unknown item."
                 : r.Units <= 0 ? "Give at least one unit."
                 : !p.Storages.ContainsKey(storage) ? "Unknown storage."
@@ -242,7 +245,7 @@ namespace VelteDor.Stubs.GameServer
                 AddItem(p, storage, r.DefinitionId, r.Units);
                 SendInventory(s);
             }
-            Reply(s, NetMsgId.GmCreativeGiveItemResponse, new GmCreativeGiveItemResponse { Success = error == null, Denied = s.Role < GameMaster, Error = error, DefinitionId = r.DefinitionId, Units = error == null ? r.Units : 0, StorageId = storage });
+            Reply(s, NetMsgId.GmCreativeGiveItemResponse, new GmCreativeGiveItemResponse { Success = error == null, Denied = s.Role < Moderator, Error = error, DefinitionId = r.DefinitionId, Units = error == null ? r.Units : 0, StorageId = storage });
         }
 
         private void HandleStoreMutate(Session s, string stationId, Func<List<StoreData>, string> change)
@@ -285,15 +288,29 @@ namespace VelteDor.Stubs.GameServer
 
         private WorldEntity SpawnFromTemplate(EntityTemplateDto t, Vec3f pos, float lifeMinutes, float respawnMinutes)
         {
-            float structure = 500, shield = 0;
+            // Overridden stats are the developer tools' table: keys such as "structureMax",
+            // "structure", "shieldMax", "shield" (any case), numbers or numeric text. Without them
+            // the stats come from the template's DNA.
+            float structure = 0, shield = 0, structureMax = 0, shieldMax = 0;
             try
             {
                 using var doc = System.Text.Json.JsonDocument.Parse(string.IsNullOrWhiteSpace(t.OverriddenStatsJson) ? "{}" : t.OverriddenStatsJson);
-                if (doc.RootElement.TryGetProperty("StructureValue", out var sv)) structure = sv.GetSingle();
-                if (doc.RootElement.TryGetProperty("ShieldValue", out var sh)) shield = sh.GetSingle();
+                foreach (var prop in doc.RootElement.EnumerateObject())
+                {
+                    float v = prop.Value.ValueKind == System.Text.Json.JsonValueKind.Number ? prop.Value.GetSingle()
+                        : float.TryParse(prop.Value.ToString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float f) ? f : 0f;
+                    if (string.Equals(prop.Name, "structure", StringComparison.OrdinalIgnoreCase)) structure = v;
+                    else if (string.Equals(prop.Name, "shield", StringComparison.OrdinalIgnoreCase)) shield = v;
+                    else if (string.Equals(prop.Name, "structureMax", StringComparison.OrdinalIgnoreCase)) structureMax = v;
+                    else if (string.Equals(prop.Name, "shieldMax", StringComparison.OrdinalIgnoreCase)) shieldMax = v;
+                }
             }
             catch (Exception) { }
-            if (structure <= 0)
+            if (structureMax <= 0) structureMax = structure;
+            if (shieldMax <= 0) shieldMax = shield;
+            if (structure <= 0) structure = structureMax;
+            if (shield <= 0) shield = shieldMax;
+            if (structureMax <= 0)
             {
                 structure = 0;
                 foreach (var m in ShipVisualDNA.DecodeModules(t.DnaTemplateJson ?? ""))
@@ -303,11 +320,13 @@ namespace VelteDor.Stubs.GameServer
                     shield += ms?.ShieldValue ?? 0;
                 }
                 if (structure <= 0) structure = 100;
+                structureMax = structure;
+                shieldMax = shield;
             }
             var e = new WorldEntity
             {
                 Id = _nextEntityId++, Type = EntityTypes.Npc, Name = string.IsNullOrEmpty(t.Name) ? t.EntityId : t.Name, TemplateId = t.EntityId, Dna = t.DnaTemplateJson ?? string.Empty,
-                DropTableId = t.DropTableId ?? string.Empty, Position = pos, Home = pos, Structure = structure, StructureMax = structure, Shield = shield, ShieldMax = shield,
+                DropTableId = t.DropTableId ?? string.Empty, Position = pos, Home = pos, Structure = Math.Min(structure, structureMax), StructureMax = structureMax, Shield = Math.Min(shield, shieldMax), ShieldMax = shieldMax,
                 DespawnAtMs = lifeMinutes > 0 ? Wire.NowMs() + (long)(lifeMinutes * 60000) : 0, RespawnSeconds = respawnMinutes * 60f,
             };
             _entities[e.Id] = e;
@@ -351,7 +370,7 @@ namespace VelteDor.Stubs.GameServer
             {
                 string name = (r.Name ?? "").Trim();
                 if (name.Length == 0 || name.Length > 48) error = "Server names are 1 to 48 characters.";
-                else if (r.MaxPlayers < 0 || r.MaxPlayers > 500) error = "Max players is 0 to 500.";
+                else if (r.MaxPlayers > 500) error = "Max players is at most 500.";
                 else
                 {
                     st.Name = name;
@@ -360,7 +379,8 @@ namespace VelteDor.Stubs.GameServer
                     st.Register = r.Register;
                     st.PublicUrl = (r.PublicUrl ?? "").Trim();
                     st.GatesOpen = r.GatesOpen;
-                    st.MaxPlayers = r.MaxPlayers;
+                    // A negative limit leaves the current one (0 means no limit).
+                    if (r.MaxPlayers >= 0) st.MaxPlayers = r.MaxPlayers;
                 }
             }
             // A listed server gets a join code from the rendezvous service (here, this process).
@@ -394,12 +414,28 @@ namespace VelteDor.Stubs.GameServer
             });
         }
 
-        private string NewJoinCode()
+        private string NewJoinCode(Random rng = null)
         {
             const string alphabet = "ABCDEFGHJKLMNPQRSTUVWXYZ23456789";
             var c = new char[6];
-            for (int i = 0; i < c.Length; i++) c[i] = alphabet[_rng.Next(alphabet.Length)];
+            for (int i = 0; i < c.Length; i++) c[i] = alphabet[(rng ?? _rng).Next(alphabet.Length)];
             return new string(c);
+        }
+
+        /// <summary>
+        /// The servers this stand-in runs are listed at its rendezvous from the start: one code for the
+        /// WebSocket address and one for the UDP way in (introduced by a punch). A GM can unlist them.
+        /// </summary>
+        public void ListAtStart()
+        {
+            lock (_gate)
+            {
+                var st = Settings;
+                st.Published = st.Register = st.Registered = true;
+                var rng = new Random();
+                if (string.IsNullOrEmpty(st.JoinCode)) st.JoinCode = NewJoinCode(rng);
+                if (string.IsNullOrEmpty(st.UdpJoinCode)) st.UdpJoinCode = NewJoinCode(rng);
+            }
         }
     }
 }

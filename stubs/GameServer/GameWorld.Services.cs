@@ -121,11 +121,12 @@ namespace VelteDor.Stubs.GameServer
             SendInventory(s);
         }
 
+        /// <summary>A stack sells for its base value per unit, rounded half to even as the store screen shows it.</summary>
         private int SellValue(int defId, int units)
         {
             var def = _data.Item(defId);
             if (def == null || defId == 1) return 0;
-            return (int)Math.Floor(def.BaseValue * _data.SellRate * units);
+            return (int)Math.Round(def.BaseValue * Math.Max(1, units), MidpointRounding.ToEven);
         }
 
         /// <summary>Sells part of a stack; returns the credits or an error.</summary>
@@ -159,10 +160,26 @@ namespace VelteDor.Stubs.GameServer
         private void HandleSellBatch(Session s, SellStoreItemsBatchPacket r)
         {
             string error = HasService(r.ServiceProviderId, "Store") ? null : "This station has no store.";
+            var lines = r.Items ?? new List<SellStoreItemLineDto>();
+            if (error == null)
+            {
+                // The whole batch is priced first; it sells only if every stack is there and the
+                // total is what the player was shown.
+                int quoted = 0;
+                foreach (var line in lines)
+                {
+                    var stack = s.Profile.Items.FirstOrDefault(i => i.InstanceId == line.StackInstanceId && (string.IsNullOrEmpty(line.SourceStorageId) || i.StorageId == line.SourceStorageId));
+                    if (stack == null) { error = "A stack in the batch is gone."; break; }
+                    if (stack.DefinitionId == 1) { error = "Credits cannot be sold."; break; }
+                    quoted += SellValue(stack.DefinitionId, line.Units <= 0 ? stack.Quantity : Math.Min(line.Units, stack.Quantity));
+                }
+                if (error == null && lines.Count == 0) error = "Nothing to sell.";
+                if (error == null && r.ExpectedCredits > 0 && quoted != r.ExpectedCredits) error = $"Prices changed: the batch is now worth {quoted} credits.";
+            }
             int total = 0, stacks = 0;
             if (error == null)
             {
-                foreach (var line in r.Items ?? new List<SellStoreItemLineDto>())
+                foreach (var line in lines)
                 {
                     if (SellLine(s, line.SourceStorageId, line.StackInstanceId, line.Units, out int c, out _) == null)
                     {
@@ -170,7 +187,6 @@ namespace VelteDor.Stubs.GameServer
                         stacks++;
                     }
                 }
-                if (stacks == 0) error = "Nothing could be sold.";
             }
             s.Peer.Send(Wire.Encode(NetMsgId.SellStoreItemsBatchResult, new SellStoreItemsBatchResult { Success = error == null, Error = error, RequestId = r.RequestId ?? string.Empty, CreditsGranted = total, StacksSold = stacks }));
             SendInventory(s);
@@ -183,7 +199,8 @@ namespace VelteDor.Stubs.GameServer
             var st = s.Stats;
             string error = null;
             float missing = (st.MaxStructure - st.CurrentStructure) + (st.MaxShield - st.CurrentShield);
-            int cost = (int)Math.Ceiling(missing * _data.RepairCostPerPoint);
+            // A repair is a flat price, as the repair screen asks.
+            int cost = _data.RepairPrice;
             if (!HasService(r.ServiceProviderId, "Repair")) error = "This station has no repair service.";
             else if (s.Dead) error = "Reconstruct your ship first.";
             else if (missing <= 0.01f) error = "Your ship needs no repair.";
@@ -231,7 +248,7 @@ namespace VelteDor.Stubs.GameServer
             var def = stack == null ? null : _data.Item(stack.DefinitionId);
             if (!HasService(r.ServiceProviderId, "Crafting")) error = "This station has no crafting service.";
             else if (def == null) error = "That item is gone.";
-            else if (def.Type != ItemType.Module) error = "Only modules can be researched.";
+            else if (!VelteDor.Shared.Crafting.CraftingConstants.IsResearchableModule(def)) error = "That item cannot be researched.";
             else if (p.Unlocked.Contains(def.Id)) error = $"{def.Name} is already researched.";
             else if (p.ResearchDefinitionId != 0) error = "Research is already running.";
             if (error == null)
@@ -249,22 +266,27 @@ namespace VelteDor.Stubs.GameServer
         {
             var p = s.Profile;
             string error = null;
-            int scale = Math.Max(1, r.ScaleIndex);
+            bool sizeOk = VelteDor.Shared.Crafting.ModuleCraftScaleUtility.TryNormalizeScaleIndex(r.ScaleIndex, out int scale);
             var recipe = _data.Recipes.FirstOrDefault(x => x.Id == r.ModuleDefinitionId);
             var def = _data.Item(r.ModuleDefinitionId);
             if (!HasService(r.ServiceProviderId, "Crafting")) error = "This station has no crafting service.";
+            else if (!sizeOk) error = "Unknown module size.";
             else if (def == null || recipe == null) error = "There is no recipe for that module.";
             else if (!p.Unlocked.Contains(def.Id)) error = $"Research {def.Name} first.";
             else
             {
                 var missing = recipe.Ingredients.Where(g => CountItem(p, g.Id) < g.Units * scale).Select(g => $"{g.Units * scale - CountItem(p, g.Id)} {_data.Item(g.Id)?.Name ?? "#" + g.Id}").ToList();
                 if (missing.Count > 0) error = "Missing " + string.Join(", ", missing) + ".";
+                else if (VelteDor.Shared.Crafting.CraftingConstants.BetaCraftMode && PaysCredits(s) && Credits(p) < 1) error = "Crafting costs 1 credit.";
                 else if (!Fits(p, p.DefaultStorageId, def.Id, 1)) error = "Not enough room in your storage.";
             }
             if (error == null)
             {
                 foreach (var g in recipe.Ingredients) TakeItem(p, g.Id, g.Units * scale);
-                AddItem(p, p.DefaultStorageId, def.Id, 1, scale > 1 ? "size:" + scale : null);
+                // Beta rules: every crafted unit also costs one credit.
+                if (VelteDor.Shared.Crafting.CraftingConstants.BetaCraftMode && PaysCredits(s)) TakeItem(p, 1, 1, p.DefaultStorageId);
+                // A bigger size takes that many times the materials; the module carries its size tag.
+                AddItem(p, p.DefaultStorageId, def.Id, 1, VelteDor.Shared.Crafting.ModuleCraftScaleUtility.BuildMetaTag(scale));
             }
             s.Peer.Send(Wire.Encode(NetMsgId.CraftModuleResponse, new CraftModuleResponse { Success = error == null, RequestId = r.RequestId ?? string.Empty, ErrorMessage = error ?? string.Empty }));
             SendInventory(s);
@@ -350,7 +372,8 @@ namespace VelteDor.Stubs.GameServer
             long now = Wire.NowMs();
             string key = s.PlayerId + "|" + RocketMagazineKey(r);
             float interval = mod.FireRate > 0 ? 1000f / mod.FireRate : 500f;
-            if (_moduleCooldowns.TryGetValue(key, out long ready) && now < ready - 50) return Result(s, r, ShipActionError.Cooldown);
+            // The client paces its own shots; a fifth of the interval absorbs frame and network jitter.
+            if (_moduleCooldowns.TryGetValue(key, out long ready) && now < ready - (long)(interval * 0.2f)) return Result(s, r, ShipActionError.Cooldown);
             int shots = Math.Max(1, r.ClusterCount);
             float energy = mod.EnergyConsumptionActive * shots;
             if (s.Energy < energy) return Result(s, r, ShipActionError.InsufficientEnergy);
@@ -594,10 +617,10 @@ namespace VelteDor.Stubs.GameServer
             }
             if (a.RespawnAtMs != 0) { a.RespawnAtMs = 0; a.Remaining = a.Capacity; }
             float range = mod.WeaponRange > 0 ? mod.WeaponRange : HarvestConstants.DefaultMiningRangeMeters;
-            float reach = range + HarvestConstants.AsteroidCapacityM3 * 0 + 30f * Math.Max(1f, a.Data.Scale);
+            float reach = range + 30f * Math.Max(1f, a.Data.Scale);
             if (Dist(s.Position, a.Data.Position) > reach * RangeSlack) return Result(s, r, ShipActionError.OutOfRange);
             string key = s.PlayerId + "|harvest|" + r.ModuleName;
-            if (_moduleCooldowns.TryGetValue(key, out long ready) && now < ready - 100) return Result(s, r, ShipActionError.Cooldown);
+            if (_moduleCooldowns.TryGetValue(key, out long ready) && now < ready - 1000) return Result(s, r, ShipActionError.Cooldown);
             float energy = mod.EnergyConsumptionActive;
             if (s.Energy < energy) return Result(s, r, ShipActionError.InsufficientEnergy);
 
