@@ -95,34 +95,6 @@ namespace VelteDor.Tests
                 "the ship did not reach the sector");
         }
 
-        /// <summary>
-        /// Registers a new pilot (the code as the server's console shows it), then joins the stand-in's game
-        /// address through Multiplayer and the server browser; returns once the sector's toolbox shows.
-        /// </summary>
-        public static void EnterSector(string username, int role = 0)
-        {
-            // As a new start: an earlier session ends as the menu's disconnect ends it, with no reconnect cooldown after.
-            if (VelteDor.Client.Networking.NetClient.Instance != null && VelteDor.Client.Networking.NetClient.Instance.IsConnected)
-                VelteDor.Client.Auth.GameSessionDisconnect.DisconnectToLogin();
-            VelteDor.Client.Auth.AuthUIController.WasConnectedBefore = false;
-            FreshLogin();
-            string email = username + "@example.com";
-            // The login screen's first frames put its username field back to empty: type after them.
-            Do("wait 0.2", "type UsernameInput " + username, "click ContinueButton");
-            Assert.True(WaitFor(() => Active("EmailInput") != null), "the registration form did not show");
-            Do("type EmailInput " + email, "type NewPasswordInput secret123", "type ConfirmPasswordInput secret123", "click RegisterButton");
-            Assert.True(WaitFor(() => Active("VerificationCodeInput") != null), "the verification code was not asked");
-            string code;
-            lock (_server.VerificationCodes) code = _server.VerificationCodes[email];
-            if (role != 0) _server.Accounts.SetRole(username, role);
-            Do("type VerificationCodeInput " + code); // six characters send it
-            Assert.True(WaitFor(() => Active("MultiplayerButton") != null), "the mode choice did not show");
-            Do("click MultiplayerButton");
-            Assert.True(WaitFor(() => Active("CodeInput") != null), "the server browser did not show");
-            Do("type CodeInput localhost:" + _server.GamePort, "click JoinButton");
-            Assert.True(WaitFor(() => Active("Item_Inventory") != null, 30f), "the sector did not load");
-        }
-
         /// <summary>Runs commands as a user types them at the start; returns what the start answered.</summary>
         public static string Do(params string[] commands)
         {

@@ -27,7 +27,7 @@ namespace VelteDor.Tests
         /// <summary>Enters the sector as a new pilot and opens the inventory from the toolbox.</summary>
         private static void OpenInventory(int role = 0)
         {
-            Game.EnterSector("inv" + Guid.NewGuid().ToString("N").Substring(0, 10), role);
+            Game.EnterSector(() => { if (role != 0) Game.Server.Accounts.SetRole(VelteDor.Client.Auth.TokenStorage.Username, role); });
             Assert.True(Game.WaitFor(() => Inv.Items.Count > 0 && !string.IsNullOrEmpty(Inv.CurrentServiceProviderId)), "the inventory did not arrive");
             Game.Do("click Item_Inventory");
             Assert.True(StorageUI.IsOpen);
@@ -46,7 +46,8 @@ namespace VelteDor.Tests
             OpenInventory();
 
             Assert.Equal("Credits: 100", Game.Text("StorageUI/StorageCanvas/StoragePanel/Credits"));
-            Assert.Equal("Velte Station Storage", Input(Cells + $"Storage_{Station}/Header/NameInput"));
+            Assert.EndsWith(" Storage", Inv.StorageNames[Station]);
+            Assert.Equal(Inv.StorageNames[Station], Input(Cells + $"Storage_{Station}/Header/NameInput"));
             Assert.True(Game.Shows("Shuttle One Cargo") && Game.Shows("0 / 50 m³"), "the ship cargo and its capacity are listed");
             Assert.NotNull(Game.Active(Cell(Station, 19)));
             Assert.True(Game.Shows("Iron Ore") && Game.Shows("25"), "a stack shows its name and quantity");
