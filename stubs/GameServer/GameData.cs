@@ -112,7 +112,8 @@ namespace VelteDor.Stubs.GameServer
         public List<ItemData> Items { get; set; } = new List<ItemData>();
         public List<StationData> Stations { get; set; } = new List<StationData>();
         public List<StoreData> Store { get; set; } = new List<StoreData>();
-        public float RepairCostPerPoint { get; set; } = 0.2f;
+        /// <summary>The repair screen quotes a flat fee: "Repair your ship for 1 credits?".</summary>
+        public int RepairFee { get; set; } = 1;
         public List<RecipeData> Recipes { get; set; } = new List<RecipeData>();
         public List<int> StartUnlocked { get; set; } = new List<int>();
         public List<NpcData> Npcs { get; set; } = new List<NpcData>();

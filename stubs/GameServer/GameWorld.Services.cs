@@ -199,7 +199,7 @@ namespace VelteDor.Stubs.GameServer
             var st = s.Stats;
             string error = null;
             float missing = (st.MaxStructure - st.CurrentStructure) + (st.MaxShield - st.CurrentShield);
-            int cost = (int)Math.Ceiling(missing * _data.RepairCostPerPoint);
+            int cost = _data.RepairFee;
             if (!HasService(r.ServiceProviderId, "Repair")) error = "This station has no repair service.";
             else if (s.Dead) error = "Reconstruct your ship first.";
             else if (missing <= 0.01f) error = "Your ship needs no repair.";
@@ -456,6 +456,12 @@ namespace VelteDor.Stubs.GameServer
                 res.TargetShieldCurrent = e.Shield;
                 res.TargetShieldMax = e.ShieldMax;
             }
+        }
+
+        /// <summary>Hits a player's ship as another's shots would (the console's hurt and tests stand in for a fight).</summary>
+        public float DamagePlayer(int playerId, float amount)
+        {
+            lock (_gate) return Damage(null, playerId, amount, out _);
         }
 
         /// <summary>Applies damage to shield, then structure; destroys the target at zero. Returns the damage taken.</summary>

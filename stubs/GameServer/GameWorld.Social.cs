@@ -406,6 +406,9 @@ namespace VelteDor.Stubs.GameServer
                     SendStats(s);
                     reply = "Ship restored.";
                     break;
+                case "hurt" when IsGm(s) && a.Length >= 2 && float.TryParse(a[1], out float hurt):
+                    reply = $"Took {Damage(null, s.PlayerId, hurt, out _):F0} damage.";
+                    break;
                 case "tp" when IsGm(s) && a.Length >= 4 && float.TryParse(a[1], out float x) && float.TryParse(a[2], out float y) && float.TryParse(a[3], out float z):
                     s.Position = new Vec3f(x, y, z);
                     s.Peer.Send(Wire.Encode(NetMsgId.SectorJumpAck, new SectorJumpAck { PlayerId = s.PlayerId, NewSectorId = _data.SectorId, NewSectorSeed = _data.SectorSeed, SpawnPosition = s.Position, SpawnRotation = s.Rotation, ServerTimeMsUtc = Wire.NowMs(), ServerTick = _tick }));
