@@ -20,15 +20,15 @@ namespace VelteDor.Client.Services.Repair
         /// </summary>
         public static event Action<RepairResponsePacket> OnResponse;
 
-        private static bool _subscribed;
+        private static NetClient _subscribed;
 
         public static void EnsureSubscribed()
         {
-            if (_subscribed)
+            if (_subscribed == NetClient.Instance)
                 return;
-            // Set before registering so a nested call cannot register the handler twice; it is
-            // never reset, so it assumes NetClient.Instance stays the same object.
-            _subscribed = true;
+            // Set before registering so a nested call cannot register the handler twice; a new
+            // NetClient (the old one destroys itself at the login scene) is registered with again.
+            _subscribed = NetClient.Instance;
             NetClient.Instance.RegisterHandler(NetMsgId.RepairResponse, OnRepairResponse);
         }
 
