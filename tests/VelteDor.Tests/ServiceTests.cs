@@ -81,7 +81,6 @@ namespace VelteDor.Tests
             Assert.False(RepairUI.IsOpen);
             Assert.Equal(string.Empty, Inventory.CurrentServiceProviderId);
             Assert.NotNull(Game.Active("Item_Inventory"));
-            Game.Do("hold S 4");
         }
 
         [Fact]
