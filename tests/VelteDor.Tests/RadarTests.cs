@@ -201,7 +201,7 @@ namespace VelteDor.Tests
 
             // The tutorial's step opens the book.
             Assert.True(Game.WaitFor(() => LocationBook.IsVisible), "the book did not open for the tutorial step");
-            Assert.Equal("Practice Target", Game.Text("Location_Practice Target/Link/Label"));
+            Assert.True(Game.WaitFor(() => Game.Text("Location_Practice Target/Link/Label") == "Practice Target"), "the book does not list the Practice Target");
 
             Game.Do("click \"Location_Practice Target/Link\"");
             Assert.True(Autopilot.IsApproaching);

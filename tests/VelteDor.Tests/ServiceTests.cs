@@ -209,11 +209,11 @@ namespace VelteDor.Tests
             int credits = Inventory.GetTotalCredits();
 
             Game.Do("click Item_Repair");
-            Assert.True(Game.Shows("Repair your ship for 1 credits?"));
+            Assert.True(Game.WaitFor(() => Game.Shows("Repair your ship for 1 credits?")), "no repair offer shown");
             Game.Do("click AcceptBtn");
             Assert.True(Game.WaitFor(() => !RepairUI.IsOpen && combat.CurrentStructure == combat.TotalStructure), "the repair did not land");
-            Assert.True(Game.WaitFor(() => Inventory.GetTotalCredits() == credits - 1));
-            Assert.True(Game.Shows($"{combat.TotalStructure:0} / {combat.TotalStructure:0}"));
+            Assert.True(Game.WaitFor(() => Inventory.GetTotalCredits() == credits - 1), "the fee was not charged");
+            Assert.True(Game.WaitFor(() => Game.Shows($"{combat.TotalStructure:0} / {combat.TotalStructure:0}")), "the structure bar did not refill");
         }
 
         [Fact]

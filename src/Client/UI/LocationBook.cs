@@ -113,6 +113,9 @@ namespace VelteDor.Client.UI
 
         private void Update()
         {
+            // Places can arrive after the book opened (e.g. the tutorial opens it as the sector loads).
+            if (IsVisible && _practiceRect == null && FindPracticeTarget() != null)
+                Rebuild();
             if (!GameKeybinds.WasPressedThisFrame(GameKeybindAction.LocationBook)) return;
             if (UiInputBlocker.ShouldBlockGameplayShortcuts() || !ShipHudVisibility.IsSessionActive()) return;
 
