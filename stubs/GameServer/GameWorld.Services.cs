@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using VelteDor.Shared.Combat;
 using VelteDor.Shared.DropDestruction;
 using VelteDor.Shared.Gameplay;
 using VelteDor.Shared.Items;
@@ -366,6 +367,11 @@ namespace VelteDor.Stubs.GameServer
             if (!TryTarget(r.TargetEntityId, out var tpos, out var tname)) return Result(s, r, ShipActionError.NoTarget);
             if (r.TargetEntityId == s.PlayerId) return Result(s, r, ShipActionError.TargetInvalid);
             if (Dist(s.Position, tpos) > Math.Max(mod.WeaponRange, 50f) * RangeSlack) return Result(s, r, ShipActionError.OutOfRange);
+            // A directional weapon fires along the aim the client sends (none sent: not checked), with the slack of a moving target.
+            var aim = new CombatVec3(r.AimForwardX, r.AimForwardY, r.AimForwardZ);
+            if (mod.IsDirectionalWeapon() && aim.Length > 0.5f
+                && CombatVec3.AngleDeg(aim, new CombatVec3(tpos.X - r.AimOriginX, tpos.Y - r.AimOriginY, tpos.Z - r.AimOriginZ)) > WeaponConstants.DirectionalConeHalfAngleDeg * RangeSlack + 5f)
+                return Result(s, r, ShipActionError.NotAligned);
             if (InSafeZone(s.Position) || (_sessions.ContainsKey(r.TargetEntityId) && InSafeZone(tpos))) return Result(s, r, ShipActionError.InSafeZone);
             if (s.Stats.Thermal_Capacity > 0 && s.Heat >= s.Stats.Thermal_Capacity) return Result(s, r, ShipActionError.Overheated);
 
@@ -406,7 +412,9 @@ namespace VelteDor.Stubs.GameServer
                 {
                     var ammoDef = r.AmmoDefinitionId != 0 ? _data.Item(r.AmmoDefinitionId) : mod.AcceptedAmmunition.Select(n => _data.ItemByName(n)).FirstOrDefault(d => d != null && CountItem(s.Profile, d.Id) > 0);
                     if (ammoDef == null || !mod.AcceptsAmmunitionName(ammoDef.Name)) return Result(s, r, ShipActionError.NoAmmo);
-                    if (!unlimited && !TakeItem(s.Profile, ammoDef.Id, shots)) return Result(s, r, ShipActionError.NoAmmo);
+                    // The ammunition the client names is taken from the ship's cargo.
+                    string from = r.AmmoDefinitionId != 0 ? s.Profile.ActiveShip?.CargoStorageId : null;
+                    if (!unlimited && !TakeItem(s.Profile, ammoDef.Id, shots, from)) return Result(s, r, ShipActionError.NoAmmo);
                     ammoId = ammoDef.Id;
                     bonus = ammoDef.ModuleStats?.DamageBonus ?? 0;
                     if (!unlimited) SendInventory(s);
@@ -720,6 +728,13 @@ namespace VelteDor.Stubs.GameServer
                     mag.ReloadEndsMs = Wire.NowMs() + 2000;
                 }
                 SendInventory(s);
+            }
+            else if (mod != null && mod.IsWeapon() && ammo != null && mod.AcceptsAmmunitionName(ammo.Name))
+            {
+                // A weapon without a magazine feeds from the cargo: loading only chooses its ammunition.
+                if (!p.Magazines.TryGetValue(key, out var chosen)) p.Magazines[key] = chosen = new Magazine { ModuleKey = key };
+                chosen.AmmoDefinitionId = ammo.Id;
+                chosen.Rounds = 0;
             }
             SendMagazines(s);
         }

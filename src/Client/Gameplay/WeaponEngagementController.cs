@@ -540,6 +540,14 @@ namespace VelteDor.Client.Gameplay
                     continue;
                 }
 
+                // An empty weapon stays paused rather than resuming for a frame before its shot
+                // finds no ammo.
+                if (!isMiningModule && engagement.IsPausedWaiting && !HasLoadedAmmo(engagement))
+                {
+                    PauseFiring(engagement, WeaponGateFailure.NoAmmo);
+                    continue;
+                }
+
                 TryResumeFromPause(engagement);
 
                 engagement.State = WeaponEngagementState.Firing;
