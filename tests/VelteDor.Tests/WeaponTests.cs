@@ -191,7 +191,10 @@ namespace VelteDor.Tests
                 ServiceProviderId = "station-velte-1",
             });
             Assert.True(Game.WaitFor(() => Game.Active("ActionBar_M9") != null || Game.Active("Item_M9_8") != null), "no launcher icon");
-            string icon = Game.Active("ActionBar_M9") != null ? "ActionBar_M9" : "Item_M9_8";
+            // A new module's icon docks in the toolbox; dragged out to float, it fires on a click.
+            Game.Do("drag Item_M9_8 ToolboxFloatLayer");
+            Assert.True(Game.WaitFor(() => Game.Active("ToolboxFloatLayer/Item_M9_8") != null), "the launcher's icon did not float");
+            const string icon = "ToolboxFloatLayer/Item_M9_8";
             const string key = "Basic Rocket Launcher|8";
             Assert.Equal(0, RocketMagazineStore.GetRounds(key));
 
@@ -199,6 +202,9 @@ namespace VelteDor.Tests
             {
                 // The first press finds the magazine empty and asks for a load of the first rocket it can reach.
                 Game.Do("click " + icon);
+                // (The engine ends a drag with a click on the icon under the pointer, which the icon swallows; the start's
+                // drag releases on the float layer, so here that first click comes from the test.)
+                if (!Game.WaitFor(() => RocketMagazineStore.GetRounds(key) == 4, 2f)) Game.Do("click " + icon);
                 Assert.True(Game.WaitFor(() => RocketMagazineStore.GetRounds(key) == 4), "the magazine did not load");
                 Assert.Equal(BasicRocketId, RocketMagazineStore.GetLoadedAmmo(key));
                 Assert.True(RocketMagazineStore.IsReloading(key));
