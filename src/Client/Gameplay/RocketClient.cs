@@ -17,7 +17,7 @@ namespace VelteDor.Client.Gameplay
     /// </summary>
     public static class RocketClient
     {
-        private static bool _handlerRegistered;
+        private static NetClient _handlerClient;
         /// <summary>
         /// Keyed by the server rocket id; entries leave only on detonation, so a rocket with no
         /// detonate message stays listed.
@@ -37,17 +37,15 @@ namespace VelteDor.Client.Gameplay
         /// <summary>Call once after NetClient exists (e.g. from player spawn bootstrap).</summary>
         public static void EnsureHandler()
         {
-            // Registration happens once per process; if NetClient is absent the call is a no-op
-            // and must be repeated later.
-            if (_handlerRegistered)
-                return;
+            // Registration happens once per NetClient (a new one is made after a return to login);
+            // if NetClient is absent the call is a no-op and must be repeated later.
             var net = NetClient.Instance;
-            if (net == null)
+            if (net == null || _handlerClient == net)
                 return;
 
             net.RegisterHandler(NetMsgId.RocketLaunch, OnLaunchPayload);
             net.RegisterHandler(NetMsgId.RocketDetonate, OnDetonatePayload);
-            _handlerRegistered = true;
+            _handlerClient = net;
             Debug.Log("[RocketClient] Handlers registered for RocketLaunch/RocketDetonate.");
         }
 

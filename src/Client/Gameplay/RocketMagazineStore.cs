@@ -112,17 +112,18 @@ namespace VelteDor.Client.Gameplay
             });
         }
 
-        private static bool _handlerRegistered;
+        private static NetClient _handlerClient;
 
         /// <summary>
-        /// Idempotent handler registration; does nothing while NetClient.Instance is null.
+        /// Idempotent handler registration on the current NetClient (a new one is made after a return
+        /// to login); does nothing while NetClient.Instance is null.
         /// </summary>
         public static void EnsureHandler()
         {
             // If no client exists yet, the next Request or RequestLoad retries registration.
-            if (_handlerRegistered || NetClient.Instance == null) return;
+            if (NetClient.Instance == null || _handlerClient == NetClient.Instance) return;
             NetClient.Instance.RegisterHandler(NetMsgId.RocketMagazinesState, OnStatePayload);
-            _handlerRegistered = true;
+            _handlerClient = NetClient.Instance;
         }
 
         /// <summary>
