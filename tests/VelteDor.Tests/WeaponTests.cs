@@ -149,7 +149,9 @@ namespace VelteDor.Tests
             }
             finally
             {
+                // Back at once for the next test.
                 SetField(entity, "RespawnAtMs", 0L);
+                Assert.True(Game.WaitFor(() => NetClient.Instance.LatestSnapshot.Entities.Any(e => e.EntityId == targetId)), "the target did not come back");
             }
         }
 
