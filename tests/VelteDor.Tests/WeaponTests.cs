@@ -73,8 +73,8 @@ namespace VelteDor.Tests
         private static Transform EnterAndLock(string contactPrefix)
         {
             Game.EnterSector();
-            Assert.True(Game.WaitFor(() => Inventory != null && Inventory.Items.Any(i => i.DefinitionId == BlasterChargeId)
-                && Game.Active("ActionBar_M5") != null), "the inventory or the blaster's slot did not arrive");
+            Assert.True(Game.WaitFor(() => Inventory != null && Inventory.Items.Any(i => i.DefinitionId == BlasterChargeId)), "the inventory did not arrive");
+            Assert.True(Game.WaitFor(() => Game.Active("ActionBar_M5") != null), "the blaster's slot did not show");
             if (Game.Active("SkipTutorial") != null) Game.Do("click SkipTutorial");
             Transform contact = Contact(contactPrefix);
             Game.Do("key X");
