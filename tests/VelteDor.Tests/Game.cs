@@ -67,6 +67,40 @@ namespace VelteDor.Tests
             Assert.True(_player.RunUntil(() => Active("UsernameInput") != null && Active("UsernameInput") != old, 10f), "the login screen did not show");
         }
 
+        /// <summary>
+        /// Flies into the sector of the server stand-in as a user does: signs in (a new account made on the
+        /// server, on a fresh start; or the remembered pilot on the next start, <paramref name="pilot"/>),
+        /// then Multiplayer → the server browser's address entry with the game port. Returns the pilot's
+        /// name once the local ship and the toolbox are there.
+        /// </summary>
+        public static string EnterSector(string pilot = null)
+        {
+            if (pilot == null)
+            {
+                FreshLogin();
+                pilot = "p" + Guid.NewGuid().ToString("N").Substring(0, 12);
+                Assert.Null(Server.Accounts.BeginRegistration(pilot, pilot + "@example.com", "secret12", out string code));
+                Assert.NotNull(Server.Accounts.ConfirmRegistration(pilot + "@example.com", code, out _));
+                Do("type UsernameInput " + pilot, "click ContinueButton");
+                Assert.True(WaitFor(() => Active("PasswordInput") != null), "the login panel did not show");
+                Do("type PasswordInput secret12", "click LoginButton");
+            }
+            else
+            {
+                NextStart();
+                Assert.Equal(pilot, Text("QuickLoginCard0/Text"));
+                Do("click QuickLoginCard0");
+            }
+            Assert.True(WaitFor(() => Active("MultiplayerButton") != null), "the mode choice did not show");
+            Do("click MultiplayerButton");
+            Assert.True(WaitFor(() => Active("CodeInput") != null), "the server browser did not show");
+            Do("type CodeInput localhost:" + Server.GamePort, "click JoinButton");
+            Assert.True(WaitFor(() => VelteDor.Client.Networking.PlayerTracker.Instance?.LocalPlayer != null
+                && VelteDor.Client.UI.ToolboxMenuUI.Instance != null, 20f), "the sector did not load");
+            Player.RunFor(0.5f);
+            return pilot;
+        }
+
         /// <summary>Runs commands as a user types them at the start; returns what the start answered.</summary>
         public static string Do(params string[] commands)
         {

@@ -11,7 +11,7 @@ namespace VelteDor.Client.UI
     /// <summary>
     /// In-game (pause) menu, opened from the toolbox's Menu item or the
     /// <see cref="GameKeybindAction.OpenMenu"/> key: Location Book, My Ship, Settings, Feedback,
-    /// Log out and (on desktop) Quit. The tutorial flashes its Location Book button through
+    /// Restart tutorial, Log out and (on desktop) Quit. The tutorial flashes its Location Book button through
     /// <see cref="LocationBookFlashGraphic"/> / <see cref="LocationBookButtonRect"/>.
     /// </summary>
     public class GameMenuUI : MonoBehaviour
@@ -98,7 +98,7 @@ namespace VelteDor.Client.UI
             _canvas.transform.SetParent(transform, false);
 
             bool showQuit = DesktopAppUtility.ShowQuitButton;
-            int buttonCount = showQuit ? 6 : 5;
+            int buttonCount = showQuit ? 7 : 6;
             float height = ServiceUIHelper.TitleBarHeight + 16f + buttonCount * (ButtonHeight + ButtonGap) + 8f;
             GameObject panel = ServiceUIHelper.CreatePanel(_canvas.transform, "GameMenuPanel",
                 new Vector2(PanelWidth, height), ServiceUIHelper.PanelColor);
@@ -115,6 +115,7 @@ namespace VelteDor.Client.UI
             AddButton(panel.transform, index++, "MyShipButton", "My Ship", () => OpenWindow(MyShipUI.Show));
             AddButton(panel.transform, index++, "SettingsButton", "Settings", () => OpenWindow(GameSettingsUI.Show));
             AddButton(panel.transform, index++, "FeedbackButton", "Feedback", () => OpenWindow(FeedbackUI.Show));
+            AddButton(panel.transform, index++, "RestartTutorialButton", "Restart tutorial", () => OpenWindow(TutorialRestart.StartFromBeginning));
             AddButton(panel.transform, index++, "LogoutButton", "Log out", () =>
             {
                 Hide();

@@ -23,8 +23,12 @@ namespace VelteDor.Client.UI
 
         private static ScreenLogger _instance;
 
-        /// <summary>True while the console's command field has keyboard focus.</summary>
-        public static bool IsTyping => _instance != null && _instance._input != null && _instance._visible && _instance._input.isFocused;
+        /// <summary>
+        /// True while the console's command field has keyboard focus, and for the rest of the frame the
+        /// console closed in, so the Escape that closes it does not also reach the game.
+        /// </summary>
+        public static bool IsTyping => _instance != null && _instance._input != null
+            && (_instance._visible && _instance._input.isFocused || _instance._closedFrame == Time.frameCount);
 
         /// <summary>True while the console is shown (debug drawing follows it).</summary>
         public static bool IsVisible => _instance != null && _instance._visible;
@@ -35,6 +39,7 @@ namespace VelteDor.Client.UI
         private TMP_InputField _input;
         private bool _visible;
         private bool _dirty;
+        private int _closedFrame = -1;
 
         /// <summary>Created once after the first scene loads and kept for the whole run.</summary>
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
@@ -103,6 +108,9 @@ namespace VelteDor.Client.UI
             else
             {
                 _input.DeactivateInputField();
+                _closedFrame = Time.frameCount;
+                // The field stays selected otherwise, and a selected field blocks the shortcuts.
+                UiInputBlocker.ClearUiFocus();
                 ServiceUIHelper.NotifyWindowClosed(_canvas);
             }
         }

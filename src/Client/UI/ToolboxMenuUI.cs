@@ -64,7 +64,7 @@ namespace VelteDor.Client.UI
             }
         }
 
-        public const int CoreItemCount = 3;
+        public const int CoreItemCount = 4;
 
         private static readonly (ToolboxItemKind kind, string resource, string locKey)[] CoreItems =
         {
@@ -189,7 +189,7 @@ namespace VelteDor.Client.UI
         /// </summary>
         public static int CurrentSegmentCount => _instance != null ? _instance._itemCount : CoreItemCount;
         public static int CurrentItemCount => _instance != null ? _instance._itemCount : CoreItemCount;
-        /// <summary>栏内技能条目数量（不含 3 项基础服务）。</summary>
+        /// <summary>栏内技能条目数量（不含 4 项基础服务）。</summary>
         public static int ActiveSkillModuleCount =>
             _instance == null ? 0 : Mathf.Max(0, _instance._entries.Count - CoreItemCount);
 
@@ -1346,8 +1346,7 @@ namespace VelteDor.Client.UI
             // destroyed here.
             if (ActionBarUI.Instance != null && ActionBarUI.Instance.TryAssignFromDrag(icon, eventData))
             {
-                if (icon.IsFloating)
-                    _floatingSkillIcons.Remove(icon);
+                _floatingSkillIcons.Remove(icon);
                 RefreshToolboxBar();
                 PersistCurrentLayout();
                 RefreshAfterActionBarChange();
