@@ -121,11 +121,12 @@ namespace VelteDor.Stubs.GameServer
             SendInventory(s);
         }
 
+        /// <summary>A stack sells for its base value per unit, rounded half to even as the store screen shows it.</summary>
         private int SellValue(int defId, int units)
         {
             var def = _data.Item(defId);
             if (def == null || defId == 1) return 0;
-            return (int)Math.Floor(def.BaseValue * _data.SellRate * units);
+            return (int)Math.Round(def.BaseValue * Math.Max(1, units), MidpointRounding.ToEven);
         }
 
         /// <summary>Sells part of a stack; returns the credits or an error.</summary>
@@ -159,10 +160,26 @@ namespace VelteDor.Stubs.GameServer
         private void HandleSellBatch(Session s, SellStoreItemsBatchPacket r)
         {
             string error = HasService(r.ServiceProviderId, "Store") ? null : "This station has no store.";
+            var lines = r.Items ?? new List<SellStoreItemLineDto>();
+            if (error == null)
+            {
+                // The whole batch is priced first; it sells only if every stack is there and the
+                // total is what the player was shown.
+                int quoted = 0;
+                foreach (var line in lines)
+                {
+                    var stack = s.Profile.Items.FirstOrDefault(i => i.InstanceId == line.StackInstanceId && (string.IsNullOrEmpty(line.SourceStorageId) || i.StorageId == line.SourceStorageId));
+                    if (stack == null) { error = "A stack in the batch is gone."; break; }
+                    if (stack.DefinitionId == 1) { error = "Credits cannot be sold."; break; }
+                    quoted += SellValue(stack.DefinitionId, line.Units <= 0 ? stack.Quantity : Math.Min(line.Units, stack.Quantity));
+                }
+                if (error == null && lines.Count == 0) error = "Nothing to sell.";
+                if (error == null && r.ExpectedCredits > 0 && quoted != r.ExpectedCredits) error = $"Prices changed: the batch is now worth {quoted} credits.";
+            }
             int total = 0, stacks = 0;
             if (error == null)
             {
-                foreach (var line in r.Items ?? new List<SellStoreItemLineDto>())
+                foreach (var line in lines)
                 {
                     if (SellLine(s, line.SourceStorageId, line.StackInstanceId, line.Units, out int c, out _) == null)
                     {
@@ -170,7 +187,6 @@ namespace VelteDor.Stubs.GameServer
                         stacks++;
                     }
                 }
-                if (stacks == 0) error = "Nothing could be sold.";
             }
             s.Peer.Send(Wire.Encode(NetMsgId.SellStoreItemsBatchResult, new SellStoreItemsBatchResult { Success = error == null, Error = error, RequestId = r.RequestId ?? string.Empty, CreditsGranted = total, StacksSold = stacks }));
             SendInventory(s);
@@ -249,10 +265,11 @@ namespace VelteDor.Stubs.GameServer
         {
             var p = s.Profile;
             string error = null;
-            int scale = Math.Max(1, r.ScaleIndex);
+            bool sizeOk = VelteDor.Shared.Crafting.ModuleCraftScaleUtility.TryNormalizeScaleIndex(r.ScaleIndex, out int scale);
             var recipe = _data.Recipes.FirstOrDefault(x => x.Id == r.ModuleDefinitionId);
             var def = _data.Item(r.ModuleDefinitionId);
             if (!HasService(r.ServiceProviderId, "Crafting")) error = "This station has no crafting service.";
+            else if (!sizeOk) error = "Unknown module size.";
             else if (def == null || recipe == null) error = "There is no recipe for that module.";
             else if (!p.Unlocked.Contains(def.Id)) error = $"Research {def.Name} first.";
             else
@@ -264,7 +281,8 @@ namespace VelteDor.Stubs.GameServer
             if (error == null)
             {
                 foreach (var g in recipe.Ingredients) TakeItem(p, g.Id, g.Units * scale);
-                AddItem(p, p.DefaultStorageId, def.Id, 1, scale > 1 ? "size:" + scale : null);
+                // A bigger size takes that many times the materials; the module carries its size tag.
+                AddItem(p, p.DefaultStorageId, def.Id, 1, VelteDor.Shared.Crafting.ModuleCraftScaleUtility.BuildMetaTag(scale));
             }
             s.Peer.Send(Wire.Encode(NetMsgId.CraftModuleResponse, new CraftModuleResponse { Success = error == null, RequestId = r.RequestId ?? string.Empty, ErrorMessage = error ?? string.Empty }));
             SendInventory(s);
@@ -350,7 +368,8 @@ namespace VelteDor.Stubs.GameServer
             long now = Wire.NowMs();
             string key = s.PlayerId + "|" + RocketMagazineKey(r);
             float interval = mod.FireRate > 0 ? 1000f / mod.FireRate : 500f;
-            if (_moduleCooldowns.TryGetValue(key, out long ready) && now < ready - 50) return Result(s, r, ShipActionError.Cooldown);
+            // The client paces its own shots; a fifth of the interval absorbs frame and network jitter.
+            if (_moduleCooldowns.TryGetValue(key, out long ready) && now < ready - (long)(interval * 0.2f)) return Result(s, r, ShipActionError.Cooldown);
             int shots = Math.Max(1, r.ClusterCount);
             float energy = mod.EnergyConsumptionActive * shots;
             if (s.Energy < energy) return Result(s, r, ShipActionError.InsufficientEnergy);
@@ -594,10 +613,10 @@ namespace VelteDor.Stubs.GameServer
             }
             if (a.RespawnAtMs != 0) { a.RespawnAtMs = 0; a.Remaining = a.Capacity; }
             float range = mod.WeaponRange > 0 ? mod.WeaponRange : HarvestConstants.DefaultMiningRangeMeters;
-            float reach = range + HarvestConstants.AsteroidCapacityM3 * 0 + 30f * Math.Max(1f, a.Data.Scale);
+            float reach = range + 30f * Math.Max(1f, a.Data.Scale);
             if (Dist(s.Position, a.Data.Position) > reach * RangeSlack) return Result(s, r, ShipActionError.OutOfRange);
             string key = s.PlayerId + "|harvest|" + r.ModuleName;
-            if (_moduleCooldowns.TryGetValue(key, out long ready) && now < ready - 100) return Result(s, r, ShipActionError.Cooldown);
+            if (_moduleCooldowns.TryGetValue(key, out long ready) && now < ready - 1000) return Result(s, r, ShipActionError.Cooldown);
             float energy = mod.EnergyConsumptionActive;
             if (s.Energy < energy) return Result(s, r, ShipActionError.InsufficientEnergy);
 

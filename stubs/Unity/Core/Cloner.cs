@@ -71,15 +71,11 @@ namespace UnityEngine
             foreach (var c in src.m_Components)
             {
                 if (c is Transform || c.m_Destroyed) continue;
-                var existing = go.GetComponents(c.GetType()).FirstOrDefault(x => !map.Values.Contains(x));
-                var nc = existing ?? (Component)Activator.CreateInstance(c.GetType(), true);
-                if (existing == null)
-                {
-                    nc.m_GameObject = go;
-                    go.m_Components.Add(nc);
-                    nc.EngineAttached();
-                    if (nc is MonoBehaviour mb) EngineLoop.RegisterBehaviour(mb);
-                }
+                var nc = (Component)Activator.CreateInstance(c.GetType(), true);
+                nc.m_GameObject = go;
+                go.m_Components.Add(nc);
+                nc.EngineAttached();
+                if (nc is MonoBehaviour mb) EngineLoop.RegisterBehaviour(mb);
                 if (c is Behaviour b) ((Behaviour)nc).m_Enabled = b.m_Enabled;
                 map[c] = nc;
             }
@@ -116,9 +112,10 @@ namespace UnityEngine
 
         private static bool IsSerialized(FieldInfo f)
         {
-            if (f.IsStatic || f.IsLiteral || f.IsInitOnly || f.IsDefined(typeof(NonSerializedAttribute), false)) return false;
+            if (f.IsStatic || f.IsLiteral || f.IsDefined(typeof(NonSerializedAttribute), false)) return false;
             if (f.FieldType.IsSubclassOf(typeof(Delegate))) return false;
             if (f.DeclaringType.Assembly == s_Engine) return true;
+            if (f.IsInitOnly) return false;
             return f.IsPublic || f.IsDefined(typeof(SerializeField), false) || f.IsDefined(typeof(SerializeReference), false);
         }
 
@@ -157,6 +154,18 @@ namespace UnityEngine
                     na.SetValue(e, i);
                 }
                 result = na;
+                return true;
+            }
+            if (engine && v is IDictionary dict)
+            {
+                var nd = (IDictionary)Activator.CreateInstance(type);
+                foreach (DictionaryEntry e in dict) nd[e.Key] = e.Value;
+                result = nd;
+                return true;
+            }
+            if (engine && type.IsGenericType && type.GetGenericTypeDefinition() == typeof(HashSet<>))
+            {
+                result = Activator.CreateInstance(type, v);
                 return true;
             }
             if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))

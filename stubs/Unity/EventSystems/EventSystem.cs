@@ -51,8 +51,8 @@ namespace UnityEngine.EventSystems
     public class EventSystem : UIBehaviour
     {
         private static readonly List<EventSystem> s_Systems = new List<EventSystem>();
-        private GameObject m_Selected;
-        private bool m_SelectionGuard;
+        [NonSerialized] private GameObject m_Selected;
+        [NonSerialized] private bool m_SelectionGuard;
         internal readonly PointerInput.PointerState m_Mouse = new PointerInput.PointerState();
 
         /// <summary>The most recently enabled EventSystem (null if there is none).</summary>
@@ -137,6 +137,12 @@ namespace UnityEngine.EventSystems
         {
             if (current != this) return;
             var mouse = Mouse.current;
+            if (InputFeed.s_PointerHandledFrame == Time.frameCount)
+            {
+                m_Mouse.Sync(mouse.position.ReadValue());
+                if (m_Selected != null) ExecuteEvents.Execute(m_Selected, new BaseEventData(this), ExecuteEvents.updateSelectedHandler);
+                return;
+            }
             var pos = mouse.position.ReadValue();
             var scroll = mouse.scroll.ReadValue();
             if (mouse.leftButton.wasPressedThisFrame) m_Mouse.Press(this, pos);
@@ -182,6 +188,7 @@ namespace UnityEngine.EventSystems
         public static GameObject Click(Vector2 screenPosition)
         {
             var es = EventSystem.CurrentOrCreate();
+            FeedMouse(screenPosition, screenPosition);
             s_State.Press(es, screenPosition);
             var pressed = s_State.Data?.pointerPress;
             s_State.Release(es, screenPosition);
@@ -196,6 +203,7 @@ namespace UnityEngine.EventSystems
         {
             var es = EventSystem.CurrentOrCreate();
             var at = ScreenCenter(target);
+            FeedMouse(at, at);
             s_State.Press(es, at, target);
             var pressed = s_State.Data?.pointerPress;
             s_State.Release(es, at, target);
@@ -207,9 +215,13 @@ namespace UnityEngine.EventSystems
         {
             var es = EventSystem.CurrentOrCreate();
             Vector2 a = ScreenCenter(from), b = ScreenCenter(to);
+            FeedMouse(a, b);
             s_State.Press(es, a, from);
+            // Past the drag threshold first, so a drag between objects that share a place is still a drag.
+            var start = a + new Vector2(es.pixelDragThreshold + 1, 0f);
+            s_State.Move(es, start, from);
             steps = Math.Max(1, steps);
-            for (int i = 1; i <= steps; i++) s_State.Move(es, Vector2.Lerp(a, b, (float)i / steps), i == steps ? to : from);
+            for (int i = 1; i <= steps; i++) s_State.Move(es, Vector2.Lerp(start, b, (float)i / steps), i == steps ? to : from);
             s_State.Release(es, b, to);
         }
 
@@ -217,6 +229,7 @@ namespace UnityEngine.EventSystems
         public static void Drag(Vector2 from, Vector2 to, int steps = 5)
         {
             var es = EventSystem.CurrentOrCreate();
+            FeedMouse(from, to);
             s_State.Press(es, from);
             steps = Math.Max(1, steps);
             for (int i = 1; i <= steps; i++) s_State.Move(es, Vector2.Lerp(from, to, (float)i / steps));
@@ -224,6 +237,19 @@ namespace UnityEngine.EventSystems
         }
 
         public static void Scroll(Vector2 screenPosition, Vector2 delta) => s_State.Scroll(EventSystem.CurrentOrCreate(), screenPosition, delta);
+
+        /// <summary>
+        /// The same press also reaches the stand-in mouse in the next frame (position, left button pressed and
+        /// released), for scripts that read Mouse.current; the EventSystem does not dispatch it a second time.
+        /// </summary>
+        private static void FeedMouse(Vector2 pressAt, Vector2 releaseAt)
+        {
+            InputFeed.MoveMouse(pressAt);
+            InputFeed.PressMouse(0);
+            if (releaseAt != pressAt) InputFeed.MoveMouse(releaseAt);
+            InputFeed.ReleaseMouse(0);
+            InputFeed.MarkPointerHandled();
+        }
 
         /// <summary>Centre of a RectTransform in screen space (overlay canvases: world = screen).</summary>
         public static Vector2 ScreenCenter(GameObject target)
@@ -244,6 +270,7 @@ namespace UnityEngine.EventSystems
             private Vector2 m_Last;
 
             private PointerEventData Ensure(EventSystem es) => Data ??= new PointerEventData(es) { pointerId = -1 };
+            internal void Sync(Vector2 pos) { if (Data != null) { Data.position = pos; m_Last = pos; } }
 
             private GameObject Raycast(EventSystem es, PointerEventData d, Vector2 pos, GameObject forced = null)
             {
@@ -282,10 +309,11 @@ namespace UnityEngine.EventSystems
             {
                 if (es == null) return;
                 var d = Ensure(es);
-                if (pos == d.position && d.pointerDrag == null && forced == null) return;
+                bool moved = pos != d.position;
+                if (!moved && forced == null) return;
                 var target = Raycast(es, d, pos, forced);
                 HandleEnterExit(d, target);
-                if (d.pointerDrag == null || d.pointerPress == null && !d.dragging) return;
+                if (d.pointerDrag == null || d.pointerPress == null && !d.dragging || !moved) return;
                 if (!d.dragging && (!d.useDragThreshold || (pos - d.pressPosition).sqrMagnitude >= es.pixelDragThreshold * es.pixelDragThreshold))
                 {
                     ExecuteEvents.Execute(d.pointerDrag, d, ExecuteEvents.beginDragHandler);
