@@ -52,6 +52,18 @@ namespace VelteDor.Tests
             Assert.True(GameMenuUI.IsMenuOpen);
             Game.Do("click Item_Menu");
             Assert.False(GameMenuUI.IsMenuOpen);
+            bool radarExpanded = RadarUI.Instance.IsExpanded;
+            Game.Do("click Item_Radar");
+            Assert.NotEqual(radarExpanded, RadarUI.Instance.IsExpanded);
+            Game.Do("click Item_Radar");
+            Assert.Equal(radarExpanded, RadarUI.Instance.IsExpanded);
+            Game.Do("click Item_Designs");
+            Assert.True(FleetFeedUI.IsOpen);
+            FleetFeedUI.Hide();
+            // The station's services in range have their icons too.
+            Game.Do("click Item_Store");
+            Assert.True(VelteDor.Client.Services.Store.StoreUI.IsOpen);
+            VelteDor.Client.Services.Store.StoreUI.Hide();
 
             // The blaster (slot 2 by default) dragged off the bar floats in the middle and is saved so.
             string blaster = Slot(2).AssignedModuleName;
@@ -118,6 +130,31 @@ namespace VelteDor.Tests
         }
 
         [Fact]
+        public void HideGui_ClosesTheToolboxAndMenu_TheBarIgnoresItsKeysUntilShownAgain()
+        {
+            Game.EnterSector();
+            OpenToolbox();
+            Game.Do("key Escape");
+            Assert.True(GameMenuUI.IsMenuOpen);
+            try
+            {
+                // What the ToggleHideGui key (F1) calls.
+                ShipHudVisibility.ToggleUserHidden();
+                Assert.False(ToolboxMenuUI.IsOpen);
+                Assert.False(GameMenuUI.IsMenuOpen);
+                Game.Do("key Digit1");
+                Assert.False(Slot(1).SkillIcon.IsCombatActive);
+            }
+            finally
+            {
+                ShipHudVisibility.ResetUserHidden();
+            }
+            Game.Do("key Digit1");
+            Assert.True(Slot(1).SkillIcon.IsCombatActive);
+            Game.Do("key Digit1");
+        }
+
+        [Fact]
         public void SkipTutorial_FinishesIt_MenuRestartsIt()
         {
             Game.EnterSector();
@@ -126,6 +163,12 @@ namespace VelteDor.Tests
             Assert.False(TutorialCatalog.RequiresTutorial(TokenStorage.AccountId));
             Assert.Null(Game.Active("ToolboxMenu/SkipTutorial"));
 
+            Game.Do("key Escape", "click FeedbackButton");
+            Assert.True(FeedbackUI.IsOpen);
+            FeedbackUI.Hide();
+            Game.Do("key Escape", "click LocationBookButton");
+            Assert.True(LocationBook.IsVisible);
+            LocationBook.Hide();
             Game.Do("key Escape");
             Assert.True(GameMenuUI.IsMenuOpen);
             Game.Do("click RestartTutorialButton");
@@ -218,6 +261,7 @@ namespace VelteDor.Tests
                 Assert.True(Game.WaitFor(() => replies.Count == 1), "no reply to help");
                 Assert.True(replies[0].ok);
                 Assert.StartsWith("Commands: help", replies[0].text);
+                Assert.True(Game.WaitFor(() => Game.Shows("[Command] Commands: help")), "the console did not print the reply");
 
                 Game.Do("type ConsoleInput bogus", "submit ConsoleInput");
                 Assert.True(Game.WaitFor(() => replies.Count == 2), "no reply to bogus");
