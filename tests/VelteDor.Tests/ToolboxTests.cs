@@ -90,6 +90,30 @@ namespace VelteDor.Tests
         }
 
         [Fact]
+        public void Toolbox_TwoSkillsOfOneModuleDraggedTogetherMerge()
+        {
+            Game.EnterSector();
+            OpenToolbox();
+            // A second blaster fitted (module 9), as the ship's DNA refresh reports it.
+            var entries = new List<ActiveSkillEntry>(ShipActiveSkills.CollectEntriesFromDna(ActionBarUI.ResolveLocalShipDna()));
+            ActiveSkillEntry blaster = entries.Single(e => e.Definition.Name == Slot(2).AssignedModuleName);
+            entries.Add(new ActiveSkillEntry(9, blaster.Definition));
+            ToolboxMenuUI.RefreshActiveSkills(entries);
+            Game.Do("wait 0.1");
+            string second = Game.Active("ItemRow").GetComponentsInChildren<ToolboxSkillIcon>().Single(i => i.ContainsSlot(9)).name;
+
+            Game.Do("drag " + IconIn("Slot2") + " ToolboxFloatLayer");
+            ToolboxSkillIcon floating = Game.Active("ToolboxFloatLayer").GetComponentsInChildren<ToolboxSkillIcon>().Single();
+            Game.Do("drag ItemRow/" + second + " ToolboxFloatLayer/" + floating.name, "wait 0.1");
+
+            ToolboxSkillIcon merged = Game.Active("ToolboxFloatLayer").GetComponentsInChildren<ToolboxSkillIcon>().Single();
+            Assert.Equal(new byte[] { (byte)blaster.DnaModuleIndex, 9 }, merged.SlotIndices.ToArray());
+            Assert.Equal(2, merged.StackCount);
+            Assert.Equal(blaster.DnaModuleIndex + ",9", ToolboxLayoutStorage.Load(TokenStorage.AccountId).Single().slotKeys);
+            Assert.DoesNotContain(Game.Active("ItemRow").GetComponentsInChildren<ToolboxSkillIcon>(), i => i.ModuleName == blaster.Definition.Name);
+        }
+
+        [Fact]
         public void ActionBar_SkillDraggedToSlot3_Key3TriggersIt_LayoutKeptPerShip()
         {
             Game.EnterSector();
