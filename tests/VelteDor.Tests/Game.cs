@@ -68,37 +68,31 @@ namespace VelteDor.Tests
         }
 
         /// <summary>
-        /// Flies into the sector of the server stand-in as a user does: signs in (a new account made on the
-        /// server, on a fresh start; or the remembered pilot on the next start, <paramref name="pilot"/>),
-        /// then Multiplayer → the server browser's address entry with the game port. Returns the pilot's
-        /// name once the local ship and the toolbox are there.
+        /// Signs a new pilot up (the code the server prints), then Multiplayer → the server browser's typed address of
+        /// this run's game server; returns once the pilot's ship is in Sector1. <paramref name="signedIn"/> runs after
+        /// sign-in, before the sector loads. A live game session is left first, as the menu's disconnect does.
         /// </summary>
-        public static string EnterSector(string pilot = null)
+        public static void EnterSector(Action signedIn = null)
         {
-            if (pilot == null)
-            {
-                FreshLogin();
-                pilot = "p" + Guid.NewGuid().ToString("N").Substring(0, 12);
-                Assert.Null(Server.Accounts.BeginRegistration(pilot, pilot + "@example.com", "secret12", out string code));
-                Assert.NotNull(Server.Accounts.ConfirmRegistration(pilot + "@example.com", code, out _));
-                Do("type UsernameInput " + pilot, "click ContinueButton");
-                Assert.True(WaitFor(() => Active("PasswordInput") != null), "the login panel did not show");
-                Do("type PasswordInput secret12", "click LoginButton");
-            }
-            else
-            {
-                NextStart();
-                Assert.Equal(pilot, Text("QuickLoginCard0/Text"));
-                Do("click QuickLoginCard0");
-            }
+            Boot();
+            if (VelteDor.Client.Networking.NetClient.Instance != null && VelteDor.Client.Networking.NetClient.Instance.IsConnected)
+                VelteDor.Client.Auth.GameSessionDisconnect.DisconnectToLogin();
+            FreshLogin();
+            string name = "s" + Guid.NewGuid().ToString("N").Substring(0, 12), email = name + "@example.com";
+            Do("type UsernameInput " + name, "click ContinueButton");
+            Assert.True(WaitFor(() => Active("EmailInput") != null), "the register panel did not show");
+            Do("type EmailInput " + email, "type NewPasswordInput Passw0rd!x", "type ConfirmPasswordInput Passw0rd!x", "click RegisterButton");
+            string code = null;
+            Assert.True(WaitFor(() => { lock (Server.VerificationCodes) return Server.VerificationCodes.TryGetValue(email, out code); }), "no verification code");
+            Assert.True(WaitFor(() => Active("VerificationCodeInput") != null), "the verification modal did not show");
+            Do("type VerificationCodeInput " + code);
             Assert.True(WaitFor(() => Active("MultiplayerButton") != null), "the mode choice did not show");
+            signedIn?.Invoke();
             Do("click MultiplayerButton");
             Assert.True(WaitFor(() => Active("CodeInput") != null), "the server browser did not show");
             Do("type CodeInput localhost:" + Server.GamePort, "click JoinButton");
-            Assert.True(WaitFor(() => VelteDor.Client.Networking.PlayerTracker.Instance?.LocalPlayer != null
-                && VelteDor.Client.UI.ToolboxMenuUI.Instance != null, 20f), "the sector did not load");
-            Player.RunFor(0.5f);
-            return pilot;
+            Assert.True(WaitFor(() => SceneManager.GetActiveScene().name == "Sector1" && VelteDor.Client.Networking.PlayerTracker.Instance?.LocalPlayer != null, 20f),
+                "the ship did not reach the sector");
         }
 
         /// <summary>Runs commands as a user types them at the start; returns what the start answered.</summary>

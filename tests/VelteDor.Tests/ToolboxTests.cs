@@ -29,8 +29,32 @@ namespace VelteDor.Tests
 
         private static ActionBarSlot Slot(int number) => Game.Active("Slot" + number).GetComponent<ActionBarSlot>();
 
+        /// <summary>Into the sector with a new pilot; returns once the toolbox and the bar hold the ship's skills.</summary>
+        private static void EnterSector()
+        {
+            Game.EnterSector();
+            Assert.True(Game.WaitFor(() => ToolboxMenuUI.Instance != null && Game.Active("Slot1")?.GetComponent<ActionBarSlot>()?.HasAssignment == true),
+                "the toolbox and action bar did not fill");
+            Game.Do("wait 0.2");
+        }
+
+        /// <summary>The next start: the remembered pilot's quick login card, then the same server again.</summary>
+        private static void EnterSectorAgain()
+        {
+            Game.NextStart();
+            Game.Do("click QuickLoginCard0");
+            Assert.True(Game.WaitFor(() => Game.Active("MultiplayerButton") != null), "the mode choice did not show");
+            Game.Do("click MultiplayerButton");
+            Assert.True(Game.WaitFor(() => Game.Active("CodeInput") != null), "the server browser did not show");
+            Game.Do("type CodeInput localhost:" + Game.Server.GamePort, "click JoinButton");
+            Assert.True(Game.WaitFor(() => PlayerTracker.Instance?.LocalPlayer != null && ToolboxMenuUI.Instance != null, 20f), "the sector did not load");
+        }
+
         private static void OpenToolbox()
         {
+            // At a station the toolbox may open on its own ("open toolbox at services") once the ship is in range.
+            Assert.True(Game.WaitFor(() => ToolboxMenuUI.IsOpen || Game.Active("ToolboxMenu/Closed") != null), "the toolbox button did not show");
+            Game.Do("wait 0.3");
             if (!ToolboxMenuUI.IsOpen) Game.Do("click ToolboxMenu/Closed");
             Assert.True(ToolboxMenuUI.IsOpen);
         }
@@ -38,7 +62,7 @@ namespace VelteDor.Tests
         [Fact]
         public void Toolbox_OpensItsWindows_AndAFloatingSkillIsRestoredOnTheNextSignIn()
         {
-            string pilot = Game.EnterSector();
+            EnterSector();
             OpenToolbox();
             Game.Do("click ToolboxMenu/Open/CollapseButton");
             Assert.False(ToolboxMenuUI.IsOpen);
@@ -76,7 +100,7 @@ namespace VelteDor.Tests
             // Logging out keeps it for the account; the next start signs in again with the remembered pilot.
             Game.Do("key Escape", "click LogoutButton");
             Assert.True(Game.WaitFor(() => Game.Active("UsernameInput") != null), "the login screen did not show");
-            Game.EnterSector(pilot);
+            EnterSectorAgain();
             Assert.True(Game.WaitFor(() => Game.Active("ToolboxFloatLayer")?.GetComponentInChildren<ToolboxSkillIcon>() != null), "nothing restored");
             var floating = Game.Active("ToolboxFloatLayer").GetComponentsInChildren<ToolboxSkillIcon>().Single();
             Assert.Equal(blaster, floating.ModuleName);
@@ -92,7 +116,7 @@ namespace VelteDor.Tests
         [Fact]
         public void Toolbox_TwoSkillsOfOneModuleDraggedTogetherMerge()
         {
-            Game.EnterSector();
+            EnterSector();
             OpenToolbox();
             // A second blaster fitted (module 9), as the ship's DNA refresh reports it.
             var entries = new List<ActiveSkillEntry>(ShipActiveSkills.CollectEntriesFromDna(ActionBarUI.ResolveLocalShipDna()));
@@ -116,7 +140,7 @@ namespace VelteDor.Tests
         [Fact]
         public void ActionBar_SkillDraggedToSlot3_Key3TriggersIt_LayoutKeptPerShip()
         {
-            Game.EnterSector();
+            EnterSector();
             OpenToolbox();
             string miner = Slot(1).AssignedModuleName;
             Game.Do("drag " + IconIn("Slot1") + " Slot3");
@@ -156,7 +180,7 @@ namespace VelteDor.Tests
         [Fact]
         public void HideGui_ClosesTheToolboxAndMenu_TheBarIgnoresItsKeysUntilShownAgain()
         {
-            Game.EnterSector();
+            EnterSector();
             OpenToolbox();
             Game.Do("key Escape");
             Assert.True(GameMenuUI.IsMenuOpen);
@@ -181,7 +205,7 @@ namespace VelteDor.Tests
         [Fact]
         public void SkipTutorial_FinishesIt_MenuRestartsIt()
         {
-            Game.EnterSector();
+            EnterSector();
             Assert.True(TutorialCatalog.RequiresTutorial(TokenStorage.AccountId));
             Game.Do("click ToolboxMenu/SkipTutorial");
             Assert.False(TutorialCatalog.RequiresTutorial(TokenStorage.AccountId));
@@ -205,7 +229,7 @@ namespace VelteDor.Tests
         [Fact]
         public void Settings_RebindThrustIncreaseByCapture_FlightKeysUseIt()
         {
-            Game.EnterSector();
+            EnterSector();
             try
             {
                 Game.Do("key Escape", "click SettingsButton", "click Tab_Controls", "click \"Row_Increase thrust/Key\"");
@@ -233,7 +257,7 @@ namespace VelteDor.Tests
         [Fact]
         public void Settings_GeneralValuesAreKeptInPlayerPrefs()
         {
-            Game.EnterSector();
+            EnterSector();
             float music = GameSettings.MusicLevel01;
             try
             {
@@ -253,7 +277,7 @@ namespace VelteDor.Tests
         [Fact]
         public void GameMenu_LogOut_ReturnsToLoginWithTheSessionCleared()
         {
-            Game.EnterSector();
+            EnterSector();
             Game.Do("key Escape");
             Assert.True(GameMenuUI.IsMenuOpen);
             Game.Do("key Escape");
@@ -270,7 +294,7 @@ namespace VelteDor.Tests
         [Fact]
         public void Console_SlashOpensIt_CommandsRoundTrip_TypingBlocksShortcuts()
         {
-            Game.EnterSector();
+            EnterSector();
             var replies = new List<(bool ok, string text)>();
             Action<bool, string> onReply = (ok, text) => replies.Add((ok, text));
             NetClient.ConsoleResponseReceived += onReply;
@@ -348,7 +372,7 @@ namespace VelteDor.Tests
         }
 
         [Fact]
-        public void Keybinds_AssignSwapsConflicts_NoneIsIgnored()
+        public void Keybinds_AssignSwapsConflicts_NoneIsIgnored_GamepadToo()
         {
             Game.FreshLogin();
             try
@@ -365,6 +389,15 @@ namespace VelteDor.Tests
                 GameKeybinds.Assign(GameKeybindAction.RollLeft, Key.S, swapConflicts: false);
                 Assert.Equal(Key.S, GameKeybinds.GetKey(GameKeybindAction.RollLeft));
                 Assert.Equal(Key.S, GameKeybinds.GetKey(GameKeybindAction.ThrustIncrease));
+
+                // Gamepad buttons swap the same way; a cleared button stays cleared on the next load.
+                GameKeybinds.AssignGamepad(GameKeybindAction.LocationBook, 3);
+                Assert.Equal("Triangle", GameKeybinds.GetGamepadBindingLabel(GameKeybindAction.LocationBook));
+                Assert.Equal("Square", GameKeybinds.GetGamepadBindingLabel(GameKeybindAction.OpenInventory));
+                GameKeybinds.ClearGamepad(GameKeybindAction.OpenInventory);
+                ReloadKeybinds();
+                Assert.Equal("—", GameKeybinds.GetGamepadBindingLabel(GameKeybindAction.OpenInventory));
+                Assert.Equal("L.Stick Y", GameKeybinds.GetGamepadBindingLabel(GameKeybindAction.ThrustIncrease));
             }
             finally
             {
