@@ -139,7 +139,33 @@ namespace VelteDor.Stubs.GameServer
             _udp = new UdpPunchService(WebPort, Web);
             _udp.Start();
             World.Start();
-            Log.Info("GameServer", $"Sign-in {AuthUrl}, web {WebBaseUrl}/api, game {GameUrl} and {GameUdpUrl}, UDP punch {WebPort}, data {Options.DataPath ?? GameData.DefaultPath()}");
+            World.ListAtStart();
+            Log.Info("GameServer", $"Sign-in {AuthUrl}, web {WebBaseUrl}/api, game {GameUrl} and {GameUdpUrl}, UDP punch {WebPort}, join codes {World.Settings.JoinCode} (WebSocket) and {World.Settings.UdpJoinCode} (UDP), data {Options.DataPath ?? GameData.DefaultPath()}");
+        }
+
+        /// <summary>True while the game server alone is down (its port refuses; sign-in and web services stay up).</summary>
+        public bool GameStopped { get; private set; }
+
+        /// <summary>Takes the game server down as a restart would: every session ends, the game port refuses.</summary>
+        public void StopGame()
+        {
+            if (GameStopped) return;
+            GameStopped = true;
+            World.Stop();
+            _udpGame?.Stop();
+            Web.UdpHostEndpoint = null;
+            Log.Info("GameServer", "Game server stopped");
+        }
+
+        /// <summary>Brings the game server back on the same ports, with the world as it was.</summary>
+        public void StartGame()
+        {
+            if (!GameStopped) return;
+            World.Start();
+            _udpGame = new UdpGameService(GamePort, World);
+            if (_udpGame.Start()) Web.UdpHostEndpoint = "127.0.0.1:" + GamePort;
+            GameStopped = false;
+            Log.Info("GameServer", "Game server started again");
         }
 
         public void Stop()
@@ -159,6 +185,11 @@ namespace VelteDor.Stubs.GameServer
         private async Task HandleAsync(HttpContext ctx)
         {
             int port = ctx.Connection.LocalPort;
+            if (port == GamePort && GameStopped)
+            {
+                ctx.Response.StatusCode = 503;
+                return;
+            }
             if (ctx.WebSockets.IsWebSocketRequest)
             {
                 using var socket = await ctx.WebSockets.AcceptWebSocketAsync();
