@@ -34,7 +34,8 @@ namespace VelteDor.Tests
         {
             Game.EnterSector();
             Assert.True(Game.WaitFor(() => ToolboxMenuUI.Instance != null && Game.Active("Slot1")?.GetComponent<ActionBarSlot>()?.HasAssignment == true),
-                "the toolbox and action bar did not fill");
+                "the toolbox and action bar did not fill (active action bar slots: "
+                + UnityEngine.Object.FindObjectsByType<ActionBarSlot>(FindObjectsSortMode.None).Count(x => x.isActiveAndEnabled) + ")");
             Game.Do("wait 0.2");
         }
 
