@@ -210,6 +210,9 @@ namespace VelteDor.Client.UI
             GameKeybinds.Changed -= OnKeybindsChanged;
             ShipController.OnShipDNAApplied -= OnShipDnaApplied;
             ItemDatabase.ItemsInitialized -= OnItemDatabaseReady;
+            // The bar's root sits beside this object on the HUD canvas, so it goes with it.
+            if (_barRoot != null)
+                Destroy(_barRoot.gameObject);
             if (_instance == this)
                 _instance = null;
         }
