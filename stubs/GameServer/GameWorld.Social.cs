@@ -288,7 +288,10 @@ namespace VelteDor.Stubs.GameServer
             lock (_gate)
             {
                 var pub = _designs.Where(d => d.Published);
-                pub = sort == 1 ? pub.OrderByDescending(d => d.Votes).ThenByDescending(d => d.CreatedMs) : pub.OrderByDescending(d => d.CreatedMs);
+                // 0 newest, 1 most modules, 2 most awarded (the request packet's SortMode).
+                pub = sort == 1 ? pub.OrderByDescending(d => ShipVisualDNA.DecodeModules(d.Dna ?? "").Count).ThenByDescending(d => d.Id)
+                    : sort == 2 ? pub.OrderByDescending(d => d.Votes).ThenByDescending(d => d.Id)
+                    : pub.OrderByDescending(d => d.Id);
                 var page = pub.Skip(Math.Max(0, offset)).Take(Math.Clamp(limit, 1, 100)).ToList();
                 return (page, _designs.Where(d => d.Voters.Contains(who)).Select(d => d.Id).ToList());
             }
