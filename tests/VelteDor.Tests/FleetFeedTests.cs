@@ -10,7 +10,6 @@ using VelteDor.Client.Gameplay;
 using VelteDor.Client.Networking;
 using VelteDor.Client.UI;
 using VelteDor.Shared.Gameplay;
-using VelteDor.Shared.Protocol.Messages;
 using VelteDor.Stubs.GameServer;
 using Xunit;
 
@@ -52,7 +51,6 @@ namespace VelteDor.Tests
             Assert.True(Game.WaitFor(() => Status(Feed)?.EndsWith("newest.") == true), "the feed did not load");
         }
 
-        /// <summary>The tab's status line (its last text of its own; the Submit tab's first one names the ship).</summary>
         /// <summary>A new pilot's tutorial folds and unfolds the toolbox: skip it, then unfold the toolbox.</summary>
         private static void OpenToolbox()
         {
@@ -61,6 +59,7 @@ namespace VelteDor.Tests
             if (Game.Active("Item_Designs") == null) Game.Do("click ToolboxMenu/Closed");
         }
 
+        /// <summary>The tab's status line (its last text of its own; the Submit tab's first one names the ship).</summary>
         private static string Status(string tab) => Texts(tab).LastOrDefault()?.text;
 
         private static List<TMP_Text> Texts(string tab)
@@ -95,7 +94,12 @@ namespace VelteDor.Tests
             return Enumerable.Range(0, content.childCount).Select(i => content.GetChild(i).name).ToList();
         }
 
-        private static bool Before(string tab, int first, int then) => Cards(tab).IndexOf("Design_" + first) < Cards(tab).IndexOf("Design_" + then);
+        private static bool Before(string tab, int first, int then)
+        {
+            List<string> cards = Cards(tab);
+            int a = cards.IndexOf("Design_" + first), b = cards.IndexOf("Design_" + then);
+            return a >= 0 && b >= 0 && a < b;
+        }
 
         private static int SubmitShip()
         {
