@@ -385,7 +385,7 @@ namespace VelteDor.Stubs.GameServer
             string reply;
             switch (cmd)
             {
-                case "help": reply = "Commands: help, whoami, players, pos, credits" + (IsGm(s) ? ", give <itemId> <units>, heal, tp <x> <y> <z>" : ""); break;
+                case "help": reply = "Commands: help, whoami, players, pos, credits" + (IsGm(s) ? ", give <itemId> <units>, heal, damage <points>, tp <x> <y> <z>" : ""); break;
                 case "whoami": reply = $"{s.Name} (player {s.PlayerId}, role {(UserRole)s.Role})"; break;
                 case "players": reply = string.Join(", ", _sessions.Values.Select(o => $"{o.Name}#{o.PlayerId}")); break;
                 case "pos": reply = $"{s.Position.X:F1} {s.Position.Y:F1} {s.Position.Z:F1}"; break;
@@ -405,6 +405,11 @@ namespace VelteDor.Stubs.GameServer
                     s.Heat = 0;
                     SendStats(s);
                     reply = "Ship restored.";
+                    break;
+                case "damage" when IsGm(s) && !s.Dead && a.Length >= 2 && float.TryParse(a[1], out float points) && points > 0:
+                    // Hits the own ship as fire would: shield first, then structure; at zero the ship is destroyed.
+                    float dealt = Damage(null, s.PlayerId, points, out bool destroyed);
+                    reply = destroyed ? $"Took {dealt:F0} damage; ship destroyed." : $"Took {dealt:F0} damage.";
                     break;
                 case "tp" when IsGm(s) && a.Length >= 4 && float.TryParse(a[1], out float x) && float.TryParse(a[2], out float y) && float.TryParse(a[3], out float z):
                     s.Position = new Vec3f(x, y, z);

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -182,7 +183,9 @@ namespace VelteDor.Client.UI
                 return;
             }
 
-            _statusText.text = string.Empty;
+            _statusText.text = response.LootedStacks == null || response.LootedStacks.Length == 0
+                ? string.Empty
+                : "Looted " + string.Join(", ", response.LootedStacks.Select(StackLabel));
             SetStacks(response.RemainingStacks);
             if (response.RemainingStacks == null || response.RemainingStacks.Length == 0)
                 Close();
@@ -210,6 +213,13 @@ namespace VelteDor.Client.UI
             }
         }
 
+        private static string StackLabel(LootItemStack stack)
+        {
+            ItemDefinition def = ItemDatabase.IsInitialized ? ItemDatabase.GetItem(stack.DefinitionId) : null;
+            string name = def != null ? def.Name : $"Item {stack.DefinitionId}";
+            return $"{name}  ×{stack.Units:N0}";
+        }
+
         private void CreateRow(LootItemStack stack, int index)
         {
             var row = new GameObject("Stack_" + index, typeof(RectTransform), typeof(Image), typeof(LayoutElement));
@@ -232,9 +242,7 @@ namespace VelteDor.Client.UI
             iconImage.raycastTarget = false;
             InventoryManager.Instance?.ApplyItemIcon(iconImage, stack.DefinitionId);
 
-            ItemDefinition def = ItemDatabase.IsInitialized ? ItemDatabase.GetItem(stack.DefinitionId) : null;
-            string name = def != null ? def.Name : $"Item {stack.DefinitionId}";
-            TextMeshProUGUI label = ServiceUIHelper.CreateText(row.transform, $"{name}  ×{stack.Units:N0}", 14, Color.white);
+            TextMeshProUGUI label = ServiceUIHelper.CreateText(row.transform, StackLabel(stack), 14, Color.white);
             label.textWrappingMode = TextWrappingModes.NoWrap;
             label.overflowMode = TextOverflowModes.Ellipsis;
             label.rectTransform.offsetMin = new Vector2(RowHeight + 6f, 0f);

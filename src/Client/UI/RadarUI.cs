@@ -1263,6 +1263,8 @@ namespace VelteDor.Client.UI
     {
       if (GameKeybinds.WasPressedThisFrame(GameKeybindAction.ToggleRadar) && !UiInputBlocker.ShouldBlockGameplayShortcuts() && ShipHudVisibility.IsSessionActive())
         ToggleFromToolbox();
+      if (GameKeybinds.WasPressedThisFrame(GameKeybindAction.OpenLootBox) && !UiInputBlocker.ShouldBlockGameplayShortcuts() && ShipHudVisibility.IsSessionActive())
+        OnLootClicked();
 
       // The Unity null override makes a destroyed target compare equal to null. This catches a
       // locked object destroyed without a NotifyCombatTargetDestroyed call.
