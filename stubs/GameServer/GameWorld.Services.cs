@@ -462,6 +462,12 @@ namespace VelteDor.Stubs.GameServer
             }
         }
 
+        /// <summary>Hits a player's ship as another's shots would (the console's hurt and tests stand in for a fight).</summary>
+        public float DamagePlayer(int playerId, float amount)
+        {
+            lock (_gate) return Damage(null, playerId, amount, out _);
+        }
+
         /// <summary>Applies damage to shield, then structure; destroys the target at zero. Returns the damage taken.</summary>
         private float Damage(Session attacker, int targetId, float amount, out bool destroyed)
         {

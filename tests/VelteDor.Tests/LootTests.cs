@@ -13,7 +13,7 @@ namespace VelteDor.Tests
 {
     /// <summary>
     /// Loot boxes (the sector's own box, and the wreck a destroyed ship leaves with its modules) and being
-    /// destroyed and rebuilt. The pilot is a game master, so the debug console's "damage" and "tp" reach the server.
+    /// destroyed and rebuilt. The pilot is a game master, so the debug console's "hurt" and "tp" reach the server.
     /// </summary>
     public class LootTests
     {
@@ -80,7 +80,7 @@ namespace VelteDor.Tests
         {
             Vector3 died = Ship.position;
             int newest = LootBoxes().Select(EntityInfo.ResolveCombatEntityId).DefaultIfEmpty(0).Max();
-            Command("damage 100000");
+            Command("hurt 100000");
             Assert.True(Game.WaitFor(() => Game.Active("ReconstructButton") != null), "the destroyed overlay did not show");
             Game.Do("click ReconstructButton");
             Assert.True(Game.WaitFor(() => !DestroyedOverlayUI.Instance.IsAwaitingReconstruct), "the ship was not rebuilt");
@@ -151,12 +151,12 @@ namespace VelteDor.Tests
         {
             EnterAsGameMaster();
             // Damage short of the hull's structure leaves the ship flying.
-            Command("damage 100");
+            Command("hurt 100");
             Assert.True(Game.WaitFor(() => Ship.GetComponent<CombatLogic>().CurrentStructure < Ship.GetComponent<CombatLogic>().TotalStructure ||
                 Ship.GetComponent<CombatLogic>().CurrentShield < Ship.GetComponent<CombatLogic>().TotalShield), "the damage did not land");
             Assert.False(DestroyedOverlayUI.Instance != null && DestroyedOverlayUI.Instance.IsAwaitingReconstruct);
 
-            Command("damage 100000");
+            Command("hurt 100000");
             Assert.True(Game.WaitFor(() => Game.Active("ReconstructButton") != null), "the destroyed overlay did not show");
             Assert.Equal("Your ship will be rebuilt at Platform.", Game.Text("DestroyedOverlayCanvas/Backdrop/Station"));
             Assert.True(DestroyedOverlayUI.Instance.IsAwaitingReconstruct);
