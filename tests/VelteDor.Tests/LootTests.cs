@@ -6,6 +6,7 @@ using VelteDor.Client.Auth;
 using VelteDor.Client.Gameplay;
 using VelteDor.Client.Networking;
 using VelteDor.Client.UI;
+using VelteDor.Client.UI.Tutorial;
 using VelteDor.Shared.DropDestruction;
 using Xunit;
 
@@ -20,9 +21,13 @@ namespace VelteDor.Tests
         private static Transform Ship => PlayerTracker.Instance.LocalPlayer.transform;
 
         /// <summary>A fresh game-master pilot in the sector, with the radar open.</summary>
-        private static void EnterAsGameMaster()
+        private static void EnterAsGameMaster(Action signedIn = null)
         {
-            Game.EnterSector(() => Game.Server.Accounts.SetRole(TokenStorage.Username, 11));
+            Game.EnterSector(() =>
+            {
+                Game.Server.Accounts.SetRole(TokenStorage.Username, 11);
+                signedIn?.Invoke();
+            });
             Game.Do("key X");
             Assert.True(Game.WaitFor(() => Game.Active("Grid/Cell_0") != null), "the radar did not open");
         }
@@ -129,9 +134,14 @@ namespace VelteDor.Tests
         }
 
         [Fact]
-        public void LootAll_TakesEverything_TheBoxGoesAndTheWindowCloses()
+        public void LootAll_TakesEverything_TheBoxGoesAndTheWindowCloses_AndTellsTheTutorial()
         {
-            EnterAsGameMaster();
+            // The tutorial waits for the loot-all click: every step before it is done.
+            EnterAsGameMaster(() =>
+            {
+                foreach (TutorialStepId step in TutorialCatalog.GetOrderedSteps().TakeWhile(s => s != TutorialStepId.TutorialLootBoxLootClicked))
+                    TutorialProgress.MarkStepComplete(step);
+            });
             Transform box = Wreck();
             JumpNextTo(box);
             Lock(box);
@@ -144,6 +154,7 @@ namespace VelteDor.Tests
             Assert.True(Game.WaitFor(() => box == null), "the emptied box stayed in the sector");
             Assert.Null(RadarUI.Instance.GetLockedTarget());
             Assert.True(Game.WaitFor(() => Units("Basic Engine") == engines + 1 && Units("Basic Energy Reactor") == reactors + 1), "the inventory did not get the stacks");
+            Assert.True(TutorialProgress.IsStepComplete(TutorialStepId.TutorialLootBoxLootClicked));
         }
 
         [Fact]
