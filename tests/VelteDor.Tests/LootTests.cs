@@ -149,12 +149,20 @@ namespace VelteDor.Tests
             Assert.True(Game.WaitFor(() => Game.Active("Stack_5") != null), "the wreck's stacks were not listed");
             int engines = Units("Basic Engine"), reactors = Units("Basic Energy Reactor");
 
-            Game.Do("click LootAllButton");
-            Assert.True(Game.WaitFor(() => !LootBoxUI.IsOpen), "the window stayed open");
-            Assert.True(Game.WaitFor(() => box == null), "the emptied box stayed in the sector");
-            Assert.Null(RadarUI.Instance.GetLockedTarget());
-            Assert.True(Game.WaitFor(() => Units("Basic Engine") == engines + 1 && Units("Basic Energy Reactor") == reactors + 1), "the inventory did not get the stacks");
-            Assert.True(TutorialProgress.IsStepComplete(TutorialStepId.TutorialLootBoxLootClicked));
+            try
+            {
+                Game.Do("click LootAllButton");
+                Assert.True(Game.WaitFor(() => !LootBoxUI.IsOpen), "the window stayed open");
+                Assert.True(Game.WaitFor(() => box == null), "the emptied box stayed in the sector");
+                Assert.Null(RadarUI.Instance.GetLockedTarget());
+                Assert.True(Game.WaitFor(() => Units("Basic Engine") == engines + 1 && Units("Basic Energy Reactor") == reactors + 1), "the inventory did not get the stacks");
+                Assert.True(TutorialProgress.IsStepComplete(TutorialStepId.TutorialLootBoxLootClicked));
+            }
+            finally
+            {
+                // The last step ends the tutorial and turns it off; the next pilots play it again.
+                GameSettings.SetPlayTutorialEnabled(true);
+            }
         }
 
         [Fact]
