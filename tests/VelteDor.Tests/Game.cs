@@ -109,6 +109,17 @@ namespace VelteDor.Tests
 
         public static bool WaitFor(Func<bool> condition, float seconds = 10f) => Player.RunUntil(condition, seconds);
 
+        /// <summary>The local ship in Sector1: the live session when already flying there, else a new pilot's through EnterSector.</summary>
+        public static VelteDor.Client.Gameplay.ShipController InSector()
+        {
+            Boot();
+            var net = VelteDor.Client.Networking.NetClient.Instance;
+            if (SceneManager.GetActiveScene().name != "Sector1" || net == null || !net.IsConnected
+                || VelteDor.Client.Networking.PlayerTracker.Instance?.LocalPlayer == null)
+                EnterSector();
+            return VelteDor.Client.Networking.PlayerTracker.Instance.LocalPlayer.GetComponent<VelteDor.Client.Gameplay.ShipController>();
+        }
+
         /// <summary>An active object by name or path, or null.</summary>
         public static GameObject Active(string name)
         {
