@@ -122,6 +122,11 @@ namespace VelteDor.Stubs.GameServer
         public List<DropTableData> DropTables { get; set; } = new List<DropTableData>();
         public int AsteroidFieldSeed { get; set; }
         public int AsteroidStone { get; set; } = 100;
+        /// <summary>Seconds a depleted field asteroid stays gone.</summary>
+        public float AsteroidRespawnSeconds { get; set; } = VelteDor.Shared.Gameplay.HarvestConstants.AsteroidRespawnSeconds;
+        /// <summary>Seconds between dynamic asteroids drifting in near a pilot (0: never), and how long each stays.</summary>
+        public float DynamicAsteroidIntervalSeconds { get; set; } = 90;
+        public float DynamicAsteroidLifetimeSeconds { get; set; } = 120;
 
         /// <summary>The item definitions as the client's ItemDatabase takes them.</summary>
         public List<ItemDefinition> Definitions { get; private set; } = new List<ItemDefinition>();

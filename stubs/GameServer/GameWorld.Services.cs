@@ -19,6 +19,9 @@ namespace VelteDor.Stubs.GameServer
         private readonly Dictionary<string, List<StoreData>> _storeByStation = new Dictionary<string, List<StoreData>>();
         private readonly Dictionary<string, long> _moduleCooldowns = new Dictionary<string, long>();
         private int _nextRocketId = 1;
+        private const int FirstDynamicAsteroidId = 1001;
+        private int _nextDynamicAsteroidId = FirstDynamicAsteroidId;
+        private long _nextDynamicAsteroidMs;
 
         private sealed class AsteroidState
         {
@@ -278,6 +281,75 @@ namespace VelteDor.Stubs.GameServer
             {
                 float cap = HarvestConstants.AsteroidCapacityM3 * Math.Max(0.1f, a.Scale);
                 _asteroids[a.Id] = new AsteroidState { Data = a, Remaining = cap, Capacity = cap, MaterialId = a.TypeId % 2 == 0 ? 18 : 19 };
+            }
+        }
+
+        /// <summary>Now and then a rock drifts in near a pilot and, after its lifetime, drifts out again.</summary>
+        private void UpdateDynamicAsteroids(long now)
+        {
+            foreach (var a in _asteroids.Values.Where(x => x.ExpiresAtMs > 0 && now > x.ExpiresAtMs).ToList())
+                DespawnAsteroid(a.Data.Id);
+            if (_sessions.Count == 0 || _data.DynamicAsteroidIntervalSeconds <= 0) return;
+            if (_nextDynamicAsteroidMs == 0) _nextDynamicAsteroidMs = now + (long)(_data.DynamicAsteroidIntervalSeconds * 1000);
+            if (now < _nextDynamicAsteroidMs) return;
+            _nextDynamicAsteroidMs = now + (long)(_data.DynamicAsteroidIntervalSeconds * 1000);
+            var near = _sessions.Values.Where(x => !x.Dead).ToList();
+            if (near.Count > 0) SpawnAsteroidNear(near[_rng.Next(near.Count)].Position, 300f + (float)_rng.NextDouble() * 300f);
+        }
+
+        private AsteroidData SpawnAsteroidNear(Vec3f center, float distance)
+        {
+            double theta = _rng.NextDouble() * 2 * Math.PI, phi = Math.Acos(2 * _rng.NextDouble() - 1);
+            var pos = new Vec3f(center.X + distance * (float)(Math.Sin(phi) * Math.Cos(theta)), center.Y + distance * (float)(Math.Sin(phi) * Math.Sin(theta)), center.Z + distance * (float)Math.Cos(phi));
+            var data = new AsteroidData { Id = _nextDynamicAsteroidId++, Position = pos, Rotation = new Quatf(0, 0, 0, 1), Scale = AsteroidGenerator.RollScale(_rng), TypeId = _rng.Next(0, 9) };
+            long expires = Wire.NowMs() + (long)(_data.DynamicAsteroidLifetimeSeconds * 1000);
+            float cap = HarvestConstants.AsteroidCapacityM3 * data.Scale;
+            _asteroids[data.Id] = new AsteroidState { Data = data, Remaining = cap, Capacity = cap, ExpiresAtMs = expires, MaterialId = data.TypeId % 2 == 0 ? 18 : 19 };
+            Broadcast(Wire.Encode(NetMsgId.DynamicAsteroidSpawned, new DynamicAsteroidSpawned { Asteroid = data, ExpiresUtcMs = expires }));
+            Log.Info("Game", $"Dynamic asteroid {data.Id} spawned at ({pos.X:F0}, {pos.Y:F0}, {pos.Z:F0})");
+            return data;
+        }
+
+        private void DespawnAsteroid(int asteroidId)
+        {
+            if (!_asteroids.Remove(asteroidId)) return;
+            Broadcast(Wire.Encode(NetMsgId.DynamicAsteroidRemoved, new DynamicAsteroidRemoved { AsteroidId = asteroidId }));
+        }
+
+        /// <summary>The operator's hand (and the tests'): a dynamic asteroid this far from a player; its id, or 0 with no such player.</summary>
+        public int SpawnDynamicAsteroid(int playerId, float distance)
+        {
+            lock (_gate) return _sessions.TryGetValue(playerId, out var s) ? SpawnAsteroidNear(s.Position, distance).Id : 0;
+        }
+
+        /// <summary>The operator's hand (and the tests'): removes a dynamic asteroid before its time.</summary>
+        public void DespawnDynamicAsteroid(int asteroidId)
+        {
+            lock (_gate) DespawnAsteroid(asteroidId);
+        }
+
+        /// <summary>The operator's hand (and the tests'): leaves an asteroid with this much ore (m³).</summary>
+        public void SetAsteroidRemaining(int asteroidId, float m3)
+        {
+            lock (_gate)
+            {
+                if (!_asteroids.TryGetValue(asteroidId, out var a)) return;
+                a.Remaining = Math.Min(m3, a.Capacity);
+                a.RespawnAtMs = 0;
+            }
+        }
+
+        /// <summary>The operator's hand (and the tests'): fills a player's ship cargo with stone until freeM3 is left.</summary>
+        public void FillShipCargo(int playerId, float freeM3)
+        {
+            lock (_gate)
+            {
+                if (!_sessions.TryGetValue(playerId, out var s)) return;
+                var p = s.Profile;
+                string cargo = p.ActiveShip?.CargoStorageId ?? p.DefaultStorageId;
+                float per = _data.VolumeOf(HarvestConstants.TutorialAsteroidMaterialDefinitionId);
+                AddItem(p, cargo, HarvestConstants.TutorialAsteroidMaterialDefinitionId, (int)Math.Floor((p.Storages[cargo].Capacity - UsedVolume(p, cargo) - freeM3) / per + 0.0001f));
+                SendInventory(s);
             }
         }
 
@@ -585,7 +657,9 @@ namespace VelteDor.Stubs.GameServer
             var mod = InstalledModule(s, r.ModuleName);
             if (mod == null || mod.HarvestSpeed <= 0) return Result(s, r, ShipActionError.UnknownModule);
             long now = Wire.NowMs();
-            if (!_asteroids.TryGetValue(r.TargetEntityId, out var a) || (a.ExpiresAtMs > 0 && now > a.ExpiresAtMs)) return Result(s, r, ShipActionError.NoTarget);
+            // The client names an asteroid by its entity id (negative), the field by its asteroid id.
+            if (!VelteDor.Shared.Combat.AsteroidEntityIds.TryParseEntityId(r.TargetEntityId, out int asteroidId)
+                || !_asteroids.TryGetValue(asteroidId, out var a) || (a.ExpiresAtMs > 0 && now > a.ExpiresAtMs)) return Result(s, r, ShipActionError.NoTarget);
             if (a.RespawnAtMs > now)
             {
                 var gone = Result(s, r, ShipActionError.TargetInvalid);
@@ -620,11 +694,11 @@ namespace VelteDor.Stubs.GameServer
                     _asteroids.Remove(a.Data.Id);
                     Broadcast(Wire.Encode(NetMsgId.DynamicAsteroidRemoved, new DynamicAsteroidRemoved { AsteroidId = a.Data.Id }));
                 }
-                else a.RespawnAtMs = now + (long)(HarvestConstants.AsteroidRespawnSeconds * 1000);
+                else a.RespawnAtMs = now + (long)(_data.AsteroidRespawnSeconds * 1000);
                 res.TargetDestroyed = true;
                 res.HarvestRespawnUtcMs = a.RespawnAtMs;
             }
-            res.DamageDealt = units;
+            res.DamageDealt = units * per;
             res.TargetStructureCurrent = a.Remaining;
             res.TargetStructureMax = a.Capacity;
             res.TargetDisplayName = _data.Item(a.MaterialId)?.Name ?? string.Empty;

@@ -753,6 +753,7 @@ namespace VelteDor.Stubs.GameServer
             if (s_researchCheck++ % TickRateHz == 0) CompleteResearch(now);
             UpdateRockets(now);
             CompleteManufactures(now);
+            UpdateDynamicAsteroids(now);
 
             foreach (var e in _entities.Values.ToList())
             {

@@ -39,7 +39,7 @@ namespace VelteDor.Player
             var asteroids = new GameObject("AsteroidSpawner");
             asteroids.SetActive(false);
             var spawner = asteroids.AddComponent<AsteroidSpawner>();
-            var prefabs = new GameObject[3];
+            var prefabs = new GameObject[9]; // "Assign your 9 asteroid prefabs here"; the field's TypeId indexes them
             for (int i = 0; i < prefabs.Length; i++)
                 prefabs[i] = Resources.Load<GameObject>("Asteroids/Asteroid" + (i + 1));
             typeof(AsteroidSpawner).GetField("asteroidPrefabs", BindingFlags.Instance | BindingFlags.NonPublic)?.SetValue(spawner, prefabs);
