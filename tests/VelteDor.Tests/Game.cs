@@ -34,6 +34,8 @@ namespace VelteDor.Tests
                 if (_player != null) return;
                 _server = new GameServerHost();
                 _server.Start(new GameServerOptions { WebPort = 0, GamePort = 0, Quiet = true });
+                // No dynamic asteroid drifts in by itself during the tests (MiningTests spawns its own).
+                _server.Data.DynamicAsteroidIntervalSeconds = 0;
                 string data = Path.Combine(Path.GetTempPath(), "velte-tests-" + Guid.NewGuid().ToString("N"));
                 _player = new PlayerHost(new PlayerOptions
                 {
@@ -65,6 +67,35 @@ namespace VelteDor.Tests
             GameObject old = Active("UsernameInput");
             SceneManager.LoadScene("Login");
             Assert.True(_player.RunUntil(() => Active("UsernameInput") != null && Active("UsernameInput") != old, 10f), "the login screen did not show");
+        }
+
+        /// <summary>
+        /// Signs a new pilot up (the code the server prints), then Multiplayer → the server browser's typed address of
+        /// this run's game server; returns once the pilot's ship is in Sector1. <paramref name="signedIn"/> runs after
+        /// sign-in, before the sector loads. A live game session is left first, as the menu's disconnect does.
+        /// </summary>
+        public static void EnterSector(Action signedIn = null)
+        {
+            Boot();
+            if (VelteDor.Client.Networking.NetClient.Instance != null && VelteDor.Client.Networking.NetClient.Instance.IsConnected)
+                VelteDor.Client.Auth.GameSessionDisconnect.DisconnectToLogin();
+            VelteDor.Client.Auth.AuthUIController.WasConnectedBefore = false;
+            FreshLogin();
+            string name = "s" + Guid.NewGuid().ToString("N").Substring(0, 12), email = name + "@example.com";
+            Do("type UsernameInput " + name, "click ContinueButton");
+            Assert.True(WaitFor(() => Active("EmailInput") != null), "the register panel did not show");
+            Do("type EmailInput " + email, "type NewPasswordInput Passw0rd!x", "type ConfirmPasswordInput Passw0rd!x", "click RegisterButton");
+            string code = null;
+            Assert.True(WaitFor(() => { lock (Server.VerificationCodes) return Server.VerificationCodes.TryGetValue(email, out code); }), "no verification code");
+            Assert.True(WaitFor(() => Active("VerificationCodeInput") != null), "the verification modal did not show");
+            Do("type VerificationCodeInput " + code);
+            Assert.True(WaitFor(() => Active("MultiplayerButton") != null), "the mode choice did not show");
+            signedIn?.Invoke();
+            Do("click MultiplayerButton");
+            Assert.True(WaitFor(() => Active("CodeInput") != null), "the server browser did not show");
+            Do("type CodeInput localhost:" + Server.GamePort, "click JoinButton");
+            Assert.True(WaitFor(() => SceneManager.GetActiveScene().name == "Sector1" && VelteDor.Client.Networking.PlayerTracker.Instance?.LocalPlayer != null, 20f),
+                "the ship did not reach the sector");
         }
 
         /// <summary>Runs commands as a user types them at the start; returns what the start answered.</summary>
