@@ -106,6 +106,7 @@ namespace VelteDor.Tests
             string log = Logged(() =>
             {
                 EntityInfo asteroid = EnterAndLockNearestAsteroid();
+                Assert.False(asteroid.GetComponent<Floater>().SpinActivated);
                 Game.Do("click ABtn", "click ActionBar_M6");
                 Assert.True(Game.WaitFor(BeamShown), "the mining beam did not show");
                 // Basic Miner: 12 m³/min, so one 5 s cycle brings 1 m³ of ore into the ship's cargo.
@@ -115,6 +116,8 @@ namespace VelteDor.Tests
                 Assert.Contains(InventoryManager.Instance.Items,
                     i => i.StorageId == InventoryManager.Instance.GetShipCargoStorageId() && (i.DefinitionId == 18 || i.DefinitionId == 19));
                 Assert.Equal(asteroid.transform, RadarUI.Instance.GetLockedTarget());
+                // A mined rock starts to spin.
+                Assert.True(asteroid.GetComponent<Floater>().SpinActivated);
             });
             Assert.Matches(@"\[Harvest\] Asteroid #\d+ \((Stone|Iron Ore)\): \+1\.00 m³", log);
         }
