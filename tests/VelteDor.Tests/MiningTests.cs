@@ -177,8 +177,9 @@ namespace VelteDor.Tests
         public void DynamicAsteroid_AddedAndRemovedAtRunTime()
         {
             Game.EnterSector();
-            // SpawnEvents registers the dynamic-asteroid handlers on the session's client at its once-a-second poll.
-            Game.Do("wait 1.2");
+            // SpawnEvents registers the dynamic-asteroid handlers on the session's client at its once-a-second poll (game time).
+            float entered = Time.time;
+            Game.WaitFor(() => Time.time > entered + 1.1f);
             int asteroidId = Game.Server.World.SpawnDynamicAsteroid(Net.PlayerId, 250f);
             GameObject rock = null;
             Assert.True(Game.WaitFor(() => (rock = Game.Active("DynamicAsteroid_" + asteroidId)) != null), "the dynamic asteroid did not appear");
