@@ -5,6 +5,7 @@ using UnityEngine;
 using VelteDor.Client.Gameplay;
 using VelteDor.Client.Networking;
 using VelteDor.Client.UI;
+using VelteDor.Client.UI.Tutorial;
 using VelteDor.Client.VFX;
 using VelteDor.Shared.Combat;
 using VelteDor.Shared.Gameplay;
@@ -38,17 +39,35 @@ namespace VelteDor.Tests
         /// <summary>Enters the sector, skips the tutorial, opens the radar and locks its nearest contact (an asteroid).</summary>
         private static EntityInfo EnterAndLockNearestAsteroid()
         {
-            Game.EnterSector();
+            // A pilot who has been through the tutorial.
+            Game.EnterSector(() =>
+            {
+                foreach (TutorialStepId step in TutorialCatalog.GetOrderedSteps())
+                    TutorialProgress.MarkStepComplete(step);
+            });
             // A new pilot's cargo is empty; until the server's Inventory arrives the last pilot's shows.
             Assert.True(Game.WaitFor(() => CargoUsed() == 0f), "the new pilot's inventory did not arrive");
-            if (Game.Active("SkipTutorial") != null) Game.Do("click SkipTutorial");
-            Game.Do("click Item_Radar");
-            Assert.True(Game.WaitFor(() => Game.Active("Cell_0") != null), "the radar listed no contact");
-            Game.Do("click Cell_0");
-            Assert.Equal("Asteroid", Game.Text("RadarContactPanel/TitleBar/Title"));
+            LockAnAsteroidOnTheRadar();
             EntityInfo locked = EntityInfo.FindForTransform(RadarUI.Instance.GetLockedTarget());
             Assert.True(locked.CanHarvest);
             return locked;
+        }
+
+        /// <summary>Opens the radar and clicks its contacts, nearest first, until an asteroid is locked.</summary>
+        private static void LockAnAsteroidOnTheRadar()
+        {
+            if (Game.Active("RadarGridPanel") == null) Game.Do("click Item_Radar");
+            // The field is placed over a few frames and the radar rescans now and then.
+            for (int attempt = 0; attempt < 40; attempt++)
+            {
+                for (int i = 0; Game.Active("Cell_" + i) != null; i++)
+                {
+                    Game.Do("click Cell_" + i);
+                    if (Game.Text("RadarContactPanel/TitleBar/Title") == "Asteroid") return;
+                }
+                Game.Do("wait 0.25");
+            }
+            Assert.Fail("no asteroid on the radar");
         }
 
         private static int AsteroidIdOf(EntityInfo info)
@@ -94,10 +113,8 @@ namespace VelteDor.Tests
                 Assert.Equal(data.Scale * GamePerformance.AsteroidBaseVisualScale, view.transform.localScale.x, 3);
             }
 
-            Game.Do("click Item_Radar");
-            Assert.True(Game.WaitFor(() => Game.Active("Cell_0") != null), "the radar listed no contact");
-            Game.Do("click Cell_0");
-            Assert.Equal("Asteroid", Game.Text("RadarContactPanel/TitleBar/Title"));
+            LockAnAsteroidOnTheRadar();
+            Assert.StartsWith("Asteroid_", RadarUI.Instance.GetLockedTarget().name);
         }
 
         [Fact]
