@@ -21,9 +21,12 @@ namespace VelteDor.Tests
     /// with the starter ship's miner (lock on the radar, approach, toggle the action-bar slot), cargo and its
     /// limit, depletion and respawn, and dynamic asteroids, against the server stand-in.
     /// </summary>
-    public class MiningTests
+    public class MiningTests : IDisposable
     {
         private static NetClient Net => NetClient.Instance;
+
+        /// <summary>Skip tutorial turns the tutorial off in the (process-wide) settings; a new start has it on.</summary>
+        public void Dispose() => GameSettings.SetPlayTutorialEnabled(true);
 
         /// <summary>Runs the action with the console (where Debug.Log writes) captured; returns what was logged.</summary>
         private static string Logged(Action action)
@@ -39,14 +42,10 @@ namespace VelteDor.Tests
         /// <summary>Enters the sector, skips the tutorial, opens the radar and locks its nearest contact (an asteroid).</summary>
         private static EntityInfo EnterAndLockNearestAsteroid()
         {
-            // A pilot who has been through the tutorial.
-            Game.EnterSector(() =>
-            {
-                foreach (TutorialStepId step in TutorialCatalog.GetOrderedSteps())
-                    TutorialProgress.MarkStepComplete(step);
-            });
+            Game.EnterSector();
             // A new pilot's cargo is empty; until the server's Inventory arrives the last pilot's shows.
             Assert.True(Game.WaitFor(() => CargoUsed() == 0f), "the new pilot's inventory did not arrive");
+            if (Game.Active("SkipTutorial") != null) Game.Do("click SkipTutorial");
             LockAnAsteroidOnTheRadar();
             EntityInfo locked = EntityInfo.FindForTransform(RadarUI.Instance.GetLockedTarget());
             Assert.True(locked.CanHarvest);
@@ -62,6 +61,9 @@ namespace VelteDor.Tests
             {
                 for (int i = 0; Game.Active("Cell_" + i) != null; i++)
                 {
+                    // The locked contact is listed first, so each try starts from the unlocked, nearest-first grid.
+                    if (Game.Active("XBtn") != null) Game.Do("click XBtn", "wait 0.2");
+                    if (Game.Active("Cell_" + i) == null) break;
                     Game.Do("click Cell_" + i);
                     if (Game.Text("RadarContactPanel/TitleBar/Title") == "Asteroid") return;
                 }
