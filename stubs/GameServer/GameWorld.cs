@@ -791,6 +791,7 @@ namespace VelteDor.Stubs.GameServer
             if (_slowTick++ % TickRateHz == 0) CompleteResearch(now);
             UpdateRockets(now);
             CompleteManufactures(now);
+            UpdateDynamicAsteroids(now);
 
             foreach (var e in _entities.Values.ToList())
             {

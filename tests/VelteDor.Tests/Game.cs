@@ -34,6 +34,8 @@ namespace VelteDor.Tests
                 if (_player != null) return;
                 _server = new GameServerHost();
                 _server.Start(new GameServerOptions { WebPort = 0, GamePort = 0, Quiet = true });
+                // No dynamic asteroid drifts in by itself during the tests (MiningTests spawns its own).
+                _server.Data.DynamicAsteroidIntervalSeconds = 0;
                 string data = Path.Combine(Path.GetTempPath(), "velte-tests-" + Guid.NewGuid().ToString("N"));
                 _player = new PlayerHost(new PlayerOptions
                 {
