@@ -132,6 +132,7 @@ namespace VelteDor.Stubs.GameServer
             var options = new JsonSerializerOptions { PropertyNameCaseInsensitive = true, ReadCommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true };
             var data = JsonSerializer.Deserialize<GameData>(File.ReadAllText(path), options);
             data.Index();
+            data.LoadRecipes(Path.Combine(AppContext.BaseDirectory, "StreamingAssets", "craft_recipes.json"));
             return data;
         }
 
@@ -163,6 +164,18 @@ namespace VelteDor.Stubs.GameServer
                 if (!string.IsNullOrEmpty(def.Name)) _byName[def.Name] = def;
                 _volume[def.Id] = item.Volume;
             }
+        }
+
+        /// <summary>The recipes come from the client's recipe file (CraftRecipeCatalog's format); materials name an item by id or by name.</summary>
+        private void LoadRecipes(string path)
+        {
+            var options = new JsonSerializerOptions { PropertyNameCaseInsensitive = true, ReadCommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true };
+            var file = JsonSerializer.Deserialize<VelteDor.Shared.Crafting.CraftRecipesFileDto>(File.ReadAllText(path), options);
+            Recipes = file.Recipes.Select(r => new RecipeData
+            {
+                Id = r.ModuleDefinitionId,
+                Ingredients = r.Materials.Select(m => new ItemUnits { Id = m.DefinitionId > 0 ? m.DefinitionId : ItemByName(m.ItemName)?.Id ?? 0, Units = m.Quantity }).ToList(),
+            }).ToList();
         }
 
         public ItemDefinition Item(int id) => _byId.TryGetValue(id, out var d) ? d : null;

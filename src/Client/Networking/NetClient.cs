@@ -180,6 +180,7 @@ namespace VelteDor.Client.Networking
 				// ItemDatabase.Initialize runs before IsItemSyncComplete is set, so anyone polling
 				// the flag sees a filled database.
 				ItemDatabase.Initialize(finalItems);
+				VelteDor.Shared.Crafting.CraftRecipeCatalog.LoadFromFile(System.IO.Path.Combine(Application.streamingAssetsPath, "craft_recipes.json"));
 				IsItemSyncComplete = true;
 				int withStats = 0;
 				foreach (var def in finalItems)

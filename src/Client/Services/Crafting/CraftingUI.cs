@@ -1235,10 +1235,10 @@ namespace VelteDor.Client.Services.Crafting
                         return;
                     }
 
-                    SetCraftStatus(Loc.Get("crafting.status.success"));
                     // Rebuild rows after success so counts and any manufacture session state are
-                    // shown.
+                    // shown; the rebuild writes the recipe count line, so the success line follows it.
                     RefreshCraftPanel();
+                    SetCraftStatus(Loc.Get("crafting.status.success"));
                 });
         }
 
