@@ -47,7 +47,7 @@ namespace VelteDor.Tests
         // ───────────────────────── jobs ─────────────────────────
 
         [Fact]
-        public void Open_ListsTheUnlockedRecipesWithTheirMaterials_AndTheResearchTabTheResearchableModules()
+        public void Open_ListsTheUnlockedRecipesWithTheirMaterials_TheResearchableModules_AndAShipBuildsLine()
         {
             OpenCrafting();
             Assert.Equal(new[] { "Phoenix Wing", "10x Iron Ore, 5x Stone" }, RowTexts("CraftRow_101"));
@@ -61,6 +61,21 @@ namespace VelteDor.Tests
             Assert.NotNull(Game.Active("Module_107"));
             // Only modules with a research value are offered, and not those already unlocked.
             Assert.Null(Game.Active("Module_101"));
+
+            // While a ship is built the Craft tab shows the build's line instead of the recipes, and the recipes once it ends.
+            Game.Do("click Tab_Craft");
+            try
+            {
+                ShipManufactureSession.Restore("Crafted Hauler", System.DateTime.UtcNow.AddSeconds(90).Ticks, "Countdown", string.Empty);
+                Assert.True(Game.Shows("Manufacturing Crafted Hauler: 01:"));
+                Assert.True(Game.WaitFor(() => Game.Active("CraftRow_101") == null), "the recipes stayed during the build");
+            }
+            finally
+            {
+                ShipManufactureSession.Clear();
+            }
+            Shown("CraftRow_101/CraftBtn");
+            Assert.True(Game.Shows("7 recipes unlocked"));
         }
 
         [Fact]

@@ -198,6 +198,7 @@ namespace VelteDor.Client.Services.Crafting
             _subscribed = true;
 
             CraftingClient.Instance.OnStateReceived += OnCraftingStateReceived;
+            ShipManufactureSession.OnChanged += RefreshManufactureStatus;
             // Inventory events are attached only if the inventory manager exists at first open; it
             // is not retried later because the flag is already set.
             if (InventoryManager.Instance != null)
@@ -211,6 +212,7 @@ namespace VelteDor.Client.Services.Crafting
 
             if (CraftingClient.Instance != null)
                 CraftingClient.Instance.OnStateReceived -= OnCraftingStateReceived;
+            ShipManufactureSession.OnChanged -= RefreshManufactureStatus;
             if (InventoryManager.Instance != null)
                 InventoryManager.Instance.OnInventoryUpdated -= OnInventoryUpdated;
         }
