@@ -55,7 +55,8 @@ namespace VelteDor.Tests
         /// <summary>Opens the radar and clicks its contacts, nearest first, until an asteroid is locked.</summary>
         private static void LockAnAsteroidOnTheRadar()
         {
-            if (Game.Active("RadarGridPanel") == null) Game.Do("click Item_Radar");
+            // The radar's open state is kept per account, so a new pilot's starts docked.
+            if (!RadarUI.Instance.IsExpanded) Game.Do("click Item_Radar");
             // The field is placed over a few frames and the radar rescans now and then.
             for (int attempt = 0; attempt < 40; attempt++)
             {
@@ -88,6 +89,108 @@ namespace VelteDor.Tests
         {
             var line = PlayerTracker.Instance.LocalPlayer.GetComponentInChildren<MiningLaserBeamVfx>()?.GetComponent<LineRenderer>();
             return line != null && line.enabled;
+        }
+
+        [Fact]
+        public void AsteroidField_FromSeedAsTheServers_NearestPlacedAsHarvestTargets_OnRadar()
+        {
+            Game.EnterSector();
+            var server = AsteroidGenerator.Generate(Game.Server.Data.SectorSeed);
+            Assert.Equal(server.Select(a => (a.Id, a.Position.X, a.Position.Y, a.Position.Z, a.Scale, a.TypeId)),
+                Net.LastAsteroidField.Asteroids.Select(a => (a.Id, a.Position.X, a.Position.Y, a.Position.Z, a.Scale, a.TypeId)));
+
+            // The nearest MaxAsteroidInstances to the spawn point are placed; a TypeId with no prefab is skipped.
+            Vector3 spawn = Net.SpawnPosition;
+            var expected = server.OrderBy(a => (new Vector3(a.Position.X, a.Position.Y, a.Position.Z) - spawn).sqrMagnitude)
+                .Take(GamePerformance.MaxAsteroidInstances).Where(a => a.TypeId < 9).ToDictionary(a => a.Id);
+            Assert.True(Game.WaitFor(() => UnityEngine.Object.FindObjectsByType<HarvestableEntityView>(FindObjectsSortMode.None)
+                .Count(v => v.name.StartsWith("Asteroid_")) == expected.Count), "the field was not placed");
+            foreach (var view in UnityEngine.Object.FindObjectsByType<HarvestableEntityView>(FindObjectsSortMode.None).Where(v => v.name.StartsWith("Asteroid_")))
+            {
+                var data = expected[int.Parse(view.name.Substring("Asteroid_".Length))];
+                var info = view.GetComponent<EntityInfo>();
+                Assert.Equal(AsteroidEntityIds.ToEntityId(data.Id), info.NetworkEntityId);
+                Assert.True(info.CanHarvest);
+                Assert.Equal("Harvestable", view.tag);
+                Assert.NotNull(view.GetComponent<Floater>());
+                Assert.Equal(data.Scale * GamePerformance.AsteroidBaseVisualScale, view.transform.localScale.x, 3);
+            }
+
+            LockAnAsteroidOnTheRadar();
+            Assert.StartsWith("Asteroid_", RadarUI.Instance.GetLockedTarget().name);
+        }
+
+        [Fact]
+        public void Harvest_MinerCycleAddsOreToCargo_LogsIt_AndShowsTheBeam()
+        {
+            string log = Logged(() =>
+            {
+                EntityInfo asteroid = EnterAndLockNearestAsteroid();
+                Assert.False(asteroid.GetComponent<Floater>().SpinActivated);
+                Game.Do("click ABtn", "click ActionBar_M6");
+                Assert.True(Game.WaitFor(BeamShown), "the mining beam did not show");
+                // Basic Miner: 12 m³/min, so one 5 s cycle brings 1 m³ of ore into the ship's cargo.
+                Assert.True(Game.WaitFor(() => CargoUsed() >= 1f), "no ore reached the cargo");
+                Assert.Equal(1f, CargoUsed(), 3);
+                Assert.Equal("Mining", Game.Text("RadarContactPanel/Body/Status/Text"));
+                Assert.Contains(InventoryManager.Instance.Items,
+                    i => i.StorageId == InventoryManager.Instance.GetShipCargoStorageId() && (i.DefinitionId == 18 || i.DefinitionId == 19));
+                Assert.Equal(asteroid.transform, RadarUI.Instance.GetLockedTarget());
+                // A mined rock starts to spin.
+                Assert.True(asteroid.GetComponent<Floater>().SpinActivated);
+            });
+            Assert.Matches(@"\[Harvest\] Asteroid #\d+ \((Stone|Iron Ore)\): \+1\.00 m³", log);
+        }
+
+        [Fact]
+        public void CargoFull_StopsMiningWithItsMessage()
+        {
+            string log = Logged(() =>
+            {
+                EnterAndLockNearestAsteroid();
+                // Room for one more cycle (1 m³) and a half.
+                Game.Server.World.FillShipCargo(Net.PlayerId, 1.5f);
+                Assert.True(Game.WaitFor(() => CargoUsed() >= 48f), "the filled cargo did not arrive");
+                Assert.False(InventoryManager.Instance.IsActiveShipCargoFullForHarvest(1f));
+                Game.Do("click ABtn", "click ActionBar_M6");
+                Assert.True(Game.WaitFor(() => Game.Text("RadarContactPanel/Body/Status/Text") == "CARGO HOLD FULL"), "mining did not stop on a full cargo");
+                Assert.Equal(49.5f, CargoUsed(), 3);
+                // Under one cycle's yield (rounded up to 1 m³) of room counts as full.
+                Assert.True(InventoryManager.Instance.IsActiveShipCargoFullForHarvest(0.3f));
+                Assert.False(BeamShown());
+                Game.Do("wait 0.5");
+                Assert.Equal(49.5f, CargoUsed(), 3);
+            });
+            Assert.Contains("[Harvest] Basic Miner paused: cargo hold full", log);
+        }
+
+        [Fact]
+        public void DepletedAsteroid_HidesUntilItsRespawnTime_ThenComesBack()
+        {
+            float respawn = Game.Server.Data.AsteroidRespawnSeconds;
+            Game.Server.Data.AsteroidRespawnSeconds = 2f;
+            try
+            {
+                string log = Logged(() =>
+                {
+                    EntityInfo asteroid = EnterAndLockNearestAsteroid();
+                    var view = asteroid.GetComponent<HarvestableEntityView>();
+                    int asteroidId = AsteroidIdOf(asteroid);
+                    Game.Server.World.SetAsteroidRemaining(asteroidId, 0.5f);
+                    Game.Do("click ABtn", "click ActionBar_M6");
+                    Assert.True(Game.WaitFor(() => view.IsDepleted), "the asteroid was not depleted");
+                    Assert.False(asteroid.IsRadarContact);
+                    Assert.Null(RadarUI.Instance.GetLockedTarget());
+                    Assert.Equal(0.5f, CargoUsed(), 3);
+                    Assert.True(Game.WaitFor(() => !view.IsDepleted, 5f), "the asteroid did not come back");
+                    Assert.True(asteroid.CanHarvest);
+                });
+                Assert.Matches(@"\[Harvest\] Asteroid #\d+ depleted — \+0\.50 m³", log);
+            }
+            finally
+            {
+                Game.Server.Data.AsteroidRespawnSeconds = respawn;
+            }
         }
 
         [Fact]
