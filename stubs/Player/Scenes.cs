@@ -25,7 +25,10 @@ namespace VelteDor.Player
             go.SetActive(true);
         }
 
-        /// <summary>"Sector1": the main camera with ShipCamera, the player and asteroid spawners.</summary>
+        /// <summary>
+        /// "Sector1": the main camera with ShipCamera and the space dust that follows it, the player and asteroid
+        /// spawners, the sector music (one calm playlist of a placeholder track) and the in-game HUD object.
+        /// </summary>
         private static void BuildSector()
         {
             var cameraGo = new GameObject("Main Camera");
@@ -33,6 +36,10 @@ namespace VelteDor.Player
             cameraGo.AddComponent<Camera>();
             cameraGo.AddComponent<AudioListener>();
             cameraGo.AddComponent<ShipCamera>();
+            var dust = new GameObject("SpaceDust");
+            dust.transform.SetParent(cameraGo.transform, false);
+            dust.AddComponent<ParticleSystem>();
+            dust.AddComponent<SpaceDust>();
 
             new GameObject("PlayerSpawner").AddComponent<PlayerSpawner>();
 
@@ -44,6 +51,19 @@ namespace VelteDor.Player
                 prefabs[i] = Resources.Load<GameObject>("Asteroids/Asteroid" + (i + 1));
             typeof(AsteroidSpawner).GetField("asteroidPrefabs", BindingFlags.Instance | BindingFlags.NonPublic)?.SetValue(spawner, prefabs);
             asteroids.SetActive(true);
+
+            var music = new GameObject("SectorMusic");
+            music.SetActive(false);
+            var controller = music.AddComponent<SectorMusicController>();
+            var calm = new SectorMusicController.StatePlaylist
+            {
+                state = SectorMusicController.MusicState.Calm,
+                tracks = new[] { new SectorMusicController.MusicTrack { clip = Resources.Load<AudioClip>("Music/Calm") } }
+            };
+            typeof(SectorMusicController).GetField("statePlaylists", BindingFlags.Instance | BindingFlags.NonPublic)?.SetValue(controller, new[] { calm });
+            music.SetActive(true);
+
+            new GameObject("InGameHUD").AddComponent<InGameHUD>();
         }
     }
 }

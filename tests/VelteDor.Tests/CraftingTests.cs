@@ -86,8 +86,7 @@ namespace VelteDor.Tests
             Shown("CraftSizeDropdown");
             Assert.True(Game.Shows("10x Iron Ore, 5x Stone"));
             Assert.True(Game.Shows("Craft time: 0:10"));
-            // The engine stand-in's dropdown does not open its option list, so the option is picked on the component.
-            Game.Active("CraftSizeDropdown").GetComponent<TMP_Dropdown>().value = 1;
+            Game.Do("click CraftSizeDropdown", "click \"Item 1: M\"");
             Assert.True(Game.Shows("20x Iron Ore, 10x Stone"));
             Assert.True(Game.Shows("Size M · model scale x"));
             Assert.True(Game.Shows("tag size:2"));
@@ -101,8 +100,7 @@ namespace VelteDor.Tests
             Assert.Null(Game.Active("CraftSizeDropdown"));
 
             // Again at M: 20 Iron Ore wanted, 5 left.
-            Game.Do("click CraftRow_101/CraftBtn");
-            Game.Active("CraftSizeDropdown").GetComponent<TMP_Dropdown>().value = 1;
+            Game.Do("click CraftRow_101/CraftBtn", "click CraftSizeDropdown", "click \"Item 1: M\"");
             Game.Do("click CraftConfirmBtn");
             Assert.True(Game.WaitFor(() => Game.Shows("Missing 15 Iron Ore.")), "the missing materials did not show");
             Assert.Equal(5, Units(IronOre));

@@ -175,6 +175,18 @@ namespace VelteDor.Tests
         }
 
         [Fact]
+        public void UninstallingAModulePutsItInTheStationStorage()
+        {
+            OpenInventory();
+            Assert.Equal("Basic Miner", Game.Text(Cells + "InstalledModules/Module_5/Text"));
+
+            Game.Do("click InstalledModules/Module_5/UninstallButton");
+            Assert.True(Game.WaitFor(() => Units(104, Station) == 1), "the miner did not reach the station storage");
+            Assert.True(Game.WaitFor(() => !ActionBarUI.ResolveLocalShipDna().Contains("Basic Miner")), "the miner is still on the ship");
+            Assert.Equal("Basic Heat Control Unit", Game.Text(Cells + "InstalledModules/Module_5/Text"));
+        }
+
+        [Fact]
         public void ItemInfoShowsTheDefinitionAndDeploysAnAnchor()
         {
             OpenInventory(role: (int)UserRole.GameMaster);

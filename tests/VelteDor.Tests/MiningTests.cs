@@ -136,6 +136,8 @@ namespace VelteDor.Tests
                 Assert.Contains(InventoryManager.Instance.Items,
                     i => i.StorageId == InventoryManager.Instance.GetShipCargoStorageId() && (i.DefinitionId == 18 || i.DefinitionId == 19));
                 Assert.Equal(asteroid.transform, RadarUI.Instance.GetLockedTarget());
+                // The cycle's result comes just after the inventory it filled.
+                Game.Do("wait 0.5");
                 // A mined rock starts to spin.
                 Assert.True(asteroid.GetComponent<Floater>().SpinActivated);
             });

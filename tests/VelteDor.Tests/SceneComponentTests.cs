@@ -1,5 +1,6 @@
 using TMPro;
 using UnityEngine;
+using VelteDor.Client.UI;
 using VelteDor.Client.VFX;
 using Xunit;
 
@@ -87,6 +88,17 @@ namespace VelteDor.Tests
             Made("Hull").GetComponent<ThrusterSpeedProvider>().SetSpeed(10f);
             Game.Do("wait 0.5");
             Assert.Equal(ThrusterFlameScaler.FlameState.Slow, flame.CurrentState);
+        }
+
+        [Fact]
+        public void TheSectorSceneHasItsDustAroundTheCameraAndPlaysItsMusic()
+        {
+            Game.EnterSector();
+            var dust = Made("Main Camera/SpaceDust").GetComponent<ParticleSystem>();
+            Assert.True(Game.WaitFor(() => dust.particleCount == GamePerformance.DustParticleCount), "the dust was not spawned");
+            var music = Made("SectorMusic").GetComponent<AudioSource>();
+            Assert.True(Game.WaitFor(() => music.clip != null), "the music did not start");
+            Assert.Equal("Calm", music.clip.name);
         }
     }
 }

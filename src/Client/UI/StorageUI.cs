@@ -5,6 +5,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using VelteDor.Client.Gameplay;
+using VelteDor.Shared.Gameplay;
 using VelteDor.Shared.Items;
 
 namespace VelteDor.Client.UI
@@ -14,7 +15,8 @@ namespace VelteDor.Client.UI
     /// first, then the storages of the station the ship is at), each with its used volume and a
     /// grid of item stacks. Stacks are dragged between sections to move them (asking how many
     /// when there is more than one unit); a right click opens the item's info window. Station
-    /// storages can be renamed, and at a station a new storage box can be bought. The
+    /// storages can be renamed, and at a station a new storage box can be bought and installed
+    /// modules can be uninstalled. The
     /// contents come from <see cref="InventoryManager"/> and redraw when it reports an update.
     /// Opened from the toolbox, a storage service or the <see cref="GameKeybindAction.OpenInventory"/> key.
     /// </summary>
@@ -209,6 +211,35 @@ namespace VelteDor.Client.UI
             float top = 6f;
             foreach (string storageId in storages)
                 top += CreateSection(manager, storageId, top) + 10f;
+            if (atStation)
+                CreateInstalledSection(manager, top);
+        }
+
+        /// <summary>The ship's installed modules (its DNA), each with an Uninstall button; offered at a station.</summary>
+        private void CreateInstalledSection(InventoryManager manager, float top)
+        {
+            List<ShipModuleData> modules = ShipVisualDNA.DecodeModules(ActionBarUI.ResolveLocalShipDna());
+            var section = new GameObject("InstalledModules", typeof(RectTransform), typeof(Image));
+            section.transform.SetParent(_listContent, false);
+            section.GetComponent<Image>().color = new Color(1f, 1f, 1f, 0.04f);
+            TextMeshProUGUI title = ServiceUIHelper.CreateText(section.transform, "Installed modules", 14, Color.white);
+            title.fontStyle = FontStyles.Bold;
+            PlaceTop(title.rectTransform, 6f, 26f);
+            for (int i = 0; i < modules.Count; i++)
+            {
+                ShipModuleData module = modules[i];
+                var row = new GameObject("Module_" + i, typeof(RectTransform));
+                row.transform.SetParent(section.transform, false);
+                PlaceTop(row.GetComponent<RectTransform>(), 38f + i * 32f, 28f);
+                ServiceUIHelper.CreateText(row.transform, module.PrefabName, 13, new Color(0.85f, 0.9f, 0.95f, 1f)).rectTransform.offsetMax = new Vector2(-130f, 0f);
+                Button uninstall = ServiceUIHelper.CreateButton(row.transform, "UninstallButton", "Uninstall", new Vector2(110f, 28f),
+                    () => manager.SendUninstallModuleRequest(module.PrefabName, new Vector3(module.PosX, module.PosY, module.PosZ),
+                        new Vector3(module.RotX, module.RotY, module.RotZ), manager.CurrentServiceProviderId));
+                RectTransform buttonRect = uninstall.GetComponent<RectTransform>();
+                buttonRect.anchorMin = buttonRect.anchorMax = buttonRect.pivot = new Vector2(1f, 0.5f);
+                buttonRect.anchoredPosition = new Vector2(-8f, 0f);
+            }
+            PlaceTop(section.GetComponent<RectTransform>(), top, 38f + modules.Count * 32f + 4f);
         }
 
         /// <summary>Reachable storages: ship cargo first, then the default storage, then the rest by name.</summary>

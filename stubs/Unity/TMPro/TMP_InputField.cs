@@ -293,8 +293,50 @@ namespace TMPro
         public void AddOptions(List<string> options) { foreach (var o in options) m_Options.Add(new OptionData(o)); RefreshShownValue(); }
         public void AddOptions(List<Sprite> options) { foreach (var o in options) m_Options.Add(new OptionData(o)); RefreshShownValue(); }
         public void ClearOptions() { m_Options.Clear(); m_Value = 0; RefreshShownValue(); }
-        public void Show() { if (IsActive() && IsInteractable()) m_Expanded = true; }
-        public void Hide() { m_Expanded = false; }
+        [NonSerialized] private GameObject m_List;
+
+        /// <summary>Opens the option list under the dropdown: a "Dropdown List" with one toggle per option, "Item i: text".</summary>
+        public void Show()
+        {
+            if (!IsActive() || !IsInteractable() || m_Expanded) return;
+            m_Expanded = true;
+            float h = ((RectTransform)transform).rect.height > 0f ? ((RectTransform)transform).rect.height : 30f;
+            m_List = new GameObject("Dropdown List", typeof(RectTransform), typeof(Image));
+            m_List.transform.SetParent(transform, false);
+            var listRect = (RectTransform)m_List.transform;
+            listRect.anchorMin = Vector2.zero;
+            listRect.anchorMax = new Vector2(1f, 0f);
+            listRect.pivot = new Vector2(0.5f, 1f);
+            listRect.sizeDelta = new Vector2(0f, h * m_Options.Count);
+            for (int i = 0; i < m_Options.Count; i++)
+            {
+                int index = i;
+                var item = new GameObject($"Item {i}: {m_Options[i].text}", typeof(RectTransform), typeof(Image), typeof(Toggle));
+                item.transform.SetParent(m_List.transform, false);
+                var itemRect = (RectTransform)item.transform;
+                itemRect.anchorMin = new Vector2(0f, 1f);
+                itemRect.anchorMax = Vector2.one;
+                itemRect.pivot = new Vector2(0.5f, 1f);
+                itemRect.anchoredPosition = new Vector2(0f, -h * i);
+                itemRect.sizeDelta = new Vector2(0f, h);
+                var label = new GameObject("Item Label", typeof(RectTransform), typeof(TextMeshProUGUI));
+                label.transform.SetParent(item.transform, false);
+                ((RectTransform)label.transform).anchorMin = Vector2.zero;
+                ((RectTransform)label.transform).anchorMax = Vector2.one;
+                label.GetComponent<TextMeshProUGUI>().text = m_Options[i].text;
+                var toggle = item.GetComponent<Toggle>();
+                toggle.targetGraphic = item.GetComponent<Image>();
+                toggle.SetIsOnWithoutNotify(i == m_Value);
+                toggle.onValueChanged.AddListener(_ => { value = index; Hide(); });
+            }
+        }
+
+        public void Hide()
+        {
+            m_Expanded = false;
+            if (m_List != null) Destroy(m_List);
+            m_List = null;
+        }
         public virtual void OnPointerClick(PointerEventData eventData) => Show();
         public virtual void OnSubmit(BaseEventData eventData) => Show();
         public virtual void OnCancel(BaseEventData eventData) => Hide();
