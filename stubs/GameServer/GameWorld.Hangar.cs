@@ -386,11 +386,10 @@ namespace VelteDor.Stubs.GameServer
             return new CityStateResponse { Success = error == null, Error = error ?? string.Empty, HasCity = c != null, CityId = c?.AsteroidId ?? 0, OriginX = c?.Position.X ?? 0, OriginY = c?.Position.Y ?? 0, OriginZ = c?.Position.Z ?? 0, CityDna = c?.Dna ?? string.Empty, OwnerName = p.Name, CityName = c?.Name ?? string.Empty };
         }
 
-        private void SendCityToAll(Session owner, string error)
+        // The other pilots in range hear of the change from SendNearbyCities.
+        private void SendCity(Session owner, string error)
         {
             owner.Peer.Send(Wire.Encode(NetMsgId.CityStateResponse, CityState(owner.Profile, error)));
-            if (error == null && owner.Profile.City != null)
-                Broadcast(Wire.Encode(NetMsgId.NearbyCityState, CityState(owner.Profile, null)), owner);
         }
 
         private void HandleDeployCity(Session s, DeployCityAnchorRequest r)
@@ -405,7 +404,7 @@ namespace VelteDor.Stubs.GameServer
                 p.City = new CityRecord { AsteroidId = _nextCity++, Name = p.Name + "'s City", Dna = string.Empty, Position = s.Position, UpdatedMs = Wire.NowMs() };
                 SendInventory(s);
             }
-            SendCityToAll(s, error);
+            SendCity(s, error);
         }
 
         private void HandleRenameCity(Session s, RenameCityRequest r)
@@ -413,7 +412,7 @@ namespace VelteDor.Stubs.GameServer
             string name = (r.NewName ?? "").Trim();
             string error = s.Profile.City == null ? "You have no city." : name.Length == 0 || name.Length > 40 ? "City names are 1 to 40 characters." : null;
             if (error == null) s.Profile.City.Name = name;
-            SendCityToAll(s, error);
+            SendCity(s, error);
         }
 
         private void HandleSaveCityDna(Session s, SaveCityDnaRequest r)
@@ -424,7 +423,7 @@ namespace VelteDor.Stubs.GameServer
                 s.Profile.City.Dna = r.CityDna ?? string.Empty;
                 s.Profile.City.UpdatedMs = Wire.NowMs();
             }
-            SendCityToAll(s, error);
+            SendCity(s, error);
         }
     }
 }

@@ -792,6 +792,7 @@ namespace VelteDor.Stubs.GameServer
             UpdateRockets(now);
             CompleteManufactures(now);
             UpdateDynamicAsteroids(now);
+            if (_tick % (TickRateHz / 2) == 0) SendNearbyCities();
 
             foreach (var e in _entities.Values.ToList())
             {

@@ -19,10 +19,11 @@ namespace VelteDor.Client.Services.CityBuilder
         public const int GravitationalAnchorItemId = 267;
 
         /// <summary>
-        /// Set once by EnsureSubscribed so handlers are registered only one time per process, even
-        /// across ResetSession.
+        /// Set by EnsureSubscribed so handlers are registered only once per NetClient, even across
+        /// ResetSession; the NetClient is rebuilt after each return to the login screen.
         /// </summary>
         private static bool _subscribed;
+        private static NetClient _subscribedClient;
         /// <summary>
         /// Marks that the next CityStateResponse answers a deploy, which changes how success and
         /// failure are reported.
@@ -41,8 +42,9 @@ namespace VelteDor.Client.Services.CityBuilder
 
         public static void EnsureSubscribed()
         {
-            if (_subscribed) return;
+            if (_subscribed && _subscribedClient == NetClient.Instance) return;
             _subscribed = true;
+            _subscribedClient = NetClient.Instance;
             // Own-city replies and nearby-city broadcasts share the CityStateResponse shape but go
             // to different renderers.
             NetClient.Instance.RegisterHandler(NetMsgId.CityStateResponse, OnCityStatePayload);

@@ -20,6 +20,7 @@ namespace VelteDor.Client.Services.CityBuilder
     {
         private const string DefaultSectorName = "Main";
         private const float PositionEpsilon = 0.01f;
+        private const int MaxSuggestions = 6;
 
         private static CityManagerUI _instance;
 
@@ -65,6 +66,13 @@ namespace VelteDor.Client.Services.CityBuilder
         /// <summary>Working layout while editing; null when the saved city is shown.</summary>
         private List<CitySector> _workingSectors;
         private int _generateSeed;
+        private TMP_InputField _seedInput;
+        private GameObject _pickerGroup;
+        private TextMeshProUGUI _pickedText;
+        private readonly List<Button> _suggestButtons = new List<Button>();
+        private List<PlacementSuggestion> _suggestions = new List<PlacementSuggestion>();
+        /// <summary>Index of the picked block in the layout's blocks (sector order); -1 picks the last one.</summary>
+        private int _pickedIndex = -1;
 
         private void Awake()
         {
@@ -96,6 +104,7 @@ namespace VelteDor.Client.Services.CityBuilder
             if (_windowRoot != null) _windowRoot.SetActive(true);
             ServiceUIHelper.NotifyWindowOpened(_canvasRoot);
             _workingSectors = null;
+            _pickedIndex = -1;
             SetStatus(string.Empty);
             Refresh();
             if (VelteDor.Client.Networking.NetClient.Instance != null)
@@ -153,8 +162,12 @@ namespace VelteDor.Client.Services.CityBuilder
                     ? "You have no city yet. Deploy a gravitational anchor here to found one."
                     : "You have no city yet. A gravitational anchor is needed to found one.";
             else
-                _infoText.text = $"{city.CityName}\nOwner: {city.OwnerName}\nBlocks: {CountBlocks(_workingSectors ?? Parse(city.CityDna))}"
+            {
+                var sectors = _workingSectors ?? Parse(city.CityDna);
+                string sectorNames = sectors.Count == 0 ? "none" : string.Join(", ", sectors.Select(s => s.Name));
+                _infoText.text = $"{city.CityName}\nOwner: {city.OwnerName}\nSectors: {sectorNames}  Blocks: {CountBlocks(sectors)}"
                     + (_workingSectors != null ? "  (unsaved layout)" : string.Empty);
+            }
 
             _deployBtn.gameObject.SetActive(!hasCity);
             _deployBtn.interactable = anchors > 0;
@@ -163,7 +176,10 @@ namespace VelteDor.Client.Services.CityBuilder
             if (hasCity && !_nameInput.isFocused)
                 _nameInput.text = city.CityName;
             _layoutGroup.SetActive(hasCity);
+            _pickerGroup.SetActive(hasCity);
             _inspectBtn.gameObject.SetActive(hasCity);
+            if (hasCity)
+                RefreshSuggestions();
         }
 
         private static List<CitySector> Parse(string dna)
@@ -212,11 +228,100 @@ namespace VelteDor.Client.Services.CityBuilder
             return EnsureWorkingLayout().SelectMany(s => s.Props).ToList();
         }
 
+        /// <summary>The blocks shown: the working layout's, else the saved city's.</summary>
+        private List<CityProp> ShownProps()
+        {
+            return (_workingSectors ?? Parse(CityBuilderClient.CurrentCity?.CityDna)).SelectMany(s => s.Props).ToList();
+        }
+
+        private CityProp PickedBlock(List<CityProp> props)
+        {
+            if (props.Count == 0)
+                return null;
+            if (_pickedIndex < 0 || _pickedIndex >= props.Count)
+                _pickedIndex = props.Count - 1;
+            return props[_pickedIndex];
+        }
+
+        private void OnPickClicked(int step)
+        {
+            var props = ShownProps();
+            if (PickedBlock(props) == null)
+                return;
+            _pickedIndex = (_pickedIndex + step + props.Count) % props.Count;
+            RefreshSuggestions();
+        }
+
+        /// <summary>
+        /// Lists where blocks fit next to the picked block (PlacementSuggester); an empty layout is
+        /// started with the first floor block at the origin.
+        /// </summary>
+        private void RefreshSuggestions()
+        {
+            var props = ShownProps();
+            var picked = PickedBlock(props);
+            if (picked != null)
+            {
+                _suggestions = PlacementSuggester.Suggest(picked, props, MaxSuggestions);
+                _pickedText.text = $"#{_pickedIndex + 1} {picked.PrefabName} ({picked.Position.x:0.#}, {picked.Position.y:0.#}, {picked.Position.z:0.#})";
+            }
+            else
+            {
+                var floor = CityPatterns.AllMeta().FirstOrDefault(m => m.role == (int)CityBuildRole.Floor);
+                _suggestions = new List<PlacementSuggestion>();
+                if (floor != null)
+                    _suggestions.Add(new PlacementSuggestion { PrefabName = floor.name, Reason = "first block" });
+                _pickedText.text = "No blocks yet";
+            }
+            for (int i = 0; i < _suggestButtons.Count; i++)
+            {
+                bool shown = i < _suggestions.Count;
+                _suggestButtons[i].gameObject.SetActive(shown);
+                if (!shown)
+                    continue;
+                var s = _suggestions[i];
+                _suggestButtons[i].GetComponentInChildren<TextMeshProUGUI>().text =
+                    $"{s.PrefabName} at ({s.LocalPosition.x:0.#}, {s.LocalPosition.y:0.#}, {s.LocalPosition.z:0.#}) — {s.Reason}";
+            }
+        }
+
+        /// <summary>Places suggestion <paramref name="index"/> in the picked block's sector; the new block is picked.</summary>
+        private void OnPlaceClicked(int index)
+        {
+            if (index >= _suggestions.Count)
+                return;
+            var suggestion = _suggestions[index];
+            var sectors = EnsureWorkingLayout();
+            var picked = PickedBlock(AllWorkingProps());
+            var sector = sectors.FirstOrDefault(s => picked != null && s.Props.Contains(picked)) ?? sectors[0];
+            var prop = suggestion.ToProp();
+            sector.Props.Add(prop);
+            _pickedIndex = AllWorkingProps().IndexOf(prop);
+            ShowPreview($"Placed {prop.PrefabName} ({suggestion.Reason}).");
+        }
+
+        /// <summary>Closes the perimeter of the floor under the picked fence or border wall.</summary>
+        private void OnPerimeterClicked()
+        {
+            var props = AllWorkingProps();
+            var picked = PickedBlock(props);
+            var role = picked != null ? CityPatterns.RoleOf(picked.PrefabName) : CityBuildRole.Unknown;
+            if (role != CityBuildRole.Fence && role != CityBuildRole.BorderWall)
+            {
+                SetStatus("Pick a fence or border wall on a floor first.");
+                return;
+            }
+            ApplySuggestions("Perimeter", PlacementSuggester.CompletePerimeter(picked, props));
+        }
+
         /// <summary>Replaces the first sector with a freshly generated structure.</summary>
         private void OnGenerateClicked()
         {
             var sectors = EnsureWorkingLayout();
-            int seed = CityBuilderClient.CurrentCity != null ? CityBuilderClient.CurrentCity.CityId * 7919 + _generateSeed++ : _generateSeed++;
+            int seed;
+            if (!int.TryParse(_seedInput.text, out seed))
+                seed = CityBuilderClient.CurrentCity != null ? CityBuilderClient.CurrentCity.CityId * 7919 + _generateSeed++ : _generateSeed++;
+            _pickedIndex = -1;
             var props = RandomStructureGenerator.Generate(seed);
             sectors[0].Props.Clear();
             sectors[0].Props.AddRange(props);
@@ -273,12 +378,14 @@ namespace VelteDor.Client.Services.CityBuilder
             }
             CityBuilderClient.SendSaveDnaRequest(CityDnaCodec.Serialize(_workingSectors));
             _workingSectors = null;
+            _pickedIndex = -1;
             SetStatus("Saving layout…");
         }
 
         private void OnRevertLayoutClicked()
         {
             _workingSectors = null;
+            _pickedIndex = -1;
             if (CityBuilderClient.HasCity)
                 CityRenderer.Render(CityBuilderClient.CurrentCity);
             if (CityInspectionController.IsActive)
@@ -326,7 +433,7 @@ namespace VelteDor.Client.Services.CityBuilder
             {
                 _canvasRoot = ServiceUIHelper.CreateCanvas("CityManagerCanvas");
                 _canvasRoot.transform.SetParent(transform);
-                _windowRoot = ServiceUIHelper.CreatePanel(_canvasRoot.transform, "CityManagerPanel", new Vector2(520f, 560f), ServiceUIHelper.PanelColor);
+                _windowRoot = ServiceUIHelper.CreatePanel(_canvasRoot.transform, "CityManagerPanel", new Vector2(520f, 720f), ServiceUIHelper.PanelColor);
                 var outline = _windowRoot.AddComponent<Outline>();
                 outline.effectColor = ServiceUIHelper.PanelOutline;
                 outline.effectDistance = new Vector2(2, -2);
@@ -360,7 +467,7 @@ namespace VelteDor.Client.Services.CityBuilder
 
                 _layoutGroup = new GameObject("LayoutEditor", typeof(RectTransform), typeof(GridLayoutGroup));
                 _layoutGroup.transform.SetParent(_windowRoot.transform, false);
-                Place(_layoutGroup.GetComponent<RectTransform>(), 176f, 200f);
+                Place(_layoutGroup.GetComponent<RectTransform>(), 176f, 160f);
                 var grid = _layoutGroup.GetComponent<GridLayoutGroup>();
                 grid.cellSize = new Vector2(150f, 32f);
                 grid.spacing = new Vector2(8f, 8f);
@@ -379,6 +486,26 @@ namespace VelteDor.Client.Services.CityBuilder
                     () => ApplySuggestions("Diagonal corners", PlacementSuggester.BuildDiagonalCorners(AllWorkingProps())));
                 AddButton(_layoutGroup.transform, "SaveLayoutBtn", "Save layout", OnSaveLayoutClicked);
                 AddButton(_layoutGroup.transform, "RevertLayoutBtn", "Revert", OnRevertLayoutClicked);
+                AddButton(_layoutGroup.transform, "PerimeterBtn", "Complete perimeter", OnPerimeterClicked);
+                _seedInput = ServiceUIHelper.CreateInputField(_layoutGroup.transform, "SeedInput", "Seed").GetComponent<TMP_InputField>();
+
+                // Block picker and the suggestions for the picked block.
+                var picker = _pickerGroup = new GameObject("BlockPicker", typeof(RectTransform), typeof(VerticalLayoutGroup));
+                picker.transform.SetParent(_layoutGroup.transform.parent, false);
+                Place(picker.GetComponent<RectTransform>(), 344f, 232f);
+                var pickRow = new GameObject("PickRow", typeof(RectTransform), typeof(HorizontalLayoutGroup));
+                pickRow.transform.SetParent(picker.transform, false);
+                AddButton(pickRow.transform, "PrevBlockBtn", "◀ Block", () => OnPickClicked(-1));
+                _pickedText = ServiceUIHelper.CreateText(pickRow.transform, string.Empty, 14, Color.white);
+                _pickedText.gameObject.name = "PickedBlock";
+                AddButton(pickRow.transform, "NextBlockBtn", "Block ▶", () => OnPickClicked(1));
+                for (int i = 0; i < MaxSuggestions; i++)
+                {
+                    int index = i;
+                    var suggest = ServiceUIHelper.CreateButton(picker.transform, "SuggestBtn" + i, string.Empty, new Vector2(480f, 28f), () => OnPlaceClicked(index));
+                    suggest.gameObject.SetActive(false);
+                    _suggestButtons.Add(suggest);
+                }
 
                 _inspectBtn = ServiceUIHelper.CreateButton(_windowRoot.transform, "InspectBtn", "Inspect city", new Vector2(160f, 34f), OnInspectClicked);
                 var inspectRt = _inspectBtn.GetComponent<RectTransform>();
