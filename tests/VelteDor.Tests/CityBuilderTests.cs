@@ -41,6 +41,7 @@ namespace VelteDor.Tests
                 id = Game.Server.World.PlaceCity(TokenStorage.Username, name, dna, 0, 0, 30000);
             });
             Assert.True(Game.WaitFor(() => CityBuilderClient.HasCity && CityBuilderClient.CurrentCity.CityId == id && CityRenderer.IsRendered), "the city state did not arrive");
+            Assert.True(Game.WaitFor(() => Game.Active("Item_CityBuilder") != null), "the station's city builder icon did not show");
             return id;
         }
 
@@ -105,6 +106,15 @@ namespace VelteDor.Tests
             Assert.True(Game.WaitFor(() => CityBuilderClient.CurrentCity.CityName == "NovaHaven"), "the city was not renamed");
             Assert.Equal("NovaHaven (" + TokenStorage.Username + ")", CityRenderer.Root.GetComponent<EntityInfo>().ContactDisplayName);
             Assert.True(Game.Shows("NovaHaven\nOwner: " + TokenStorage.Username));
+
+            // Inspecting holds the ship's steering; an attack closes the manager, ends the inspection and says why.
+            Game.Do("click InspectBtn");
+            Assert.True(CityInspectionController.IsActive);
+            Assert.Equal("Stop inspecting", Game.Text("InspectBtn/Label"));
+            Game.Server.World.DamagePlayer(NetClient.Instance.PlayerId, 1f);
+            Assert.True(Game.WaitFor(() => !CityManagerUI.IsOpen), "the attack did not close the manager");
+            Assert.False(CityInspectionController.IsActive);
+            Assert.True(Game.Shows("Under attack — city manager closed."));
         }
 
         [Fact]
