@@ -39,7 +39,7 @@ namespace VelteDor.Client.Services.Trading
         }
 
         private static bool _quitting;
-        private bool _handlersRegistered;
+        private NetClient _handlersRegisteredOn;
 
         public event Action<List<TradePlayerDto>, string> OnNearbyPlayersReceived;
         public event Action<TradeInviteNotify> OnInviteReceived;
@@ -66,9 +66,10 @@ namespace VelteDor.Client.Services.Trading
 
         public void EnsureHandlers()
         {
-            // Handlers register once. If the network client does not exist yet, nothing is
-            // recorded, so a later call retries.
-            if (_handlersRegistered || NetClient.Instance == null)
+            // Handlers register once per network client; the one made after a return to login
+            // gets them again. If the network client does not exist yet, nothing is recorded, so
+            // a later call retries.
+            if (NetClient.Instance == null || _handlersRegisteredOn == NetClient.Instance)
             {
                 return;
             }
@@ -78,7 +79,7 @@ namespace VelteDor.Client.Services.Trading
             net.RegisterHandler(NetMsgId.TradeInviteNotify, OnInvitePayload);
             net.RegisterHandler(NetMsgId.TradeInviteDeniedNotify, OnInviteDeniedPayload);
             net.RegisterHandler(NetMsgId.TradeSessionState, OnSessionStatePayload);
-            _handlersRegistered = true;
+            _handlersRegisteredOn = net;
         }
 
         public void RequestNearbyPlayers(string serviceProviderId)

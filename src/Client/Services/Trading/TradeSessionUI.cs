@@ -74,12 +74,17 @@ namespace VelteDor.Client.Services.Trading
                 _instance = null;
         }
 
-        /// <summary>Subscribes once to invites and session states; safe to call repeatedly.</summary>
+        /// <summary>
+        /// Subscribes once to invites and session states; safe to call repeatedly. Each call makes
+        /// sure the current network client has the trade handlers (a new one follows a return to login).
+        /// </summary>
         public void EnsureSubscribed()
         {
-            if (_subscribed || TradeClient.Instance == null)
+            if (TradeClient.Instance == null)
                 return;
             TradeClient.Instance.EnsureHandlers();
+            if (_subscribed)
+                return;
             TradeClient.Instance.OnInviteReceived += OnInviteReceived;
             TradeClient.Instance.OnSessionState += OnSessionState;
             _subscribed = true;
