@@ -10,6 +10,7 @@ using UnityEngine.UI;
 using VelteDor.Client.Gameplay;
 using VelteDor.Client.Networking;
 using VelteDor.Client.Services.Trading;
+using VelteDor.Client.UI;
 using VelteDor.Shared.Items;
 using VelteDor.Shared.Protocol;
 using VelteDor.Shared.Protocol.Messages;
@@ -61,7 +62,7 @@ namespace VelteDor.Tests
         {
             Game.EnterSector();
             using var partner = new Partner();
-            Game.Do("key X");
+            if (!RadarUI.Instance.IsExpanded) Game.Do("key X");
             Transform contact = null;
             Assert.True(Game.WaitFor(() => (contact = GameObject.Find("RemotePlayer_" + partner.PlayerId)?.transform) != null));
             string cell = null;
