@@ -87,6 +87,8 @@ namespace VelteDor.Tests
             Assert.False(TradeSessionUI.IsTradeSessionActive);
             Game.Do("hold W 3");
             Assert.True(Vector3.Distance(before, Ship.position) > 1f, "the ship stayed held after the trade");
+            Assert.True(Game.WaitFor(() => Vector3.Distance(Ship.position, contact.position) > RadarUI.TradeProximityMeters && !Interactable("TBtn")),
+                "the T button stayed on out of reach");
         }
 
         [Fact]
@@ -128,6 +130,8 @@ namespace VelteDor.Tests
             Game.Do("type SearchInput zz");
             Assert.True(Game.WaitFor(() => Game.Active("Player_" + partner.PlayerId) == null), "the search did not filter");
             Game.Active("SearchInput").GetComponent<TMP_InputField>().text = string.Empty;
+            using (var late = new Partner())
+                Assert.True(Game.WaitFor(() => Game.Active("Player_" + late.PlayerId) != null, 4f), "the list was not refreshed");
 
             Game.Do("click Player_" + partner.PlayerId + "/TradeBtn");
             var invite = partner.Next<TradeInviteNotify>();
