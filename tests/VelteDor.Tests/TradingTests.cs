@@ -24,9 +24,15 @@ namespace VelteDor.Tests
     /// client as the start runs it and the other pilot is a bare game socket speaking the wire messages through the
     /// project's own codec, as a second client does.
     /// </summary>
-    public class TradingTests
+    public class TradingTests : IDisposable
     {
         private const int Stone = 18, IronOre = 19;
+
+        /// <summary>The trading window keeps its canvas when closed; the run goes on without one, as before the test.</summary>
+        public void Dispose()
+        {
+            if (TradingUI.IsCreated) UnityEngine.Object.DestroyImmediate(TradingUI.Instance.gameObject);
+        }
 
         private static Transform Ship => PlayerTracker.Instance.LocalPlayer.transform;
 
@@ -148,7 +154,6 @@ namespace VelteDor.Tests
             Game.Do("wait 0.5");
             Assert.Equal(40, Units(Stone));
             Assert.Equal(40, partner.Inventory().Items.Where(i => i.DefinitionId == Stone).Sum(i => i.Quantity));
-            TradingUI.Hide();
         }
 
         [Fact]
@@ -166,7 +171,6 @@ namespace VelteDor.Tests
             Assert.True(Game.WaitFor(() => Game.Shows(partner.Name + " declined the trade.")), "the denial did not show");
             Assert.True(Interactable(button));
             Assert.Equal("Trade", Game.Text(button + "/Label"));
-            TradingUI.Hide();
         }
 
         [Fact]
