@@ -28,15 +28,15 @@ namespace VelteDor.Tests
         [Fact]
         public void FloaterStaysStillUntilAnInteractionThenEasesUp()
         {
-            Game.Do("new Rock", "add Rock Floater spinOnlyAfterInteraction=true spinUpSeconds=1 rotationVelocity=0,90,0", "wait 0.3");
+            Game.Do("new Rock", "add Rock Floater spinOnlyAfterInteraction=true spinUpSeconds=2 rotationVelocity=0,90,0", "wait 0.3");
             var floater = Made("Rock").GetComponent<Floater>();
             Assert.Equal(Quaternion.identity, Made("Rock").transform.rotation);
 
             Floater.NotifyInteraction(Made("Rock").transform);
-            Game.Do("wait 0.4");
-            Assert.InRange(floater.SpinFactor, 0.2f, 0.9f);
+            Game.Do("wait 0.3");
+            Assert.InRange(floater.SpinFactor, 0.05f, 0.5f);
             Assert.True(floater.EasedSpinFactor < floater.SpinFactor, "the spin-up is eased, not linear, early on");
-            Game.Do("wait 1");
+            Game.Do("wait 2");
             Assert.Equal(1f, floater.EasedSpinFactor);
             Assert.NotEqual(0f, Made("Rock").transform.eulerAngles.y);
         }
