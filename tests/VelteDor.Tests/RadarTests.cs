@@ -68,9 +68,14 @@ namespace VelteDor.Tests
         private static void Lock(Transform contact)
         {
             Assert.True(Game.WaitFor(() => Cells().Any(c => Math.Abs(c.Meters - Meters(Ship, contact)) < 3f)), "the contact has no cell");
-            Game.Do("click " + CellOf(contact));
-            Assert.True(Game.WaitFor(() => RadarUI.Instance.GetLockedTarget() != null && EntityInfo.IsSameContact(RadarUI.Instance.GetLockedTarget(), contact)),
-                "the contact was not locked");
+            Func<bool> locked = () => RadarUI.Instance.GetLockedTarget() != null && EntityInfo.IsSameContact(RadarUI.Instance.GetLockedTarget(), contact);
+            // The grid re-sorts when a contact comes or goes (a dynamic asteroid), so a click may land on the next cell: try again.
+            for (int attempt = 0; attempt < 3 && !locked(); attempt++)
+            {
+                Game.Do("click " + CellOf(contact));
+                Game.WaitFor(locked, 2f);
+            }
+            Assert.True(locked(), "the contact was not locked");
         }
 
         private static Color Tint(string cell) => Game.Active(cell + "/Tint").GetComponent<Image>().color;
