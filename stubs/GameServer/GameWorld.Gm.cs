@@ -335,7 +335,7 @@ namespace VelteDor.Stubs.GameServer
 
         private void HandleEntitySpawn(Session s, GmEntitySpawnRequest r)
         {
-            if (s.Role < Developer) { Reply(s, NetMsgId.GmEntitySpawnResponse, new GmEntitySpawnResponse { Denied = true, Error = Denied }); return; }
+            if (s.Role < GameMaster) { Reply(s, NetMsgId.GmEntitySpawnResponse, new GmEntitySpawnResponse { Denied = true, Error = Denied }); return; }
             if (!_templates.TryGetValue(r.TemplateId ?? "", out var t)) { Reply(s, NetMsgId.GmEntitySpawnResponse, new GmEntitySpawnResponse { Error = "No such template." }); return; }
             var e = SpawnFromTemplate(t, r.Position, r.LifeCycleMinutes, r.RespawnDelayMinutes);
             Reply(s, NetMsgId.GmEntitySpawnResponse, new GmEntitySpawnResponse { Success = true, EntityId = e.Id });
@@ -345,7 +345,7 @@ namespace VelteDor.Stubs.GameServer
 
         private void HandleUpdateStatus(Session s)
         {
-            if (s.Role < Admin) { Reply(s, NetMsgId.GmUpdateStatusResponse, new GmUpdateStatusResponse { Denied = true, Error = Denied }); return; }
+            if (s.Role < GameMaster) { Reply(s, NetMsgId.GmUpdateStatusResponse, new GmUpdateStatusResponse { Denied = true, Error = Denied }); return; }
             var asm = typeof(GameWorld).Assembly;
             string version = asm.GetName().Version?.ToString() ?? "0.0.0";
             Reply(s, NetMsgId.GmUpdateStatusResponse, new GmUpdateStatusResponse
@@ -363,7 +363,7 @@ namespace VelteDor.Stubs.GameServer
 
         private void HandleServerSettings(Session s, GmServerSettingsRequest r)
         {
-            if (s.Role < Admin) { Reply(s, NetMsgId.GmServerSettingsResponse, new GmServerSettingsResponse { Denied = true, Error = Denied }); return; }
+            if (s.Role < GameMaster) { Reply(s, NetMsgId.GmServerSettingsResponse, new GmServerSettingsResponse { Denied = true, Error = Denied }); return; }
             var st = Settings;
             string error = null;
             if (r.Apply)
