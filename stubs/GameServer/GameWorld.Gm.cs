@@ -130,6 +130,12 @@ namespace VelteDor.Stubs.GameServer
             return false;
         }
 
+        /// <summary>A drop table as the server keeps it, or null.</summary>
+        public DropTableDto GmDropTable(string id)
+        {
+            lock (_gate) return _dropTables.TryGetValue(id, out var t) ? t : null;
+        }
+
         private static void Reply<T>(Session s, NetMsgId id, T body) => s.Peer.Send(Wire.Encode(id, body));
 
         // ───────────────────────── structures ─────────────────────────

@@ -111,6 +111,24 @@ namespace VelteDor.Tests
 
         public static bool WaitFor(Func<bool> condition, float seconds = 10f) => Player.RunUntil(condition, seconds);
 
+        /// <summary>Clicks an object the test found (e.g. one of several same-named rows) as the start's click does.</summary>
+        public static void Click(GameObject target)
+        {
+            Player.RunFrame();
+            UnityEngine.EventSystems.PointerInput.Click(target);
+            Player.RunFrame();
+        }
+
+        /// <summary>Focuses a field the test found and types into it as the start's type does; a later click ends the edit.</summary>
+        public static void Type(GameObject field, string text)
+        {
+            Click(field);
+            UnityEngine.EventSystems.EventSystem.current?.SetSelectedGameObject(field);
+            field.GetComponent<TMP_InputField>()?.ActivateInputField();
+            UnityEngine.InputSystem.InputFeed.Type(text);
+            Player.RunFrame();
+        }
+
         /// <summary>The local ship in Sector1: the live session when already flying there, else a new pilot's through EnterSector.</summary>
         public static VelteDor.Client.Gameplay.ShipController InSector()
         {

@@ -27,18 +27,19 @@ namespace VelteDor.Client.Gameplay
         public static event Action<GmServerSettingsResponse> ResponseReceived;
 
         /// <summary>
-        /// Never reset, so a replaced NetClient instance will not get this handler registered.
+        /// The NetClient the handler is on; a replaced NetClient (after a return to login) gets it
+        /// registered again.
         /// </summary>
-        static bool _handlerRegistered;
+        static NetClient _handlerClient;
         static Runner _runner;
 
         public static void EnsureHandler()
         {
-            if (_handlerRegistered || NetClient.Instance == null)
+            if (_handlerClient == NetClient.Instance || NetClient.Instance == null)
                 return;
             // Registered on first use rather than at startup, because NetClient may not exist yet.
             NetClient.Instance.RegisterHandler(NetMsgId.GmServerSettingsResponse, OnResponsePayload);
-            _handlerRegistered = true;
+            _handlerClient = NetClient.Instance;
         }
 
         /// <summary>Asks for the live settings snapshot. Opens the dialog.</summary>

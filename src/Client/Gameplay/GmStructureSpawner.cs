@@ -93,7 +93,8 @@ namespace VelteDor.Client.Gameplay
     /// <summary>Sends <see cref="NetMsgId.GmStructureSpawnRequest"/> from the GM panel.</summary>
     public static class GmStructureSpawnClient
     {
-        static bool _handlerRegistered;
+        /// <summary>The NetClient the handlers are on; a new one is made after a return to login.</summary>
+        static NetClient _handlerClient;
         /// <summary>
         /// One spawn and one despawn can be pending at once; a newer request of the same kind
         /// replaces the older callback.
@@ -103,11 +104,11 @@ namespace VelteDor.Client.Gameplay
 
         public static void EnsureHandler()
         {
-            if (_handlerRegistered || NetClient.Instance == null)
+            if (_handlerClient == NetClient.Instance || NetClient.Instance == null)
                 return;
             NetClient.Instance.RegisterHandler(NetMsgId.GmStructureSpawnResponse, OnSpawnResponsePayload);
             NetClient.Instance.RegisterHandler(NetMsgId.GmStructureDespawnResponse, OnDespawnResponsePayload);
-            _handlerRegistered = true;
+            _handlerClient = NetClient.Instance;
         }
 
         public static bool TrySend(GmStructureSpawnRequest request, System.Action<GmStructureSpawnResponse> onComplete)

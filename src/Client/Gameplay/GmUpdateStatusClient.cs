@@ -23,15 +23,16 @@ namespace VelteDor.Client.Gameplay
         /// <summary>Fires once per response, or once on timeout.</summary>
         public static event Action<GmUpdateStatusResponse> ResponseReceived;
 
-        static bool _handlerRegistered;
+        /// <summary>The NetClient the handler is on; a new one is made after a return to login.</summary>
+        static NetClient _handlerClient;
         static Runner _runner;
 
         public static void EnsureHandler()
         {
-            if (_handlerRegistered || NetClient.Instance == null)
+            if (_handlerClient == NetClient.Instance || NetClient.Instance == null)
                 return;
             NetClient.Instance.RegisterHandler(NetMsgId.GmUpdateStatusResponse, OnResponsePayload);
-            _handlerRegistered = true;
+            _handlerClient = NetClient.Instance;
         }
 
         /// <summary>

@@ -427,16 +427,17 @@ namespace VelteDor.Client.Networking
         // Request id sent as a raw opcode value.
         private const ushort GiveItemRequestMsgId = 0x0199;
 
-        private static bool _handlersRegistered;
+        /// <summary>The NetClient the handler is on; a new one is made after a return to login.</summary>
+        private static NetClient _handlerClient;
         private static Action<GmCreativeGiveItemResponse> _pendingGiveCallback;
 
         public static void EnsureHandlers()
         {
             // This returns without marking the handlers registered when there is no client yet, so
             // a later call will retry the registration.
-            if (_handlersRegistered || NetClient.Instance == null) return;
+            if (_handlerClient == NetClient.Instance || NetClient.Instance == null) return;
             NetClient.Instance.RegisterHandler(NetMsgId.GmCreativeGiveItemResponse, OnGiveItemResponse);
-            _handlersRegistered = true;
+            _handlerClient = NetClient.Instance;
         }
 
         public static bool SendGiveItem(int definitionId, int units, string targetStorageId,
