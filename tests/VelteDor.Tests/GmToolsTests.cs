@@ -38,13 +38,13 @@ namespace VelteDor.Tests
         {
             As(UserRole.Developer);
             if (Game.Active("DeveloperToolsPanel") == null) Game.Do("key F9");
-            Game.Do($"click \"Tab_{tab}\"");
+            Game.Do($"click \"DeveloperToolsPanel/TabStrip/Tab_{tab}\"");
         }
 
         private static void OpenGmTab(string tab)
         {
             if (Game.Active("GameMasterPanel") == null) Game.Do("key V");
-            Game.Do($"click Tab_{tab}");
+            Game.Do($"click GameMasterPanel/TabStrip/Tab_{tab}");
         }
 
         private static bool StatusIs(string prefix, string text) => Game.WaitFor(() => Game.Text(prefix + "TabStatus")?.StartsWith(text) == true
@@ -76,6 +76,24 @@ namespace VelteDor.Tests
             Assert.True(StatusIs(Dev, "Deleted drop table " + id));
             Assert.Null(Game.Server.World.GmDropTable(id));
             Assert.False(Game.Shows(id + " — Test loot"));
+        }
+
+        [Fact]
+        public void DropsTabRefusesBadEntries()
+        {
+            OpenDevTab("Drops");
+            Game.Do("click DropTablesTab/New", "type DropTablesTab/DropTableId bad-table", "click AddEntry");
+            var fields = Game.Active(Dev + "DropTablesTab/EntryList/Viewport/Content/Entry").GetComponentsInChildren<TMP_InputField>();
+            Game.Type(fields[2].gameObject, "5");
+            Game.Do("click DropTablesTab/Save");
+            Assert.True(StatusIs(Dev, "Every entry needs an item id and a max quantity not below its min."), "the client let a min above max through");
+
+            // An item the server does not know is refused there.
+            Game.Type(fields[0].gameObject, "99999");
+            Game.Type(fields[3].gameObject, "5");
+            Game.Do("click DropTablesTab/Save");
+            Assert.True(StatusIs(Dev, "A drop entry names an unknown item."), Game.Text(Dev + "TabStatus"));
+            Assert.Null(Game.Server.World.GmDropTable("bad-table"));
         }
 
         [Fact]
@@ -220,6 +238,20 @@ namespace VelteDor.Tests
             GmStructureSpawnClient.TryDespawn(id, r => again = r);
             Assert.True(Game.WaitFor(() => again != null));
             Assert.Equal((false, "No such structure."), (again.Success, again.Error));
+        }
+
+        [Fact]
+        public void GmPanelSpawnsAnEntityFromATemplate()
+        {
+            As(UserRole.GameMaster);
+            OpenGmTab("Entities");
+            Game.Do("type SpawnTemplateId npc-raider", "click SpawnEntity");
+            Assert.True(StatusIs(Gm, "Spawned npc-raider as entity "), Game.Text(Gm + "GmStatus"));
+            int id = int.Parse(Game.Text(Gm + "GmStatus").Split(' ').Last().TrimEnd('.'));
+            Assert.True(Game.WaitFor(() => InSnapshot(id)), "the entity is not in the world");
+
+            Game.Do("type SpawnTemplateId no-such-template", "click SpawnEntity");
+            Assert.True(StatusIs(Gm, "No such template."));
         }
 
         [Fact]
