@@ -19,8 +19,15 @@ namespace VelteDor.Tests
     /// Developer tools (F9), the creative panel (N) and the game master panel (V), each behind its role
     /// on the client and in the server stand-in.
     /// </summary>
-    public class GmToolsTests
+    public class GmToolsTests : IDisposable
     {
+        /// <summary>The windows left open would cover the screen's middle for the tests after these.</summary>
+        public void Dispose()
+        {
+            foreach (string close in new[] { "DeveloperToolsPanel/TitleBar/CloseButton", "GameMasterPanel/TitleBar/CloseButton", "GmCreativePanel/GmCreativeCanvas/GmCreativePanel/TitleBar/CloseButton" })
+                if (Game.Active(close) != null) Game.Do("click " + close);
+        }
+
         private const string Dev = "DeveloperToolsUI/DeveloperToolsCanvas/DeveloperToolsPanel/TabContent/";
         private const string Gm = "GameMasterPanelUI/GameMasterCanvas/GameMasterPanel/TabContent/";
 
@@ -107,10 +114,11 @@ namespace VelteDor.Tests
             Assert.True(StatusIs(Dev, "Saved entity template " + id), Game.Text(Dev + "TabStatus"));
             Assert.True(Game.Shows($"Test Drone ({id})"));
 
-            Game.Do("click EntityTemplatesTab/Spawn");
+            Game.Do("type LifeMinutes 0.02", "click EntityTemplatesTab/Spawn");
             Assert.True(StatusIs(Dev, $"Spawned {id} as entity "), Game.Text(Dev + "TabStatus"));
             int entity = int.Parse(Game.Text(Dev + "TabStatus").Split(' ').Last().TrimEnd('.'));
             Assert.True(Game.WaitFor(() => InSnapshot(entity)), "the spawned entity is not in the world");
+            Assert.True(Game.WaitFor(() => !InSnapshot(entity)), "the entity outlived its life cycle");
 
             Game.Do("click EntityTemplatesTab/Delete", "click Confirm");
             Assert.True(StatusIs(Dev, "Deleted entity template " + id));
@@ -201,7 +209,8 @@ namespace VelteDor.Tests
             Game.Do($"drag Slot_267 Storage_{station}", "type QuantityInput 3", "click ConfirmButton");
             Assert.True(Game.WaitFor(() => inv.Items.Where(i => i.DefinitionId == 267 && i.StorageId == station).Sum(i => i.Quantity) == before + 3), "the item did not arrive");
             Assert.True(Game.WaitFor(() => Game.Shows("Gave Gravitational Anchor x3.")));
-            Game.Do("key N");
+            Game.Do("key N", "key C");
+            Assert.False(StorageUI.IsOpen);
         }
 
         [Fact]
@@ -245,10 +254,11 @@ namespace VelteDor.Tests
         {
             As(UserRole.GameMaster);
             OpenGmTab("Entities");
-            Game.Do("type SpawnTemplateId npc-raider", "click SpawnEntity");
+            Game.Do("type SpawnTemplateId npc-raider", "type SpawnLifeMinutes 0.02", "click SpawnEntity");
             Assert.True(StatusIs(Gm, "Spawned npc-raider as entity "), Game.Text(Gm + "GmStatus"));
             int id = int.Parse(Game.Text(Gm + "GmStatus").Split(' ').Last().TrimEnd('.'));
             Assert.True(Game.WaitFor(() => InSnapshot(id)), "the entity is not in the world");
+            Assert.True(Game.WaitFor(() => !InSnapshot(id)), "the entity outlived its life cycle");
 
             Game.Do("type SpawnTemplateId no-such-template", "click SpawnEntity");
             Assert.True(StatusIs(Gm, "No such template."));
@@ -350,7 +360,6 @@ namespace VelteDor.Tests
             GmDropDestructionClient.RequestDropTables(r => tables = r);
             Assert.True(Game.WaitFor(() => tables != null));
             Assert.True(tables.Denied);
-            Game.Do("key V");
         }
     }
 }
