@@ -41,6 +41,8 @@ public class GameMasterPanelUI : MonoBehaviour
     private bool _isOpen;
     private bool _uiBuilt;
     private readonly List<GameObject> _panels = new List<GameObject>();
+    /// <summary>Each tab's strip button and what it asks the server for when shown.</summary>
+    private readonly List<(Button tab, Action shown)> _tabs = new List<(Button, Action)>();
 
     private readonly Dictionary<GmCheatFlags, Button> _cheatButtons = new Dictionary<GmCheatFlags, Button>();
     private GameObject _prefabList;
@@ -168,8 +170,6 @@ public class GameMasterPanelUI : MonoBehaviour
         _windowRoot.SetActive(false);
         _uiBuilt = true;
     }
-
-    private readonly List<(Button tab, Action shown)> _tabs = new List<(Button, Action)>();
 
     private void AddTab(string label, Action<Transform> build, Action onShown)
     {
