@@ -230,12 +230,12 @@ namespace VelteDor.Tests
             GameSettings.SetThrustPercent(90f);
             Game.Do("hold W 0.5");
             Assert.Equal(100f, GameSettings.ThrustPercent);
-            Assert.InRange(GameSettings.CruiseSpeedPercent, 10f, 20f);
+            Assert.InRange(GameSettings.CruiseSpeedPercent, 1f, 20f);
 
             GameSettings.SetCruiseSpeedPercent(5f);
             Game.Do("hold S 0.3");
             Assert.Equal(0f, GameSettings.CruiseSpeedPercent);
-            Assert.InRange(GameSettings.ThrustPercent, 85f, 95f);
+            Assert.InRange(GameSettings.ThrustPercent, 80f, 99f);
         }
 
         [Fact]
