@@ -245,7 +245,10 @@ namespace VelteDor.Stubs.GameServer
         {
             var p = s.Profile;
             string error = null;
-            var stack = p.Items.FirstOrDefault(i => i.InstanceId == r.StackInstanceId);
+            // The client names no stack: the design goes onto the first empty blueprint the player holds.
+            var stack = string.IsNullOrEmpty(r.StackInstanceId)
+                ? p.Items.FirstOrDefault(i => _data.Item(i.DefinitionId)?.Type == ItemType.Blueprint && !BlueprintRegistryKeys.TryGetBlueprintId(i.CustomData, out _))
+                : p.Items.FirstOrDefault(i => i.InstanceId == r.StackInstanceId);
             var def = stack == null ? null : _data.Item(stack.DefinitionId);
             if (def == null || def.Type != ItemType.Blueprint) error = "Choose an empty blueprint.";
             else if (VelteDor.Shared.Items.BlueprintRegistryKeys.TryGetBlueprintId(stack.CustomData, out _)) error = "That blueprint already holds a design.";

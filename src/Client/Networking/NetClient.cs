@@ -453,6 +453,10 @@ namespace VelteDor.Client.Networking
 			// Subscribe to activity state changes
 			_playerTracker.OnActivityStateChanged += OnActivityStateChanged;
 
+			// The blueprint client restores a ship build on every connect, so it must exist before
+			// the first one, not only once the hangar opens.
+			_ = Services.Hangar.HangarBlueprintClient.Instance;
+
 			Debug.Log($"[NetClient] Awake (ID: {GetHashCode()}) - Singleton Instance ID: {Instance?.GetHashCode()}");
 			ScriptManager.ReportInitialization(
 				"NetClient", 

@@ -99,9 +99,9 @@ namespace VelteDor.Client.Services.Hangar
 
         private void OnNetClientConnected()
         {
-            // Forces re-registration on every connect, since the client may have dropped handlers
-            // from the previous connection.
-            _handlersRegistered = false;
+            // Registers afresh on every connect: the handlers of the previous connection are
+            // removed first, since NetClient keeps them and would run each one twice.
+            UnregisterHandlers();
             EnsureHandlers();
 
             // Only poll session on connect/reconnect, and not while manufacturing is in progress.

@@ -453,6 +453,9 @@ namespace VelteDor.Client.Services.Hangar
             HangarParkingPose.CaptureFromShip(LocalShipUtility.ResolveLocalShipController());
             RefreshBlueprintSlotUI();
             HangarBlueprintClient.EnsureSessionRestore();
+            // The craft and store sources, the cost line and the build plan read these two.
+            CraftingClient.Instance.RequestState();
+            Client.Services.Store.StoreUI.RequestCatalog();
             _paintSelectedModule = null;
             _paintSaveInFlight = false;
             SetPaintSaveStatus(string.Empty);
