@@ -24,6 +24,8 @@ namespace VelteDor.Stubs.GameServer
             public string ShipName;
             public string Dna;
             public long ReadyAtMs;
+            /// <summary>Set when the finished ship could not be added; reported once, then dropped.</summary>
+            public string Failure;
         }
 
         private bool DispatchHangar(Session s, object msg)
@@ -356,10 +358,13 @@ namespace VelteDor.Stubs.GameServer
         /// <summary>Finished builds become ships in the hangar.</summary>
         private void CompleteManufactures(long now)
         {
-            foreach (var kv in _manufactures.Where(x => now >= x.Value.ReadyAtMs).ToList())
+            foreach (var kv in _manufactures.Where(x => now >= x.Value.ReadyAtMs && x.Value.Failure == null).ToList())
             {
+                if (!_profiles.TryGetValue(kv.Key, out var p)) { _manufactures.Remove(kv.Key); continue; }
+                // A ship named alike since the build started, or a full hangar, fails the build.
+                if (p.Ships.Any(x => string.Equals(x.Name, kv.Value.ShipName, StringComparison.OrdinalIgnoreCase))) { kv.Value.Failure = "You already have a ship with that name."; continue; }
+                if (p.Ships.Count >= 10) { kv.Value.Failure = "You have no free hangar slot."; continue; }
                 _manufactures.Remove(kv.Key);
-                if (!_profiles.TryGetValue(kv.Key, out var p)) continue;
                 AddShip(p, kv.Value.ShipName, kv.Value.Dna);
                 foreach (var s in _sessions.Values.Where(x => x.Profile == p))
                 {
@@ -376,7 +381,10 @@ namespace VelteDor.Stubs.GameServer
             {
                 resp.ShipName = m.ShipName;
                 resp.ReadyAtUtcTicks = ToTicks(m.ReadyAtMs);
-                resp.Phase = "Countdown";
+                // Past its ready time the ship is being assembled until the next world tick lists it.
+                resp.Phase = m.Failure != null ? "Failed" : Wire.NowMs() >= m.ReadyAtMs ? "Building" : "Countdown";
+                resp.FailureMessage = m.Failure ?? string.Empty;
+                if (m.Failure != null) _manufactures.Remove(s.Profile.Key);
             }
             s.Peer.Send(Wire.Encode(NetMsgId.GetManufactureSessionResponse, resp));
         }

@@ -707,12 +707,11 @@ namespace VelteDor.Stubs.GameServer
             }
             string name = ShipVisualDNA.GetShipName(r.DnaString);
             if (!string.IsNullOrWhiteSpace(name)) ship.Name = name;
-            SetShipDna(s, r.DnaString);
+            // The paint reply comes before the confirmed DNA, which ends the client's wait.
             if (painted > 0)
-            {
                 s.Peer.Send(Wire.Encode(NetMsgId.ConsoleResponse, new ConsoleResponsePacket { Success = true, Message = $"Paint saved: {painted} module(s) for {cost} credits." }));
-                SendInventory(s);
-            }
+            SetShipDna(s, r.DnaString);
+            if (painted > 0) SendInventory(s);
         }
 
         private void HandleBarrelSync(Session s, BarrelExitSync r)

@@ -453,9 +453,10 @@ namespace VelteDor.Client.Networking
 			// Subscribe to activity state changes
 			_playerTracker.OnActivityStateChanged += OnActivityStateChanged;
 
-			// The blueprint client restores a ship build on every connect, so it must exist before
-			// the first one, not only once the hangar opens.
-			_ = Services.Hangar.HangarBlueprintClient.Instance;
+			// The blueprint client restores a ship build on every connect, so it lives with this
+			// client (as ReConnect does) rather than appearing only once the hangar opens.
+			if (FindAnyObjectByType<Services.Hangar.HangarBlueprintClient>() == null)
+				gameObject.AddComponent<Services.Hangar.HangarBlueprintClient>();
 
 			Debug.Log($"[NetClient] Awake (ID: {GetHashCode()}) - Singleton Instance ID: {Instance?.GetHashCode()}");
 			ScriptManager.ReportInitialization(

@@ -83,11 +83,9 @@ namespace VelteDor.Client.Services.Hangar
 
         private void OnNetClientConnected()
         {
-            // Clearing the flag forces a full re-registration on every connect, even when the same
-            // NetClient is still in use. Because UnregisterHandlers only runs while the flag is
-            // set, clearing it first means the earlier registrations are not removed before the
-            // handlers are added again.
-            _handlersRegistered = false;
+            // A full re-registration on every connect, even when the same NetClient is still in
+            // use: the earlier registrations are removed first, so each response runs once.
+            UnregisterHandlers();
             EnsureHandlers();
         }
 
