@@ -236,9 +236,8 @@ namespace VelteDor.Stubs.GameServer
                 }
             }
             s.Peer.Send(Wire.Encode(NetMsgId.ApplyShipModuleEditResponse, new ApplyShipModuleEditResponsePacket { RequestId = r.RequestId ?? string.Empty, Success = error == null, ErrorMessage = error ?? string.Empty, ReadyAtUtcTicks = error == null && ship.EditReadyAtMs > 0 ? ToTicks(ship.EditReadyAtMs) : 0, TotalCreditCost = error == null ? creditCost : 0 }));
+            // A refused edit sends no visuals: the client keeps its edit session for a retry.
             SendInventory(s);
-            if (error != null && ship == p.ActiveShip)
-                s.Peer.Send(Wire.Encode(NetMsgId.UpdateShipVisuals, VisualsOf(s)));
         }
 
         // ───────────────────────── blueprints and manufacture ─────────────────────────
