@@ -46,12 +46,15 @@ namespace VelteDor.Tests
         private static void OpenHangar(bool newPilot = true)
         {
             GameSettings.SetOpenToolboxOnServiceArea(true);
+            ShipHudVisibility.SetUserHidden(false);
             if (newPilot) Game.EnterSector();
             else Game.InSector();
             // The inventory of an earlier session stays until the new one arrives.
             Assert.True(!newPilot || Game.WaitFor(NewPilotInventory), "the new pilot's inventory did not arrive");
             if (Vector3.Distance(Ship.transform.position, Vector3.zero) > 300f) Ship.transform.position = new Vector3(0f, 0f, -150f);
-            Assert.True(Game.WaitFor(() => Game.Active("Item_Hangar") != null && Inventory.Items.Count > 0 && ItemDatabase.IsInitialized), "the hangar service did not show");
+            Assert.True(Game.WaitFor(() => ServiceUIManager.GetToolboxServiceTypes().Contains(ServiceType.Hangar) && ItemDatabase.IsInitialized), "not in the hangar's range");
+            ToolboxMenuUI.Open();
+            Assert.True(Game.WaitFor(() => Game.Active("Item_Hangar") != null), "the hangar service did not show");
             if (Game.Active("SkipTutorial") != null) Game.Do("click SkipTutorial");
             HangarUI.Hide();
             Game.Do("click Item_Hangar");
@@ -140,6 +143,7 @@ namespace VelteDor.Tests
             Assert.True(HangarUI.IsOpen);
             Game.Do("key F1");
             Assert.False(HangarUI.IsOpen);
+            Game.Do("key F1");
         }
 
         [Fact]
@@ -230,9 +234,9 @@ namespace VelteDor.Tests
         {
             OpenHangar(newPilot: false);
             string name = "Ren " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
-            Game.Do("click Tab_Modules", "click ShipNameEditBtn", "type ShipNameInput " + new string('x', 40));
-            Assert.Equal(30, Game.Active("ShipNameInput").GetComponent<TMP_InputField>().text.Length);
-            Game.Do("type ShipNameInput " + name, "submit ShipNameInput");
+            // Names stop at 30 characters.
+            name += new string('x', 20);
+            Game.Do("click Tab_Modules", "click ShipNameEditBtn", "type ShipNameInput " + name + "yyy", "submit ShipNameInput");
             Assert.Equal(new[] { name }, Texts("ShipNameRow"));
             Assert.True(Game.WaitFor(() => ShipVisualDNA.GetShipName(NetClient.Instance.PendingShipDNA) == name), "the server did not confirm the name");
             MyShips();
@@ -345,8 +349,7 @@ namespace VelteDor.Tests
         [Fact]
         public void Planner_StockThenCraftThenStore_ElseUnavailable_CanStartNeedsMaterialsCreditsAndAName()
         {
-            Game.EnterSector();
-            Assert.True(Game.WaitFor(() => NewPilotInventory() && ItemDatabase.IsInitialized), "no inventory");
+            OpenHangar();
             // A new pilot owns one launcher, no engine and no heat control unit.
             Assert.Equal((1, 0, 0), (Units(RocketLauncher), Units(Engine), Units(HeatControl)));
             var mods = new List<ShipModuleData>
