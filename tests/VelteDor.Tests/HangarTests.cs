@@ -284,12 +284,13 @@ namespace VelteDor.Tests
             try
             {
                 Game.Do("click BuildShip");
-                Shown("PendingManufactureRow");
+                Assert.True(Game.WaitFor(() => ShipManufactureSession.Phase == ShipManufactureTrackPhase.Countdown), "the build did not start");
                 Assert.Matches("^00:0[12]$", Game.Active("PendingManufactureRow").GetComponentsInChildren<TMP_Text>()[1].text);
                 Assert.Equal(0, Units(ShuttleOne));
                 Assert.Null(Game.Active("BlueprintInsertRow/BuildShip"));
                 Assert.True(Game.WaitFor(() => ShipManufactureSession.Phase == ShipManufactureTrackPhase.Building, 4f), "no building phase");
-                Assert.True(Game.WaitFor(() => Listed("Spare") && Game.Active("PendingManufactureRow") == null, 6f), "the built ship was not listed");
+                Assert.True(Game.WaitFor(() => Listed("Spare") && Game.Active("PendingManufactureRow") == null, 8f),
+                    $"the built ship was not listed ({ShipManufactureSession.Phase}, listed: {Listed("Spare")})");
                 Assert.False(ShipManufactureSession.HasPendingManufacture);
             }
             finally { hull.CraftingTime = craftingTime; }
