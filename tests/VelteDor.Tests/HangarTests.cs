@@ -122,7 +122,7 @@ namespace VelteDor.Tests
         // ───────────────────────── jobs ─────────────────────────
 
         [Fact]
-        public void Open_TabsAndHangarCamera_UnsavedEditsWarnBeforeClosing_F1Closes()
+        public void Open_TabsAndHangarCamera_UnsavedEditsWarnBeforeClosing_F1AndLeavingTheRangeClose()
         {
             OpenHangar();
             Assert.NotNull(Game.Active("Tab_Modules"));
@@ -144,6 +144,13 @@ namespace VelteDor.Tests
             Game.Do("key F1");
             Assert.False(HangarUI.IsOpen);
             Game.Do("key F1");
+            ToolboxMenuUI.Open();
+            Game.Do("click Item_Hangar");
+            Assert.True(HangarUI.IsOpen);
+
+            // Out of the station's range the hangar closes.
+            Ship.transform.position = new Vector3(0f, 0f, -1000f);
+            Assert.True(Game.WaitFor(() => !HangarUI.IsOpen), "the hangar stayed open out of range");
         }
 
         [Fact]
