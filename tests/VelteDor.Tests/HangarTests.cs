@@ -158,7 +158,14 @@ namespace VelteDor.Tests
         {
             OpenHangar();
             Game.Do("click EditModePlusBtn", "click FilterStock");
-            Game.Do("click " + Row(Sources, "ModuleCell", "Basic Rocket Launcher"), "type InputY 1.5", "submit InputY", "click EditorDoneBtn", "click FilterInstalled");
+            Game.Do("click " + Row(Sources, "ModuleCell", "Basic Rocket Launcher"), "type InputY 1.5", "submit InputY", "wait 0.1");
+            // The move gizmo: its X arrow dragged one metre further out.
+            Transform launcher = Ship.transform.Find("BankingWrapper/VisualRoot").GetChild(8);
+            Camera cam = ShipCamera.Active.Camera;
+            Vector3 from = cam.WorldToScreenPoint(launcher.position + launcher.right * 0.6f), to = cam.WorldToScreenPoint(launcher.position + launcher.right * 1.6f);
+            Game.Do(System.FormattableString.Invariant($"mousedrag {from.x:F0},{from.y:F0} {to.x:F0},{to.y:F0}"));
+            Assert.InRange(float.Parse(Game.Active("InputX").GetComponent<TMP_InputField>().text, System.Globalization.CultureInfo.InvariantCulture), 0.8f, 1.2f);
+            Game.Do("click EditorDoneBtn", "click FilterInstalled");
             Game.Do("click " + Row(Installed, "ModuleCell", "Basic Miner"), "click EditorRemoveBtn", "click FilterCraft");
             Game.Do("click " + Row(Sources, "ModuleCell", "Phoenix Wing"), "click EditorDoneBtn");
             Assert.Equal(new[] { "Craft: 10s" }, Texts("FinishEditFooter"));
@@ -167,7 +174,9 @@ namespace VelteDor.Tests
             Assert.True(Game.WaitFor(() => Game.Active("EditModePlusBtn") != null && Units(Miner) == 1), "the edit was not applied");
             Assert.Equal(0, Units(RocketLauncher));
             var confirmed = ShipVisualDNA.DecodeModules(NetClient.Instance.PendingShipDNA);
-            Assert.Equal(1.5f, confirmed.Single(m => m.PrefabName == "Basic Rocket Launcher").PosY);
+            var placed = confirmed.Single(m => m.PrefabName == "Basic Rocket Launcher");
+            Assert.Equal(1.5f, placed.PosY);
+            Assert.InRange(placed.PosX, 0.8f, 1.2f);
             Assert.DoesNotContain(confirmed, m => m.PrefabName == "Basic Miner");
             Assert.Equal(3, confirmed.Count(m => m.PrefabName == "Phoenix Wing"));
             Assert.Equal(confirmed.Select(m => m.PrefabName), ModuleObjects());
