@@ -24,6 +24,8 @@ namespace VelteDor.Stubs.GameServer
             public string ShipName;
             public string Dna;
             public long ReadyAtMs;
+            /// <summary>Set when the finished ship could not be added; reported once, then dropped.</summary>
+            public string Failure;
         }
 
         private bool DispatchHangar(Session s, object msg)
@@ -234,9 +236,8 @@ namespace VelteDor.Stubs.GameServer
                 }
             }
             s.Peer.Send(Wire.Encode(NetMsgId.ApplyShipModuleEditResponse, new ApplyShipModuleEditResponsePacket { RequestId = r.RequestId ?? string.Empty, Success = error == null, ErrorMessage = error ?? string.Empty, ReadyAtUtcTicks = error == null && ship.EditReadyAtMs > 0 ? ToTicks(ship.EditReadyAtMs) : 0, TotalCreditCost = error == null ? creditCost : 0 }));
+            // A refused edit sends no visuals: the client keeps its edit session for a retry.
             SendInventory(s);
-            if (error != null && ship == p.ActiveShip)
-                s.Peer.Send(Wire.Encode(NetMsgId.UpdateShipVisuals, VisualsOf(s)));
         }
 
         // ───────────────────────── blueprints and manufacture ─────────────────────────
@@ -245,7 +246,10 @@ namespace VelteDor.Stubs.GameServer
         {
             var p = s.Profile;
             string error = null;
-            var stack = p.Items.FirstOrDefault(i => i.InstanceId == r.StackInstanceId);
+            // The client names no stack: the design goes onto the first empty blueprint the player holds.
+            var stack = string.IsNullOrEmpty(r.StackInstanceId)
+                ? p.Items.FirstOrDefault(i => _data.Item(i.DefinitionId)?.Type == ItemType.Blueprint && !BlueprintRegistryKeys.TryGetBlueprintId(i.CustomData, out _))
+                : p.Items.FirstOrDefault(i => i.InstanceId == r.StackInstanceId);
             var def = stack == null ? null : _data.Item(stack.DefinitionId);
             if (def == null || def.Type != ItemType.Blueprint) error = "Choose an empty blueprint.";
             else if (VelteDor.Shared.Items.BlueprintRegistryKeys.TryGetBlueprintId(stack.CustomData, out _)) error = "That blueprint already holds a design.";
@@ -353,10 +357,13 @@ namespace VelteDor.Stubs.GameServer
         /// <summary>Finished builds become ships in the hangar.</summary>
         private void CompleteManufactures(long now)
         {
-            foreach (var kv in _manufactures.Where(x => now >= x.Value.ReadyAtMs).ToList())
+            foreach (var kv in _manufactures.Where(x => now >= x.Value.ReadyAtMs && x.Value.Failure == null).ToList())
             {
+                if (!_profiles.TryGetValue(kv.Key, out var p)) { _manufactures.Remove(kv.Key); continue; }
+                // A ship named alike since the build started, or a full hangar, fails the build.
+                if (p.Ships.Any(x => string.Equals(x.Name, kv.Value.ShipName, StringComparison.OrdinalIgnoreCase))) { kv.Value.Failure = "You already have a ship with that name."; continue; }
+                if (p.Ships.Count >= 10) { kv.Value.Failure = "You have no free hangar slot."; continue; }
                 _manufactures.Remove(kv.Key);
-                if (!_profiles.TryGetValue(kv.Key, out var p)) continue;
                 AddShip(p, kv.Value.ShipName, kv.Value.Dna);
                 foreach (var s in _sessions.Values.Where(x => x.Profile == p))
                 {
@@ -373,7 +380,10 @@ namespace VelteDor.Stubs.GameServer
             {
                 resp.ShipName = m.ShipName;
                 resp.ReadyAtUtcTicks = ToTicks(m.ReadyAtMs);
-                resp.Phase = "Countdown";
+                // Past its ready time the ship is being assembled until the next world tick lists it.
+                resp.Phase = m.Failure != null ? "Failed" : Wire.NowMs() >= m.ReadyAtMs ? "Building" : "Countdown";
+                resp.FailureMessage = m.Failure ?? string.Empty;
+                if (m.Failure != null) _manufactures.Remove(s.Profile.Key);
             }
             s.Peer.Send(Wire.Encode(NetMsgId.GetManufactureSessionResponse, resp));
         }
