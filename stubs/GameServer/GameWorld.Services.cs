@@ -752,7 +752,10 @@ namespace VelteDor.Stubs.GameServer
             var fwd = new Vec3f(r.AimForwardX, r.AimForwardY, r.AimForwardZ);
             float len = (float)Math.Sqrt(fwd.X * fwd.X + fwd.Y * fwd.Y + fwd.Z * fwd.Z);
             if (len < 0.001f) fwd = Rotate(s.Rotation, new Vec3f(0, 0, 1)); else fwd = new Vec3f(fwd.X / len, fwd.Y / len, fwd.Z / len);
-            var pos = new Vec3f(r.AimOriginX + fwd.X * 60f, r.AimOriginY + fwd.Y * 60f, r.AimOriginZ + fwd.Z * 60f);
+            // Ahead, just past the miner's reach: the tutorial's approach step flies the ship onto it,
+            // and it stops the ship 100 m out, where the miner reaches it.
+            const float ahead = HarvestConstants.DefaultMiningRangeMeters + 100f;
+            var pos = new Vec3f(r.AimOriginX + fwd.X * ahead, r.AimOriginY + fwd.Y * ahead, r.AimOriginZ + fwd.Z * ahead);
             long expires = Wire.NowMs() + (long)(HarvestConstants.TutorialAsteroidLifetimeSeconds * 1000);
             var data = new AsteroidData { Id = id, Position = pos, Rotation = new Quatf(0, 0, 0, 1), Scale = 1f, TypeId = 0 };
             float cap = HarvestConstants.TutorialAsteroidStoneCapacity * _data.VolumeOf(HarvestConstants.TutorialAsteroidMaterialDefinitionId);
@@ -875,7 +878,7 @@ namespace VelteDor.Stubs.GameServer
                 }
                 box.Loot.RemoveAll(x => x.Units <= 0);
                 if (looted.Count == 0 && error == null) error = "No room for the loot.";
-                if (box.Loot.Count == 0) _entities.Remove(box.Id);
+                if (box.Loot.Count == 0) { _entities.Remove(box.Id); RestockSeededLootBox(box.Id); }
                 SendInventory(s);
             }
             s.Peer.Send(Wire.Encode(NetMsgId.LootBoxInteractResponse, new LootBoxInteractResponse { RequestId = r.RequestId, Success = error == null, Error = error, LootBoxEntityId = r.LootBoxEntityId, LootedStacks = looted.ToArray(), RemainingStacks = box != null ? Stacks(box) : Array.Empty<LootItemStack>() }));

@@ -230,7 +230,7 @@ namespace VelteDor.Stubs.GameServer
             _byPeer[peer] = s;
             _sessions[s.PlayerId] = s;
             RecomputeStats(s, restore: true);
-            Log.Info("Game", $"Player {s.PlayerId} joined as {s.Name} (role {s.Role}{(account == null ? ", guest" : "")})");
+            Log.Info("Game", $"Player {s.PlayerId} joined as {s.Name} (role {s.Role}{(account == null ? ", guest" : "")}{(hello.TutorialInProgress ? ", in the tutorial" : "")})");
 
             SendAccept(s);
             s.Peer.Send(Wire.Encode(NetMsgId.AsteroidField, new AsteroidField { Asteroids = AsteroidGenerator.Generate(_data.SectorSeed), ServerTimeMsUtc = Wire.NowMs() }));
@@ -920,6 +920,7 @@ namespace VelteDor.Stubs.GameServer
             {
                 var e = SpawnLootBox(V(lb.Position), 0, lb.Items);
                 e.DespawnAtMs = 0;
+                _seededLootBoxes[e.Id] = lb;
             }
         }
 

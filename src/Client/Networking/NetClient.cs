@@ -2130,9 +2130,6 @@ namespace VelteDor.Client.Networking
 		{
 			if (result == null) return;
 
-			// Tutorial harvest target: first successful mining yield spawns the next belt rock.
-			Client.UI.Tutorial.TutorialAsteroidSpawner.HandleShipActionResult(result);
-
 			// Fan out to any external subscribers (chat confirmations, etc.).
 			ShipActionResultReceived?.Invoke(result);
 
