@@ -752,9 +752,9 @@ namespace VelteDor.Stubs.GameServer
             var fwd = new Vec3f(r.AimForwardX, r.AimForwardY, r.AimForwardZ);
             float len = (float)Math.Sqrt(fwd.X * fwd.X + fwd.Y * fwd.Y + fwd.Z * fwd.Z);
             if (len < 0.001f) fwd = Rotate(s.Rotation, new Vec3f(0, 0, 1)); else fwd = new Vec3f(fwd.X / len, fwd.Y / len, fwd.Z / len);
-            // Ahead, just past the miner's reach: the tutorial's approach step flies the ship onto it,
-            // and it stops the ship 100 m out, where the miner reaches it.
-            const float ahead = HarvestConstants.DefaultMiningRangeMeters + 100f;
+            // Ahead, past the starter miner's 100 m reach: the tutorial's approach step flies the ship
+            // in, and the tutorial stops it 100 m out, where the miner reaches the rock.
+            const float ahead = 150f;
             var pos = new Vec3f(r.AimOriginX + fwd.X * ahead, r.AimOriginY + fwd.Y * ahead, r.AimOriginZ + fwd.Z * ahead);
             long expires = Wire.NowMs() + (long)(HarvestConstants.TutorialAsteroidLifetimeSeconds * 1000);
             var data = new AsteroidData { Id = id, Position = pos, Rotation = new Quatf(0, 0, 0, 1), Scale = 1f, TypeId = 0 };
