@@ -599,6 +599,8 @@ namespace VelteDor.Client.UI.Tutorial
 					StartRadarApproachHintRoutine();
 					break;
 				case TutorialCompletionKind.TutorialStonesCollected:
+					// After a restart the tutorial asteroid is asked for again.
+					TutorialAsteroidSpawner.TryEnsureSpawned();
 					BeginTutorialStoneCollectionStep();
 					break;
 				case TutorialCompletionKind.MenuTapped:
@@ -2697,6 +2699,14 @@ namespace VelteDor.Client.UI.Tutorial
 
 		private void BeginTutorialSellStonesStep()
 		{
+			// Stones can be counted only once the session's inventory has arrived. Until then the
+			// step is left unstarted, and OnInventoryUpdatedForTutorial begins it.
+			if (string.IsNullOrEmpty(InventoryManager.Instance?.DefaultStorageId))
+			{
+				_activeStep = null;
+				return;
+			}
+
 			if (!TryValidateTutorialStoneInventoryForSellStep())
 			{
 				return;
@@ -2912,6 +2922,13 @@ namespace VelteDor.Client.UI.Tutorial
 
 		private void OnInventoryUpdatedForTutorial()
 		{
+			// A step left unstarted until the inventory arrived (the sell step) begins now.
+			if (GameSettings.PlayTutorialEnabled && !_activeStep.HasValue)
+			{
+				Refresh();
+				return;
+			}
+
 			if (!IsStoneCollectionStepActive())
 			{
 				return;
