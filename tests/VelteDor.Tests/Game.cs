@@ -73,13 +73,14 @@ namespace VelteDor.Tests
         /// Signs a new pilot up (the code the server prints), then Multiplayer → the server browser's typed address of
         /// this run's game server; returns once the pilot's ship is in Sector1. <paramref name="signedIn"/> runs after
         /// sign-in, before the sector loads. A live game session is left first, as the menu's disconnect does.
+        /// <paramref name="keepData"/>: on the same device as the last pilot (its stored data kept).
         /// </summary>
-        public static void EnterSector(Action signedIn = null)
+        public static void EnterSector(Action signedIn = null, bool keepData = false)
         {
             Boot();
             if (VelteDor.Client.Networking.NetClient.Instance != null && VelteDor.Client.Networking.NetClient.Instance.IsConnected)
                 VelteDor.Client.Auth.GameSessionDisconnect.DisconnectToLogin();
-            FreshLogin();
+            if (keepData) NextStart(); else FreshLogin();
             string name = "s" + Guid.NewGuid().ToString("N").Substring(0, 12), email = name + "@example.com";
             Do("type UsernameInput " + name, "click ContinueButton");
             Assert.True(WaitFor(() => Active("EmailInput") != null), "the register panel did not show");
