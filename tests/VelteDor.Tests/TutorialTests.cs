@@ -47,7 +47,7 @@ namespace VelteDor.Tests
 
         /// <summary>
         /// Clicks the radar cell the radar maps the contact to and waits for the lock; again if the grid
-        /// was re-sorted under the click (the tutorial moves its contact to the top now and then).
+        /// was re-sorted under the click (the tutorial moves its contact to the top once its step begins).
         /// </summary>
         private static void Lock(Transform contact)
         {
