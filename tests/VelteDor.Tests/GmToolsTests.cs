@@ -131,7 +131,8 @@ namespace VelteDor.Tests
             OpenDevTab("Triggers");
             Assert.True(StatusIs(Dev, "3 trigger(s) configured."), Game.Text(Dev + "TabStatus"));
             Assert.True(Game.Shows("Spawns a hostile ship when a pilot opens fire."));
-            Assert.Equal("OFF", Game.Text(Dev + "SpawnTriggersTab/TriggerList/Viewport/Content/Trigger_Shooting/Text"));
+            // Firing any weapon turns Shooting on for a while, so an earlier test's shots may still show.
+            Assert.Equal(SpawnTriggerState.IsActive("Shooting") ? "ON" : "OFF", Game.Text(Dev + "SpawnTriggersTab/TriggerList/Viewport/Content/Trigger_Shooting/Text"));
         }
 
         [Fact]
