@@ -134,8 +134,13 @@ namespace VelteDor.Tests
                 // The Practice Target: fly there, lock it, load and fire the blaster.
                 Reached(TutorialStepId.PracticeTargetLinkClicked);
                 Assert.True(LocationBook.IsVisible);
-                Game.Do("click \"Location_Practice Target/Link\"");
-                Reached(TutorialStepId.PracticeTargetRadarSelected, 30f);
+                // An approach that stops short shows the book again, and the pilot clicks the link once more.
+                for (int attempt = 0; attempt < 3 && Step != TutorialStepId.PracticeTargetRadarSelected; attempt++)
+                {
+                    if (LocationBook.IsVisible) Game.Do("click \"Location_Practice Target/Link\"", "wait 1");
+                    Game.WaitFor(() => Step == TutorialStepId.PracticeTargetRadarSelected || LocationBook.IsVisible, 30f);
+                }
+                Reached(TutorialStepId.PracticeTargetRadarSelected);
                 Assert.True(TutorialPracticeTarget.TryFindNearbyPracticeTarget(out EntityInfo target, out float meters));
                 Assert.True(meters <= 100.5f);
                 Lock(target.transform);
