@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine: Selectable and its controls (Button, Toggle, ToggleGroup, Slider, Scrollbar,
-// ScrollRect, Dropdown, InputField). They hold their state and raise their events.
+// ScrollRect, InputField). They hold their state and raise their events.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -453,61 +453,4 @@ namespace UnityEngine.UI
     }
 
     [AttributeUsage(AttributeTargets.Class)] public sealed class SelectionBaseAttribute : Attribute { }
-
-    public class Dropdown : Selectable, IPointerClickHandler, ISubmitHandler, ICancelHandler
-    {
-        [Serializable]
-        public class OptionData
-        {
-            [SerializeField] private string m_Text;
-            [SerializeField] private Sprite m_Image;
-            public OptionData() { }
-            public OptionData(string text) { m_Text = text; }
-            public OptionData(Sprite image) { m_Image = image; }
-            public OptionData(string text, Sprite image) { m_Text = text; m_Image = image; }
-            public string text { get => m_Text; set => m_Text = value; }
-            public Sprite image { get => m_Image; set => m_Image = value; }
-        }
-        [Serializable] public class OptionDataList { public List<OptionData> options { get; set; } = new List<OptionData>(); }
-        [Serializable] public class DropdownEvent : UnityEvent<int> { }
-
-        [SerializeField] private List<OptionData> m_Options = new List<OptionData>();
-        [SerializeField] private int m_Value;
-        [NonSerialized] private bool m_Expanded;
-        public RectTransform template { get; set; }
-        public Text captionText { get; set; }
-        public Image captionImage { get; set; }
-        public Text itemText { get; set; }
-        public Image itemImage { get; set; }
-        public float alphaFadeSpeed { get; set; } = 0.15f;
-        public List<OptionData> options { get => m_Options; set { m_Options = value; RefreshShownValue(); } }
-        public DropdownEvent onValueChanged { get; set; } = new DropdownEvent();
-        public int value { get => m_Value; set => Set(value, true); }
-        public void SetValueWithoutNotify(int input) => Set(input, false);
-        private void Set(int v, bool notify)
-        {
-            if (m_Options.Count == 0) return;
-            v = Mathf.Clamp(v, 0, m_Options.Count - 1);
-            if (m_Value == v) return;
-            m_Value = v;
-            RefreshShownValue();
-            if (notify) onValueChanged.Invoke(m_Value);
-        }
-        public void RefreshShownValue()
-        {
-            var d = m_Options.Count > 0 && m_Value >= 0 && m_Value < m_Options.Count ? m_Options[m_Value] : null;
-            if (captionText != null) captionText.text = d?.text ?? "";
-            if (captionImage != null) { captionImage.sprite = d?.image; captionImage.enabled = d?.image != null; }
-        }
-        public void AddOptions(List<OptionData> options) { m_Options.AddRange(options); RefreshShownValue(); }
-        public void AddOptions(List<string> options) { foreach (var o in options) m_Options.Add(new OptionData(o)); RefreshShownValue(); }
-        public void AddOptions(List<Sprite> options) { foreach (var o in options) m_Options.Add(new OptionData(o)); RefreshShownValue(); }
-        public void ClearOptions() { m_Options.Clear(); m_Value = 0; RefreshShownValue(); }
-        public bool IsExpanded => m_Expanded;
-        public void Show() { if (IsActive() && IsInteractable()) m_Expanded = true; }
-        public void Hide() { m_Expanded = false; }
-        public virtual void OnPointerClick(PointerEventData eventData) => Show();
-        public virtual void OnSubmit(BaseEventData eventData) => Show();
-        public virtual void OnCancel(BaseEventData eventData) => Hide();
-    }
 }
