@@ -58,19 +58,7 @@ namespace UnityEngine
         public override void Reset() { m_WaitUntil = -1f; }
     }
 
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        private readonly Func<bool> m_Predicate;
-        public WaitUntil(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => !m_Predicate();
-    }
 
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        private readonly Func<bool> m_Predicate;
-        public WaitWhile(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => m_Predicate();
-    }
 
     /// <summary>Operation that completes in a later frame; `completed` is raised from the engine loop.</summary>
     public class AsyncOperation : YieldInstruction

@@ -46,7 +46,6 @@ namespace UnityEngine.EventSystems
         public virtual void DeactivateModule() { }
     }
 
-    public class StandaloneInputModule : BaseInputModule { }
 
     public class EventSystem : UIBehaviour
     {

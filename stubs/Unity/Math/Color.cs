@@ -98,44 +98,4 @@ namespace UnityEngine
         public override string ToString() => $"RGBA({r}, {g}, {b}, {a})";
     }
 
-    public static class ColorUtility
-    {
-        public static bool TryParseHtmlString(string html, out Color color)
-        {
-            color = Color.black;
-            if (string.IsNullOrEmpty(html)) return false;
-            string s = html.Trim();
-            if (!s.StartsWith("#"))
-            {
-                switch (s.ToLowerInvariant())
-                {
-                    case "red": color = Color.red; return true;
-                    case "green": color = Color.green; return true;
-                    case "blue": color = Color.blue; return true;
-                    case "white": color = Color.white; return true;
-                    case "black": color = Color.black; return true;
-                    case "yellow": color = Color.yellow; return true;
-                    case "cyan": color = Color.cyan; return true;
-                    case "magenta": color = Color.magenta; return true;
-                    case "gray": case "grey": color = Color.gray; return true;
-                    case "clear": color = Color.clear; return true;
-                    default: return false;
-                }
-            }
-            s = s.Substring(1);
-            if (s.Length == 3 || s.Length == 4)
-            {
-                var sb = new System.Text.StringBuilder();
-                foreach (char ch in s) sb.Append(ch).Append(ch);
-                s = sb.ToString();
-            }
-            if (s.Length != 6 && s.Length != 8) return false;
-            if (!uint.TryParse(s, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out uint v)) return false;
-            if (s.Length == 6) v = (v << 8) | 0xFF;
-            color = new Color32((byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v);
-            return true;
-        }
-        public static string ToHtmlStringRGB(Color c) { Color32 k = c; return $"{k.r:X2}{k.g:X2}{k.b:X2}"; }
-        public static string ToHtmlStringRGBA(Color c) { Color32 k = c; return $"{k.r:X2}{k.g:X2}{k.b:X2}{k.a:X2}"; }
-    }
 }

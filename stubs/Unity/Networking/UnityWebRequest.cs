@@ -34,13 +34,6 @@ namespace UnityEngine.Networking
         public bool removeFileOnAbort { get; set; }
     }
 
-    public sealed class DownloadHandlerTexture : DownloadHandler
-    {
-        public DownloadHandlerTexture() { }
-        public DownloadHandlerTexture(bool readable) { }
-        public Texture2D texture => Texture2D.Blank("downloaded");
-        public static Texture2D GetContent(UnityWebRequest www) => ((DownloadHandlerTexture)www.downloadHandler).texture;
-    }
 
     public abstract class UploadHandler : IDisposable
     {

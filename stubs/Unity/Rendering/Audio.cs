@@ -5,7 +5,6 @@ namespace UnityEngine
 {
     public enum AudioRolloffMode { Logarithmic = 0, Linear = 1, Custom = 2 }
     public enum AudioDataLoadState { Unloaded = 0, Loading = 1, Loaded = 2, Failed = 3 }
-    public enum AudioType { UNKNOWN = 0, OGGVORBIS = 14, WAV = 20, MPEG = 13 }
 
     public sealed class AudioClip : Object
     {

@@ -8,7 +8,6 @@ namespace UnityEngine
 
     public class Camera : Behaviour
     {
-        public enum MonoOrStereoscopicEye { Left = 0, Right = 1, Mono = 2 }
 
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;

@@ -93,14 +93,6 @@ namespace UnityEngine
     }
 
     public class MeshRenderer : Renderer { public Mesh additionalVertexStreams { get; set; } }
-    public class SkinnedMeshRenderer : Renderer { public Mesh sharedMesh { get; set; } public Transform[] bones { get; set; } = Array.Empty<Transform>(); }
-    public class SpriteRenderer : Renderer
-    {
-        public Sprite sprite { get; set; }
-        public Color color { get; set; } = Color.white;
-        public bool flipX { get; set; }
-        public bool flipY { get; set; }
-    }
 
     [Serializable]
     public struct GradientColorKey { public Color color; public float time; public GradientColorKey(Color col, float time) { color = col; this.time = time; } }
@@ -182,21 +174,6 @@ namespace UnityEngine
         public int numCornerVertices { get; set; }
     }
 
-    public class TrailRenderer : Renderer
-    {
-        public float time { get; set; } = 5f;
-        public float startWidth { get; set; } = 1f;
-        public float endWidth { get; set; } = 1f;
-        public float widthMultiplier { get; set; } = 1f;
-        public Color startColor { get; set; } = Color.white;
-        public Color endColor { get; set; } = Color.white;
-        public Gradient colorGradient { get; set; } = new Gradient();
-        public float minVertexDistance { get; set; } = 0.1f;
-        public bool emitting { get; set; } = true;
-        public bool autodestruct { get; set; }
-        public int positionCount => 0;
-        public void Clear() { }
-    }
 
     public sealed class Light : Behaviour
     {

@@ -41,7 +41,6 @@ namespace TMPro
     }
 
     public class TMP_SpriteAsset : TMP_Asset { }
-    public class TMP_StyleSheet : ScriptableObject { }
     public class TMP_ColorGradient : ScriptableObject
     {
         public Color topLeft { get; set; } = Color.white;
@@ -64,12 +63,6 @@ namespace TMPro
         public int characterCount, spriteCount, spaceCount, wordCount, linkCount, lineCount, pageCount, materialCount;
     }
 
-    public static class TMP_Settings
-    {
-        public static TMP_FontAsset defaultFontAsset { get; set; }
-        public static bool enableWordWrapping => true;
-        public static float defaultFontSize => 36f;
-    }
 
     public abstract class TMP_Text : MaskableGraphic, ILayoutElement
     {

@@ -172,15 +172,6 @@ namespace UnityEngine.UI
         public virtual void SetLayoutVertical() { }
     }
 
-    [RequireComponent(typeof(RectTransform))]
-    public class AspectRatioFitter : UIBehaviour, ILayoutSelfController
-    {
-        public enum AspectMode { None = 0, WidthControlsHeight = 1, HeightControlsWidth = 2, FitInParent = 3, EnvelopeParent = 4 }
-        public AspectMode aspectMode { get; set; }
-        public float aspectRatio { get; set; } = 1f;
-        public virtual void SetLayoutHorizontal() { }
-        public virtual void SetLayoutVertical() { }
-    }
 
     public static class LayoutUtility
     {
