@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using TMPro;
@@ -289,15 +290,22 @@ namespace VelteDor.Tests
             Assert.True(Game.WaitFor(() => ModuleObjects().Length == 8), "the ship was not restored");
         }
 
+        /// <summary>Runs a build with the hull's crafting time at 2 s on the server, restored afterwards.</summary>
+        private static void WithAQuickHullBuild(Action build)
+        {
+            var hull = Game.Server.Data.Item(ShuttleOne);
+            float craftingTime = hull.CraftingTime;
+            hull.CraftingTime = 2f;
+            try { build(); }
+            finally { hull.CraftingTime = craftingTime; }
+        }
+
         [Fact]
         public void Blueprint_BuildShip_CountdownThenBuilding_TheNewShipIsListed()
         {
             OpenHangar();
             SpareBlueprintAndHullInStock();
-            var hull = Game.Server.Data.Item(ShuttleOne);
-            float craftingTime = hull.CraftingTime;
-            hull.CraftingTime = 2f;
-            try
+            WithAQuickHullBuild(() =>
             {
                 Game.Do("click BuildShip");
                 Assert.True(Game.WaitFor(() => ShipManufactureSession.Phase == ShipManufactureTrackPhase.Countdown), "the build did not start");
@@ -308,8 +316,7 @@ namespace VelteDor.Tests
                 Assert.True(Game.WaitFor(() => Listed("Spare") && Game.Active("PendingManufactureRow") == null, 8f),
                     $"the built ship was not listed ({ShipManufactureSession.Phase}, listed: {Listed("Spare")})");
                 Assert.False(ShipManufactureSession.HasPendingManufacture);
-            }
-            finally { hull.CraftingTime = craftingTime; }
+            });
         }
 
         [Fact]
@@ -317,10 +324,7 @@ namespace VelteDor.Tests
         {
             OpenHangar();
             SpareBlueprintAndHullInStock();
-            var hull = Game.Server.Data.Item(ShuttleOne);
-            float craftingTime = hull.CraftingTime;
-            hull.CraftingTime = 2f;
-            try
+            WithAQuickHullBuild(() =>
             {
                 Game.Do("click BuildShip");
                 Shown("PendingManufactureRow");
@@ -330,8 +334,7 @@ namespace VelteDor.Tests
                 Game.Do("click DismissFailedManufactureBtn");
                 Assert.True(Game.WaitFor(() => Game.Active("PendingManufactureRow") == null), "the failed row stayed");
                 Assert.False(ShipManufactureSession.HasPendingManufacture);
-            }
-            finally { hull.CraftingTime = craftingTime; }
+            });
         }
 
         [Fact]
