@@ -4,6 +4,7 @@ using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
+using VelteDor.Client.Gameplay;
 
 namespace VelteDor.Client.UI
 {
@@ -164,6 +165,45 @@ namespace VelteDor.Client.UI
             input.pointSize = 14;
             input.lineType = TMP_InputField.LineType.SingleLine;
             return go;
+        }
+
+        /// <summary>
+        /// A list row for an item stack (horizontal layout, <paramref name="height"/> tall): the item's icon and
+        /// <paramref name="label"/> taking the spare width. Callers add the rest (price, action button).
+        /// </summary>
+        public static Transform CreateItemRow(Transform parent, string name, int definitionId, string label, float height)
+        {
+            var row = new GameObject(name, typeof(RectTransform), typeof(Image), typeof(HorizontalLayoutGroup), typeof(LayoutElement));
+            row.transform.SetParent(parent, false);
+            row.GetComponent<Image>().color = new Color(0.14f, 0.16f, 0.20f, 0.9f);
+            var rowLayout = row.GetComponent<LayoutElement>();
+            rowLayout.minHeight = height;
+            rowLayout.preferredHeight = height;
+            var layout = row.GetComponent<HorizontalLayoutGroup>();
+            layout.padding = new RectOffset(6, 6, 3, 3);
+            layout.spacing = 8f;
+            layout.childAlignment = TextAnchor.MiddleLeft;
+            layout.childForceExpandWidth = false;
+            layout.childForceExpandHeight = false;
+            layout.childControlWidth = true;
+            layout.childControlHeight = true;
+
+            var icon = new GameObject("Icon", typeof(RectTransform), typeof(Image), typeof(LayoutElement));
+            icon.transform.SetParent(row.transform, false);
+            var iconImage = icon.GetComponent<Image>();
+            iconImage.preserveAspect = true;
+            iconImage.raycastTarget = false;
+            InventoryManager.Instance?.ApplyItemIcon(iconImage, definitionId);
+            var iconLayout = icon.GetComponent<LayoutElement>();
+            iconLayout.preferredWidth = height - 6f;
+            iconLayout.preferredHeight = height - 6f;
+
+            var text = CreateText(row.transform, label, 15, Color.white);
+            text.alignment = TextAlignmentOptions.Left;
+            text.textWrappingMode = TextWrappingModes.NoWrap;
+            text.overflowMode = TextOverflowModes.Ellipsis;
+            text.gameObject.AddComponent<LayoutElement>().flexibleWidth = 1f;
+            return row.transform;
         }
 
         /// <summary>

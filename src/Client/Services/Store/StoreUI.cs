@@ -395,43 +395,16 @@ namespace VelteDor.Client.Services.Store
 
         private Button CreateRow(Transform parent, int definitionId, string label, string price, string actionLabel, Action onAction)
         {
-            var row = new GameObject("Row_" + definitionId, typeof(RectTransform), typeof(Image), typeof(HorizontalLayoutGroup), typeof(LayoutElement));
-            row.transform.SetParent(parent, false);
-            row.GetComponent<Image>().color = new Color(0.14f, 0.16f, 0.20f, 0.9f);
-            var rowLayout = row.GetComponent<LayoutElement>();
-            rowLayout.minHeight = 38f;
-            rowLayout.preferredHeight = 38f;
-            var layout = row.GetComponent<HorizontalLayoutGroup>();
-            layout.padding = new RectOffset(6, 6, 3, 3);
-            layout.spacing = 8f;
-            layout.childAlignment = TextAnchor.MiddleLeft;
-            layout.childForceExpandWidth = false;
-            layout.childForceExpandHeight = false;
-            layout.childControlWidth = true;
-            layout.childControlHeight = true;
-
-            var icon = new GameObject("Icon", typeof(RectTransform), typeof(Image), typeof(LayoutElement));
-            icon.transform.SetParent(row.transform, false);
-            var iconImage = icon.GetComponent<Image>();
-            iconImage.preserveAspect = true;
-            iconImage.raycastTarget = false;
-            InventoryManager.Instance?.ApplyItemIcon(iconImage, definitionId);
-            icon.GetComponent<LayoutElement>().preferredWidth = 32f;
-
-            var name = ServiceUIHelper.CreateText(row.transform, label, 15, Color.white);
-            name.alignment = TextAlignmentOptions.Left;
-            name.textWrappingMode = TextWrappingModes.NoWrap;
-            name.overflowMode = TextOverflowModes.Ellipsis;
-            name.gameObject.AddComponent<LayoutElement>().flexibleWidth = 1f;
+            Transform row = ServiceUIHelper.CreateItemRow(parent, "Row_" + definitionId, definitionId, label, 38f);
 
             if (!string.IsNullOrEmpty(price))
             {
-                var priceText = ServiceUIHelper.CreateText(row.transform, price, 15, new Color(1f, 0.88f, 0.35f, 1f));
+                var priceText = ServiceUIHelper.CreateText(row, price, 15, new Color(1f, 0.88f, 0.35f, 1f));
                 priceText.alignment = TextAlignmentOptions.Right;
                 priceText.gameObject.AddComponent<LayoutElement>().preferredWidth = 90f;
             }
 
-            var btn = ServiceUIHelper.CreateButton(row.transform, "ActionBtn", actionLabel, new Vector2(80f, 30f), onAction);
+            var btn = ServiceUIHelper.CreateButton(row, "ActionBtn", actionLabel, new Vector2(80f, 30f), onAction);
             var btnLayout = btn.gameObject.AddComponent<LayoutElement>();
             btnLayout.preferredWidth = 80f;
             btnLayout.preferredHeight = 30f;

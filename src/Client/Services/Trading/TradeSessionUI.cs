@@ -276,41 +276,13 @@ namespace VelteDor.Client.Services.Trading
 
         private void CreateItemRow(Transform parent, int definitionId, int quantity, string actionLabel, Action onAction)
         {
-            var row = new GameObject("Item_" + definitionId, typeof(RectTransform), typeof(Image), typeof(HorizontalLayoutGroup), typeof(LayoutElement));
-            row.transform.SetParent(parent, false);
-            row.GetComponent<Image>().color = new Color(0.14f, 0.16f, 0.20f, 0.9f);
-            var rowLayout = row.GetComponent<LayoutElement>();
-            rowLayout.minHeight = 34f;
-            rowLayout.preferredHeight = 34f;
-            var layout = row.GetComponent<HorizontalLayoutGroup>();
-            layout.padding = new RectOffset(6, 6, 2, 2);
-            layout.spacing = 6f;
-            layout.childAlignment = TextAnchor.MiddleLeft;
-            layout.childForceExpandWidth = false;
-            layout.childForceExpandHeight = false;
-            layout.childControlWidth = true;
-            layout.childControlHeight = true;
-
-            var icon = new GameObject("Icon", typeof(RectTransform), typeof(Image), typeof(LayoutElement));
-            icon.transform.SetParent(row.transform, false);
-            var iconImage = icon.GetComponent<Image>();
-            iconImage.preserveAspect = true;
-            iconImage.raycastTarget = false;
-            InventoryManager.Instance?.ApplyItemIcon(iconImage, definitionId);
-            var iconLayout = icon.GetComponent<LayoutElement>();
-            iconLayout.preferredWidth = 28f;
-            iconLayout.preferredHeight = 28f;
-
             ItemDefinition def = ItemDatabase.GetItem(definitionId);
-            var label = ServiceUIHelper.CreateText(row.transform, $"{(def != null ? def.Name : "#" + definitionId)} x{quantity}", 14, Color.white);
-            label.alignment = TextAlignmentOptions.Left;
-            label.textWrappingMode = TextWrappingModes.NoWrap;
-            label.overflowMode = TextOverflowModes.Ellipsis;
-            label.gameObject.AddComponent<LayoutElement>().flexibleWidth = 1f;
+            Transform row = ServiceUIHelper.CreateItemRow(parent, "Item_" + definitionId, definitionId,
+                $"{(def != null ? def.Name : "#" + definitionId)} x{quantity}", 34f);
 
             if (actionLabel == null)
                 return;
-            var btn = ServiceUIHelper.CreateButton(row.transform, "ActionBtn", actionLabel, new Vector2(70f, 26f), onAction);
+            var btn = ServiceUIHelper.CreateButton(row, "ActionBtn", actionLabel, new Vector2(70f, 26f), onAction);
             var btnLayout = btn.gameObject.AddComponent<LayoutElement>();
             btnLayout.preferredWidth = 70f;
             btnLayout.preferredHeight = 26f;
