@@ -186,6 +186,13 @@ namespace VelteDor.Tests
             Game.Do("click EditModePlusBtn");
             Assert.Null(Game.Active("FilterStock"));
             Assert.StartsWith("Module edits unlock in 0:", Texts("FinishEditFooter").Single());
+
+            // The next pilot's ship stays their own when hiding the GUI closes the hangar they never opened.
+            Game.EnterSector();
+            string own = Ship.CurrentDNA;
+            ShipHudVisibility.ToggleUserHidden();
+            ShipHudVisibility.ResetUserHidden();
+            Assert.Equal(own, Ship.CurrentDNA);
         }
 
         [Fact]

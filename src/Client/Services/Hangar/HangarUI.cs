@@ -238,7 +238,9 @@ namespace VelteDor.Client.Services.Hangar
         }
 
         public static void Hide() {
-            if (IsCreated) {
+            // Only an open window has previews to discard: closing a closed one would put the ship
+            // back to the layout committed when the hangar was last open, maybe in another session.
+            if (IsOpen) {
                 Instance.CloseWindow();
             }
         }
