@@ -112,6 +112,17 @@ namespace VelteDor.Tests
 
         public static bool WaitFor(Func<bool> condition, float seconds = 10f) => Player.RunUntil(condition, seconds);
 
+        /// <summary>Runs the action with the console (where Debug.Log writes) captured; returns what was logged.</summary>
+        public static string Logged(Action action)
+        {
+            TextWriter previous = Console.Out;
+            var captured = new StringWriter();
+            Console.SetOut(TextWriter.Synchronized(captured));
+            try { action(); }
+            finally { Console.SetOut(previous); }
+            return captured.ToString();
+        }
+
         /// <summary>Clicks an object the test found (e.g. one of several same-named rows) as the start's click does.</summary>
         public static void Click(GameObject target)
         {

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using UnityEngine;
 using VelteDor.Client.Gameplay;
@@ -27,17 +26,6 @@ namespace VelteDor.Tests
 
         /// <summary>Skip tutorial turns the tutorial off in the (process-wide) settings; a new start has it on.</summary>
         public void Dispose() => GameSettings.SetPlayTutorialEnabled(true);
-
-        /// <summary>Runs the action with the console (where Debug.Log writes) captured; returns what was logged.</summary>
-        private static string Logged(Action action)
-        {
-            TextWriter previous = Console.Out;
-            var captured = new StringWriter();
-            Console.SetOut(TextWriter.Synchronized(captured));
-            try { action(); }
-            finally { Console.SetOut(previous); }
-            return captured.ToString();
-        }
 
         /// <summary>Enters the sector, skips the tutorial, opens the radar and locks its nearest contact (an asteroid).</summary>
         private static EntityInfo EnterAndLockNearestAsteroid()
@@ -123,7 +111,7 @@ namespace VelteDor.Tests
         [Fact]
         public void Harvest_MinerCycleAddsOreToCargo_LogsIt_AndShowsTheBeam()
         {
-            string log = Logged(() =>
+            string log = Game.Logged(() =>
             {
                 EntityInfo asteroid = EnterAndLockNearestAsteroid();
                 Assert.False(asteroid.GetComponent<Floater>().SpinActivated);
@@ -147,7 +135,7 @@ namespace VelteDor.Tests
         [Fact]
         public void CargoFull_StopsMiningWithItsMessage()
         {
-            string log = Logged(() =>
+            string log = Game.Logged(() =>
             {
                 EnterAndLockNearestAsteroid();
                 // Room for one more cycle (1 m³) and a half.
@@ -173,7 +161,7 @@ namespace VelteDor.Tests
             Game.Server.Data.AsteroidRespawnSeconds = 2f;
             try
             {
-                string log = Logged(() =>
+                string log = Game.Logged(() =>
                 {
                     EntityInfo asteroid = EnterAndLockNearestAsteroid();
                     var view = asteroid.GetComponent<HarvestableEntityView>();

@@ -1,11 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Net.WebSockets;
 using System.Reflection;
-using System.Threading;
-using System.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.UI;
 using VelteDor.Client.Gameplay;
@@ -15,7 +11,6 @@ using VelteDor.Shared.Combat;
 using VelteDor.Shared.Items;
 using VelteDor.Shared.Protocol;
 using VelteDor.Shared.Protocol.Messages;
-using VelteDor.Shared.Protocol.Serialization;
 using Xunit;
 
 namespace VelteDor.Tests
@@ -33,17 +28,6 @@ namespace VelteDor.Tests
         private static InventoryManager Inventory => InventoryManager.Instance;
 
         private static Transform Ship => PlayerTracker.Instance.LocalPlayer.transform;
-
-        /// <summary>Runs the action with the console (where Debug.Log writes) captured; returns what was logged.</summary>
-        private static string Logged(Action action)
-        {
-            TextWriter previous = Console.Out;
-            var captured = new StringWriter();
-            Console.SetOut(TextWriter.Synchronized(captured));
-            try { action(); }
-            finally { Console.SetOut(previous); }
-            return captured.ToString();
-        }
 
         private static Transform Contact(string namePrefix)
         {
@@ -133,7 +117,7 @@ namespace VelteDor.Tests
             try
             {
                 float energyBefore = CombatLogicOf().CurrentEnergy;
-                string log = Logged(() =>
+                string log = Game.Logged(() =>
                 {
                     Game.Do("key Digit2");
                     Assert.True(Game.Active("ActionBar_M5/ActiveLabel") != null, "the slot did not show ACTIVE");
@@ -165,7 +149,7 @@ namespace VelteDor.Tests
             // Chosen while the charges are still in station storage: nothing to fire from the cargo.
             SlotOf("ActionBar_M5").OnItemDropped(charges);
             Assert.True(Game.WaitFor(() => RocketMagazineStore.GetLoadedAmmo(BlasterKey) == BlasterChargeId));
-            string log = Logged(() =>
+            string log = Game.Logged(() =>
             {
                 Game.Do("click ActionBar_M5");
                 Assert.True(Game.WaitFor(() => Game.Text("AlertText") == "OUT OF AMMO"), "no alert");
@@ -200,7 +184,7 @@ namespace VelteDor.Tests
             const string key = "Basic Rocket Launcher|8";
             Assert.Equal(0, RocketMagazineStore.GetRounds(key));
 
-            string log = Logged(() =>
+            string log = Game.Logged(() =>
             {
                 // The first press finds the magazine empty and asks for a load of the first rocket it can reach.
                 Game.Do("click " + icon);
@@ -231,7 +215,7 @@ namespace VelteDor.Tests
             using var wingman = new Wingman("Gunner");
             int before = UnityEngine.Object.FindObjectsByType<LaserBolt>(FindObjectsSortMode.None).Length;
             int target = EntityInfo.ResolveCombatEntityId(Contact("Practice Target_"));
-            wingman.Fire(target);
+            wingman.Fire(target, 1);
             Assert.True(Game.WaitFor(() => UnityEngine.Object.FindObjectsByType<LaserBolt>(FindObjectsSortMode.None).Length > before), "no bolt for the other pilot's shot");
         }
 
@@ -279,7 +263,7 @@ namespace VelteDor.Tests
         public void ServerDenials_OverheatedAndNoAmmo_PauseWithTheirReasons()
         {
             // Overheated weapons and empty ones are refused by the server: the log says why, NoAmmo raises the alert.
-            string log = Logged(() =>
+            string log = Game.Logged(() =>
             {
                 CombatLog.LogWeaponDenied(new ShipActionResult { Success = false, Error = ShipActionError.Overheated }, "Basic Blaster");
                 CombatLog.HideOutOfAmmoAlert();
@@ -333,62 +317,6 @@ namespace VelteDor.Tests
             float boost = 1f, speed = 0f;
             RocketFlight.Step(ref pos, ref dir, ref boost, ref speed, new CombatVec3(10, 0, 0), 50f, 120f, 0f);
             return pos;
-        }
-
-        [Fact]
-        public void AsteroidEntityIds_AreNegative_AndParseBack()
-        {
-            Assert.Equal(-7, AsteroidEntityIds.ToEntityId(7));
-            Assert.True(AsteroidEntityIds.TryParseEntityId(-7, out int asteroid));
-            Assert.Equal(7, asteroid);
-            Assert.False(AsteroidEntityIds.TryParseEntityId(100000, out asteroid));
-            Assert.Equal(0, asteroid);
-            Assert.False(AsteroidEntityIds.TryParseEntityId(0, out _));
-        }
-
-        /// <summary>A second pilot on a bare game socket, as another client joins: a guest with the starter ship.</summary>
-        private sealed class Wingman : IDisposable
-        {
-            private readonly ClientWebSocket _socket = new ClientWebSocket();
-            private readonly string _name;
-
-            public Wingman(string name)
-            {
-                _name = name;
-                Assert.True(_socket.ConnectAsync(new Uri(Game.Server.GameUrl), CancellationToken.None).Wait(5000));
-                Send(NetMsgId.ConnectHello, new ConnectHello { ProtocolVersion = 1, ClientId = Guid.NewGuid().ToString("N"), PlayerName = name });
-                Task.Run(Drain);
-                Assert.True(Game.WaitFor(() => PlayerId != 0), name + " did not show in the world snapshot");
-            }
-
-            public int PlayerId =>
-                NetClient.Instance?.LatestSnapshot?.Entities?.FirstOrDefault(e => e.EntityType == EntityTypes.Player && e.PlayerDisplayName == _name)?.EntityId ?? 0;
-
-            public void Fire(int targetId) => Send(NetMsgId.ShipActionRequest, new ShipActionRequest
-            {
-                PlayerId = PlayerId, RequestId = 1, Action = ShipActionType.WeaponFire, ModuleName = "Basic Blaster", TargetEntityId = targetId, ClusterCount = 1
-            });
-
-            private void Send<T>(NetMsgId id, T body) =>
-                Assert.True(_socket.SendAsync(PacketCodec.Encode(id, body), WebSocketMessageType.Binary, true, CancellationToken.None).Wait(5000));
-
-            private async Task Drain()
-            {
-                var buffer = new byte[64 * 1024];
-                try
-                {
-                    while (_socket.State == WebSocketState.Open)
-                        await _socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
-                }
-                catch (Exception) { }
-            }
-
-            public void Dispose()
-            {
-                try { _socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "bye", CancellationToken.None).Wait(2000); }
-                catch (Exception) { }
-                _socket.Dispose();
-            }
         }
     }
 }
