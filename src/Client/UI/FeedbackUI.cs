@@ -67,7 +67,7 @@ namespace VelteDor.Client.UI
 
             float top = ServiceUIHelper.TitleBarHeight + 14f;
             GameObject topic = ServiceUIHelper.CreateInputField(panel.transform, "TopicInput", "Topic");
-            PlaceTop(topic.GetComponent<RectTransform>(), top, 34f);
+            ServiceUIHelper.PlaceTop(topic.GetComponent<RectTransform>(), top, 34f, 16f);
             _topicInput = topic.GetComponent<TMP_InputField>();
             _topicInput.characterLimit = 120;
 
@@ -149,15 +149,6 @@ namespace VelteDor.Client.UI
                 return;
             }
             _statusText.text = result != null && !string.IsNullOrEmpty(result.Error) ? result.Error : "The report could not be sent.";
-        }
-
-        private static void PlaceTop(RectTransform rect, float top, float height)
-        {
-            rect.anchorMin = new Vector2(0f, 1f);
-            rect.anchorMax = new Vector2(1f, 1f);
-            rect.pivot = new Vector2(0.5f, 1f);
-            rect.anchoredPosition = new Vector2(0f, -top);
-            rect.sizeDelta = new Vector2(-32f, height);
         }
 
         private static void PlaceBottom(RectTransform rect, Vector2 anchor, Vector2 position)

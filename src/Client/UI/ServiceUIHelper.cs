@@ -207,6 +207,19 @@ namespace VelteDor.Client.UI
         }
 
         /// <summary>
+        /// Stretches <paramref name="rect"/> across its parent, <paramref name="top"/> units below the parent's top,
+        /// <paramref name="height"/> tall and <paramref name="inset"/> in from each side.
+        /// </summary>
+        public static void PlaceTop(RectTransform rect, float top, float height, float inset)
+        {
+            rect.anchorMin = new Vector2(0f, 1f);
+            rect.anchorMax = new Vector2(1f, 1f);
+            rect.pivot = new Vector2(0.5f, 1f);
+            rect.anchoredPosition = new Vector2(0f, -top);
+            rect.sizeDelta = new Vector2(-2f * inset, height);
+        }
+
+        /// <summary>
         /// Vertical scroll view: root (Image + ScrollRect) → "Viewport" (RectMask2D) → "Content".
         /// Returns the content, whose top edge is pinned and whose height the caller's layout
         /// decides; <c>content.transform.parent.parent</c> is the root.

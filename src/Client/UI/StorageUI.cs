@@ -224,13 +224,13 @@ namespace VelteDor.Client.UI
             section.GetComponent<Image>().color = new Color(1f, 1f, 1f, 0.04f);
             TextMeshProUGUI title = ServiceUIHelper.CreateText(section.transform, "Installed modules", 14, Color.white);
             title.fontStyle = FontStyles.Bold;
-            PlaceTop(title.rectTransform, 6f, 26f);
+            ServiceUIHelper.PlaceTop(title.rectTransform, 6f, 26f, 6f);
             for (int i = 0; i < modules.Count; i++)
             {
                 ShipModuleData module = modules[i];
                 var row = new GameObject("Module_" + i, typeof(RectTransform));
                 row.transform.SetParent(section.transform, false);
-                PlaceTop(row.GetComponent<RectTransform>(), 38f + i * 32f, 28f);
+                ServiceUIHelper.PlaceTop(row.GetComponent<RectTransform>(), 38f + i * 32f, 28f, 6f);
                 ServiceUIHelper.CreateText(row.transform, module.PrefabName, 13, new Color(0.85f, 0.9f, 0.95f, 1f)).rectTransform.offsetMax = new Vector2(-130f, 0f);
                 Button uninstall = ServiceUIHelper.CreateButton(row.transform, "UninstallButton", "Uninstall", new Vector2(110f, 28f),
                     () => manager.SendUninstallModuleRequest(module.PrefabName, new Vector3(module.PosX, module.PosY, module.PosZ),
@@ -239,7 +239,7 @@ namespace VelteDor.Client.UI
                 buttonRect.anchorMin = buttonRect.anchorMax = buttonRect.pivot = new Vector2(1f, 0.5f);
                 buttonRect.anchoredPosition = new Vector2(-8f, 0f);
             }
-            PlaceTop(section.GetComponent<RectTransform>(), top, 38f + modules.Count * 32f + 4f);
+            ServiceUIHelper.PlaceTop(section.GetComponent<RectTransform>(), top, 38f + modules.Count * 32f + 4f, 6f);
         }
 
         /// <summary>Reachable storages: ship cargo first, then the default storage, then the rest by name.</summary>
@@ -302,18 +302,18 @@ namespace VelteDor.Client.UI
             {
                 TextMeshProUGUI empty = ServiceUIHelper.CreateText(section.transform, "Empty", 12, new Color(0.6f, 0.65f, 0.7f, 1f));
                 empty.gameObject.AddComponent<LayoutElement>().preferredHeight = 20f;
-                PlaceTop(empty.rectTransform, 38f, 20f);
+                ServiceUIHelper.PlaceTop(empty.rectTransform, 38f, 20f, 6f);
             }
 
             foreach (ItemInstance item in items)
                 CreateCell(manager, grid.transform, item);
 
             // Header, cells and the section itself placed as the layout groups would place them.
-            PlaceTop((RectTransform)section.transform.Find("Header"), 6f, 26f);
+            ServiceUIHelper.PlaceTop((RectTransform)section.transform.Find("Header"), 6f, 26f, 6f);
             int perRow = Mathf.Max(1, Mathf.FloorToInt((((RectTransform)_listContent).rect.width - 28f + 6f) / (CellSize + 6f)));
             int rows = (items.Count + perRow - 1) / perRow;
             float gridHeight = rows * CellSize + Mathf.Max(0, rows - 1) * 6f;
-            PlaceTop(grid.GetComponent<RectTransform>(), 38f, gridHeight);
+            ServiceUIHelper.PlaceTop(grid.GetComponent<RectTransform>(), 38f, gridHeight, 6f);
             for (int i = 0; i < grid.transform.childCount; i++)
             {
                 var cell = (RectTransform)grid.transform.GetChild(i);
@@ -322,17 +322,8 @@ namespace VelteDor.Client.UI
                 cell.sizeDelta = new Vector2(CellSize, CellSize);
             }
             float height = 38f + (items.Count == 0 ? 20f : gridHeight) + 8f;
-            PlaceTop(section.GetComponent<RectTransform>(), top, height);
+            ServiceUIHelper.PlaceTop(section.GetComponent<RectTransform>(), top, height, 6f);
             return height;
-        }
-
-        private static void PlaceTop(RectTransform rect, float top, float height)
-        {
-            rect.anchorMin = new Vector2(0f, 1f);
-            rect.anchorMax = new Vector2(1f, 1f);
-            rect.pivot = new Vector2(0.5f, 1f);
-            rect.anchoredPosition = new Vector2(0f, -top);
-            rect.sizeDelta = new Vector2(-12f, height);
         }
 
         /// <summary>

@@ -409,15 +409,6 @@ namespace VelteDor.Client.Services.CityBuilder
         // UI
         // ---------------------------------------------------------------
 
-        private static void Place(RectTransform rt, float top, float height)
-        {
-            rt.anchorMin = new Vector2(0f, 1f);
-            rt.anchorMax = new Vector2(1f, 1f);
-            rt.pivot = new Vector2(0.5f, 1f);
-            rt.anchoredPosition = new Vector2(0f, -top);
-            rt.sizeDelta = new Vector2(-32f, height);
-        }
-
         private static Button AddButton(Transform parent, string name, string label, Action onClick)
         {
             var btn = ServiceUIHelper.CreateButton(parent, name, label, new Vector2(150f, 32f), onClick);
@@ -442,7 +433,7 @@ namespace VelteDor.Client.Services.CityBuilder
                 _infoText = ServiceUIHelper.CreateText(_windowRoot.transform, string.Empty, 16, Color.white);
                 _infoText.alignment = TextAlignmentOptions.TopLeft;
                 _infoText.textWrappingMode = TextWrappingModes.Normal;
-                Place(_infoText.rectTransform, 44f, 72f);
+                ServiceUIHelper.PlaceTop(_infoText.rectTransform, 44f, 72f, 16f);
 
                 _deployBtn = ServiceUIHelper.CreateButton(_windowRoot.transform, "DeployBtn", "Deploy anchor", new Vector2(160f, 34f), OnDeployClicked);
                 var deployRt = _deployBtn.GetComponent<RectTransform>();
@@ -467,7 +458,7 @@ namespace VelteDor.Client.Services.CityBuilder
 
                 _layoutGroup = new GameObject("LayoutEditor", typeof(RectTransform), typeof(GridLayoutGroup));
                 _layoutGroup.transform.SetParent(_windowRoot.transform, false);
-                Place(_layoutGroup.GetComponent<RectTransform>(), 176f, 160f);
+                ServiceUIHelper.PlaceTop(_layoutGroup.GetComponent<RectTransform>(), 176f, 160f, 16f);
                 var grid = _layoutGroup.GetComponent<GridLayoutGroup>();
                 grid.cellSize = new Vector2(150f, 32f);
                 grid.spacing = new Vector2(8f, 8f);
@@ -492,7 +483,7 @@ namespace VelteDor.Client.Services.CityBuilder
                 // Block picker and the suggestions for the picked block.
                 var picker = _pickerGroup = new GameObject("BlockPicker", typeof(RectTransform), typeof(VerticalLayoutGroup));
                 picker.transform.SetParent(_layoutGroup.transform.parent, false);
-                Place(picker.GetComponent<RectTransform>(), 344f, 232f);
+                ServiceUIHelper.PlaceTop(picker.GetComponent<RectTransform>(), 344f, 232f, 16f);
                 var pickRow = new GameObject("PickRow", typeof(RectTransform), typeof(HorizontalLayoutGroup));
                 pickRow.transform.SetParent(picker.transform, false);
                 AddButton(pickRow.transform, "PrevBlockBtn", "◀ Block", () => OnPickClicked(-1));

@@ -797,7 +797,7 @@ namespace VelteDor.Client.Services.Hangar
 
             _editorSizeLabel = ServiceUIHelper.CreateText(_editorPanel.transform, string.Empty, 13, Color.white);
             _editorSizeLabel.alignment = TextAlignmentOptions.Left;
-            PlaceTop(_editorSizeLabel.rectTransform, 44f, 20f, 12f);
+            ServiceUIHelper.PlaceTop(_editorSizeLabel.rectTransform, 44f, 20f, 12f);
 
             _editorTabBar = Win11WindowChrome.BuildTabStrip(_editorPanel, out var tabContent);
             _positionTabBtn = _editorTabBar.AddTab("Position", () => SetEditorPositionMode(true));
@@ -856,7 +856,7 @@ namespace VelteDor.Client.Services.Hangar
             float top = 0f;
             foreach (Transform child in group.transform)
             {
-                PlaceTop((RectTransform)child, top, EditorRowHeight, 0f);
+                ServiceUIHelper.PlaceTop((RectTransform)child, top, EditorRowHeight, 0f);
                 top += EditorRowHeight + vlg.spacing;
             }
             return group;
@@ -890,15 +890,6 @@ namespace VelteDor.Client.Services.Hangar
             return input;
         }
 
-        private static void PlaceTop(RectTransform rt, float top, float height, float inset)
-        {
-            rt.anchorMin = new Vector2(0f, 1f);
-            rt.anchorMax = new Vector2(1f, 1f);
-            rt.pivot = new Vector2(0.5f, 1f);
-            rt.anchoredPosition = new Vector2(0f, -top);
-            rt.sizeDelta = new Vector2(-2f * inset, height);
-        }
-
         /// <summary>
         /// Places the children left to right with the bar's spacing, as its layout group does, so
         /// the row reads the same where no layout pass runs.
@@ -921,7 +912,7 @@ namespace VelteDor.Client.Services.Hangar
         {
             var bar = new GameObject(name, typeof(RectTransform), typeof(HorizontalLayoutGroup));
             bar.transform.SetParent(parent, false);
-            PlaceTop(bar.GetComponent<RectTransform>(), SubTabBarTop, SubTabBarHeight, 8f);
+            ServiceUIHelper.PlaceTop(bar.GetComponent<RectTransform>(), SubTabBarTop, SubTabBarHeight, 8f);
             var hlg = bar.GetComponent<HorizontalLayoutGroup>();
             hlg.spacing = 4f;
             hlg.childAlignment = TextAnchor.MiddleLeft;
@@ -1157,7 +1148,7 @@ namespace VelteDor.Client.Services.Hangar
             _addShipPopupCanvas = CreatePopup("AddShipPopupCanvas", "New Ship", new Vector2(360f, 200f), HideAddShipPopup, out var panel);
 
             var inputGo = ServiceUIHelper.CreateInputField(panel.transform, "AddShipNameInput", VelteDor.Client.UI.Localization.Loc.Get("hangar.ship_name.placeholder"));
-            PlaceTop(inputGo.GetComponent<RectTransform>(), 56f, 36f, 16f);
+            ServiceUIHelper.PlaceTop(inputGo.GetComponent<RectTransform>(), 56f, 36f, 16f);
             _addShipNameInput = inputGo.GetComponent<TMP_InputField>();
             _addShipNameInput.characterLimit = 30;
             _addShipNameInput.onValidateInput = (TMP_InputField.OnValidateInput)Delegate.Combine(
@@ -1167,7 +1158,7 @@ namespace VelteDor.Client.Services.Hangar
 
             _addShipStatusLabel = ServiceUIHelper.CreateText(panel.transform, string.Empty, 12, new Color(1f, 0.45f, 0.45f, 1f));
             _addShipStatusLabel.alignment = TextAlignmentOptions.TopLeft;
-            PlaceTop(_addShipStatusLabel.rectTransform, 96f, 32f, 16f);
+            ServiceUIHelper.PlaceTop(_addShipStatusLabel.rectTransform, 96f, 32f, 16f);
 
             PlaceButton(ServiceUIHelper.CreateButton(panel.transform, "CreateShipBtn", "Create",
                 new Vector2(120f, 34f), OnAddShipConfirmed), -66f, 14f);
@@ -1228,7 +1219,7 @@ namespace VelteDor.Client.Services.Hangar
                 15, Color.white);
             text.alignment = TextAlignmentOptions.Center;
             text.textWrappingMode = TextWrappingModes.Normal;
-            PlaceTop(text.rectTransform, 50f, 70f, 16f);
+            ServiceUIHelper.PlaceTop(text.rectTransform, 50f, 70f, 16f);
 
             PlaceButton(ServiceUIHelper.CreateButton(panel.transform, "RecycleBtn", "Recycle",
                 new Vector2(120f, 34f), OnRecycleConfirmed), -66f, 14f);

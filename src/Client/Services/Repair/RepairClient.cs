@@ -20,15 +20,15 @@ namespace VelteDor.Client.Services.Repair
         /// </summary>
         public static event Action<RepairResponsePacket> OnResponse;
 
-        private static NetClient _subscribed;
+        private static NetClient _subscribedClient;
 
         public static void EnsureSubscribed()
         {
-            if (_subscribed == NetClient.Instance)
+            if (_subscribedClient == NetClient.Instance)
                 return;
             // Set before registering so a nested call cannot register the handler twice; a new
             // NetClient (the old one destroys itself at the login scene) is registered with again.
-            _subscribed = NetClient.Instance;
+            _subscribedClient = NetClient.Instance;
             NetClient.Instance.RegisterHandler(NetMsgId.RepairResponse, OnRepairResponse);
         }
 
