@@ -134,8 +134,7 @@ namespace VelteDor.Stubs.GameServer
             _app.Run(HandleAsync);
             _app.StartAsync().GetAwaiter().GetResult();
 
-            _udpGame = new UdpGameService(GamePort, World);
-            if (_udpGame.Start()) Web.UdpHostEndpoint = "127.0.0.1:" + GamePort;
+            StartUdpGame();
             _udp = new UdpPunchService(WebPort, Web);
             _udp.Start();
             World.Start();
@@ -162,10 +161,16 @@ namespace VelteDor.Stubs.GameServer
         {
             if (!GameStopped) return;
             World.Start();
-            _udpGame = new UdpGameService(GamePort, World);
-            if (_udpGame.Start()) Web.UdpHostEndpoint = "127.0.0.1:" + GamePort;
+            StartUdpGame();
             GameStopped = false;
             Log.Info("GameServer", "Game server started again");
+        }
+
+        /// <summary>The game over UDP on the game port; the web services list its address while it runs.</summary>
+        private void StartUdpGame()
+        {
+            _udpGame = new UdpGameService(GamePort, World);
+            if (_udpGame.Start()) Web.UdpHostEndpoint = "127.0.0.1:" + GamePort;
         }
 
         public void Stop()

@@ -1,5 +1,4 @@
 // Stand-in for the game's servers: the cities pilots fly near (NearbyCityState).
-using System.Collections.Generic;
 using VelteDor.Shared.Protocol;
 using VelteDor.Shared.Protocol.Messages;
 
@@ -10,9 +9,6 @@ namespace VelteDor.Stubs.GameServer
         /// <summary>A city is sent to the pilots within this range of its origin (the client drops it beyond 6000 m).</summary>
         private const float NearbyCityRange = 5000f;
 
-        /// <summary>Per player id: the name and DNA each nearby city had when it was last sent, by city id.</summary>
-        private readonly Dictionary<int, Dictionary<int, (string, string)>> _citiesSent = new Dictionary<int, Dictionary<int, (string, string)>>();
-
         /// <summary>
         /// Every pilot learns the other pilots' cities within range, again when one is renamed or re-laid;
         /// a city out of range is forgotten, so coming back sends it again.
@@ -21,7 +17,7 @@ namespace VelteDor.Stubs.GameServer
         {
             foreach (var s in _sessions.Values)
             {
-                if (!_citiesSent.TryGetValue(s.PlayerId, out var sent)) _citiesSent[s.PlayerId] = sent = new Dictionary<int, (string, string)>();
+                var sent = s.CitiesSent;
                 foreach (var p in _profiles.Values)
                 {
                     var c = p.City;

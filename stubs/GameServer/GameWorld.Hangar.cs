@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using VelteDor.Shared.Crafting;
 using VelteDor.Shared.Gameplay;
 using VelteDor.Shared.Items;
 using VelteDor.Shared.Protocol;
@@ -193,10 +194,10 @@ namespace VelteDor.Stubs.GameServer
                     {
                         var l = listings.FirstOrDefault(x => x.Id == kv.Key);
                         if (l == null) { error = $"{_data.Item(kv.Key)?.Name} is not sold here."; break; }
-                        creditCost += (int)Math.Ceiling(kv.Value * (double)l.Price / Math.Max(1, l.Units));
+                        creditCost += StoreCost(l, kv.Value);
                     }
                     // Beta rules: every crafted unit also costs one credit.
-                    if (VelteDor.Shared.Crafting.CraftingConstants.BetaCraftMode) creditCost += fromCraft.Count;
+                    if (CraftingConstants.BetaCraftMode) creditCost += fromCraft.Count;
                     if (error == null && PaysCredits(s) && Credits(p) < creditCost) error = $"This edit costs {creditCost} credits.";
                 }
                 if (error == null)
@@ -226,7 +227,7 @@ namespace VelteDor.Stubs.GameServer
                     if (added.ContainsKey(st.Key)) added[st.Key] = Math.Max(0, need - st.Sum(x => x.qty));
                 }
                 // Crafted modules take their crafting time, during which the ship stays locked.
-                long craftMs = fromCraft.Sum(id => VelteDor.Shared.Crafting.CraftingConstants.GetCraftDurationMs(_data.Item(id)));
+                long craftMs = fromCraft.Sum(id => CraftingConstants.GetCraftDurationMs(_data.Item(id)));
                 ship.EditReadyAtMs = craftMs > 0 ? Wire.NowMs() + craftMs : 0;
                 if (ship == p.ActiveShip) SetShipDna(s, r.FinalShipDna);
                 else
@@ -293,35 +294,27 @@ namespace VelteDor.Stubs.GameServer
             // recipe), then the store; the build takes the crafting time of every module.
             var fromStock = new Dictionary<int, int>();
             var toCraft = new Dictionary<int, int>();
-            var toBuy = new Dictionary<int, int>();
             long craftMs = 0;
             int credits = 0;
             if (error == null)
             {
                 var listings = Listings(r.ServiceProviderId) ?? new List<StoreData>();
-                var stockLeft = new Dictionary<int, int>();
                 foreach (var kv in CountModules(dna))
                 {
                     var def = _data.ItemByName(kv.Key);
                     if (def == null) { error = "Unknown module " + kv.Key + "."; break; }
-                    craftMs += VelteDor.Shared.Crafting.CraftingConstants.GetCraftDurationMs(def) * kv.Value;
-                    if (!stockLeft.ContainsKey(def.Id)) stockLeft[def.Id] = CountItem(p, def.Id);
-                    int own = Math.Min(kv.Value, stockLeft[def.Id]);
-                    stockLeft[def.Id] -= own;
-                    if (own > 0) fromStock[def.Id] = (fromStock.TryGetValue(def.Id, out int f) ? f : 0) + own;
+                    craftMs += CraftingConstants.GetCraftDurationMs(def) * kv.Value;
+                    int own = Math.Min(kv.Value, CountItem(p, def.Id));
+                    if (own > 0) fromStock[def.Id] = own;
                     int rest = kv.Value - own;
                     if (rest <= 0) continue;
                     var listing = listings.FirstOrDefault(x => x.Id == def.Id);
                     if (p.Unlocked.Contains(def.Id) && _data.Recipes.Any(x => x.Id == def.Id))
                     {
-                        toCraft[def.Id] = (toCraft.TryGetValue(def.Id, out int c) ? c : 0) + rest;
-                        if (VelteDor.Shared.Crafting.CraftingConstants.BetaCraftMode) credits += rest;
+                        toCraft[def.Id] = rest;
+                        if (CraftingConstants.BetaCraftMode) credits += rest;
                     }
-                    else if (listing != null)
-                    {
-                        toBuy[def.Id] = (toBuy.TryGetValue(def.Id, out int b) ? b : 0) + rest;
-                        credits += listing.Price * rest;
-                    }
+                    else if (listing != null) credits += StoreCost(listing, rest);
                     else { error = $"{def.Name} cannot be had here."; break; }
                 }
                 if (error == null)

@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using VelteDor.Shared.Combat;
+using VelteDor.Shared.Crafting;
 using VelteDor.Shared.DropDestruction;
 using VelteDor.Shared.Gameplay;
 using VelteDor.Shared.Items;
@@ -112,7 +113,7 @@ namespace VelteDor.Stubs.GameServer
             if (listing == null) error = "That item is not sold here.";
             else
             {
-                cost = (long)Math.Ceiling(units * (double)listing.Price / Math.Max(1, listing.Units));
+                cost = StoreCost(listing, units);
                 if (PaysCredits(s) && Credits(p) < cost) error = $"Not enough credits ({Credits(p)} of {cost}).";
                 else if (!Fits(p, p.DefaultStorageId, r.DefinitionId, units)) error = "Not enough room in your storage.";
             }
@@ -252,7 +253,7 @@ namespace VelteDor.Stubs.GameServer
             var def = stack == null ? null : _data.Item(stack.DefinitionId);
             if (!HasService(r.ServiceProviderId, "Crafting")) error = "This station has no crafting service.";
             else if (def == null) error = "That item is gone.";
-            else if (!VelteDor.Shared.Crafting.CraftingConstants.IsResearchableModule(def)) error = "That item cannot be researched.";
+            else if (!CraftingConstants.IsResearchableModule(def)) error = "That item cannot be researched.";
             else if (p.Unlocked.Contains(def.Id)) error = $"{def.Name} is already researched.";
             else if (p.ResearchDefinitionId != 0) error = "Research is already running.";
             if (error == null)
@@ -270,7 +271,7 @@ namespace VelteDor.Stubs.GameServer
         {
             var p = s.Profile;
             string error = null;
-            bool sizeOk = VelteDor.Shared.Crafting.ModuleCraftScaleUtility.TryNormalizeScaleIndex(r.ScaleIndex, out int scale);
+            bool sizeOk = ModuleCraftScaleUtility.TryNormalizeScaleIndex(r.ScaleIndex, out int scale);
             var recipe = _data.Recipes.FirstOrDefault(x => x.Id == r.ModuleDefinitionId);
             var def = _data.Item(r.ModuleDefinitionId);
             if (!HasService(r.ServiceProviderId, "Crafting")) error = "This station has no crafting service.";
@@ -281,16 +282,16 @@ namespace VelteDor.Stubs.GameServer
             {
                 var missing = recipe.Ingredients.Where(g => CountItem(p, g.Id) < g.Units * scale).Select(g => $"{g.Units * scale - CountItem(p, g.Id)} {_data.Item(g.Id)?.Name ?? "#" + g.Id}").ToList();
                 if (missing.Count > 0) error = "Missing " + string.Join(", ", missing) + ".";
-                else if (VelteDor.Shared.Crafting.CraftingConstants.BetaCraftMode && PaysCredits(s) && Credits(p) < 1) error = "Crafting costs 1 credit.";
+                else if (CraftingConstants.BetaCraftMode && PaysCredits(s) && Credits(p) < 1) error = "Crafting costs 1 credit.";
                 else if (!Fits(p, p.DefaultStorageId, def.Id, 1)) error = "Not enough room in your storage.";
             }
             if (error == null)
             {
                 foreach (var g in recipe.Ingredients) TakeItem(p, g.Id, g.Units * scale);
                 // Beta rules: every crafted unit also costs one credit.
-                if (VelteDor.Shared.Crafting.CraftingConstants.BetaCraftMode && PaysCredits(s)) TakeItem(p, 1, 1, p.DefaultStorageId);
+                if (CraftingConstants.BetaCraftMode && PaysCredits(s)) TakeItem(p, 1, 1, p.DefaultStorageId);
                 // A bigger size takes that many times the materials; the module carries its size tag.
-                AddItem(p, p.DefaultStorageId, def.Id, 1, VelteDor.Shared.Crafting.ModuleCraftScaleUtility.BuildMetaTag(scale));
+                AddItem(p, p.DefaultStorageId, def.Id, 1, ModuleCraftScaleUtility.BuildMetaTag(scale));
             }
             s.Peer.Send(Wire.Encode(NetMsgId.CraftModuleResponse, new CraftModuleResponse { Success = error == null, RequestId = r.RequestId ?? string.Empty, ErrorMessage = error ?? string.Empty }));
             SendInventory(s);
@@ -332,6 +333,9 @@ namespace VelteDor.Stubs.GameServer
             Log.Info("Game", $"Dynamic asteroid {data.Id} spawned at ({pos.X:F0}, {pos.Y:F0}, {pos.Z:F0})");
             return data;
         }
+
+        /// <summary>What <paramref name="units"/> of a listing cost: its price is for its own pack of units.</summary>
+        private static int StoreCost(StoreData listing, int units) => (int)Math.Ceiling(units * (double)listing.Price / Math.Max(1, listing.Units));
 
         private void DespawnAsteroid(int asteroidId)
         {
@@ -695,7 +699,7 @@ namespace VelteDor.Stubs.GameServer
             if (mod == null || mod.HarvestSpeed <= 0) return Result(s, r, ShipActionError.UnknownModule);
             long now = Wire.NowMs();
             // The client names an asteroid by its entity id (negative), the field by its asteroid id.
-            if (!VelteDor.Shared.Combat.AsteroidEntityIds.TryParseEntityId(r.TargetEntityId, out int asteroidId)
+            if (!AsteroidEntityIds.TryParseEntityId(r.TargetEntityId, out int asteroidId)
                 || !_asteroids.TryGetValue(asteroidId, out var a) || (a.ExpiresAtMs > 0 && now > a.ExpiresAtMs)) return Result(s, r, ShipActionError.NoTarget);
             if (a.RespawnAtMs > now)
             {
@@ -726,11 +730,7 @@ namespace VelteDor.Stubs.GameServer
             if (a.Remaining <= 0.0001f)
             {
                 a.Remaining = 0;
-                if (a.ExpiresAtMs > 0)
-                {
-                    _asteroids.Remove(a.Data.Id);
-                    Broadcast(Wire.Encode(NetMsgId.DynamicAsteroidRemoved, new DynamicAsteroidRemoved { AsteroidId = a.Data.Id }));
-                }
+                if (a.ExpiresAtMs > 0) DespawnAsteroid(a.Data.Id);
                 else a.RespawnAtMs = now + (long)(_data.AsteroidRespawnSeconds * 1000);
                 res.TargetDestroyed = true;
                 res.HarvestRespawnUtcMs = a.RespawnAtMs;

@@ -30,6 +30,8 @@ namespace VelteDor.Stubs.GameServer
         private readonly Dictionary<int, Session> _sessions = new Dictionary<int, Session>();
         private readonly Dictionary<string, Profile> _profiles = new Dictionary<string, Profile>();
         private readonly Dictionary<int, WorldEntity> _entities = new Dictionary<int, WorldEntity>();
+        /// <summary>The loot boxes placed from the data file, by entity id.</summary>
+        private readonly Dictionary<int, LootBoxData> _seededLootBoxes = new Dictionary<int, LootBoxData>();
         private readonly Random _rng = new Random(12345);
         private Timer _timer;
         private int _tick;
@@ -194,9 +196,7 @@ namespace VelteDor.Stubs.GameServer
             // The server settings' player cap applies to newcomers; staff always get in.
             bool staff = (account?.Role ?? 0) >= (int)UserRole.Moderator;
             int others = _sessions.Values.Count(o => o.Profile.Key != key);
-            string refusal = staff ? null
-                : Settings.MaxPlayers > 0 && others >= Settings.MaxPlayers ? "SERVER_FULL"
-                : null;
+            string refusal = !staff && Settings.MaxPlayers > 0 && others >= Settings.MaxPlayers ? "SERVER_FULL" : null;
             if (refusal != null)
             {
                 Log.Info("Game", $"Refused hello from {peer.Remote}: {refusal}");
@@ -787,7 +787,7 @@ namespace VelteDor.Stubs.GameServer
                     st.CurrentShield = Math.Min(st.MaxShield, st.CurrentShield + st.MaxShield * 0.02f * dt);
             }
 
-            if (_slowTick++ % TickRateHz == 0) CompleteResearch(now);
+            if (_tick % TickRateHz == 0) CompleteResearch(now);
             UpdateRockets(now);
             CompleteManufactures(now);
             UpdateDynamicAsteroids(now);
@@ -823,8 +823,6 @@ namespace VelteDor.Stubs.GameServer
                 }
             }
         }
-
-        private int _slowTick;
 
         private void SendSnapshots(long now)
         {
@@ -917,11 +915,21 @@ namespace VelteDor.Stubs.GameServer
                 _entities[e.Id] = e;
             }
             foreach (var lb in _data.LootBoxes)
-            {
-                var e = SpawnLootBox(V(lb.Position), 0, lb.Items);
-                e.DespawnAtMs = 0;
-                _seededLootBoxes[e.Id] = lb;
-            }
+                SpawnSeededLootBox(lb);
+        }
+
+        /// <summary>A loot box from the data file: it stays until emptied.</summary>
+        private void SpawnSeededLootBox(LootBoxData seed)
+        {
+            var e = SpawnLootBox(V(seed.Position), 0, seed.Items);
+            e.DespawnAtMs = 0;
+            _seededLootBoxes[e.Id] = seed;
+        }
+
+        /// <summary>An emptied box from the data file comes back full at once (each new pilot's tutorial loots one).</summary>
+        private void RestockSeededLootBox(int emptiedId)
+        {
+            if (_seededLootBoxes.Remove(emptiedId, out var seed)) SpawnSeededLootBox(seed);
         }
 
         private WorldEntity SpawnLootBox(Vec3f pos, int ownerPlayerId, IEnumerable<ItemUnits> items)

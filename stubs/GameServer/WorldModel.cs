@@ -141,6 +141,8 @@ namespace VelteDor.Stubs.GameServer
         public byte[] BarrelIndices = Array.Empty<byte>();
         public float[] BarrelOffsets = Array.Empty<float>();
         public TradeState Trade;
+        /// <summary>The name and DNA each nearby city had when it was last sent to this pilot, by city id.</summary>
+        public readonly Dictionary<int, (string, string)> CitiesSent = new Dictionary<int, (string, string)>();
     }
 
     public sealed class TradeState
