@@ -24,21 +24,16 @@ namespace VelteDor.Tests
 
         private static InventoryManager Inventory => InventoryManager.Instance;
 
-        private static int Units(int definitionId) => Inventory.Items.Where(i => i != null && i.DefinitionId == definitionId).Sum(i => i.Quantity);
-
-        private static void Shown(string name, float seconds = 10f) =>
-            Assert.True(Game.WaitFor(() => Game.Active(name) != null, seconds), name + " did not show");
-
         /// <summary>In the sector inside the station's range, the tutorial skipped, the crafting window open on its state.</summary>
         private static void OpenCrafting()
         {
             GameSettings.SetOpenToolboxOnServiceArea(true);
             Game.EnterSector();
-            Assert.True(Game.WaitFor(() => Game.Active("Item_Crafting") != null && Units(IronOre) > 0), "the crafting service did not show");
+            Assert.True(Game.WaitFor(() => Game.Active("Item_Crafting") != null && Game.Units(IronOre) > 0), "the crafting service did not show");
             if (Game.Active("SkipTutorial") != null) Game.Do("click SkipTutorial");
             // The window keeps the tab it was left on.
             Game.Do("click Item_Crafting", "click Tab_Craft");
-            Shown("CraftRow_101/CraftBtn");
+            Game.Shown("CraftRow_101/CraftBtn");
         }
 
         private static string[] RowTexts(string row) =>
@@ -56,7 +51,7 @@ namespace VelteDor.Tests
             Assert.True(Game.Shows("7 recipes unlocked"));
 
             Game.Do("click Tab_Research");
-            Shown("ResearchSlot");
+            Game.Shown("ResearchSlot");
             Assert.True(Game.Shows("Drop a module here to research it"));
             Assert.NotNull(Game.Active("Module_107"));
             // Only modules with a research value are offered, and not those already unlocked.
@@ -74,7 +69,7 @@ namespace VelteDor.Tests
             {
                 ShipManufactureSession.Clear();
             }
-            Shown("CraftRow_101/CraftBtn");
+            Game.Shown("CraftRow_101/CraftBtn");
             Assert.True(Game.Shows("7 recipes unlocked"));
         }
 
@@ -83,7 +78,7 @@ namespace VelteDor.Tests
         {
             OpenCrafting();
             Game.Do("click CraftRow_101/CraftBtn");
-            Shown("CraftSizeDropdown");
+            Game.Shown("CraftSizeDropdown");
             Assert.True(Game.Shows("10x Iron Ore, 5x Stone"));
             Assert.True(Game.Shows("Craft time: 0:10"));
             Game.Do("click CraftSizeDropdown", "click \"Item 1: M\"");
@@ -93,9 +88,9 @@ namespace VelteDor.Tests
             Assert.True(Game.Shows("Craft time: 0:10"));
 
             Game.Do("click CraftConfirmBtn");
-            Assert.True(Game.WaitFor(() => Game.Shows("Module crafted") && Units(PhoenixWing) == 1), "the craft did not succeed");
-            Assert.Equal(5, Units(IronOre));
-            Assert.Equal(30, Units(Stone));
+            Assert.True(Game.WaitFor(() => Game.Shows("Module crafted") && Game.Units(PhoenixWing) == 1), "the craft did not succeed");
+            Assert.Equal(5, Game.Units(IronOre));
+            Assert.Equal(30, Game.Units(Stone));
             Assert.Equal("size:2", Inventory.Items.Single(i => i.DefinitionId == PhoenixWing).MetaTag);
             Assert.Null(Game.Active("CraftSizeDropdown"));
 
@@ -103,8 +98,8 @@ namespace VelteDor.Tests
             Game.Do("click CraftRow_101/CraftBtn", "click CraftSizeDropdown", "click \"Item 1: M\"");
             Game.Do("click CraftConfirmBtn");
             Assert.True(Game.WaitFor(() => Game.Shows("Missing 15 Iron Ore.")), "the missing materials did not show");
-            Assert.Equal(5, Units(IronOre));
-            Assert.Equal(1, Units(PhoenixWing));
+            Assert.Equal(5, Game.Units(IronOre));
+            Assert.Equal(1, Game.Units(PhoenixWing));
 
             // A request naming no crafting station is refused.
             CraftModuleResponse answer = null;
@@ -112,7 +107,7 @@ namespace VelteDor.Tests
             Assert.True(Game.WaitFor(() => answer != null), "no answer");
             Assert.False(answer.Success);
             Assert.Equal("This station has no crafting service.", answer.ErrorMessage);
-            Assert.Equal(5, Units(IronOre));
+            Assert.Equal(5, Game.Units(IronOre));
         }
 
         [Fact]
@@ -124,7 +119,7 @@ namespace VelteDor.Tests
             Game.Do("click AcceptBtn");
             Assert.True(Game.WaitFor(() => Game.Active("CraftRow_107/ResearchStatusCol") != null), "the researching row did not show");
             Assert.True(Game.Shows("7 recipes unlocked, research in progress"));
-            Assert.True(Game.WaitFor(() => Units(RocketLauncher) == 0), "the module was not taken");
+            Assert.True(Game.WaitFor(() => Game.Units(RocketLauncher) == 0), "the module was not taken");
             CraftingStatePacket state = CraftingClient.Instance.CurrentState;
             Assert.Equal(RocketLauncher, state.ActiveResearchModuleDefinitionId);
             long left = state.ActiveResearchCompletionMsUtc - CraftingClient.Instance.GetEstimatedServerTimeMsUtc();

@@ -112,6 +112,13 @@ namespace VelteDor.Tests
 
         public static bool WaitFor(Func<bool> condition, float seconds = 10f) => Player.RunUntil(condition, seconds);
 
+        public static void Shown(string name, float seconds = 10f) =>
+            Assert.True(WaitFor(() => Active(name) != null, seconds), name + " did not show");
+
+        /// <summary>Units of an item in the local inventory, all storages together.</summary>
+        public static int Units(int definitionId) =>
+            VelteDor.Client.Gameplay.InventoryManager.Instance.Items.Where(i => i != null && i.DefinitionId == definitionId).Sum(i => i.Quantity);
+
         /// <summary>Runs the action with the console (where Debug.Log writes) captured; returns what was logged.</summary>
         public static string Logged(Action action)
         {

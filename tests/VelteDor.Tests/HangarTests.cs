@@ -31,17 +31,12 @@ namespace VelteDor.Tests
 
         private static ShipController Ship => PlayerTracker.Instance.LocalPlayer.GetComponent<ShipController>();
 
-        private static int Units(int definitionId) => Inventory.Items.Where(i => i != null && i.DefinitionId == definitionId).Sum(i => i.Quantity);
-
         /// <summary>The module objects of the local ship, in order.</summary>
         private static string[] ModuleObjects()
         {
             Transform root = Ship.transform.Find("BankingWrapper/VisualRoot");
             return Enumerable.Range(0, root.childCount).Select(i => root.GetChild(i).name.Replace("(Clone)", "")).ToArray();
         }
-
-        private static void Shown(string name, float seconds = 10f) =>
-            Assert.True(Game.WaitFor(() => Game.Active(name) != null, seconds), name + " did not show");
 
         /// <summary>In range of the station (a new pilot, or the live session), the tutorial skipped, the hangar open with the crafting state and listings in.</summary>
         private static void OpenHangar(bool newPilot = true)
@@ -62,7 +57,7 @@ namespace VelteDor.Tests
             Assert.True(Game.WaitFor(() => HangarUI.IsOpen && StoreUI.CurrentListings.Count > 0 && CraftingClient.Instance.CurrentState != null), "the hangar did not open");
         }
 
-        private static bool NewPilotInventory() => Units(RocketLauncher) == 1 && Units(EmptyBlueprint) == 1 && Units(ShuttleOne) == 0 && Units(1) == 100;
+        private static bool NewPilotInventory() => Game.Units(RocketLauncher) == 1 && Game.Units(EmptyBlueprint) == 1 && Game.Units(ShuttleOne) == 0 && Game.Units(1) == 100;
 
         /// <summary>The row of a grid or list showing <paramref name="label"/>: rows share one name, the start's "#N" picks among them.</summary>
         private static string Row(string content, string rowName, string label)
@@ -89,7 +84,7 @@ namespace VelteDor.Tests
         private static void MyShips()
         {
             Game.Do("click \"Tab_My Ships\"");
-            Shown("AddShipBtn");
+            Game.Shown("AddShipBtn");
         }
 
         private static void AddShip(string name)
@@ -113,10 +108,10 @@ namespace VelteDor.Tests
             AddShip("Spare");
             SwitchTo("Spare");
             Game.Do("click BlueprintSlot", "click SaveCurrent");
-            Shown("BlueprintInsertRow/BuildShip");
+            Game.Shown("BlueprintInsertRow/BuildShip");
             SwitchTo("Shuttle One");
             Game.Do("click " + Row(ShipList, "ShipRow", "Spare") + "/RecycleShipBtn", "click RecycleBtn");
-            Assert.True(Game.WaitFor(() => !Listed("Spare") && Units(ShuttleOne) == 1), "Spare was not recycled");
+            Assert.True(Game.WaitFor(() => !Listed("Spare") && Game.Units(ShuttleOne) == 1), "Spare was not recycled");
             return Inventory.Items.Single(i => i.DefinitionId == EmptyBlueprint);
         }
 
@@ -172,8 +167,8 @@ namespace VelteDor.Tests
             Assert.Equal(new[] { "Craft: 10s" }, Texts("FinishEditFooter"));
 
             Game.Do("click FinishEditBtn");
-            Assert.True(Game.WaitFor(() => Game.Active("EditModePlusBtn") != null && Units(Miner) == 1), "the edit was not applied");
-            Assert.Equal(0, Units(RocketLauncher));
+            Assert.True(Game.WaitFor(() => Game.Active("EditModePlusBtn") != null && Game.Units(Miner) == 1), "the edit was not applied");
+            Assert.Equal(0, Game.Units(RocketLauncher));
             var confirmed = ShipVisualDNA.DecodeModules(NetClient.Instance.PendingShipDNA);
             var placed = confirmed.Single(m => m.PrefabName == "Basic Rocket Launcher");
             Assert.Equal(1.5f, placed.PosY);
@@ -243,14 +238,14 @@ namespace VelteDor.Tests
             OpenHangar(newPilot: false);
             string name = "Old " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
             AddShip(name);
-            int hulls = Units(ShuttleOne);
+            int hulls = Game.Units(ShuttleOne);
             Game.Do("click " + Row(ShipList, "ShipRow", name) + "/RecycleShipBtn");
             Assert.True(Game.Shows($"Recycle \"{name}\"?"));
             Game.Do("click RecycleShipConfirmCanvas/Panel/CancelBtn");
             Assert.True(Listed(name));
 
             Game.Do("click " + Row(ShipList, "ShipRow", name) + "/RecycleShipBtn", "click RecycleBtn");
-            Assert.True(Game.WaitFor(() => !Listed(name) && Units(ShuttleOne) == hulls + 1), "the ship was not recycled");
+            Assert.True(Game.WaitFor(() => !Listed(name) && Game.Units(ShuttleOne) == hulls + 1), "the ship was not recycled");
         }
 
         [Fact]
@@ -273,9 +268,9 @@ namespace VelteDor.Tests
             OpenHangar();
             MyShips();
             Game.Do("click BlueprintSlot");
-            Shown("SaveCurrent");
+            Game.Shown("SaveCurrent");
             Game.Do("click SaveCurrent");
-            Shown("BlueprintInsertRow/BuildShip");
+            Game.Shown("BlueprintInsertRow/BuildShip");
             Assert.True(Game.Shows("Blueprint saved."));
             ItemInstance saved = Inventory.Items.Single(i => i.DefinitionId == EmptyBlueprint);
             Assert.True(HangarBlueprintUtility.TryGetBlueprintDna(saved, out string dna));
@@ -317,7 +312,7 @@ namespace VelteDor.Tests
                 Game.Do("click BuildShip");
                 Assert.True(Game.WaitFor(() => ShipManufactureSession.Phase == ShipManufactureTrackPhase.Countdown), "the build did not start");
                 Assert.Matches("^00:0[12]$", Game.Active("PendingManufactureRow").GetComponentsInChildren<TMP_Text>()[1].text);
-                Assert.Equal(0, Units(ShuttleOne));
+                Assert.Equal(0, Game.Units(ShuttleOne));
                 Assert.Null(Game.Active("BlueprintInsertRow/BuildShip"));
                 Assert.True(Game.WaitFor(() => ShipManufactureSession.Phase == ShipManufactureTrackPhase.Building, 4f), "no building phase");
                 Assert.True(Game.WaitFor(() => Listed("Spare") && Game.Active("PendingManufactureRow") == null, 8f),
@@ -334,7 +329,7 @@ namespace VelteDor.Tests
             WithAQuickHullBuild(() =>
             {
                 Game.Do("click BuildShip");
-                Shown("PendingManufactureRow");
+                Game.Shown("PendingManufactureRow");
                 AddShip("Spare");
                 Assert.True(Game.WaitFor(() => Game.Active("DismissFailedManufactureBtn") != null, 8f), "the build did not fail");
                 Assert.True(Game.Shows("You already have a ship with that name."));
@@ -378,7 +373,7 @@ namespace VelteDor.Tests
         {
             OpenHangar();
             // A new pilot owns one launcher, no engine and no heat control unit.
-            Assert.Equal((1, 0, 0), (Units(RocketLauncher), Units(Engine), Units(HeatControl)));
+            Assert.Equal((1, 0, 0), (Game.Units(RocketLauncher), Game.Units(Engine), Game.Units(HeatControl)));
             var mods = new List<ShipModuleData>
             {
                 new ShipModuleData { PrefabName = "Basic Engine" }, new ShipModuleData { PrefabName = "Basic Rocket Launcher" },

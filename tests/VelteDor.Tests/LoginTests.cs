@@ -25,8 +25,6 @@ namespace VelteDor.Tests
             return name;
         }
 
-        private static void Shown(string name) => Assert.True(Game.WaitFor(() => Game.Active(name) != null), name + " did not show");
-
         private static void EnterUsername(string name)
         {
             Game.Do("type UsernameInput " + name, "click ContinueButton");
@@ -37,7 +35,7 @@ namespace VelteDor.Tests
         {
             string name = NewName();
             EnterUsername(name);
-            Shown("RegisterPanel");
+            Game.Shown("RegisterPanel");
             Game.Do("type EmailInput " + name + "@example.com", "type NewPasswordInput " + password,
                 "type ConfirmPasswordInput " + confirm, "click RegisterButton");
             return name;
@@ -48,12 +46,12 @@ namespace VelteDor.Tests
         {
             Game.FreshLogin();
             EnterUsername(NewName());
-            Shown("RegisterPanel");
+            Game.Shown("RegisterPanel");
 
             Game.FreshLogin();
             string known = ExistingAccount();
             EnterUsername(known);
-            Shown("LoginPanel");
+            Game.Shown("LoginPanel");
             Assert.Equal("Welcome back, " + known, Game.Text("LoginUsernameLabel"));
         }
 
@@ -73,9 +71,9 @@ namespace VelteDor.Tests
         {
             Game.FreshLogin();
             EnterUsername(ExistingAccount());
-            Shown("LoginPanel");
+            Game.Shown("LoginPanel");
             Game.Do("type PasswordInput " + Password, "click LoginButton");
-            Shown("ModeSelectPanel");
+            Game.Shown("ModeSelectPanel");
         }
 
         [Fact]
@@ -83,7 +81,7 @@ namespace VelteDor.Tests
         {
             Game.FreshLogin();
             EnterUsername(ExistingAccount());
-            Shown("LoginPanel");
+            Game.Shown("LoginPanel");
             Game.Do("type PasswordInput wrongpass", "click LoginButton");
             Assert.True(Game.WaitFor(() => Game.Shows("Invalid username or password")), "no failure shown");
             Assert.Null(Game.Active("ModeSelectPanel"));
@@ -95,13 +93,13 @@ namespace VelteDor.Tests
         {
             Game.FreshLogin();
             string name = Register(Password, Password);
-            Shown("VerificationModal");
+            Game.Shown("VerificationModal");
             string code = null;
             Assert.True(Game.WaitFor(() => { lock (Game.Server.VerificationCodes) return Game.Server.VerificationCodes.TryGetValue(name + "@example.com", out code); }));
 
             // Six typed characters send the code on their own.
             Game.Do("type VerificationCodeInput " + code);
-            Shown("ModeSelectPanel");
+            Game.Shown("ModeSelectPanel");
             Assert.NotNull(Game.Server.Accounts.Find(name));
         }
 
@@ -124,7 +122,7 @@ namespace VelteDor.Tests
         {
             Game.FreshLogin();
             string name = Register(Password, Password);
-            Shown("VerificationModal");
+            Game.Shown("VerificationModal");
             string code = null;
             Assert.True(Game.WaitFor(() => { lock (Game.Server.VerificationCodes) return Game.Server.VerificationCodes.TryGetValue(name + "@example.com", out code); }));
 
@@ -141,15 +139,15 @@ namespace VelteDor.Tests
             Game.FreshLogin();
             string name = ExistingAccount();
             EnterUsername(name);
-            Shown("LoginPanel");
+            Game.Shown("LoginPanel");
             Game.Do("type PasswordInput " + Password, "click LoginButton");
-            Shown("ModeSelectPanel");
+            Game.Shown("ModeSelectPanel");
 
             Game.NextStart();
             Assert.Equal(name, Game.Text("QuickLoginCard0/Text"));
             string spentRefreshToken = TokenStorage.GetSavedSession(0).RefreshToken;
             Game.Do("click QuickLoginCard0");
-            Shown("ModeSelectPanel");
+            Game.Shown("ModeSelectPanel");
             Assert.NotEqual(spentRefreshToken, TokenStorage.RefreshToken);
 
             Game.NextStart();

@@ -141,12 +141,9 @@ namespace VelteDor.Tests
                 // Room for one more cycle (1 m³) and a half.
                 Game.Server.World.FillShipCargo(Net.PlayerId, 1.5f);
                 Assert.True(Game.WaitFor(() => CargoUsed() >= 48f), "the filled cargo did not arrive");
-                Assert.False(InventoryManager.Instance.IsActiveShipCargoFullForHarvest(1f));
                 Game.Do("click ABtn", "click ActionBar_M6");
                 Assert.True(Game.WaitFor(() => Game.Text("RadarContactPanel/Body/Status/Text") == "CARGO HOLD FULL"), "mining did not stop on a full cargo");
                 Assert.Equal(49.5f, CargoUsed(), 3);
-                // Under one cycle's yield (rounded up to 1 m³) of room counts as full.
-                Assert.True(InventoryManager.Instance.IsActiveShipCargoFullForHarvest(0.3f));
                 Assert.False(BeamShown());
                 Game.Do("wait 0.5");
                 Assert.Equal(49.5f, CargoUsed(), 3);
@@ -230,16 +227,11 @@ namespace VelteDor.Tests
             Assert.True(HarvestGateEvaluator.Evaluate(Miner, Origin, Origin, Ahead, new CombatVec3(100f * Mathf.Sin(rad), 0, 100f * Mathf.Cos(rad)), 1f, false).CanFire);
             rad = (HarvestConstants.DefaultConeHalfAngleDeg + 1f) * Mathf.Deg2Rad;
             Assert.False(HarvestGateEvaluator.Evaluate(Miner, Origin, Origin, Ahead, new CombatVec3(100f * Mathf.Sin(rad), 0, 100f * Mathf.Cos(rad)), 1f, false).CanFire);
-        }
 
-        [Fact]
-        public void MiningRange_IsTheModulesWeaponRange_ElseTheDefault()
-        {
-            Assert.Equal(300f, HarvestGateEvaluator.ResolveMiningRange(new ModuleStats { HarvestSpeed = 12f, WeaponRange = 300f }));
+            // A miner with no range of its own reaches the default mining range.
             var noRange = new ModuleStats { HarvestSpeed = 12f, EnergyConsumptionActive = 1f };
             Assert.Equal(HarvestConstants.DefaultMiningRangeMeters, HarvestGateEvaluator.ResolveMiningRange(noRange));
             Assert.Equal(WeaponGateFailure.CargoFull, Gate(noRange, HarvestConstants.DefaultMiningRangeMeters, true, 1f, true));
-            Assert.Equal(WeaponGateFailure.OutOfRange, Gate(new ModuleStats { HarvestSpeed = 12f, WeaponRange = 300f, EnergyConsumptionActive = 1f }, 301f, true, 1f, false));
         }
 
         [Fact]

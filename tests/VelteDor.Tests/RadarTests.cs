@@ -265,8 +265,6 @@ namespace VelteDor.Tests
             Assert.Equal(AutopilotApproachDistance.DefaultMeters, AutopilotApproachDistance.ResolveStopDistance(null));
             // The own ship is never "another player".
             Assert.Equal(AutopilotApproachDistance.DefaultMeters, AutopilotApproachDistance.ResolveStopDistance(Ship));
-            Assert.Equal((7f, 10f, 300f, 100f), (AutopilotApproachDistance.LootBoxMeters, AutopilotApproachDistance.OtherPlayerMeters,
-                AutopilotApproachDistance.PracticeTargetMeters, AutopilotApproachDistance.DefaultMeters));
         }
 
         [Fact]

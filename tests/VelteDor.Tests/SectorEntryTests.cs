@@ -51,21 +51,18 @@ namespace VelteDor.Tests
             Assert.Null(Game.Server.Accounts.BeginRegistration(name, name + "@example.com", Password, out string code));
             Assert.NotNull(Game.Server.Accounts.ConfirmRegistration(name + "@example.com", code, out _));
             Game.Do("type UsernameInput " + name, "click ContinueButton");
-            Shown("LoginPanel");
+            Game.Shown("LoginPanel");
             Game.Do("type PasswordInput " + Password, "click LoginButton");
-            Shown("ModeSelectPanel");
+            Game.Shown("ModeSelectPanel");
             return name;
         }
-
-        private static void Shown(string name, float seconds = 10f) =>
-            Assert.True(Game.WaitFor(() => Game.Active(name) != null, seconds), name + " did not show");
 
         /// <summary>Multiplayer: the server browser, once its list has been fetched.</summary>
         private static void OpenBrowser()
         {
             Game.Server.World.ListAtStart();
             Game.Do("click MultiplayerButton");
-            Shown("Server_Velte Local");
+            Game.Shown("Server_Velte Local");
         }
 
         /// <summary>Types a code or address into the browser's entry (replacing what was there) and presses Join.</summary>
@@ -88,7 +85,7 @@ namespace VelteDor.Tests
             Assert.Equal(name, ship.name);
             Assert.Equal("Player", ship.tag);
             Assert.Equal(net.PendingShipDNA, ship.GetComponent<ShipController>().CurrentDNA);
-            Shown("ToolboxMenu");
+            Game.Shown("ToolboxMenu");
             return ship;
         }
 
@@ -302,7 +299,7 @@ namespace VelteDor.Tests
             SignIn();
             OpenBrowser();
             Join("localhost:" + FreePort());
-            Shown("LoadingPanel");
+            Game.Shown("LoadingPanel");
             Assert.True(Game.WaitFor(() => NetClient.Instance == null && Game.Active("LoadingPanel") == null
                 && Game.Active("UsernameInput") != null, 10f), "the login scene stayed on its loading panel");
         }

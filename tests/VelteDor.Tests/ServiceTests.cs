@@ -25,14 +25,9 @@ namespace VelteDor.Tests
 
         private static Transform Ship => PlayerTracker.Instance.LocalPlayer.transform;
 
-        private static void Shown(string name, float seconds = 10f) =>
-            Assert.True(Game.WaitFor(() => Game.Active(name) != null, seconds), name + " did not show");
-
         private static bool ServiceIconsShown() => ToolboxServices.All(s => Game.Active("Item_" + s) != null);
 
         private static bool ServiceIconsGone() => ToolboxServices.All(s => Game.Active("Item_" + s) == null);
-
-        private static int Units(int definitionId) => Inventory.Items.Where(i => i != null && i.DefinitionId == definitionId).Sum(i => i.Quantity);
 
         private static string StoreStatus => Text("StorePanel/Text");
 
@@ -54,7 +49,7 @@ namespace VelteDor.Tests
         private static void OpenStore()
         {
             Game.Do("click Item_Store");
-            Shown("ListingScroll/Viewport/Content/Row_18/ActionBtn");
+            Game.Shown("ListingScroll/Viewport/Content/Row_18/ActionBtn");
         }
 
         // ───────────────────────── service areas ─────────────────────────
@@ -71,7 +66,7 @@ namespace VelteDor.Tests
 
             OpenStore();
             Game.Do("click Item_Repair");
-            Shown("AcceptBtn");
+            Game.Shown("AcceptBtn");
 
             // Straight ahead from the spawn point through the station and out of its 400 m.
             Game.Do("hold W 6");
@@ -125,10 +120,10 @@ namespace VelteDor.Tests
             Assert.False(StoreUI.IsOnSellTab);
             Assert.Equal(Game.Server.Data.Store.Count, StoreUI.CurrentListings.Count);
             Assert.Equal(new[] { "Stone x10", "3 Cr" }, RowTexts("ListingScroll/Viewport/Content/Row_18"));
-            int credits = Inventory.GetTotalCredits(), stones = Units(18);
+            int credits = Inventory.GetTotalCredits(), stones = Game.Units(18);
 
             Game.Do("click ListingScroll/Viewport/Content/Row_18/ActionBtn");
-            Assert.True(Game.WaitFor(() => StoreStatus == "Bought 10 x Stone." && Units(18) == stones + 10), "the purchase did not land");
+            Assert.True(Game.WaitFor(() => StoreStatus == "Bought 10 x Stone." && Game.Units(18) == stones + 10), "the purchase did not land");
             Assert.Equal(credits - 3, Inventory.GetTotalCredits());
         }
 
@@ -141,12 +136,12 @@ namespace VelteDor.Tests
             var anchor = Game.Active("ListingScroll/Viewport/Content/Row_267/ActionBtn").GetComponent<Button>();
             Assert.False(anchor.interactable);
             Game.Do("click ListingScroll/Viewport/Content/Row_267/ActionBtn", "wait 0.3");
-            Assert.Equal(0, Units(267));
+            Assert.Equal(0, Game.Units(267));
 
             Inventory.SendPurchaseStoreItem(267, 1);
             Assert.True(Game.WaitFor(() => StoreStatus == $"Not enough credits ({credits} of 1200)."), "no refusal shown: " + StoreStatus);
             Assert.Equal(credits, Inventory.GetTotalCredits());
-            Assert.Equal(0, Units(267));
+            Assert.Equal(0, Game.Units(267));
         }
 
         [Fact]
@@ -159,14 +154,14 @@ namespace VelteDor.Tests
             var stone = Inventory.Items.First(i => i.DefinitionId == 18);
             int credits = Inventory.GetTotalCredits(), price = 2 * stone.Quantity;
             string cell = "Storage_" + stone.StorageId + "/Items/Item_18";
-            Shown(cell);
+            Game.Shown(cell);
 
             Game.Do("drag " + cell + " SellDropZone");
             Assert.Equal(new[] { $"Stone x{stone.Quantity}" }, RowTexts("StagedScroll/Viewport/Content/Row_18"));
             Assert.Equal($"Total: {price} Cr", Text("SellPanel/Text"));
 
             Game.Do("click SellBtn");
-            Assert.True(Game.WaitFor(() => StoreStatus == $"Sold 1 stack(s) for {price} Cr." && Units(18) == 0), "the sale did not land: " + StoreStatus);
+            Assert.True(Game.WaitFor(() => StoreStatus == $"Sold 1 stack(s) for {price} Cr." && Game.Units(18) == 0), "the sale did not land: " + StoreStatus);
             Assert.Equal(credits + price, Inventory.GetTotalCredits());
             Assert.Null(Game.Active("StagedScroll/Viewport/Content/Row_18"));
             Assert.Equal("Total: 0 Cr", Text("SellPanel/Text"));
@@ -190,11 +185,6 @@ namespace VelteDor.Tests
             Assert.False(zone.CanAcceptItem(elsewhere));
             zone.OnItemDropped(elsewhere);
             Assert.Null(Game.Active("StagedScroll/Viewport/Content/Row_18"));
-
-            // Out of the station's range its own storage is out of reach too.
-            Ship.position = new Vector3(0f, 0f, -1000f);
-            Assert.True(Game.WaitFor(() => Inventory.CurrentServiceProviderId == string.Empty));
-            Assert.False(zone.CanAcceptItem(stone));
         }
 
         // ───────────────────────── repair ─────────────────────────

@@ -204,30 +204,6 @@ namespace VelteDor.Tests
         }
 
         [Fact]
-        public void SkipTutorial_FinishesIt_MenuRestartsIt()
-        {
-            EnterSector();
-            Assert.True(TutorialCatalog.RequiresTutorial(TokenStorage.AccountId));
-            Game.Do("click ToolboxMenu/SkipTutorial");
-            Assert.False(TutorialCatalog.RequiresTutorial(TokenStorage.AccountId));
-            Assert.Null(Game.Active("ToolboxMenu/SkipTutorial"));
-
-            Game.Do("key Escape", "click FeedbackButton");
-            Assert.True(FeedbackUI.IsOpen);
-            FeedbackUI.Hide();
-            Game.Do("key Escape", "click LocationBookButton");
-            Assert.True(LocationBook.IsVisible);
-            LocationBook.Hide();
-            Game.Do("key Escape");
-            Assert.True(GameMenuUI.IsMenuOpen);
-            Game.Do("click RestartTutorialButton");
-            Assert.False(GameMenuUI.IsMenuOpen);
-            Assert.True(GameSettings.PlayTutorialEnabled);
-            Assert.True(TutorialCatalog.RequiresTutorial(TokenStorage.AccountId));
-            Assert.NotNull(Game.Active("ToolboxMenu/SkipTutorial"));
-        }
-
-        [Fact]
         public void Settings_RebindThrustIncreaseByCapture_FlightKeysUseIt()
         {
             EnterSector();

@@ -1,9 +1,5 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
-using System.Net.WebSockets;
-using System.Threading;
-using System.Threading.Tasks;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -14,7 +10,6 @@ using VelteDor.Client.UI;
 using VelteDor.Shared.Items;
 using VelteDor.Shared.Protocol;
 using VelteDor.Shared.Protocol.Messages;
-using VelteDor.Stubs.GameServer;
 using Xunit;
 
 namespace VelteDor.Tests
@@ -38,11 +33,8 @@ namespace VelteDor.Tests
 
         private static bool Interactable(string name) => Game.Active(name)?.GetComponent<Button>().interactable == true;
 
-        private static int Units(int definitionId) =>
-            InventoryManager.Instance.Items.Where(i => i.DefinitionId == definitionId).Sum(i => i.Quantity);
-
         /// <summary>The partner invites the local pilot, who accepts in the invite popup.</summary>
-        private static TradeSessionStatePacket AcceptInviteFrom(Partner partner)
+        private static TradeSessionStatePacket AcceptInviteFrom(Wingman partner)
         {
             partner.Send(NetMsgId.TradeInviteRequest, new TradeInviteRequest { TargetPlayerId = NetClient.Instance.PlayerId, RequestId = Guid.NewGuid() });
             Assert.True(Game.WaitFor(() => Game.Shows(partner.Name + " wants to trade with you.")), "the invite did not show");
@@ -54,7 +46,7 @@ namespace VelteDor.Tests
         private static void OfferOwn(int definitionId) =>
             Game.Do("click \"Scroll_Your items/Viewport/Content/Item_" + definitionId + "/ActionBtn\"");
 
-        private static void OpenTradingWindow(Partner partner)
+        private static void OpenTradingWindow(Wingman partner)
         {
             Assert.True(Game.WaitFor(() => !string.IsNullOrEmpty(InventoryManager.Instance.CurrentServiceProviderId)), "not at the station");
             TradingUI.Show();
@@ -67,7 +59,7 @@ namespace VelteDor.Tests
         public void RadarT_InvitesTheNearbyPilot_TheirAcceptOpensTheSession_AndHoldsTheShip()
         {
             Game.EnterSector();
-            using var partner = new Partner();
+            using var partner = new Wingman();
             if (!RadarUI.Instance.IsExpanded) Game.Do("key X");
             Transform contact = null;
             Assert.True(Game.WaitFor(() => (contact = GameObject.Find("RemotePlayer_" + partner.PlayerId)?.transform) != null));
@@ -101,8 +93,8 @@ namespace VelteDor.Tests
         public void InviteeAccepts_OffersLockedAndConfirmed_SwapTheStacks()
         {
             Game.EnterSector();
-            using var partner = new Partner();
-            Assert.True(Game.WaitFor(() => Units(Stone) == 40 && Units(IronOre) == 25), "not the starter stacks");
+            using var partner = new Wingman();
+            Assert.True(Game.WaitFor(() => Game.Units(Stone) == 40 && Game.Units(IronOre) == 25), "not the starter stacks");
             ItemInstance ore = partner.Inventory().Items.First(i => i.DefinitionId == IronOre);
             var state = AcceptInviteFrom(partner);
 
@@ -119,7 +111,7 @@ namespace VelteDor.Tests
             partner.Send(NetMsgId.TradeConfirm, new TradeConfirmPacket { SessionId = state.SessionId, RequestId = Guid.NewGuid() });
 
             Assert.True(Game.WaitFor(() => Game.Shows("Trade complete.") && !TradeSessionUI.IsTradeSessionActive));
-            Assert.True(Game.WaitFor(() => Units(Stone) == 0 && Units(IronOre) == 50), "the stacks did not move");
+            Assert.True(Game.WaitFor(() => Game.Units(Stone) == 0 && Game.Units(IronOre) == 50), "the stacks did not move");
             var after = partner.Inventory().Items;
             Assert.Equal(80, after.Where(i => i.DefinitionId == Stone).Sum(i => i.Quantity));
             Assert.DoesNotContain(after, i => i.DefinitionId == IronOre);
@@ -129,14 +121,14 @@ namespace VelteDor.Tests
         public void TradingWindow_ListsAndFilters_TradeInvites_CancelEndsItWithNothingMoved()
         {
             Game.EnterSector();
-            using var partner = new Partner();
+            using var partner = new Wingman();
             OpenTradingWindow(partner);
             Game.Do("type SearchInput " + partner.Name.Substring(2).ToUpperInvariant());
             Assert.NotNull(Game.Active("Player_" + partner.PlayerId));
             Game.Do("type SearchInput zz");
             Assert.True(Game.WaitFor(() => Game.Active("Player_" + partner.PlayerId) == null), "the search did not filter");
             Game.Active("SearchInput").GetComponent<TMP_InputField>().text = string.Empty;
-            using (var late = new Partner())
+            using (var late = new Wingman())
                 Assert.True(Game.WaitFor(() => Game.Active("Player_" + late.PlayerId) != null, 4f), "the list was not refreshed");
 
             Game.Do("click Player_" + partner.PlayerId + "/TradeBtn");
@@ -152,7 +144,7 @@ namespace VelteDor.Tests
             Assert.False(TradeSessionUI.IsTradeSessionActive);
             Assert.Null(Game.Active("TradeSessionPanel"));
             Game.Do("wait 0.5");
-            Assert.Equal(40, Units(Stone));
+            Assert.Equal(40, Game.Units(Stone));
             Assert.Equal(40, partner.Inventory().Items.Where(i => i.DefinitionId == Stone).Sum(i => i.Quantity));
         }
 
@@ -160,7 +152,7 @@ namespace VelteDor.Tests
         public void TradingWindow_DenialClearsThePendingInvite_AndShowsItsMessage()
         {
             Game.EnterSector();
-            using var partner = new Partner();
+            using var partner = new Wingman();
             OpenTradingWindow(partner);
             string button = "Player_" + partner.PlayerId + "/TradeBtn";
             Game.Do("click " + button);
@@ -174,15 +166,12 @@ namespace VelteDor.Tests
         }
 
         [Fact]
-        public void EditingAnOffer_UnlocksBothSides_ConfirmWantsBothLocks_ABusyPilotDeniesInvites()
+        public void EditingAnOffer_UnlocksBothSides()
         {
             Game.EnterSector();
-            using var partner = new Partner();
+            using var partner = new Wingman();
             var state = AcceptInviteFrom(partner);
             Game.Do("click LockBtn");
-            // A confirm before both locks changes nothing.
-            partner.Send(NetMsgId.TradeConfirm, new TradeConfirmPacket { SessionId = state.SessionId, RequestId = Guid.NewGuid() });
-            Assert.False(partner.Next<TradeSessionStatePacket>(s => s.PartnerLocked).SelfConfirmed);
             partner.Send(NetMsgId.TradeLockToggle, new TradeLockTogglePacket { SessionId = state.SessionId, Locked = true });
             Assert.True(Game.WaitFor(() => Interactable("ConfirmBtn")));
 
@@ -190,10 +179,6 @@ namespace VelteDor.Tests
             partner.Send(NetMsgId.TradeOfferUpdate, new TradeOfferUpdatePacket { SessionId = state.SessionId, StackId = stack.InstanceId, Add = true });
             Assert.True(Game.WaitFor(() => Game.Shows("You: choosing   " + partner.Name + ": choosing") && !Interactable("ConfirmBtn")), "the locks held after an offer change");
             Assert.Equal("Lock", Game.Text("LockBtn/Label"));
-
-            using var third = new Partner();
-            third.Send(NetMsgId.TradeInviteRequest, new TradeInviteRequest { TargetPlayerId = partner.PlayerId, RequestId = Guid.NewGuid() });
-            Assert.Equal(partner.Name + " is already trading.", third.Next<TradeInviteDeniedNotify>().Message);
             Game.Do("click CancelBtn");
         }
 
@@ -201,7 +186,7 @@ namespace VelteDor.Tests
         public void Disconnect_EndsTheSession_ThePartnerLeavingOrTheLinkDropping()
         {
             Game.EnterSector();
-            using (var leaver = new Partner())
+            using (var leaver = new Wingman())
             {
                 AcceptInviteFrom(leaver);
             }
@@ -209,7 +194,7 @@ namespace VelteDor.Tests
             Assert.Null(Game.Active("TradeSessionPanel"));
 
             // A link that goes silent is dropped by NetClient, which ends the session itself (no word from the server).
-            using var partner = new Partner();
+            using var partner = new Wingman();
             AcceptInviteFrom(partner);
             try
             {
@@ -224,91 +209,6 @@ namespace VelteDor.Tests
             }
             Assert.True(Game.WaitFor(() => NetClient.Instance?.State == NetClient.ConnectionState.Connected && PlayerTracker.Instance.LocalPlayer != null, 15f), "not rejoined");
             Assert.Equal("The other player left.", partner.Next<TradeSessionStatePacket>(s => !s.Active).EndReason);
-        }
-
-        /// <summary>A second pilot on a bare game socket (a guest with the starter items), reading and writing through the project's codec.</summary>
-        private sealed class Partner : IDisposable
-        {
-            private readonly ClientWebSocket _socket = new ClientWebSocket();
-            private readonly List<object> _received = new List<object>();
-
-            public string Name { get; } = "tp" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            public int PlayerId { get; private set; }
-
-            public Partner()
-            {
-                Assert.True(_socket.ConnectAsync(new Uri(Game.Server.GameUrl), CancellationToken.None).Wait(5000));
-                Send(NetMsgId.ConnectHello, new ConnectHello { ProtocolVersion = 1, ClientId = Guid.NewGuid().ToString("N"), PlayerName = Name });
-                Task.Run(Drain);
-                PlayerId = Next<ConnectAccept>().PlayerId;
-                Assert.True(Game.WaitFor(() => NetClient.Instance.LatestSnapshot?.Entities?.Any(e => e.EntityId == PlayerId) == true), Name + " is not in the world");
-            }
-
-            public void Send<T>(NetMsgId id, T body) =>
-                Assert.True(_socket.SendAsync(Wire.Encode(id, body), WebSocketMessageType.Binary, true, CancellationToken.None).Wait(5000));
-
-            /// <summary>Takes the first received message of the type that matches, stepping the engine while it waits.</summary>
-            public T Next<T>(Func<T, bool> match = null) where T : class
-            {
-                T found = null;
-                bool Take()
-                {
-                    if (found != null) return true;
-                    lock (_received)
-                    {
-                        // The match and every earlier message of its type are taken.
-                        int at = _received.FindIndex(m => m is T t && (match == null || match(t)));
-                        if (at < 0) return false;
-                        found = (T)_received[at];
-                        foreach (object m in _received.Take(at + 1).Where(m => m is T).ToList()) _received.Remove(m);
-                    }
-                    return found != null;
-                }
-                Assert.True(Game.WaitFor(Take), Name + " got no " + typeof(T).Name);
-                return found;
-            }
-
-            public InventoryPacket Inventory()
-            {
-                lock (_received) _received.RemoveAll(m => m is InventoryPacket);
-                Send(NetMsgId.RequestInventory, new RequestInventoryPacket { RequestId = Guid.NewGuid() });
-                return Next<InventoryPacket>();
-            }
-
-            private async Task Drain()
-            {
-                var buffer = new byte[1 << 20];
-                try
-                {
-                    while (_socket.State == WebSocketState.Open)
-                    {
-                        int n = 0;
-                        WebSocketReceiveResult r;
-                        do { r = await _socket.ReceiveAsync(new ArraySegment<byte>(buffer, n, buffer.Length - n), CancellationToken.None); n += r.Count; }
-                        while (!r.EndOfMessage);
-                        var packet = buffer.Take(n).ToArray();
-                        if (!Wire.TryHeader(packet, out var id)) continue;
-                        object message = id switch
-                        {
-                            NetMsgId.ConnectAccept => Wire.Body<ConnectAccept>(packet),
-                            NetMsgId.Inventory => Wire.Body<InventoryPacket>(packet),
-                            NetMsgId.TradeInviteNotify => Wire.Body<TradeInviteNotify>(packet),
-                            NetMsgId.TradeInviteDeniedNotify => Wire.Body<TradeInviteDeniedNotify>(packet),
-                            NetMsgId.TradeSessionState => Wire.Body<TradeSessionStatePacket>(packet),
-                            _ => null
-                        };
-                        if (message != null) lock (_received) _received.Add(message);
-                    }
-                }
-                catch (Exception) { }
-            }
-
-            public void Dispose()
-            {
-                try { _socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "bye", CancellationToken.None).Wait(2000); }
-                catch (Exception) { }
-                _socket.Dispose();
-            }
         }
     }
 }

@@ -43,8 +43,6 @@ namespace VelteDor.Tests
                 TutorialProgress.MarkStepComplete(done);
         }
 
-        private static int Units(int definitionId) => Inventory.Items.Where(i => i.DefinitionId == definitionId).Sum(i => i.Quantity);
-
         /// <summary>
         /// Clicks the radar cell the radar maps the contact to and waits for the lock; again if the grid
         /// was re-sorted under the click (the tutorial moves its contact to the top once its step begins).
@@ -106,12 +104,12 @@ namespace VelteDor.Tests
                 Reached(TutorialStepId.MiningLaserClicked);
                 Game.Do("click ActionBar_M6");
                 Reached(TutorialStepId.RadarApproachClicked);
-                int stones = Units(Stone);
+                int stones = Game.Units(Stone);
                 Game.Do("click ABtn");
                 Reached(TutorialStepId.TutorialStonesCollected);
                 Assert.StartsWith("Collect stones", Game.Text("TutorialStoneCollectionHud/Text"));
                 Reached(TutorialStepId.MenuTapped, 20f);
-                Assert.True(Game.WaitFor(() => Units(Stone) == stones + 10), "the ten stones did not reach the inventory");
+                Assert.True(Game.WaitFor(() => Game.Units(Stone) == stones + 10), "the ten stones did not reach the inventory");
                 Assert.Null(TutorialAsteroidSpawner.AsteroidTransform);
 
                 // The menu, the location book and its Platform link, the store's sell tab.
@@ -243,8 +241,8 @@ namespace VelteDor.Tests
             Game.EnterSector(() => DoneUpTo(TutorialStepId.StoreSellTabClicked));
             Assert.True(Game.WaitFor(() => StoreUI.IsOpen && Inventory.Items.Any(i => i.DefinitionId == Stone)), "the store or the inventory did not come");
             // Only five stones are left when the sell tab is opened.
-            Inventory.SendConsumeItemRequest(Stone, Units(Stone) - 5);
-            Assert.True(Game.WaitFor(() => Units(Stone) == 5), "the stones were not taken");
+            Inventory.SendConsumeItemRequest(Stone, Game.Units(Stone) - 5);
+            Assert.True(Game.WaitFor(() => Game.Units(Stone) == 5), "the stones were not taken");
 
             Game.Do("click Tab_Sell");
             Assert.True(Game.WaitFor(() => !GameSettings.PlayTutorialEnabled), "the tutorial did not stop");

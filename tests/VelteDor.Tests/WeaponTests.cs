@@ -262,15 +262,15 @@ namespace VelteDor.Tests
         [Fact]
         public void ServerDenials_OverheatedAndNoAmmo_PauseWithTheirReasons()
         {
-            // Overheated weapons and empty ones are refused by the server: the log says why, NoAmmo raises the alert.
+            // Overheated weapons and empty ones are refused by the server: the log says why.
             string log = Game.Logged(() =>
             {
                 CombatLog.LogWeaponDenied(new ShipActionResult { Success = false, Error = ShipActionError.Overheated }, "Basic Blaster");
                 CombatLog.HideOutOfAmmoAlert();
                 CombatLog.LogWeaponDenied(new ShipActionResult { Success = false, Error = ShipActionError.NoAmmo }, "Basic Blaster");
             });
-            Assert.Contains("[Combat] Basic Blaster fire paused: ", log);
-            Assert.Equal(2, log.Split('\n').Count(l => l.Contains("Basic Blaster fire paused")));
+            Assert.Contains("[Combat] Basic Blaster fire paused: thermal systems overheated", log);
+            Assert.Contains("[Combat] Basic Blaster fire paused: out of ammunition", log);
             CombatLog.HideOutOfAmmoAlert();
         }
 
