@@ -92,6 +92,7 @@ namespace VelteDor.Client.Auth
         private int _selectedSessionIndex = -1;
         
         private bool _skipPasswordForSavedUser;
+        private Toggle _rememberMeSource;
         private bool _isProcessing;
         private Coroutine _verificationTimerCoroutine;
         private int _verificationSecondsRemaining;
@@ -327,6 +328,7 @@ namespace VelteDor.Client.Auth
             _skipPasswordForSavedUser = false;
             _selectedSessionIndex = -1;
             _blockAutoQuickLogin = false;
+            _rememberMeSource = null;
 
             // Each card shows only for a saved session that CanQuickLogin. Its remove button is
             // shown or hidden with it, and a null card slot also hides its remove button.
@@ -407,9 +409,11 @@ namespace VelteDor.Client.Auth
             if (!_blockAutoQuickLogin && _skipPasswordForSavedUser && savedSession != null && savedSession.CanQuickLogin)
             {
                 Debug.Log($"[AuthUI] Skipping password for saved user: {_currentUsername}");
+                _isProcessing = true;
                 ShowLoading("Signing in...");
-                // No timeout is started here. The one started by OnContinueClicked keeps running,
-                // because StopTimeout is only called from the result handlers.
+                // A new timeout covers the refresh, because OnUsernameChecked has already stopped
+                // the one started by OnContinueClicked.
+                StartTimeout("QuickLogin");
                 authManager?.TryRefresh();
                 return;
             }
@@ -762,6 +766,7 @@ namespace VelteDor.Client.Auth
             }
 
             _isProcessing = true;
+            _rememberMeSource = rememberMeToggle;
             ShowLoading("Signing in...");
             StartTimeout("Login");
             authManager?.Login(_currentUsername, password);
@@ -796,6 +801,7 @@ namespace VelteDor.Client.Auth
             }
 
             _isProcessing = true;
+            _rememberMeSource = registerRememberMeToggle;
             ShowLoading("Creating account...");
             StartTimeout("Register");
             authManager?.Register(_currentUsername, email, password);
@@ -888,8 +894,7 @@ namespace VelteDor.Client.Auth
                 );
                 Debug.Log($"[AuthUI] Saved session for: {_currentUsername}");
             }
-            else if (rememberMeToggle != null && loginPanel.activeSelf || 
-                     registerRememberMeToggle != null && registerPanel.activeSelf)
+            else if (_rememberMeSource != null)
             {
                 TokenStorage.RemoveSavedSession(_currentUsername);
             }
