@@ -141,6 +141,7 @@ namespace VelteDor.Client.Core
             }
             
             report.AppendLine("================================");
+            Debug.Log(report.ToString());
         }
         
         /// <summary>
