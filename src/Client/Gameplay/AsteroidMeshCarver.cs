@@ -428,6 +428,20 @@ namespace VelteDor.Client.Gameplay
                     tris[sub] = outIndices;
                 }
 
+                // Triangles left unsplit this round are cut to meet any midpoint a neighbour added on
+                // their edges, so no T-junction is left for the carve to open.
+                if (splitThisRound > 0)
+                {
+                    for (int sub = 0; sub < subs; sub++)
+                    {
+                        var src = tris[sub];
+                        var outIndices = new List<int>(src.Count);
+                        for (int t = 0; t + 2 < src.Count; t += 3)
+                            EmitConforming(outIndices, edgeMid, src[t], src[t + 1], src[t + 2]);
+                        tris[sub] = outIndices;
+                    }
+                }
+
                 added += splitThisRound;
                 // Rounds stop early when no triangle qualified, which also ends refinement once
                 // every near triangle is under the target edge.
@@ -462,6 +476,32 @@ namespace VelteDor.Client.Gameplay
 
         private static bool InZone(FootprintMask mask, Vector3 floorPoint, float zoneOuter)
             => mask.Distance(new Vector2(floorPoint.x, floorPoint.z)) < zoneOuter;
+
+        private static long EdgeKey(int a, int b)
+            => a < b ? ((long)a << 32) | (uint)b : ((long)b << 32) | (uint)a;
+
+        private static void EmitConforming(List<int> outIndices, Dictionary<long, int> edgeMid, int a, int b, int c)
+        {
+            if (edgeMid.TryGetValue(EdgeKey(a, b), out int ab))
+            {
+                EmitConforming(outIndices, edgeMid, a, ab, c);
+                EmitConforming(outIndices, edgeMid, ab, b, c);
+                return;
+            }
+            if (edgeMid.TryGetValue(EdgeKey(b, c), out int bc))
+            {
+                EmitConforming(outIndices, edgeMid, a, b, bc);
+                EmitConforming(outIndices, edgeMid, a, bc, c);
+                return;
+            }
+            if (edgeMid.TryGetValue(EdgeKey(c, a), out int ca))
+            {
+                EmitConforming(outIndices, edgeMid, a, b, ca);
+                EmitConforming(outIndices, edgeMid, ca, b, c);
+                return;
+            }
+            outIndices.Add(a); outIndices.Add(b); outIndices.Add(c);
+        }
 
         private static int Midpoint(
             Dictionary<long, int> cache,
