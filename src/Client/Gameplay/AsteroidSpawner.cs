@@ -85,7 +85,10 @@ namespace VelteDor.Client.Gameplay
         {
             var spawners = FindObjectsByType<AsteroidSpawner>(FindObjectsInactive.Include);
             foreach (var spawner in spawners)
+            {
+                if (!spawner.isActiveAndEnabled) continue;
                 spawner.TrySpawnCachedField();
+            }
         }
 
         private void TrySubscribeAndSpawn()
@@ -545,6 +548,8 @@ namespace VelteDor.Client.Gameplay
 
         private void OnDisable()
         {
+            _spawnInProgress = false;
+            _spawnRoutine = null;
             UnsubscribeFromNetClient();
         }
 
