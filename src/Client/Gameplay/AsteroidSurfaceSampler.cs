@@ -45,6 +45,7 @@ namespace VelteDor.Client.Gameplay
 
             // Use the readable child mesh with the most vertices.
             Mesh mesh = null;
+            Transform source = null;
             int best = 0;
             foreach (MeshFilter mf in asteroid.GetComponentsInChildren<MeshFilter>(true))
             {
@@ -54,6 +55,7 @@ namespace VelteDor.Client.Gameplay
                 // runtime.
                 if (m == null || !m.isReadable || m.vertexCount <= best) continue;
                 mesh = m;
+                source = mf.transform;
                 best = m.vertexCount;
             }
             if (mesh == null)
@@ -65,8 +67,10 @@ namespace VelteDor.Client.Gameplay
                 return false;
             }
 
-            // Vertices are mesh-local.
+            // Vertices are brought from the mesh's own space into the asteroid's local frame.
             verts = mesh.vertices;
+            Matrix4x4 toAsteroid = asteroid.worldToLocalMatrix * source.localToWorldMatrix;
+            for (int i = 0; i < verts.Length; i++) verts[i] = toAsteroid.MultiplyPoint3x4(verts[i]);
             triangles = mesh.triangles;
             // Fewer than three indices cannot form a triangle, so such a mesh counts as
             // unmeasurable even though it was found.
