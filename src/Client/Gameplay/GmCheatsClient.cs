@@ -17,6 +17,7 @@ namespace VelteDor.Client.Gameplay
 
         private static bool _handlerRegistered;
         private static System.Action<GmCheatsResponse> _pendingTimeoutCallback;
+        private static bool _requestPending;
         private static GmCheatsClientRunner _runner;
 
         /// <summary>Invoked when a server response, a timeout or a missing connection is reported.</summary>
@@ -83,18 +84,20 @@ namespace VelteDor.Client.Gameplay
             // Only one request is tracked at a time: a new request replaces the pending callback
             // and restarts the 8 second timer, so an earlier caller is never told of a timeout.
             _pendingTimeoutCallback = onTimeout;
+            _requestPending = true;
             EnsureRunner().StartTimeout(ResponseTimeoutSec, OnResponseTimeout);
         }
 
         private static void OnResponseTimeout()
         {
-            // A response that arrives first clears the callback, so a timer that still fires
+            // A response that arrives first clears the pending state, so a timer that still fires
             // afterwards does nothing.
-            if (_pendingTimeoutCallback == null)
+            if (!_requestPending)
                 return;
 
             var callback = _pendingTimeoutCallback;
             _pendingTimeoutCallback = null;
+            _requestPending = false;
 
             var timeout = new GmCheatsResponse
             {
@@ -102,7 +105,7 @@ namespace VelteDor.Client.Gameplay
                 Error = "No response from server (deploy server build or re-login as Game Master)."
             };
             ResponseReceived?.Invoke(timeout);
-            callback(timeout);
+            callback?.Invoke(timeout);
         }
 
         public static void OnResponsePayload(byte[] payload)
@@ -111,6 +114,7 @@ namespace VelteDor.Client.Gameplay
             // callback.
             EnsureRunner().CancelTimeout();
             _pendingTimeoutCallback = null;
+            _requestPending = false;
             var response = DecodeResponse(payload);
             Debug.Log($"[GmCheatsClient] Response flags={response.EnabledFlags} denied={response.Denied} error={response.Error}");
             if (!response.Denied) GmCheatsState.Apply(response.EnabledFlags);
