@@ -795,7 +795,7 @@ namespace VelteDor.Client.Gameplay
             // localPosition lives in the parent's space, so the world delta has to be mapped back.
             // Parent scale is folded in here, so a parent at scale 2 halves the local step.
             Vector3 localDelta = _moduleTransform.parent != null
-                ? _moduleTransform.parent.InverseTransformDirection(worldDelta)
+                ? _moduleTransform.parent.InverseTransformVector(worldDelta)
                 : worldDelta;
 
             Vector3 newLocal = _dragStartLocalPos + localDelta;
@@ -861,9 +861,9 @@ namespace VelteDor.Client.Gameplay
             }
 
             Vector3 worldAxis = GetWorldAxisDirection(_activeAxis.Value);
-            Vector3 dirToCam = _moduleTransform.position - _camera.transform.position;
+            Vector3 dirToCam = _camera.transform.position - _moduleTransform.position;
             // Screen angles grow counter-clockwise as the viewer sees them. When the axis points
-            // away from the camera, the rotation is flipped so the ring follows the pointer
+            // toward the camera, the rotation is flipped so the ring follows the pointer
             // instead of turning against it.
             float sign = Vector3.Dot(worldAxis, dirToCam) > 0f ? -1f : 1f;
             // The rotation is multiplied on the left, so it turns around the world-space axis.
@@ -990,11 +990,16 @@ namespace VelteDor.Client.Gameplay
                 return a;
             }
 
-            // This subtracts the ray parameter from the exact closest-point formula, which is the
-            // opposite sign, and it skips the denominator that goes to zero when the ray runs
-            // along the axis. As a result, a ray parallel to the axis gives a finite value and
-            // does not blow up.
-            return a + c * (-Vector3.Dot(w0, u) / e);
+            // This is the exact closest-point formula. Its denominator goes to zero when the ray
+            // runs along the axis, so a parallel ray falls back to the projection of the ray point
+            // nearest axisOrigin, which gives a finite value and does not blow up.
+            float denom = e - c * c;
+            if (Mathf.Abs(denom) < 0.000001f)
+            {
+                return a + c * (-Vector3.Dot(w0, u) / e);
+            }
+
+            return (e * a - c * Vector3.Dot(w0, u)) / denom;
         }
 
         private Transform BuildGizmoRoot(Transform moduleTransform, out float pickLengthWorld)
