@@ -361,7 +361,7 @@ namespace VelteDor.Client.Gameplay
                     _unitsSnapshot[pair.Key] = pair.Value;
                 _inventoryDiffReady = true;
 
-                Items = packet.Items;
+                Items = packet.Items ?? new List<ItemInstance>();
                 StorageNames = packet.StorageNames ?? new Dictionary<string, string>();
                 StorageProviders = packet.StorageProviders ?? new Dictionary<string, string>();
                 DefaultStorageId = packet.DefaultStorageId ?? string.Empty;
