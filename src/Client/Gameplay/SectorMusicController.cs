@@ -148,7 +148,8 @@ namespace VelteDor.Client.Gameplay
             }
 
             // Start the music loop
-            _musicLoopCoroutine = StartCoroutine(MusicLoopCoroutine());
+            if (_musicLoopCoroutine == null)
+                _musicLoopCoroutine = StartCoroutine(MusicLoopCoroutine());
         }
 
         private IEnumerator MusicLoopCoroutine()
@@ -186,8 +187,8 @@ namespace VelteDor.Client.Gameplay
                 // Play the clip with its configured pitch
                 _audioSource.clip = track.clip;
                 _audioSource.pitch = track.pitch;
-                // The fade runs before Play, starting from volume 0, so the clip starts after the
-                // fade-in finishes.
+                // Play starts first; the fade then ramps the playing clip up from volume 0.
+                _audioSource.Play();
                 if (_isTransitioning)
                 {
                     // Fade in only after a state switch.
@@ -198,7 +199,6 @@ namespace VelteDor.Client.Gameplay
                 {
                     _audioSource.volume = EffectiveVolume;
                 }
-                _audioSource.Play();
                 _isWaitingForNextCycle = false;
 
                 // Calculate actual duration considering pitch
@@ -371,6 +371,8 @@ namespace VelteDor.Client.Gameplay
             }
 
             // Restart loop with new playlist
+            if (_musicLoopCoroutine != null)
+                StopCoroutine(_musicLoopCoroutine);
             _musicLoopCoroutine = StartCoroutine(MusicLoopCoroutine());
         }
 
