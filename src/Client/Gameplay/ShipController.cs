@@ -124,6 +124,7 @@ namespace VelteDor.Client.Gameplay
         public void HaltMovement()
         {
             _velocity = Vector3.zero;
+            _knockbackVelocity = Vector3.zero;
             if (_rb != null)
                 _rb.linearVelocity = Vector3.zero;
         }
