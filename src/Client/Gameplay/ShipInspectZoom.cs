@@ -136,9 +136,9 @@ namespace VelteDor.Client.Gameplay
             if (_pinchActive)
             {
                 var distanceDelta = currentDistance - _lastPinchDistance;
-                // Fingers spreading makes the distance grow, which gives a negative percent. A 50
-                // px spread gives −0.2.
-                zoomPercent = -distanceDelta * PinchZoomPercentPerPixel;
+                // Fingers spreading makes the distance grow, which gives a positive percent. A 50
+                // px spread gives 0.2.
+                zoomPercent = distanceDelta * PinchZoomPercentPerPixel;
             }
 
             _lastPinchDistance = currentDistance;
