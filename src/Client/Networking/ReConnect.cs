@@ -72,12 +72,12 @@ namespace VelteDor.Client.Networking
                         AttemptReconnect();
                 }
             }
-            else
+            else if (_netClient.State == NetClient.ConnectionState.Connected)
             {
                 // If we are connected, reset everything
                 _wastedAttempts = 0;
-                // Any state other than Disconnected counts as connected here, so a connection that
-                // is still in progress also resets the counter and the give-up flag.
+                // Only a completed connection counts here, so a connection that is still in
+                // progress leaves the counter and the give-up flag as they are.
                 _gaveUp = false;
             }
         }
