@@ -226,6 +226,8 @@ namespace VelteDor.Client.Networking
 
                 // Datagrams that are neither control text nor framed are dropped silently.
                 if (!ReliableUdpPeer.IsFramed(datagram, datagram.Length)) continue;
+                // Framed traffic is accepted only from the server endpoint.
+                if (!anyone.Equals(_server)) continue;
 
                 List<byte[]> delivered;
                 List<byte[]> acks;
