@@ -80,33 +80,38 @@ namespace VelteDor.Client.Networking
             int processed = 0;
             var sw = System.Diagnostics.Stopwatch.StartNew();
             int before = QueuedCount;
+            while (processed < maxAllowed)
+            {
+                if (sw.Elapsed.TotalMilliseconds >= MaxMillisecondsPerFrame)
+                    break;
+
+                Action action = null;
+                lock (_executionQueue)
+                {
+                    if (_executionQueue.Count == 0)
+                        break;
+                    action = _executionQueue.Dequeue();
+                }
+                try
+                {
+                    if (action != null)
+                    {
+                        var cb = System.Diagnostics.Stopwatch.StartNew();
+                        action();
+                        cb.Stop();
+                        if (cb.Elapsed.TotalMilliseconds >= SlowCallbackLogThresholdMs)
+                            Debug.Log($"[MainThreadDispatch] Slow callback {cb.Elapsed.TotalMilliseconds:F1} ms (queueLeft={QueuedCount})");
+                    }
+                }
+                catch (Exception e)
+                {
+                    // Swallow so one bad callback doesn't take down the batch.
+                    UnityEngine.Debug.LogError($"[UnityMainThreadDispatcher] Callback failed: {e.Message}\n{e.StackTrace}");
+                }
+                processed++;
+            }
             lock (_executionQueue)
             {
-                while (_executionQueue.Count > 0 && processed < maxAllowed)
-                {
-                    if (sw.Elapsed.TotalMilliseconds >= MaxMillisecondsPerFrame)
-                        break;
-
-                    Action action = null;
-                    try
-                    {
-                        action = _executionQueue.Dequeue();
-                        if (action != null)
-                        {
-                            var cb = System.Diagnostics.Stopwatch.StartNew();
-                            action();
-                            cb.Stop();
-                            if (cb.Elapsed.TotalMilliseconds >= SlowCallbackLogThresholdMs)
-                                Debug.Log($"[MainThreadDispatch] Slow callback {cb.Elapsed.TotalMilliseconds:F1} ms (queueLeft={_executionQueue.Count})");
-                        }
-                    }
-                    catch (Exception e)
-                    {
-                        // Swallow so one bad callback doesn't take down the batch.
-                        UnityEngine.Debug.LogError($"[UnityMainThreadDispatcher] Callback failed: {e.Message}\n{e.StackTrace}");
-                    }
-                    processed++;
-                }
                 if (_burstFramesRemaining > 0)
                 {
                     // Count down a burst frame when the queue is drained or a cap is hit.
