@@ -227,8 +227,12 @@ namespace VelteDor.Tests
             var fence = Prop(RailingCompleter.StraightFence, 10, 5);
             var perimeter = PlacementSuggester.CompletePerimeter(fence, layout.Append(fence).ToList());
             Assert.Equal(8, perimeter.Count(s => s.PrefabName == RailingCompleter.StraightFence));
-            Assert.Equal("Fence00b@15,0,-5/180 Fence00b@15,0,5/0 Fence00b@5,0,-5/270 Fence00b@5,0,5/90",
+            Assert.Equal("Fence00b@15,0,-5/90 Fence00b@15,0,5/0 Fence00b@5,0,-5/180 Fence00b@5,0,5/270",
                 Spots(perimeter.Where(s => s.PrefabName != RailingCompleter.StraightFence)));
+            // On a floor 2 m up, the perimeter stands at the picked fence's height.
+            var raised = new List<CityProp> { Prop(Floor, 0, 0), Prop(RailingCompleter.StraightFence, 0, 5) };
+            raised.ForEach(p => p.Position += Vector3.up * 2f);
+            Assert.All(PlacementSuggester.CompletePerimeter(raised[1], raised), s => Assert.Equal(2f, s.LocalPosition.y, 3));
             Assert.Empty(PlacementSuggester.CompletePerimeter(layout[0], layout));
             Assert.Empty(PlacementSuggester.CompletePerimeter(Prop(RailingCompleter.StraightFence, 50, 50), layout));
 

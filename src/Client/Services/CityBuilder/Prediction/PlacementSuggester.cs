@@ -166,7 +166,8 @@ namespace VelteDor.Client.Services.CityBuilder.Prediction
             AddEdgeRow(result, floor, floorRot, edge.PrefabName, segmentStep, halfX, topY, new Vector3(0,0,1), halfZ, 270f, existing, flipZ: true); // -X
 
             // Corners: four spots at (±halfX, ±halfZ).
-            var corners = new Vector3[] { new Vector3(halfX, topY, halfZ), new Vector3(-halfX, topY, halfZ), new Vector3(halfX, topY, -halfZ), new Vector3(-halfX, topY, -halfZ) };
+            float cornerY = topY - floor.Position.y;
+            var corners = new Vector3[] { new Vector3(halfX, cornerY, halfZ), new Vector3(halfX, cornerY, -halfZ), new Vector3(-halfX, cornerY, -halfZ), new Vector3(-halfX, cornerY, halfZ) };
             for (int i = 0; i < corners.Length; i++)
             {
                 // Corners are in the floor's local frame, so a rotated floor gets rotated corner
@@ -208,7 +209,7 @@ namespace VelteDor.Client.Services.CityBuilder.Prediction
                 var local = axis * t + perpAxis * perp;
                 // Height is absolute edge height, set after the run/perp offsets so rotation below
                 // uses it unchanged.
-                local.y = topY;
+                local.y = topY - floor.Position.y;
                 var worldPos = floor.Position + floorRot * local;
                 if (IsOccupied(worldPos, prefab, existing)) continue;
                 result.Add(new PlacementSuggestion
@@ -289,7 +290,7 @@ namespace VelteDor.Client.Services.CityBuilder.Prediction
             });
 
             // Three quarter-squares at fixed local offsets from the round piece.
-            foreach (var offset in new Vector3[] { new Vector3(-5f, 0f, -5f), new Vector3(-5f, 0f, 0f), new Vector3(0f, 0f, -5f) })
+            foreach (var offset in new Vector3[] { new Vector3(-5f * dx, 0f, -5f * dz), new Vector3(-5f * dx, 0f, 0f), new Vector3(0f, 0f, -5f * dz) })
             {
                 result.Add(new PlacementSuggestion
                 {
