@@ -94,9 +94,9 @@ namespace VelteDor.Client.Services.Crafting
 
         private void OnNetClientConnected()
         {
-            // A connect event clears the flag so the three handlers are registered again on the
-            // current NetClient, even if it is the same instance.
-            _handlersRegistered = false;
+            // A connect event removes the three handlers first, so they are registered again on
+            // the current NetClient exactly once, even if it is the same instance.
+            UnregisterHandlers();
             EnsureHandlers();
         }
 
