@@ -627,13 +627,25 @@ namespace VelteDor.Client.Services.Hangar
 
         /// <summary>
         /// A new texture and sprite are built on every call, including each hue drag step, and the
-        /// previous texture is not released here.
+        /// previous texture and sprite are released first.
         /// </summary>
         private void RefreshSvTexture()
         {
             if (_svImage == null)
             {
                 return;
+            }
+
+            Sprite oldSprite = _svImage.sprite;
+            if (oldSprite != null)
+            {
+                Texture2D oldTex = oldSprite.texture;
+                _svImage.sprite = null;
+                Destroy(oldSprite);
+                if (oldTex != null)
+                {
+                    Destroy(oldTex);
+                }
             }
 
             // The sprite rect is MinPickerHeight (128) wide, which equals SvTextureWidth; if
