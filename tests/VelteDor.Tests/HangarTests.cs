@@ -11,6 +11,7 @@ using VelteDor.Client.Services.Store;
 using VelteDor.Client.UI;
 using VelteDor.Shared.Gameplay;
 using VelteDor.Shared.Items;
+using VelteDor.Shared.Protocol;
 using VelteDor.Shared.Protocol.Messages;
 using Xunit;
 
@@ -371,7 +372,10 @@ namespace VelteDor.Tests
         [Fact]
         public void Planner_StockThenCraftThenStore_ElseUnavailable_CanStartNeedsMaterialsCreditsAndAName()
         {
-            OpenHangar();
+            // A moderator, who may give himself items.
+            Game.EnterSector(() => Game.Server.Accounts.SetRole(VelteDor.Client.Auth.TokenStorage.Username, (int)UserRole.Moderator));
+            Assert.True(Game.WaitFor(NewPilotInventory), "the new pilot's inventory did not arrive");
+            OpenHangar(newPilot: false);
             // A new pilot owns one launcher, no engine and no heat control unit.
             Assert.Equal((1, 0, 0), (Game.Units(RocketLauncher), Game.Units(Engine), Game.Units(HeatControl)));
             var mods = new List<ShipModuleData>
@@ -403,6 +407,15 @@ namespace VelteDor.Tests
             plan.AllCraftMaterialsAvailable = false;
             Assert.False(plan.CanStart("Ship"));
             Assert.True(ShipManufacturePlanner.Build("", listings, crafting).HasBlockingGaps);
+
+            // A new pilot's 25 Iron Ore cover an engine (15) or a miner (12), not both: the second craft lacks them.
+            NetClient.Instance.Send(NetMsgId.GmCreativeGiveItemRequest, new GmCreativeGiveItemRequest { DefinitionId = 20, Units = 5, RequestId = Guid.NewGuid() });
+            Assert.True(Game.WaitFor(() => Game.Units(20) == 5), "the engine's other material was not given");
+            crafting.UnlockedModuleDefinitionIds.Add(Miner);
+            mods = new List<ShipModuleData> { new ShipModuleData { PrefabName = "Basic Engine" }, new ShipModuleData { PrefabName = "Basic Miner" } };
+            plan = ShipManufacturePlanner.Build(ShipVisualDNA.Encode(mods), listings, crafting);
+            Assert.Equal(new[] { true, false }, plan.ToCraft.Select(l => l.HasCraftMaterials));
+            Assert.False(plan.AllCraftMaterialsAvailable);
         }
 
         [Fact]

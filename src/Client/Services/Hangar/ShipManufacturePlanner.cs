@@ -44,6 +44,7 @@ namespace VelteDor.Client.Services.Hangar
             var localByPrefab = BuildLocalModuleCounts(inv);
             var storeByDef = BuildStoreLookup(storeListings);
             var unlocked = BuildUnlockedSet(craftingState);
+            var reservedMaterials = new Dictionary<int, int>();
             int playerCredits = inv != null ? inv.GetTotalCredits() : 0;
 
             // Group modules by prefab name (preserve slot usage count)
@@ -102,7 +103,8 @@ namespace VelteDor.Client.Services.Hangar
 
                 if (canCraft)
                 {
-                    bool hasMaterials = HasMaterialsForCraft(def.Id, remaining, inv);
+                    bool hasMaterials = HasMaterialsForCraft(def.Id, remaining, inv) &&
+                                        ReserveCraftMaterials(def.Id, remaining, inv, reservedMaterials);
                     AddLine(plan.ToCraft, prefabName, def.Name, def.Id, remaining,
                         ManufactureSource.Craft, durationEach, hasMaterials);
                     if (!hasMaterials)
@@ -242,6 +244,25 @@ namespace VelteDor.Client.Services.Hangar
                     return false;
             }
 
+            return true;
+        }
+
+        private static bool ReserveCraftMaterials(int moduleDefinitionId, int craftCount,
+            InventoryManager inv, Dictionary<int, int> reserved)
+        {
+            IReadOnlyList<CraftRecipeMaterial> scaled =
+                CraftRecipeUtility.GetScaledMaterials(moduleDefinitionId, 1);
+            for (int i = 0; i < scaled.Count; i++)
+            {
+                reserved.TryGetValue(scaled[i].DefinitionId, out int used);
+                if (CountAccessibleUnits(inv, scaled[i].DefinitionId) - used < scaled[i].Quantity * craftCount)
+                    return false;
+            }
+            for (int i = 0; i < scaled.Count; i++)
+            {
+                reserved.TryGetValue(scaled[i].DefinitionId, out int used);
+                reserved[scaled[i].DefinitionId] = used + scaled[i].Quantity * craftCount;
+            }
             return true;
         }
 
