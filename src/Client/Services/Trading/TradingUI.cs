@@ -414,8 +414,8 @@ namespace VelteDor.Client.Services.Trading
                 vLayout.spacing = 6;
                 vLayout.padding = new RectOffset(4, 4, 4, 4);
                 vLayout.childControlWidth = true;
-                // Row heights come from each row's own LayoutElement (40), not from the group.
-                vLayout.childControlHeight = false;
+                // The group applies each row's own LayoutElement height (40).
+                vLayout.childControlHeight = true;
                 vLayout.childForceExpandWidth = true;
                 vLayout.childForceExpandHeight = false;
                 vLayout.childAlignment = TextAnchor.UpperLeft;
