@@ -182,6 +182,8 @@ public class DeveloperToolsUI : MonoBehaviour
         {
             _isOpen = false;
             if (_windowRoot != null) _windowRoot.SetActive(false);
+            if (_canvasRoot != null) _canvasRoot.SetActive(false);
+            ServiceUIHelper.NotifyWindowClosed(_canvasRoot);
         });
 
         BuildTabBar();
