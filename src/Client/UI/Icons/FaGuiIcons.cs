@@ -30,7 +30,7 @@ namespace VelteDor.Client.UI.Icons
             Color previousColor = GUI.color;
             // GUI.color is set before drawing and restored on every exit so the tint does not leak
             // into later IMGUI calls.
-            GUI.color = appliedTint;
+            GUI.color = Color.white;
 
             // The vector icon wins; the fallback texture is drawn only when no rasterized icon is
             // available.
@@ -42,6 +42,7 @@ namespace VelteDor.Client.UI.Icons
 
             if (textureFallback != null)
             {
+                GUI.color = appliedTint;
                 GUI.DrawTexture(rect, textureFallback, ScaleMode.ScaleToFit, true);
             }
 
