@@ -106,11 +106,11 @@ namespace VelteDor.Client.UI.Icons
                 float lum = (p.r + p.g + p.b) / 3f;
                 float mask;
 
-                // Visible pixels keep their own alpha as the mask. Only near-transparent pixels
-                // fall back to inverse luminance, so dark ink on a transparent background gives
-                // full coverage.
+                // Visible pixels combine their alpha with inverse luminance, so dark ink gives
+                // full coverage and a white background gives none. Only near-transparent pixels
+                // fall back to inverse luminance alone.
                 if (p.a > 0.01f)
-                    mask = p.a;
+                    mask = p.a * (1f - lum);
                 else if (lum > 0.02f && lum < 0.98f)
                     mask = 1f - lum;
                 else
