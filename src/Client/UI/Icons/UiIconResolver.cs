@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.UI;
 using VelteDor.Client.UI;
@@ -11,6 +12,14 @@ namespace VelteDor.Client.UI.Icons
     /// </summary>
     public static class UiIconResolver
     {
+        private sealed class AppliedState
+        {
+            public Sprite Fallback;
+            public Color Tint;
+        }
+
+        private static readonly ConditionalWeakTable<Image, AppliedState> LastApplied = new ConditionalWeakTable<Image, AppliedState>();
+
         public static Sprite LoadTextureSprite(string resourcePath)
         {
             if (string.IsNullOrWhiteSpace(resourcePath))
@@ -66,8 +75,20 @@ namespace VelteDor.Client.UI.Icons
 
             var display = EnsureDisplay(image);
             // Null fallback or tint keeps what the Image already shows, so applying a key never
-            // blanks an existing sprite or colour.
-            display.Apply(faIconKey, textureFallback ?? image.sprite, tint ?? image.color);
+            // blanks an existing sprite or colour. When the Image is hidden behind a vector icon,
+            // the fallback and tint of the previous apply are kept instead.
+            var fallback = textureFallback ?? image.sprite;
+            var colour = tint ?? image.color;
+            if (image.sprite == null && image.color.a <= 0f && LastApplied.TryGetValue(image, out var last))
+            {
+                fallback = textureFallback ?? last.Fallback;
+                colour = tint ?? last.Tint;
+            }
+
+            var state = LastApplied.GetOrCreateValue(image);
+            state.Fallback = fallback;
+            state.Tint = colour;
+            display.Apply(faIconKey, fallback, colour);
         }
 
         public static void Apply(Image image, string faIconKey, string textureResourcePath, Color? tint = null)
