@@ -216,6 +216,7 @@ namespace VelteDor.Client.UI
             // Parented to the grid panel and anchored to its bottom edge, one title bar tall. It
             // is only visible while the grid panel is active.
             bannerGo.transform.SetParent(_gridPanel, false);
+            bannerGo.AddComponent<LayoutElement>().ignoreLayout = true;
 
             var rt = bannerGo.GetComponent<RectTransform>();
             rt.anchorMin = new Vector2(0f, 0f);
