@@ -685,6 +685,7 @@ namespace VelteDor.Client.UI
                     return;
 
                 layout.actionBarPacked = Encode(layout.actionBarCells);
+                layout.actionBarCells = Array.Empty<string>();
             }
 
             public static string[] GetCells(ClientShipLayout layout)
