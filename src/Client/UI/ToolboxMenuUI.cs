@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using Unity.VectorGraphics;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -191,7 +192,7 @@ namespace VelteDor.Client.UI
         public static int CurrentItemCount => _instance != null ? _instance._itemCount : CoreItemCount;
         /// <summary>栏内技能条目数量（不含 4 项基础服务）。</summary>
         public static int ActiveSkillModuleCount =>
-            _instance == null ? 0 : Mathf.Max(0, _instance._entries.Count - CoreItemCount);
+            _instance == null ? 0 : _instance._entries.Count(e => e.Kind == ToolboxItemKind.ActiveSkill);
 
         /// <summary>
         /// Registers the sceneLoaded handler once per domain, then handles the scene that is
@@ -501,12 +502,13 @@ namespace VelteDor.Client.UI
         }
 
         /// <summary>
-        /// Teardown runs here as well as in DestroyInstance. The static instance is cleared only if
+        /// Teardown runs here unless DestroyInstance already did it. The static instance is cleared only if
         /// it still points at this object.
         /// </summary>
         private void OnDestroy()
         {
-            TeardownVisuals();
+            if (!ReferenceEquals(_root, null))
+                TeardownVisuals();
             VelteDor.Client.Auth.TokenStorage.ActiveAccountChanged -= OnActiveAccountChanged;
             ShipHudVisibility.UserHiddenChanged -= OnUserHiddenChanged;
             if (InventoryManager.Instance != null)
