@@ -43,6 +43,7 @@ namespace VelteDor.Client.UI
         private Text _ammoLabel;
         private Text _magazineLabel;
         private Coroutine _reloadDisplayRoutine;
+        private float _reloadEndTime;
         private int _loadedAmmoDefinitionId;
         private int _pendingAmmoDefinitionId;
         private bool _isReloading;
@@ -132,6 +133,13 @@ namespace VelteDor.Client.UI
 
             _wasReloading = reloading;
             RefreshMagazineLabel();
+        }
+
+        private void OnEnable()
+        {
+            // A reload interrupted by deactivation resumes with its remaining time.
+            if (_isReloading)
+                _reloadDisplayRoutine = StartCoroutine(ReloadingDisplayRoutine(_reloadEndTime - Time.unscaledTime));
         }
 
         private void OnDestroy()
@@ -512,6 +520,7 @@ namespace VelteDor.Client.UI
                 StopCoroutine(_reloadDisplayRoutine);
 
             _isReloading = true;
+            _reloadEndTime = Time.unscaledTime + ReloadDurationSeconds;
             if (_ammoLabel == null)
                 _ammoLabel = CreateAmmoLabel();
             _reloadDisplayRoutine = StartCoroutine(ReloadingDisplayRoutine(ReloadDurationSeconds));
