@@ -4,7 +4,7 @@ using UnityEngine.EventSystems;
 namespace VelteDor.Client.UI
 {
     /// <summary>Drag stick with centered handle; outputs -1..1 from stick center.</summary>
-    public class TouchDragStick : MonoBehaviour, IPointerDownHandler, IDragHandler, IEndDragHandler
+    public class TouchDragStick : MonoBehaviour, IPointerDownHandler, IDragHandler, IEndDragHandler, IPointerUpHandler
     {
         private RectTransform _background;
         private RectTransform _knob;
@@ -47,6 +47,12 @@ namespace VelteDor.Client.UI
             float h = clamped.x / _maxRadius;
             float v = clamped.y / _maxRadius;
             _onChanged?.Invoke(h, v);
+        }
+
+        public void OnPointerUp(PointerEventData eventData)
+        {
+            // Lifting without passing the drag threshold still recenters and reports zero.
+            OnEndDrag(eventData);
         }
 
         public void OnEndDrag(PointerEventData eventData)
