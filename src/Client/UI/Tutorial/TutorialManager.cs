@@ -3414,15 +3414,11 @@ namespace VelteDor.Client.UI.Tutorial
 				TutorialProgress.MarkStepComplete(TutorialStepId.MenuTapped, accountId);
 			}
 
-			// Once stone collection is marked, the remaining rules don't run. So the sell-stones
-			// backfill below only happens for accounts that haven't yet reached stone collection.
-			if (TutorialProgress.IsStepComplete(TutorialStepId.TutorialStonesCollected, accountId))
-			{
-				return;
-			}
-
-			if (TutorialProgress.IsStepComplete(TutorialStepId.LocationBookOpened, accountId)
-				|| TutorialProgress.IsStepComplete(TutorialStepId.MenuTapped, accountId))
+			// Stone collection is only backfilled when it isn't marked yet. The sell-stones
+			// backfill below runs regardless.
+			if (!TutorialProgress.IsStepComplete(TutorialStepId.TutorialStonesCollected, accountId)
+				&& (TutorialProgress.IsStepComplete(TutorialStepId.LocationBookOpened, accountId)
+					|| TutorialProgress.IsStepComplete(TutorialStepId.MenuTapped, accountId)))
 			{
 				TutorialProgress.MarkStepComplete(TutorialStepId.TutorialStonesCollected, accountId);
 			}
