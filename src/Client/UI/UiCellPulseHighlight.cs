@@ -21,6 +21,14 @@ namespace VelteDor.Client.UI
         public static void Attach(GameObject go, Image target)
         {
             if (go == null || target == null) return;
+            foreach (UiCellPulseHighlight existing in go.GetComponents<UiCellPulseHighlight>())
+            {
+                if (existing.enabled && existing._target == target)
+                {
+                    existing._elapsed = 0f;
+                    return;
+                }
+            }
             UiCellPulseHighlight pulse = go.AddComponent<UiCellPulseHighlight>();
             pulse._target = target;
             // The colour is captured once, so changes made to the Image during the pulse are
