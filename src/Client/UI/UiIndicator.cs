@@ -643,14 +643,14 @@ namespace VelteDor.Client.UI
 
             public void Tick(UiIndicator host, RectTransform overlayRoot)
             {
-                if (_image == null || _spec.Target == null || overlayRoot == null)
+                if (_image == null || overlayRoot == null)
                 {
                     return;
                 }
 
                 // Spotlights have no coroutine, so their condition is polled here once per
-                // LateUpdate.
-                if (_spec.ContinueWhile != null && !_spec.ContinueWhile())
+                // LateUpdate. A destroyed target also ends the spotlight.
+                if (_spec.Target == null || (_spec.ContinueWhile != null && !_spec.ContinueWhile()))
                 {
                     host.RemoveFinishedEntry(this);
                     Stop(host);
