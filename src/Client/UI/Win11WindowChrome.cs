@@ -522,7 +522,7 @@ namespace VelteDor.Client.UI
         {
             BuildRows(width, out List<Row> rows, out float totalHeight);
             // n rows need n - 1 separators, and a single row needs none.
-            EnsureRowSeparatorCount(rows.Count > 1 ? rows.Count - 1 : 0);
+            EnsureRowSeparatorCount(ShowRowSeparators && rows.Count > 1 ? rows.Count - 1 : 0);
 
             int separatorIndex = 0;
             // y is measured downward from the top edge, as SetChildAlongAxis expects on axis 1.
