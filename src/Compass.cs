@@ -18,9 +18,9 @@ public class Compass : MonoBehaviour
             gameObject.transform.LookAt(Target.transform.position);
 
             gameObject.transform.eulerAngles = new Vector3(
-                gameObject.transform.eulerAngles.x * RotationIntensity.x,
-                gameObject.transform.eulerAngles.y * RotationIntensity.y,
-                gameObject.transform.eulerAngles.z * RotationIntensity.z
+                Mathf.DeltaAngle(0f, gameObject.transform.eulerAngles.x) * RotationIntensity.x,
+                Mathf.DeltaAngle(0f, gameObject.transform.eulerAngles.y) * RotationIntensity.y,
+                Mathf.DeltaAngle(0f, gameObject.transform.eulerAngles.z) * RotationIntensity.z
             );
         }
     }
@@ -34,9 +34,9 @@ public class Compass : MonoBehaviour
             // Scaling each Euler angle damps or drops an axis. Intensity (0,1,0) keeps only the
             // turn about Y.
             gameObject.transform.eulerAngles = new Vector3(
-                gameObject.transform.eulerAngles.x * RotationIntensity.x,
-                gameObject.transform.eulerAngles.y * RotationIntensity.y,
-                gameObject.transform.eulerAngles.z * RotationIntensity.z
+                Mathf.DeltaAngle(0f, gameObject.transform.eulerAngles.x) * RotationIntensity.x,
+                Mathf.DeltaAngle(0f, gameObject.transform.eulerAngles.y) * RotationIntensity.y,
+                Mathf.DeltaAngle(0f, gameObject.transform.eulerAngles.z) * RotationIntensity.z
             );
         }
     }
