@@ -253,7 +253,8 @@ namespace VelteDor.Tests
         public void MyShips_RenameInline_TheNewNameIsListedAndFlown()
         {
             OpenHangar(newPilot: false);
-            string name = "Ren " + System.Guid.NewGuid().ToString("N").Substring(0, 6);
+            // A '|' in the name stays in it, though the DNA separates its segments with '|'.
+            string name = "Ren|" + System.Guid.NewGuid().ToString("N").Substring(0, 6);
             // Names stop at 30 characters.
             name += new string('x', 20);
             Game.Do("click Tab_Modules", "click ShipNameEditBtn", "type ShipNameInput " + name + "yyy", "submit ShipNameInput");

@@ -63,7 +63,7 @@ namespace VelteDor.Shared.Gameplay
                 return mods;
             }
 
-            string[] segments = dna.Split('|');
+            string[] segments = SplitSegments(dna);
             bool skipFirstHullSegment = false;
 
             for (int i = 0; i < segments.Length; i++)
@@ -218,7 +218,7 @@ namespace VelteDor.Shared.Gameplay
                 return string.Empty;
             }
 
-            string[] segments = dna.Split('|');
+            string[] segments = SplitSegments(dna);
             for (int i = 0; i < segments.Length; i++)
             {
                 string part = segments[i];
@@ -590,6 +590,36 @@ namespace VelteDor.Shared.Gameplay
 
             name = sb.ToString();
             return true;
+        }
+
+        /// <summary>
+        /// Splits on '|', except that inside a "~n:" segment a backslash keeps the next character
+        /// in the segment.
+        /// </summary>
+        private static string[] SplitSegments(string dna)
+        {
+            List<string> segments = new List<string>();
+            int start = 0;
+            bool inName = dna.StartsWith(ShipNameMetaPrefix, StringComparison.Ordinal);
+            for (int i = 0; i < dna.Length; i++)
+            {
+                char c = dna[i];
+                if (inName && c == '\\' && i + 1 < dna.Length)
+                {
+                    i++;
+                    continue;
+                }
+
+                if (c == '|')
+                {
+                    segments.Add(dna.Substring(start, i - start));
+                    start = i + 1;
+                    inName = string.CompareOrdinal(dna, start, ShipNameMetaPrefix, 0, ShipNameMetaPrefix.Length) == 0;
+                }
+            }
+
+            segments.Add(dna.Substring(start));
+            return segments.ToArray();
         }
 
         /// <summary>Validates that each index still points at the expected installed module.</summary>
