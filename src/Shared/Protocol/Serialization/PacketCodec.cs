@@ -41,6 +41,7 @@ namespace VelteDor.Shared.Protocol.Serialization
             // types the contractless resolver can already handle. ContractlessStandardResolver is
             // last so that types without MessagePack attributes still serialize, by member name.
             Options = MessagePackSerializerOptions.Standard
+                .WithSecurity(MessagePackSecurity.UntrustedData)
                 .WithResolver(CompositeResolver.Create(
                     ConsumeItemPacketResolver.Instance,
                     UpdateShipVisualsPacketResolver.Instance,
