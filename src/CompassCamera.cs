@@ -17,9 +17,9 @@ public class CompassCamera : MonoBehaviour
             gameObject.transform.LookAt(Target.transform.position);
 
             gameObject.transform.eulerAngles = new Vector3(
-                gameObject.transform.eulerAngles.x * RotationIntensity.x,
-                gameObject.transform.eulerAngles.y * RotationIntensity.y,
-                gameObject.transform.eulerAngles.z * RotationIntensity.z
+                Mathf.DeltaAngle(0f, gameObject.transform.eulerAngles.x) * RotationIntensity.x,
+                Mathf.DeltaAngle(0f, gameObject.transform.eulerAngles.y) * RotationIntensity.y,
+                Mathf.DeltaAngle(0f, gameObject.transform.eulerAngles.z) * RotationIntensity.z
             );
         }
     }
@@ -32,9 +32,9 @@ public class CompassCamera : MonoBehaviour
 
             // Intensity (0,1,0) keeps only the heading about Y and drops pitch and roll.
             gameObject.transform.eulerAngles = new Vector3(
-                gameObject.transform.eulerAngles.x * RotationIntensity.x,
-                gameObject.transform.eulerAngles.y * RotationIntensity.y,
-                gameObject.transform.eulerAngles.z * RotationIntensity.z
+                Mathf.DeltaAngle(0f, gameObject.transform.eulerAngles.x) * RotationIntensity.x,
+                Mathf.DeltaAngle(0f, gameObject.transform.eulerAngles.y) * RotationIntensity.y,
+                Mathf.DeltaAngle(0f, gameObject.transform.eulerAngles.z) * RotationIntensity.z
             );
         }
     }
