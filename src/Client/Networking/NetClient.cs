@@ -601,10 +601,8 @@ namespace VelteDor.Client.Networking
 
             // Drive per-transport dispatch on the main thread so we never touch Unity
             // APIs from a background thread.
-            var _twsg = _transport as WebGLWebSocketTransport;
-            if (_twsg != null) _twsg.Poll();
-            var _tudp = _transport as UdpTransport;
-            if (_tudp != null) _tudp.Poll();
+            (_transport as WebGLWebSocketTransport)?.Poll();
+            (_transport as UdpTransport)?.Poll();
 
             // Drain straggler WeaponShotBroadcast packets.
             WeaponRemoteShotRelay.Drain();
