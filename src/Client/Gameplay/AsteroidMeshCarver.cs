@@ -511,7 +511,7 @@ namespace VelteDor.Client.Gameplay
             // Key packs the smaller index in the high 32 bits and the larger in the low 32, so
             // edge (a,b) and edge (b,a) map to one key and both triangles sharing an edge reuse
             // one midpoint. Example: (7,3) and (3,7) both give (3<<32)|7.
-            long key = a < b ? ((long)a << 32) | (uint)b : ((long)b << 32) | (uint)a;
+            long key = EdgeKey(a, b);
             if (cache.TryGetValue(key, out int existing)) return existing;
 
             int index = pos.Count;

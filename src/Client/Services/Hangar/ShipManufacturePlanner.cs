@@ -103,8 +103,7 @@ namespace VelteDor.Client.Services.Hangar
 
                 if (canCraft)
                 {
-                    bool hasMaterials = HasMaterialsForCraft(def.Id, remaining, inv) &&
-                                        ReserveCraftMaterials(def.Id, remaining, inv, reservedMaterials);
+                    bool hasMaterials = HasMaterialsForCraft(def.Id, remaining, inv, reservedMaterials);
                     AddLine(plan.ToCraft, prefabName, def.Name, def.Id, remaining,
                         ManufactureSource.Craft, durationEach, hasMaterials);
                     if (!hasMaterials)
@@ -219,8 +218,12 @@ namespace VelteDor.Client.Services.Hangar
             return set;
         }
 
+        /// <summary>
+        /// Units that an earlier craft of the plan counts on are not available again; a craft that
+        /// has its materials adds them to <paramref name="reserved"/>.
+        /// </summary>
         private static bool HasMaterialsForCraft(int moduleDefinitionId, int craftCount,
-            InventoryManager inv)
+            InventoryManager inv, Dictionary<int, int> reserved)
         {
             if (craftCount <= 0)
                 return true;
@@ -239,30 +242,18 @@ namespace VelteDor.Client.Services.Hangar
                 // Materials are read for a single craft and multiplied here. For example, 4 units
                 // per craft times 3 crafts needs 12 accessible units.
                 int need = material.Quantity * craftCount;
-                int have = CountAccessibleUnits(inv, material.DefinitionId);
+                reserved.TryGetValue(material.DefinitionId, out int used);
+                int have = CountAccessibleUnits(inv, material.DefinitionId) - used;
                 if (have < need)
                     return false;
             }
 
-            return true;
-        }
-
-        private static bool ReserveCraftMaterials(int moduleDefinitionId, int craftCount,
-            InventoryManager inv, Dictionary<int, int> reserved)
-        {
-            IReadOnlyList<CraftRecipeMaterial> scaled =
-                CraftRecipeUtility.GetScaledMaterials(moduleDefinitionId, 1);
-            for (int i = 0; i < scaled.Count; i++)
-            {
-                reserved.TryGetValue(scaled[i].DefinitionId, out int used);
-                if (CountAccessibleUnits(inv, scaled[i].DefinitionId) - used < scaled[i].Quantity * craftCount)
-                    return false;
-            }
             for (int i = 0; i < scaled.Count; i++)
             {
                 reserved.TryGetValue(scaled[i].DefinitionId, out int used);
                 reserved[scaled[i].DefinitionId] = used + scaled[i].Quantity * craftCount;
             }
+
             return true;
         }
 

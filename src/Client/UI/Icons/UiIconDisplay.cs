@@ -26,6 +26,10 @@ namespace VelteDor.Client.UI.Icons
 
         public bool IsShowingFontAwesome => faLayer != null && faLayer.enabled;
 
+        public Sprite TextureFallback => cachedTextureSprite;
+
+        public Color? LastTint => _lastTint;
+
         public Graphic PrimaryGraphic => faLayer != null && faLayer.enabled ? (Graphic)faLayer : textureLayer;
 
         private void Awake()

@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.UI;
 using VelteDor.Client.UI;
@@ -12,14 +11,6 @@ namespace VelteDor.Client.UI.Icons
     /// </summary>
     public static class UiIconResolver
     {
-        private sealed class AppliedState
-        {
-            public Sprite Fallback;
-            public Color Tint;
-        }
-
-        private static readonly ConditionalWeakTable<Image, AppliedState> LastApplied = new ConditionalWeakTable<Image, AppliedState>();
-
         public static Sprite LoadTextureSprite(string resourcePath)
         {
             if (string.IsNullOrWhiteSpace(resourcePath))
@@ -75,20 +66,12 @@ namespace VelteDor.Client.UI.Icons
 
             var display = EnsureDisplay(image);
             // Null fallback or tint keeps what the Image already shows, so applying a key never
-            // blanks an existing sprite or colour. When the Image is hidden behind a vector icon,
-            // the fallback and tint of the previous apply are kept instead.
-            var fallback = textureFallback ?? image.sprite;
-            var colour = tint ?? image.color;
-            if (image.sprite == null && image.color.a <= 0f && LastApplied.TryGetValue(image, out var last))
-            {
-                fallback = textureFallback ?? last.Fallback;
-                colour = tint ?? last.Tint;
-            }
-
-            var state = LastApplied.GetOrCreateValue(image);
-            state.Fallback = fallback;
-            state.Tint = colour;
-            display.Apply(faIconKey, fallback, colour);
+            // blanks an existing sprite or colour. While a vector icon shows, the Image is only its
+            // hit area, so the display's own last fallback and tint are kept instead.
+            bool vector = display.IsShowingFontAwesome;
+            display.Apply(faIconKey,
+                textureFallback ?? (vector ? display.TextureFallback : image.sprite),
+                tint ?? (vector ? display.LastTint : image.color));
         }
 
         public static void Apply(Image image, string faIconKey, string textureResourcePath, Color? tint = null)
