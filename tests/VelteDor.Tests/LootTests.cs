@@ -193,6 +193,32 @@ namespace VelteDor.Tests
             Assert.True(combat.CurrentStructure > 0f);
             Assert.Equal(combat.TotalStructure, combat.CurrentStructure);
             Assert.Equal(combat.TotalEnergyCapacity, combat.CurrentEnergy);
+
+            // Rebuild pressed after the watchdog dropped a silent link (the player id is zeroed) is sent once the server accepts again.
+            Command("hurt 100000");
+            Assert.True(Game.WaitFor(() => Game.Active("ReconstructButton") != null), "the destroyed overlay did not show");
+            try
+            {
+                Game.Server.World.Silent = true;
+                Assert.True(Game.WaitFor(() => NetClient.Instance.PlayerId == 0, 15f), "the watchdog kept a silent link");
+                Game.Do("click ReconstructButton");
+                string log = Game.Logged(() =>
+                {
+                    Game.Server.World.Silent = false;
+                    Assert.True(Game.WaitFor(() => NetClient.Instance.PlayerId != 0, 15f), "the server was not rejoined");
+                    Game.Do("wait 0.5");
+                });
+                Assert.Contains("[NetClient] Reconstruct requested", log);
+                // The stand-in's new session holds a whole ship and lets that request go; destroyed there too, it is rebuilt.
+                Command("hurt 100000");
+                Assert.True(Game.WaitFor(() => Game.Text("DestroyedOverlayCanvas/Backdrop/Status") == string.Empty), "the second destruction did not show");
+                Game.Do("click ReconstructButton");
+                Assert.True(Game.WaitFor(() => !DestroyedOverlayUI.Instance.IsAwaitingReconstruct), "the ship was not rebuilt");
+            }
+            finally
+            {
+                Game.Server.World.Silent = false;
+            }
         }
 
         [Fact]

@@ -150,6 +150,9 @@ namespace VelteDor.Tests
             Transform target = Contact("Practice Target_");
             OpenRadar(3);
             Lock(target);
+            // Inside its 300 m stop distance, an approach brakes while it turns; an orbit started then still flies.
+            Game.Do("hold LeftArrow 0.5", "click ABtn");
+            Assert.True(Game.WaitFor(() => Ship.GetComponent<ShipController>().AutopilotBraking, 5f), "the approach did not brake");
 
             Game.Do("click OBtn");
             Assert.True(Autopilot.IsOrbiting);

@@ -134,7 +134,11 @@ namespace VelteDor.Tests
             string name = SignIn();
             OpenBrowser();
             Join("localhost:" + Game.Server.GamePort);
-            InSector(name);
+            GameObject ship = InSector(name);
+            // Targeting and the radar read the ship's one EntityInfo, which carries its id and radar icon.
+            EntityInfo info = Assert.Single(ship.GetComponents<EntityInfo>());
+            Assert.Equal(NetClient.Instance.PlayerId, info.NetworkEntityId);
+            Assert.Equal("ui.radar.ship", info.RadarIconKey);
             Assert.Equal(Game.Server.GameUrl, NetClient.Instance.ServerUrl);
             Assert.Equal(Game.Server.GameUrl, GameServerCatalog.LastCustomAddress);
         }

@@ -206,7 +206,8 @@ namespace VelteDor.Client.Gameplay
                 Debug.LogWarning("[PlayerSpawner] ShipCamera reference missing!");
 
             // Radar Marker Setup
-            var info = shipObj.AddComponent<EntityInfo>();
+            var info = shipObj.GetComponent<EntityInfo>();
+            if (info == null) info = shipObj.AddComponent<EntityInfo>();
             info.ConfigureCombatEntity(netClient.PlayerId, hasCombatHp: true);
             shipObj.name = netClient.PlayerName; // Set object name to player name
             

@@ -110,6 +110,7 @@ namespace VelteDor.Client.Gameplay
 
             _target = target; _state = AutoState.Orbiting; _engageTime = Time.time;
             _controller.InputOverride = true;
+            _controller.AutopilotBraking = false;
             Debug.Log("[Autopilot] Orbiting " + target.name);
         }
 

@@ -1187,11 +1187,6 @@ namespace VelteDor.Client.Networking
 
 			_isHandshakeComplete = true;
 			State = ConnectionState.Connected;
-			// Any Rebuild press that was queued before the handshake is sent here, after the state
-			// becomes Connected and before PlayerId is set from this accept.
-			// SendReconstructRequest checks PlayerId, so it may queue again if PlayerId is still
-			// 0.
-			FlushPendingReconstructRequest();
 			if (SessionLostPendingReconnect)
 			{
 				SessionLostPendingReconnect = false;
@@ -1208,6 +1203,9 @@ namespace VelteDor.Client.Networking
 
 			// 1) World / network identity from ConnectAccept — SectorId = DB `sectors.id` (matches sectors.script_id).
 			PlayerId = accept.PlayerId;
+			// Any Rebuild press that was queued before the handshake is sent here, once the state is
+			// Connected and PlayerId comes from this accept.
+			FlushPendingReconstructRequest();
 			SectorId = accept.SectorId;
 			SessionRole = (UserRole)accept.SessionRole;
 			TokenStorage.SetSessionRole(SessionRole);
